@@ -1,0 +1,16 @@
+using System.Reflection;
+
+namespace Pelrenor.Core.Sessions;
+
+/// <summary>
+/// Kept from renaming so the member names stay stable wherever they appear as text.
+/// </summary>
+[Obfuscation(Feature = "renaming", Exclude = true)]
+public enum TranslationUnitStatus
+{
+    Extracted,
+    Draft,
+    Approved,
+    Written,
+    Failed
+}

@@ -1,0 +1,17 @@
+using System.IO.Compression;
+using System.Reflection;
+using Pelrenor.Core.Extraction;
+using Pelrenor.Core.Sessions;
+using Pelrenor.Core.Snapshot;
+
+namespace Pelrenor.Core.Writeback;
+
+/// <summary>
+/// Kept from renaming so the member names stay stable wherever they appear as text.
+/// </summary>
+[Obfuscation(Feature = "renaming", Exclude = true)]
+public enum WritebackValidationProfile
+{
+    Standard,
+    QuickTranslationSafetyOnly
+}

@@ -1,0 +1,8 @@
+using Pelrenor.Application;
+
+namespace Pelrenor.Infrastructure.LocalStore;
+
+public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
+{
+    private sealed partial record StoredMetrics;
+}
