@@ -48,7 +48,7 @@ public sealed record CadGroupingOverride
         }
 
         // Merging needs at least two units; other actions accept a single unit.
-        if (action == CadGroupingOverrideAction.MergeUnits && materialized.Length < 2)
+        if (action == CadGroupingOverrideAction.Merge && materialized.Length < 2)
         {
             throw new ArgumentException("Manual merge requires at least two units.", nameof(unitIds));
         }

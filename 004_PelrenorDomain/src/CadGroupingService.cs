@@ -43,7 +43,7 @@ public sealed class CadGroupingService
         {
             // Every unit ID exists here because ValidateOverrides has already checked membership.
             var members = SortForReading(item.UnitIds.Select(unitId => nodeById[unitId]).ToArray());
-            if (item.Action == CadGroupingOverrideAction.ForceMerge)
+            if (item.Action == CadGroupingOverrideAction.Merge)
             {
                 EnsureSameLayout(members);
                 groups.Add(CreateGroup(workspace, members, sourceLanguage, 1d, CadGroupingDecisionSource.Manual, false, item.OverrideId, item.Reason));

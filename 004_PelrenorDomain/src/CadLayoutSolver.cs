@@ -135,8 +135,8 @@ public sealed class CadLayoutSolver
         // only once that has already been tried.
         return new CadLayoutDecision(
             shorterTranslationAlreadyTried
-                ? CadLayoutDecisionStatus.RequiresManualLayout
-                : CadLayoutDecisionStatus.RequiresShorterTranslation,
+                ? CadLayoutDecisionStatus.ManualLayoutRequired
+                : CadLayoutDecisionStatus.ShorterTranslationRequired,
             null,
             null,
             evaluations.AsReadOnly());

@@ -104,7 +104,7 @@ public sealed class CadRecognitionVisualLine
 
 static class CadRecognitionGuard
 {
-    public static void Id(string value, string name)
+    public static void Id(string value, string name = "id")
     {
         // Ids are limited to 128 characters, with no surrounding whitespace and no control
         // characters.

@@ -25,9 +25,9 @@ public sealed record CadRecognizedSourceAudit(
    throw new ArgumentException("Audit scope is invalid.");
   foreach(var t in targets)
   {
-   _=CadRecognizedSourceReceipt.Handle(t.Handle);_=CadRecognizedSourcePreview.Sha(t.TargetFingerprint);
-   if(t.MarkerGenerationSha256 is not null)_=CadRecognizedSourcePreview.Sha(t.MarkerGenerationSha256);
-   if(t.MarkerReceiptSha256 is not null)_=CadRecognizedSourcePreview.Sha(t.MarkerReceiptSha256);
+   CadRecognizedSourceReceipt.Handle(t.Handle);CadRecognizedSourcePreview.Sha(t.TargetFingerprint);
+   if(t.MarkerGenerationSha256 is not null)CadRecognizedSourcePreview.Sha(t.MarkerGenerationSha256);
+   if(t.MarkerReceiptSha256 is not null)CadRecognizedSourcePreview.Sha(t.MarkerReceiptSha256);
   }
   var rows=new List<CadRecognizedSourceAuditRow>();
   foreach(var row in plan.Rows)

@@ -345,9 +345,9 @@ public sealed class Workspace
                 unit.Id,
                 candidate.Id,
                 ManualCandidate: manualCandidate,
-                NullableDecision: null,
+                Decision: null,
                 Reason: null,
-                NullableProtection: null,
+                Protection: null,
                 newRevision,
                 appliedAt));
         }
@@ -420,11 +420,11 @@ public sealed class Workspace
                 scope,
                 ReviewAction.SetReviewDecision,
                 item.UnitId,
-                NullableCandidateId: null,
+                CandidateId: null,
                 ManualCandidate: null,
                 item.Decision,
                 item.Reason.Trim(),
-                NullableProtection: null,
+                Protection: null,
                 newRevision,
                 decidedAt));
         }
@@ -477,7 +477,7 @@ public sealed class Workspace
                 item.UnitId,
                 null,
                 ManualCandidate: null,
-                NullableDecision: null,
+                Decision: null,
                 Reason: null,
                 item.Protection,
                 newRevision,

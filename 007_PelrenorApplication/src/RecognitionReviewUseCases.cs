@@ -74,7 +74,7 @@ public sealed class RecognitionReviewHandler
             {
                 RecognitionStoreWriteStatus.Written or RecognitionStoreWriteStatus.AlreadyApplied or RecognitionStoreWriteStatus.NoChange => null,
                 RecognitionStoreWriteStatus.NotFound => new ApplicationError("recognition.not_found", "识别区域或版本不存在。"),
-                RecognitionStoreWriteStatus.RevisionConflict => new ApplicationError("recognition.revision_conflict", "识别校对版本已变化，请刷新后重新操作。", CurrentDocumentRevision: result.CurrentDocumentRevision),
+                RecognitionStoreWriteStatus.RevisionConflict => new ApplicationError("recognition.revision_conflict", "识别校对版本已变化，请刷新后重新操作。", currentRevision: result.CurrentDocumentRevision),
                 RecognitionStoreWriteStatus.IdentityConflict => new ApplicationError("recognition.identity_conflict", "识别记录或操作标识冲突，原记录已保留。"),
                 _ => new ApplicationError("store.failed", "识别校对记录无法保存。")
             };
