@@ -67,7 +67,7 @@ public sealed class BatchRunService
             TargetLanguage: NormalizeLanguage(manifest.TargetLanguage, DefaultTargetLanguage),
             InputDwg: manifest.InputDwg.Trim(),
             OutputDwg: manifest.OutputDwg.Trim(),
-            ReviewHtml: manifest.ReviewHtml.Trim(),
+            ReviewHtml: manifest.ReviewHtml?.Trim() ?? string.Empty,
             Reports: manifest.Reports?.Where(item => !string.IsNullOrWhiteSpace(item)).Select(item => item.Trim()).ToArray() ?? Array.Empty<string>(),
             Logs: manifest.Logs ?? new Dictionary<string, string>(),
             Writeback: new WritebackSummary(
@@ -86,8 +86,10 @@ public sealed class BatchRunService
         var warnings = CreateWarnings(run);
         // The run is saved only after all of its fields are computed. A replay returns exactly
         // what was stored.
-        _store.Save(run, effectiveIdempotencyKey);
-        return new CreateBatchRunResult(ToResponse(run), false, warnings);
+        var saved = _store.Save(run, effectiveIdempotencyKey);
+        return ReferenceEquals(saved, run)
+            ? new CreateBatchRunResult(ToResponse(run), false, warnings)
+            : new CreateBatchRunResult(ToResponse(saved), true, Array.Empty<string>());
     }
 
     public BatchRunResponse? Find(string runId)
