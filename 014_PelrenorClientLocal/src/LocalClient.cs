@@ -101,10 +101,12 @@ public sealed class LocalProgressEvent{public string OperationId{get;set;}=strin
 public sealed class LocalExecutionResult<TResult>{public LocalExecutionResult(TResult value,LocalHelloInfo hello){Value=value;Hello=hello;}
 public TResult Value{get;}public LocalHelloInfo Hello{get;}}
 /// <summary>
-/// The pipe name is derived from the current user's SID, so each Windows user gets a distinct
-/// endpoint.
+/// The pipe name is derived from the current user's SID (the user name outside Windows), so each
+/// user gets a distinct endpoint.
 /// </summary>
-public sealed class LocalClientOptions{public string PipeName{get;set;}=string.Empty;public string ClientBuild{get;set;}=string.Empty;public TimeSpan ConnectTimeout{get;set;}=TimeSpan.FromSeconds(2);public int LaunchRetryCount{get;set;}=20;public TimeSpan LaunchRetryDelay{get;set;}=TimeSpan.FromMilliseconds(250);public LocalHostLaunchManifest? LaunchManifest{get;set;}public static LocalClientOptions ForCurrentUser(){using var identity=WindowsIdentity.GetCurrent();var sid=identity.User?.Value??throw new InvalidOperationException("Current Windows identity has no SID.");return new LocalClientOptions{PipeName=LocalEndpointNames.FromSid(sid).PipeName,ClientBuild=LocalBuildIdentity.ForAssembly(typeof(LocalClientOptions).Assembly)};}
+public sealed class LocalClientOptions{public string PipeName{get;set;}=string.Empty;public string ClientBuild{get;set;}=string.Empty;public TimeSpan ConnectTimeout{get;set;}=TimeSpan.FromSeconds(2);public int LaunchRetryCount{get;set;}=20;public TimeSpan LaunchRetryDelay{get;set;}=TimeSpan.FromMilliseconds(250);public LocalHostLaunchManifest? LaunchManifest{get;set;}public static LocalClientOptions ForCurrentUser(){string sid;if(OperatingSystem.IsWindows()){using var identity=WindowsIdentity.GetCurrent();sid=identity.User?.Value??throw new InvalidOperationException("Current Windows identity has no SID.");}else{
+// Outside Windows the user name stands in for the SID; the host derives its endpoint from the same value.
+sid=Environment.UserName;}return new LocalClientOptions{PipeName=LocalEndpointNames.FromSid(sid).PipeName,ClientBuild=LocalBuildIdentity.ForAssembly(typeof(LocalClientOptions).Assembly)};}
 /// <summary>
 /// Limits enforced here: ConnectTimeout greater than 0 and at most 30 s, LaunchRetryCount from 0 to
 /// 200, and LaunchRetryDelay from 0 to 5 s. ClientBuild must parse to a major version, because
