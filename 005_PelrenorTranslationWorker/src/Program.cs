@@ -19,3 +19,35 @@ namespace Pelrenor.TranslationWorker;
 internal sealed record LoadedTranslationKnowledge(
     string PromptText,
     IReadOnlyList<GlossaryRule> Glossary);
+
+/// <summary>
+/// Entry point: Pelrenor.TranslationWorker [--development-allow-fixture-provider]. Speaks NDJSON on
+/// stdin/stdout until stdin closes (exit 0); bad arguments exit 2, a protocol violation (line over
+/// 8 MiB, malformed JSON, wrong protocol or kind) exits 3 with a note on stderr.
+/// </summary>
+internal static class Program
+{
+    private static async Task<int> Main(string[] args)
+    {
+        if (args.Length > 1 || (args.Length == 1 && args[0] != "--development-allow-fixture-provider"))
+        {
+            await Console.Error.WriteLineAsync("Usage: Pelrenor.TranslationWorker [--development-allow-fixture-provider]").ConfigureAwait(false);
+            return 2;
+        }
+
+        await using var input = Console.OpenStandardInput();
+        await using var output = Console.OpenStandardOutput();
+        try
+        {
+            await new TranslationWorkerSession(output, allowFixtureProvider: args.Length == 1)
+                .RunAsync(input, CancellationToken.None)
+                .ConfigureAwait(false);
+            return 0;
+        }
+        catch (WorkerProtocolException exception)
+        {
+            await Console.Error.WriteLineAsync($"Pelrenor.TranslationWorker protocol error: {exception.Message}").ConfigureAwait(false);
+            return 3;
+        }
+    }
+}

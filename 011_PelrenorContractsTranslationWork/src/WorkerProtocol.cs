@@ -33,6 +33,7 @@ public static class WorkerMessageKinds
     public const string Result = "result";
     public const string Failed = "failed";
     public const string Canceled = "canceled";
+    public const string Cancel = "cancel";
 }
 
 public static class WorkerQaSeverities
