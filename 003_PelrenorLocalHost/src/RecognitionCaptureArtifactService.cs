@@ -160,16 +160,16 @@ internal sealed class RecognitionCaptureArtifactService
             // The store re-checks the document revision at write time. On stale, missing, capacity
             // or an unknown status the pending upload is kept, so the client can still abort or
             // retry.
-            case RecognitionCaptureStoreStatus.DocumentStale: Stale(result.CurrentDocumentRevision!.Value); break;
-            case RecognitionCaptureStoreStatus.DocumentMissing: MissingDocument(); break;
-            case RecognitionCaptureStoreStatus.DocumentCapacity:
+            case RecognitionCaptureStoreStatus.RevisionConflict: Stale(result.CurrentDocumentRevision!.Value); break;
+            case RecognitionCaptureStoreStatus.NotFound: MissingDocument(); break;
+            case RecognitionCaptureStoreStatus.CapacityExceeded:
                 throw new CaptureFailure("recognition.artifact_capacity", "本识别文档已达到16份采集工件上限，请建立新的识别文档。");
-            case RecognitionCaptureStoreStatus.Created:
-            case RecognitionCaptureStoreStatus.Replayed:
+            case RecognitionCaptureStoreStatus.Written:
+            case RecognitionCaptureStoreStatus.AlreadyApplied:
                 break;
             default: Conflict(); break;
         }
-        // The upload is removed only after the store reports Created or Replayed, so a failed put
+        // The upload is removed only after the store reports Written or AlreadyApplied, so a failed put
         // leaves the received bytes in place.
         Remove(upload);
         return LocalEnvelopeFactory.Result(request, Status(artifact));

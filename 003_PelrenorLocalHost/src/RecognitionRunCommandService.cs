@@ -119,7 +119,7 @@ internal sealed class RecognitionRunCommandService
         var begun = await _runs.BeginRunAsync(run, token).ConfigureAwait(false);
         // A concurrent request with the same operation that has already begun a run gets that run
         // back. No second worker is started.
-        if (begun.Status == RecognitionRunWriteStatus.IdempotentRetry) return begun.Run!;
+        if (begun.Status == RecognitionRunWriteStatus.AlreadyApplied) return begun.Run!;
         if (begun.Status != RecognitionRunWriteStatus.Written) throw new ArgumentException("Run could not be established: " + begun.Status);
         // Artifacts are collected outside the try, so every failure path below records whatever
         // the worker produced.
@@ -139,8 +139,8 @@ internal sealed class RecognitionRunCommandService
             // that as result_validation_failed.
             var review = RecognitionWorkerProjection.Review(artifacts.Single(x => x.Descriptor.Name == "result.json").Bytes, snapshot.RegionId, capture.Manifest.Sha256, run.MappingId);
             var write = await _runs.CompleteRunAsync(run.DocumentId, run.RunId, review, artifacts, DateTimeOffset.UtcNow, token).ConfigureAwait(false);
-            if (write.Status is RecognitionRunWriteStatus.Written or RecognitionRunWriteStatus.IdempotentRetry) return write.Run!;
-            // Any completion write outcome other than Written or IdempotentRetry is recorded as a
+            if (write.Status is RecognitionRunWriteStatus.Written or RecognitionRunWriteStatus.AlreadyApplied) return write.Run!;
+            // Any completion write outcome other than Written or AlreadyApplied is recorded as a
             // revision conflict, and the run is failed rather than left running.
             return await _runs.FailRunAsync(run.DocumentId, run.RunId, "failed", "completion_revision_conflict", artifacts, DateTimeOffset.UtcNow, CancellationToken.None).ConfigureAwait(false);
         }

@@ -89,10 +89,10 @@ internal sealed partial class RecognitionTextCorrectionCommandService
                 "ai-uncertainty-" + RecognitionWorkerFiles.Hash(Encoding.UTF8.GetBytes(run.RunId + "\0" + input.LineId + "\0" + index.ToString(CultureInfo.InvariantCulture))),
                 CadRecognitionIssueKind.ContentReview, reason)));
         // The store checks both the document revision and the review revision, plus the operation
-        // id. Any concurrent edit surfaces as Conflict rather than overwriting it.
+        // id. Any concurrent edit surfaces as RevisionConflict rather than overwriting it.
         var write = await _documents.CommitReviewChangeAsync(request.Scope.Id, request.ExpectedRevision, run.RegionId, run.SourceMappingId,
             input.ExpectedReviewRevision, request.OperationId, change, input.ChangedAt, token).ConfigureAwait(false);
-        if (write.Status == RecognitionStoreWriteStatus.Conflict) throw Conflict();
+        if (write.Status == RecognitionStoreWriteStatus.RevisionConflict) throw Conflict();
         // Written, AlreadyApplied and NoChange all count as success. Any other status is refused.
         if (write.Status is not (RecognitionStoreWriteStatus.Written or RecognitionStoreWriteStatus.AlreadyApplied or RecognitionStoreWriteStatus.NoChange))
             throw Invalid("AI 建议未能采用；请重载校对并核对原操作。");

@@ -85,7 +85,7 @@ internal sealed class RecognizedSourceGenerationCommandService
                 CadRecognizedSourceGeneration generation = CadRecognizedSourceGeneration.Create(plan, preview, adoption, "source_generation_" + Guid.NewGuid().ToString("N"), request.OperationId, request.ClientInstanceId, measurement, DateTimeOffset.UtcNow);
                 Written(await _generations.PutSourceGenerationAsync(new StoredRecognizedSourceGeneration(generation, hash), measurement, token));
                 // The response is re-read by operation id rather than built from the local object.
-                // If the store reports Replayed because a concurrent request with the same
+                // If the store reports AlreadyApplied because a concurrent request with the same
                 // operation id won, the caller gets the generation that was actually stored.
                 return await Result(request, (await _generations.FindSourceGenerationOperationAsync(request.OperationId, token))!.Generation, token);
             }
@@ -167,11 +167,11 @@ internal sealed class RecognizedSourceGenerationCommandService
         return JsonSerializer.SerializeToUtf8Bytes(envelope, LocalJson.Options).Length <= 8388608 ? envelope : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "生成历史超过响应额度，记录已保留。");
     }
     /// <summary>
-    /// Replayed counts as success, so an idempotent store write with the same content passes.
-    /// Conflict maps to a revision conflict, and any other status rejects the request.
+    /// AlreadyApplied counts as success, so an idempotent store write with the same content passes.
+    /// RevisionConflict maps to a revision conflict, and any other status rejects the request.
     /// </summary>
     private static void Written(RecognitionStoreWriteResult r)
-    { if (r.Status == RecognitionStoreWriteStatus.Conflict) throw new CadRecognitionRevisionConflictException(); if (r.Status is not RecognitionStoreWriteStatus.Created and not RecognitionStoreWriteStatus.Replayed) throw new ArgumentException("Generation history conflicts."); }
+    { if (r.Status == RecognitionStoreWriteStatus.RevisionConflict) throw new CadRecognitionRevisionConflictException(); if (r.Status is not RecognitionStoreWriteStatus.Written and not RecognitionStoreWriteStatus.AlreadyApplied) throw new ArgumentException("Generation history conflicts."); }
     /// <summary>
     /// Reusing an operation id is only a replay when the request hash and the document both match.
     /// Anything else is treated as a different operation under a taken id.

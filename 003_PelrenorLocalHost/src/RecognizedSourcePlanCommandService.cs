@@ -129,9 +129,9 @@ internal sealed class RecognizedSourcePlanCommandService
         if (result.Status == RecognitionStoreWriteStatus.RevisionConflict) throw new CadRecognitionRevisionConflictException();
         // Only a fresh insert or a replay counts as saved; any other status is reported as invalid
         // input.
-        if (result.Status is not RecognitionStoreWriteStatus.Inserted and not RecognitionStoreWriteStatus.Replayed) throw new ArgumentException("Source plan was not saved.");
+        if (result.Status is not RecognitionStoreWriteStatus.Written and not RecognitionStoreWriteStatus.AlreadyApplied) throw new ArgumentException("Source plan was not saved.");
         // The plan is read back by operation id instead of returning the locally built one, so an
-        // Inserted and a Replayed write both hand back the stored copy with its own id and hash.
+        // Written and an AlreadyApplied write both hand back the stored copy with its own id and hash.
         return (await _plans.FindSourcePlanOperationAsync(request.OperationId, token).ConfigureAwait(false))!.Plan;
     }
     /// <summary>

@@ -55,7 +55,7 @@ internal sealed class RecognizedSourcePreviewCommandService
                 CadRecognizedSourcePreview preview = CadRecognizedSourcePreview.Create(plan, "source_preview_" + Guid.NewGuid().ToString("N"), request.OperationId, request.ClientInstanceId, Measurement(input.Measurement), input.DisplayKind, input.DisplaySessionId, input.DisplayedAt, DateTimeOffset.UtcNow);
                 Written(await _previews.PutSourcePreviewAsync(new StoredRecognizedSourcePreview(preview, requestHash), token));
                 // The reply is read back by operation id rather than built from the local preview,
-                // so when the write reports Replayed the stored record returned is the one that
+                // so when the write reports AlreadyApplied the stored record returned is the one that
                 // won.
                 return await Result(request, (await _previews.FindSourcePreviewOperationAsync(request.OperationId, token))!.Preview, token);
             }
@@ -107,10 +107,10 @@ internal sealed class RecognizedSourcePreviewCommandService
     }
     private static void Replay(string previous, string doc, string hash, LocalRequestEnvelope r) { if (previous != hash || doc != r.Scope.Id) throw new ArgumentException("Preview operation reused with different input."); }
     /// <summary>
-    /// Conflict maps to the revision-conflict reply; any status other than Applied or Replayed
+    /// RevisionConflict maps to the revision-conflict reply; any status other than Written or AlreadyApplied
     /// counts as a failed save.
     /// </summary>
-    private static void Written(RecognitionStoreWriteResult result) { if (result.Status == RecognitionStoreWriteStatus.Conflict) throw new CadRecognitionRevisionConflictException(); if (result.Status is not (RecognitionStoreWriteStatus.Applied or RecognitionStoreWriteStatus.Replayed)) throw new ArgumentException("Preview not saved."); }
+    private static void Written(RecognitionStoreWriteResult result) { if (result.Status == RecognitionStoreWriteStatus.RevisionConflict) throw new CadRecognitionRevisionConflictException(); if (result.Status is not (RecognitionStoreWriteStatus.Written or RecognitionStoreWriteStatus.AlreadyApplied)) throw new ArgumentException("Preview not saved."); }
     /// <summary>
     /// Field names are compared ordinally, so names differing only in case are not duplicates. Each
     /// array may hold at most 20000 elements, checked at every depth; objects nested inside arrays

@@ -91,7 +91,7 @@ internal static class RecognitionReviewStorage
             value.CandidateId, value.Excluded, value.LineIds.ToArray(), value.NewLineId, value.Join,
             value.Parts.Select(x => new PartData(x.Id, x.Text, x.Bounds, x.AngleDegrees)).ToArray(),
             value.AcknowledgedIssues.ToArray(), value.ConfirmedAt,
-            value.Kind == CadRecognitionReviewChangeKind.AcceptTextSuggestion
+            value.Kind == CadRecognitionReviewChangeKind.AdoptTextSuggestion
                 ? value.SuggestionIssues.Select(IssueData.From).ToArray() : null);
         /// <summary>
         /// The null-forgiving operators assume the fields each kind needs are present; a missing
@@ -99,10 +99,10 @@ internal static class RecognitionReviewStorage
         /// </summary>
         public CadRecognitionReviewChange ToDomain() => Kind switch
         {
-            CadRecognitionReviewChangeKind.EditText => CadRecognitionReviewChange.Edit(LineId!, Text!),
-            CadRecognitionReviewChangeKind.UseCandidate =>
+            CadRecognitionReviewChangeKind.Edit => CadRecognitionReviewChange.Edit(LineId!, Text!),
+            CadRecognitionReviewChangeKind.Adopt =>
                 CadRecognitionReviewChange.Adopt(LineId!, CandidateId!),
-            CadRecognitionReviewChangeKind.AcceptTextSuggestion => CadRecognitionReviewChange.AdoptTextSuggestion(
+            CadRecognitionReviewChangeKind.AdoptTextSuggestion => CadRecognitionReviewChange.AdoptTextSuggestion(
                 LineId!, Text!, CandidateId!, SuggestionIssues?.Select(x => x.ToDomain())),
             CadRecognitionReviewChangeKind.Exclude =>
                 CadRecognitionReviewChange.Exclude(LineId!, Excluded!.Value),

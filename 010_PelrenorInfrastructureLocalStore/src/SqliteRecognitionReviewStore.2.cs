@@ -68,7 +68,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
             ("$d", documentId), ("$r", review.RegionId), ("$m", review.MappingId)).ConfigureAwait(false);
         // An existing mapping row with a new operation ID is a conflict; a true retry has already
         // returned at the guard above as a replay.
-        if (existing is not null) return new(RecognitionStoreWriteStatus.OperationConflict, expectedDocumentRevision);
+        if (existing is not null) return new(RecognitionStoreWriteStatus.IdentityConflict, expectedDocumentRevision);
         await Execute(connection, transaction,
             "INSERT INTO recognition_regions VALUES ($d, $r, $m, $json, $hash, 0);",
             cancellationToken, ("$d", documentId), ("$r", review.RegionId), ("$m", review.MappingId),
@@ -80,7 +80,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         cancellationToken.ThrowIfCancellationRequested(); transaction.Commit();
         // Both the new document revision and the result revision are base + 1, matching what
         // SaveEvent wrote.
-        return new(RecognitionStoreWriteStatus.Created, checked(expectedDocumentRevision + 1), checked(expectedDocumentRevision + 1));
+        return new(RecognitionStoreWriteStatus.Written, checked(expectedDocumentRevision + 1), checked(expectedDocumentRevision + 1));
     }
 
     public async Task<RecognitionStoreWriteResult> CommitReviewChangeAsync(string documentId,
@@ -110,37 +110,22 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         var updated = change.Apply(current, expectedReviewRevision);
         // A change that leaves the revision as it was writes no event and does not advance the
         // document revision.
-        if (updated.Revision == current.Revision) return new(RecognitionStoreWriteStatus.NoReviewChange, expectedDocumentRevision);
+        if (updated.Revision == current.Revision) return new(RecognitionStoreWriteStatus.NoChange, expectedDocumentRevision);
         await Execute(connection, transaction,
             "UPDATE recognition_regions SET review_revision=$v WHERE document_id=$d AND region_id=$r AND mapping_id=$m;",
             cancellationToken, ("$v", updated.Revision), ("$d", documentId), ("$r", regionId), ("$m", mappingId)).ConfigureAwait(false);
         await SaveEvent(connection, transaction, documentId, regionId, mappingId, operationId, "review",
             expectedDocumentRevision, expectedReviewRevision, updated.Revision, json, hash, changedAt, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested(); transaction.Commit();
-        return new(RecognitionStoreWriteStatus.Created, checked(expectedDocumentRevision + 1), checked(expectedDocumentRevision + 1));
+        return new(RecognitionStoreWriteStatus.Written, checked(expectedDocumentRevision + 1), checked(expectedDocumentRevision + 1));
     }
 
-    private static async Task<CadRecognitionReview?> Load(SqliteConnection connection, SqliteTransaction transaction, string documentId, string regionId, string mappingId, CancellationToken token)
-    {
-        await using var command = Command(connection, transaction, "SELECT review_json, revision, review_revision, review_json_sha256 FROM recognition_regions WHERE document_id=$d AND region_id=$r AND mapping_id=$m;", ("$d", documentId), ("$r", regionId), ("$m", mappingId));
-        await using var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false);
-        if (!await reader.ReadAsync(token).ConfigureAwait(false)) return null;
-        try
-        {
-            // The stored JSON, revisions and content hash are validated together, and a validation
-            // failure is rethrown as corruption because this data came from disk, not from a
-            // client.
-            var loaded = RecognitionReviewStorage.ParseStored(reader.GetString(0), reader.GetInt64(1), reader.GetInt64(2), reader.GetString(3));
-            // The parsed content must agree with the key it was stored under, so a row copied to
-            // another key cannot load.
-            if (loaded.RegionId != regionId || loaded.MappingId != mappingId) throw new LocalStoreCorruptionException("识别校对映射ID与存储键不符。");
-            return loaded;
-        }
-        catch (CadRecognitionReviewValidationException exception)
-        {
-            throw new LocalStoreCorruptionException("识别校对记录损坏。", exception);
-        }
-    }
+    /// <summary>
+    /// The review is rebuilt from its initial evidence and replayed events by ReadReviewAsync, which
+    /// also checks that the parsed content agrees with the key it was stored under.
+    /// </summary>
+    private static Task<CadRecognitionReview?> Load(SqliteConnection connection, SqliteTransaction transaction, string documentId, string regionId, string mappingId, CancellationToken token)
+        => ReadReviewAsync(connection, transaction, documentId, regionId, mappingId, token);
 
     private static async Task<RecognitionStoreWriteResult?> CheckWrite(SqliteConnection connection, SqliteTransaction transaction, string documentId, long expectedRevision, string operationId, string hash, CancellationToken token)
     {
@@ -151,16 +136,16 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         // one ID must name exactly one stored operation across the whole store, not only among
         // review events.
         if (Convert.ToInt64(await Scalar(connection, transaction, "SELECT (SELECT COUNT(*) FROM recognition_capture_artifacts WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_runs WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_plans WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_previews WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_adoptions WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_generations WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_receipts WHERE operation_id=$op)+(SELECT COUNT(*) FROM recognition_source_audits WHERE operation_id=$op);", token, ("$op", operationId)).ConfigureAwait(false)) != 0)
-            return new(RecognitionStoreWriteStatus.OperationConflict, document.Revision);
+            return new(RecognitionStoreWriteStatus.IdentityConflict, document.Revision);
         await using var command = Command(connection, transaction, "SELECT operation_hash, result_document_revision FROM recognition_events WHERE operation_id=$op;", ("$op", operationId));
         await using var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false);
         // A replay is recognised by the stored operation hash: the same ID with the same hash
-        // returns ReplayAccepted together with the document revision that the first attempt
+        // returns AlreadyApplied together with the document revision that the first attempt
         // produced, while the same ID with a different hash is a conflict. This check runs before
         // the revision comparison, so a retried request still succeeds after the document has
         // moved on.
         if (await reader.ReadAsync(token).ConfigureAwait(false))
-            return new(reader.GetString(0) == hash ? RecognitionStoreWriteStatus.ReplayAccepted : RecognitionStoreWriteStatus.OperationConflict, document.Revision, reader.GetInt64(1));
+            return new(reader.GetString(0) == hash ? RecognitionStoreWriteStatus.AlreadyApplied : RecognitionStoreWriteStatus.IdentityConflict, document.Revision, reader.GetInt64(1));
         // A null result means every guard passed and the caller may write; any non-null result is
         // returned to the client unchanged.
         return document.Revision == expectedRevision ? null : new(RecognitionStoreWriteStatus.RevisionConflict, document.Revision);
@@ -215,44 +200,12 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         if (!_initialized)
             throw new InvalidOperationException("Recognition store has not been initialized.");
     }
-    private static async Task VerifyRecognitionSchema(SqliteConnection connection, long version, CancellationToken token)
-    {
-        await using var documents = connection.CreateCommand();
-        documents.CommandText = "PRAGMA foreign_key_list(recognition_documents);";
-        var referencesPresentation = false;
-        await using (var reader = await documents.ExecuteReaderAsync(token).ConfigureAwait(false))
-        {
-            while (await reader.ReadAsync(token).ConfigureAwait(false)) try
-                {
-                    if (reader.GetString(2) != "presentations") continue;
-                    referencesPresentation |= reader.GetString(3) == "presentation_id" && reader.GetString(4) == "presentation_id" && reader.GetString(6) == "CASCADE";
-                }
-                catch (Exception exception) when (exception is not OutOfMemoryException)
-                {
-                    throw new LocalStoreCorruptionException("识别演示外键无效。", exception);
-                }
-        }
-        if (!referencesPresentation) throw new LocalStoreCorruptionException("识别演示主/退款标识不一致。", new InvalidDataException());
-        await using var command = connection.CreateCommand();
-        command.CommandText = "PRAGMA table_info(recognition_documents);";
-        var columns = new List<string>();
-        await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
-        {
-            while (await reader.ReadAsync(token).ConfigureAwait(false)) columns.Add(reader.GetString(1));
-        }
-        // Columns must appear in exactly this order, because the positional INSERTs elsewhere
-        // depend on it.
-        if (string.Join('\0', columns) != "document_id\0presentation_id\0drawing_identity\0revision") throw new LocalStoreCorruptionException("识别文档表结构无效。");
-        // Each supported version maps to its own schema query; an unknown version gets an empty
-        // command text, and the range check below rejects it.
-        command.CommandText = version switch { 2 => V2Schema, 4 => V4Schema, 5 => V5Schema, 6 => V6Schema, 7 => Schema, _ => "" };
-        var sql = await command.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? "";
-        // Whitespace is stripped, so only formatting differences are tolerated when the stored
-        // schema is compared with the expected one.
-        static string Normalize(string value) => new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray());
-        var expected = Normalize(version switch { 2 => V2Schema, 4 => V4Schema, 5 => V5Schema, 6 => V6Schema, 7 => Schema, _ => "" });
-        if (version is < 2 or > 7 || Normalize(sql) != expected) throw new LocalStoreCorruptionException("识别存储格式不匹配。");
-    }
+    /// <summary>
+    /// Every table and index the given version lays out must be present exactly as written, and
+    /// nothing else; ValidateAsync does the comparison.
+    /// </summary>
+    private static Task VerifyRecognitionSchema(SqliteConnection connection, long version, CancellationToken token)
+        => ValidateAsync(connection, version, token);
     private static void Id(string value)
     {
         // IDs are 1 to 128 characters, with no surrounding whitespace and no control characters.

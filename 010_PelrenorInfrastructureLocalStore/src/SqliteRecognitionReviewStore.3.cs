@@ -41,21 +41,21 @@ public sealed partial class SqliteRecognitionReviewStore :
         var existing = await ReadRun(connection, transaction, "operation_id=$op", token,
             ("$op", run.OperationId)).ConfigureAwait(false);
         // An operation id that was already used returns the stored run instead of inserting. It
-        // counts as Replayed only when both the request hash and the document match, and as
-        // IdempotencyConflict otherwise. This check runs before any document or revision check, so
+        // counts as AlreadyApplied only when both the request hash and the document match, and as
+        // IdentityConflict otherwise. This check runs before any document or revision check, so
         // a retried request is still answered after the document has moved on.
         if (existing is not null)
             return new RecognitionRunWriteResult(
                 existing.RequestSha256 == run.RequestSha256 &&
                 existing.DocumentId == run.DocumentId
-                    ? RecognitionRunWriteStatus.Replayed
-                    : RecognitionRunWriteStatus.IdempotencyConflict,
+                    ? RecognitionRunWriteStatus.AlreadyApplied
+                    : RecognitionRunWriteStatus.IdentityConflict,
                 existing);
         var document = await Document(connection, transaction, run.DocumentId, token)
             .ConfigureAwait(false);
         if (document is null)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.DocumentNotFound, null);
+                RecognitionRunWriteStatus.NotFound, null);
         await VerifyDocumentLedger(connection, transaction, document, token)
             .ConfigureAwait(false);
         var capture = await ReadCapture(connection, transaction,
@@ -63,7 +63,7 @@ public sealed partial class SqliteRecognitionReviewStore :
             ("$d", run.DocumentId), ("$a", run.CaptureArtifactId)).ConfigureAwait(false);
         if (capture is null)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.DocumentNotFound, null);
+                RecognitionRunWriteStatus.NotFound, null);
         // A correction must start from a completed local recognition run on the same capture and
         // mapping. The review must still be at the revision the request saw.
         if (run.Stage == "text_correction")
@@ -79,7 +79,7 @@ public sealed partial class SqliteRecognitionReviewStore :
                 source.MappingId != run.SourceMappingId || review is null ||
                 review.Revision != run.SourceReviewRevision)
                 return new RecognitionRunWriteResult(
-                    RecognitionRunWriteStatus.DocumentRevisionMismatch, null);
+                    RecognitionRunWriteStatus.RevisionConflict, null);
         }
         // The operation id must not appear in any other recognition table either. Scalar yields
         // null when the UNION returns no rows, so one matching row in any table makes this a
@@ -97,11 +97,11 @@ public sealed partial class SqliteRecognitionReviewStore :
                 "SELECT 1 FROM recognition_source_audits WHERE operation_id=$op;", token,
                 ("$op", run.OperationId)).ConfigureAwait(false) is not null)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.IdempotencyConflict, null);
+                RecognitionRunWriteStatus.IdentityConflict, null);
         // The revision is compared only after the replay and conflict checks above.
         if (document.Revision != run.ExpectedDocumentRevision)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.DocumentRevisionMismatch, null);
+                RecognitionRunWriteStatus.RevisionConflict, null);
         // At most 16 runs are kept per document, whatever their status, so finished and failed
         // runs still count toward the limit.
         if (Convert.ToInt64(await Scalar(connection, transaction,
@@ -109,7 +109,7 @@ public sealed partial class SqliteRecognitionReviewStore :
             token, ("$d", run.DocumentId)).ConfigureAwait(false),
             CultureInfo.InvariantCulture) >= 16L)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.RunLimitExceeded, null);
+                RecognitionRunWriteStatus.CapacityExceeded, null);
         // The hash is stored beside the JSON, and DecodeRun checks it on every read.
         var json = JsonSerializer.Serialize(run);
         await Execute(connection, transaction,
@@ -122,7 +122,7 @@ public sealed partial class SqliteRecognitionReviewStore :
         // stored.
         token.ThrowIfCancellationRequested();
         transaction.Commit();
-        return new RecognitionRunWriteResult(RecognitionRunWriteStatus.Created, run);
+        return new RecognitionRunWriteResult(RecognitionRunWriteStatus.Written, run);
     }
     /// <summary>
     /// Finishes a local recognition run. It writes the initial review row and event, then publishes
@@ -144,7 +144,7 @@ public sealed partial class SqliteRecognitionReviewStore :
         var run = await ReadRun(connection, transaction, "document_id=$d AND run_id=$r",
             token, ("$d", documentId), ("$r", runId)).ConfigureAwait(false);
         if (run is null)
-            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.RunNotFound, null);
+            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.NotFound, null);
         if (run.Stage != "local_recognition")
             throw new ArgumentException("Only a local recognition run can create a mapping.");
         // For an SHX run, input.dwg must match the hash recorded at start, and the three shx
@@ -158,14 +158,14 @@ public sealed partial class SqliteRecognitionReviewStore :
             !frozen.Any(x => x.Descriptor.Name == "shx-tool.json")))
             throw new ArgumentException("SHX completion lacks native evidence.");
         if (run.Status != "running")
-            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.AlreadyFinished, run);
+            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.AlreadyApplied, run);
         var document = await Document(connection, transaction, documentId, token)
             .ConfigureAwait(false) ?? throw new InvalidDataException("Run document is missing.");
         await VerifyDocumentLedger(connection, transaction, document, token)
             .ConfigureAwait(false);
         if (document.Revision != run.ExpectedDocumentRevision)
             return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.DocumentRevisionMismatch, run);
+                RecognitionRunWriteStatus.RevisionConflict, run);
         var capture = await ReadCapture(connection, transaction,
             "document_id=$d AND artifact_id=$a", token,
             ("$d", documentId), ("$a", run.CaptureArtifactId)).ConfigureAwait(false)
@@ -201,75 +201,16 @@ public sealed partial class SqliteRecognitionReviewStore :
         await PublishRun(connection, transaction, run, frozen, token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
         transaction.Commit();
-        return new RecognitionRunWriteResult(RecognitionRunWriteStatus.Completed, run);
+        return new RecognitionRunWriteResult(RecognitionRunWriteStatus.Written, run);
     }
     /// <summary>
-    /// Finishes a text-correction run without writing a review. It requires the source run and the
-    /// source review to be unchanged since the run began.
+    /// Finishes a text-correction run without writing a review; PublishTextCorrectionAsync checks
+    /// that the document and the source review are unchanged since the run began.
     /// </summary>
-    public async Task<RecognitionRunWriteResult> CompleteTextCorrectionRunAsync(string documentId,
+    public Task<RecognitionRunWriteResult> CompleteTextCorrectionRunAsync(string documentId,
         string runId, IReadOnlyList<RecognitionRunArtifactBytes> artifacts, DateTimeOffset finishedAt,
         CancellationToken token)
-    {
-        Ready();
-        Id(documentId);
-        Id(runId);
-        At(finishedAt);
-        var frozen = FreezeArtifacts(artifacts);
-        await using var connection = await OpenAsync(token).ConfigureAwait(false);
-        using var transaction = connection.BeginTransaction();
-        var run = await ReadRun(connection, transaction, "document_id=$d AND run_id=$r",
-            token, ("$d", documentId), ("$r", runId)).ConfigureAwait(false);
-        if (run is null)
-            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.RunNotFound, null);
-        if (run.Stage != "text_correction" || run.SourceMappingId is null ||
-            run.SourceReviewRevision is null ||
-            !frozen.Any(x => x.Descriptor.Name == "text-correction.json") ||
-            !frozen.Any(x => x.Descriptor.Name == "image.png"))
-            throw new ArgumentException("Correction run completion is malformed.");
-        if (run.Status != "running")
-            return new RecognitionRunWriteResult(RecognitionRunWriteStatus.AlreadyFinished, run);
-        var document = await Document(connection, transaction, documentId, token).ConfigureAwait(false)
-            ?? throw new InvalidDataException("Run document is missing.");
-        await VerifyDocumentLedger(connection, transaction, document, token).ConfigureAwait(false);
-        if (document.Revision != run.ExpectedDocumentRevision)
-            return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.DocumentRevisionMismatch, run);
-        var capture = await ReadCapture(connection, transaction,
-            "document_id=$d AND artifact_id=$a", token,
-            ("$d", documentId), ("$a", run.CaptureArtifactId)).ConfigureAwait(false)
-            ?? throw new InvalidDataException("Run capture is missing.");
-        var source = await ReadRun(connection, transaction,
-            "document_id=$d AND run_id=$r", token,
-            ("$d", documentId), ("$r", run.SourceRunId!)).ConfigureAwait(false)
-            ?? throw new InvalidDataException("Source run is missing.");
-        if (source.Stage != "local_recognition" || source.Status != "completed" ||
-            source.CaptureArtifactId != run.CaptureArtifactId ||
-            source.MappingId != run.SourceMappingId)
-            throw new ArgumentException("Correction source run changed.");
-        // Results from an SHX source are not accepted as corrections.
-        if (source.ShxInputSha256 is not null)
-            throw new ArgumentException(
-                "SHX recognition is a separate source selection, not text correction.");
-        var current = await Load(connection, transaction, documentId, run.RegionId,
-            run.SourceMappingId!, token).ConfigureAwait(false);
-        // A review that has moved on, or that now points at a different capture, returns
-        // ReviewRevisionMismatch together with the run, rather than throwing.
-        if (current is null || current.Revision != run.SourceReviewRevision ||
-            current.CaptureSha256 != capture.Manifest.Sha256)
-            return new RecognitionRunWriteResult(
-                RecognitionRunWriteStatus.ReviewRevisionMismatch, run);
-        run = run with
-        {
-            Status = "completed", FinishedAt = finishedAt,
-            ResultDocumentRevision = run.ExpectedDocumentRevision + 1,
-            Artifacts = frozen.Select(x => x.Descriptor).ToArray()
-        };
-        await PublishRun(connection, transaction, run, frozen, token).ConfigureAwait(false);
-        token.ThrowIfCancellationRequested();
-        transaction.Commit();
-        return new RecognitionRunWriteResult(RecognitionRunWriteStatus.Completed, run);
-    }
+        => PublishTextCorrectionAsync(documentId, runId, finishedAt, artifacts, token);
     /// <summary>
     /// Records a run as failed, canceled, timed out or interrupted, together with whatever evidence
     /// was gathered. The result revision is left unset.

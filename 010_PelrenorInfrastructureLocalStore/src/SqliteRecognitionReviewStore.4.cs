@@ -212,26 +212,26 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         Budget(json);
         await using var connection = await OpenAsync(token);
         using var t = connection.BeginTransaction();
-        // A row already stored under this operation id comes back as IdempotentReplay only when
-        // both the request digest and the document match. Any other stored row with that id is a
-        // Conflict, and neither case writes anything.
+        // A row already stored under this operation id comes back as AlreadyApplied only when
+        // both the request digest and the document match. Any other stored row with that id is an
+        // IdentityConflict, and neither case writes anything.
         var visible = await ReadGeneration(connection, t, "operation_id=$id", token, ("$id", g.OperationId));
         if (visible is not null)
             return new(visible.RequestSha256 == value.RequestSha256 && visible.Generation.DocumentId == g.DocumentId
-                ? RecognitionStoreWriteStatus.IdempotentReplay : RecognitionStoreWriteStatus.Conflict, null, null);
+                ? RecognitionStoreWriteStatus.AlreadyApplied : RecognitionStoreWriteStatus.IdentityConflict, null, null);
         // An operation id already used by a recognition run conflicts here, and so does a plan
         // that already has a generation. Each plan therefore yields at most one generation.
         if (await RecognitionOperationExists(connection, t, g.OperationId, token) ||
             await Scalar(connection, t, "SELECT 1 FROM recognition_source_generations WHERE plan_id=$p;",
                 token, ("$p", g.PlanId)) is not null)
-            return new(RecognitionStoreWriteStatus.Conflict, null, null);
+            return new(RecognitionStoreWriteStatus.IdentityConflict, null, null);
         var plan = await CurrentSourcePlan(connection, t, g.DocumentId, g.PlanId, token);
         var preview = (await ReadSourcePreview(connection, t, "document_id=$d AND preview_id=$p", token,
             ("$d", g.DocumentId), ("$p", g.PreviewId)))?.Preview;
         var adoption = (await ReadSourceAdoption(connection, t, "document_id=$d AND preview_id=$p", token,
             ("$d", g.DocumentId), ("$p", g.PreviewId)))?.Adoption;
         if (plan is null || preview is null || adoption is null)
-            return new(RecognitionStoreWriteStatus.RevisionMismatch, null, null);
+            return new(RecognitionStoreWriteStatus.RevisionConflict, null, null);
         // Rebuilds the generation from the stored plan, preview and adoption and requires an exact
         // match, so an intent built on any other inputs is refused. The expiry check uses the
         // current UTC time, so replaying an intent after ExpiresAt throws rather than returning a
@@ -252,7 +252,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         // committing, so nothing is written.
         token.ThrowIfCancellationRequested();
         t.Commit();
-        return new(RecognitionStoreWriteStatus.Created, g.DocumentRevision, null);
+        return new(RecognitionStoreWriteStatus.Written, g.DocumentRevision, null);
     }
 
     public async Task<RecognitionStoreWriteResult> PutSourceReceiptAsync(
@@ -267,18 +267,18 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         using var t = connection.BeginTransaction();
         var visible = await ReadReceipt(connection, t, "operation_id=$op", token, ("$op", value.OperationId));
         if (visible is not null) return new(visible.RequestSha256 == value.RequestSha256 &&
-            visible.DocumentId == value.DocumentId ? RecognitionStoreWriteStatus.IdempotentReplay : RecognitionStoreWriteStatus.Conflict, null, null);
+            visible.DocumentId == value.DocumentId ? RecognitionStoreWriteStatus.AlreadyApplied : RecognitionStoreWriteStatus.IdentityConflict, null, null);
         // Each generation receives at most one receipt, and the receipt's operation id cannot
         // reuse one belonging to a recognition run.
         if (await RecognitionOperationExists(connection, t, value.OperationId, token) ||
             await Scalar(connection, t, "SELECT 1 FROM recognition_source_receipts WHERE generation_id=$g;",
                 token, ("$g", r.GenerationId)) is not null)
-            return new(RecognitionStoreWriteStatus.Conflict, null, null);
+            return new(RecognitionStoreWriteStatus.IdentityConflict, null, null);
         var generation = (await ReadGeneration(connection, t, "document_id=$d AND generation_id=$g", token, ("$d", value.DocumentId), ("$g", r.GenerationId)))?.Generation;
-        // A generation id that does not exist under this document is reported as a document
-        // mismatch, not as a conflict.
+        // A generation id that does not exist under this document is reported as NotFound,
+        // not as a conflict.
         if (generation is null)
-            return new(RecognitionStoreWriteStatus.DocumentMismatch, null, null);
+            return new(RecognitionStoreWriteStatus.NotFound, null, null);
         // The plan and preview rows are dereferenced without null checks, so they are expected to
         // exist for any stored generation.
         var plan = (await ReadSourcePlan(connection, t, "document_id=$d AND plan_id=$p", token,
@@ -292,6 +292,6 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
             ("$g", r.GenerationId), ("$d", value.DocumentId), ("$op", value.OperationId), ("$at", Timestamp(value.RegisteredAt)), ("$j", json), ("$h", RecognitionReviewStorage.Hash(json)));
         token.ThrowIfCancellationRequested();
         t.Commit();
-        return new(RecognitionStoreWriteStatus.Created, generation.DocumentRevision, null);
+        return new(RecognitionStoreWriteStatus.Written, generation.DocumentRevision, null);
     }
 }

@@ -24,31 +24,31 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         // An existing row under this operation id is a replay only when the request hash and
         // document both match; any other reuse of the id is a conflict, so a retried request
         // returns without writing twice.
-        if (existing is not null) return new(existing.RequestSha256 == stored.RequestSha256 && existing.Adoption.DocumentId == adoption.DocumentId ? RecognitionStoreWriteStatus.Replay : RecognitionStoreWriteStatus.Conflict);
+        if (existing is not null) return new(existing.RequestSha256 == stored.RequestSha256 && existing.Adoption.DocumentId == adoption.DocumentId ? RecognitionStoreWriteStatus.AlreadyApplied : RecognitionStoreWriteStatus.IdentityConflict);
         // An operation id already used by any other recognition table, or a preview that another
         // adoption already consumed, makes this write a conflict; each preview can be adopted at
         // most once.
         var used = await RecognitionOperationExists(c, t, adoption.OperationId, token) || await Scalar(c, t, "SELECT 1 FROM recognition_source_adoptions WHERE preview_id=$id;", token, ("$id", adoption.PreviewId)) is not null;
-        if (used) return new(RecognitionStoreWriteStatus.Conflict);
+        if (used) return new(RecognitionStoreWriteStatus.IdentityConflict);
         var previewRecord = await ReadSourcePreview(c, t, "document_id=$d AND preview_id=$id", token, ("$d", adoption.DocumentId), ("$id", adoption.PreviewId));
         var preview = previewRecord?.Preview;
         var plan = await CurrentSourcePlan(c, t, adoption.DocumentId, adoption.PlanId, token);
         // A missing preview, or a plan whose document, review or confirmed source has moved on, is
-        // reported as stale rather than conflict.
-        if (preview is null || plan is null) return new(RecognitionStoreWriteStatus.Stale);
+        // reported as a revision conflict rather than an identity conflict.
+        if (preview is null || plan is null) return new(RecognitionStoreWriteStatus.RevisionConflict);
         // The adoption is rebuilt from the stored plan and preview, so any field the caller
         // altered makes the two records differ.
         var recomputed = CadRecognizedSourceAdoption.Create(plan, preview, adoption.Id, adoption.OperationId, adoption.ClientInstanceId, adoption.DisplaySessionId, adoption.PreviewSha256, true, current, adoption.ConfirmedAt);
-        if (recomputed != adoption) return new(RecognitionStoreWriteStatus.Conflict);
+        if (recomputed != adoption) return new(RecognitionStoreWriteStatus.IdentityConflict);
         // Expiry is checked after the conflict checks, so a tampered or reused request still
-        // reports conflict even when the preview has also expired.
+        // reports an identity conflict even when the preview has also expired.
         if (DateTimeOffset.UtcNow >= preview.ExpiresAt) throw new ArgumentException("Preview expired before persistence.");
         await Execute(c, t, "INSERT INTO recognition_source_adoptions VALUES ($id,$d,$op,$preview,$at,$j,$h);", token, ("$id", adoption.Id), ("$d", adoption.DocumentId), ("$op", adoption.OperationId), ("$preview", adoption.PreviewId), ("$at", Timestamp(adoption.ConfirmedAt)), ("$j", json), ("$h", RecognitionReviewStorage.Hash(json)));
         // Cancellation is checked once more before commit, so a cancelled call leaves no row
         // behind.
         token.ThrowIfCancellationRequested(); t.Commit();
         // The reply carries the plan's document revision.
-        return new(RecognitionStoreWriteStatus.Created, plan.DocumentRevision);
+        return new(RecognitionStoreWriteStatus.Written, plan.DocumentRevision);
     }
     /// <summary>
     /// Returns the plan only while its document revision, document ledger, review revision and

@@ -16,7 +16,7 @@ public sealed partial class SqliteRecognitionReviewStore :
 {
     /// <summary>
     /// Stores one capture per operation inside a single transaction. The checks run in a fixed
-    /// order, so a repeated operation reports Replayed or OperationConflict before any revision or
+    /// order, so a repeated operation reports AlreadyApplied or IdentityConflict before any revision or
     /// limit check can reject it.
     /// </summary>
     public async Task<RecognitionCaptureStoreResult> CommitCaptureOnceAsync(
@@ -41,26 +41,26 @@ public sealed partial class SqliteRecognitionReviewStore :
             var document = await Document(c, transaction, artifact.DocumentId, token).ConfigureAwait(false);
             if (document is null)
             {
-                return new(RecognitionCaptureStoreStatus.UnknownDocument, null);
+                return new(RecognitionCaptureStoreStatus.NotFound, null);
             }
 
             await VerifyDocumentLedger(c, transaction, document, token).ConfigureAwait(false);
             // A stored row for this operation settles the outcome. A matching replay returns
-            // Replayed with the current revision even if the document has moved on since.
+            // AlreadyApplied with the current revision even if the document has moved on since.
             var existing = await ReadCapture(c, transaction, "operation_id=$op", token,
                 ("$op", artifact.OperationId)).ConfigureAwait(false);
             if (existing is not null)
             {
                 return new(SameCaptureOperation(existing, artifact)
-                    ? RecognitionCaptureStoreStatus.Replayed
-                    : RecognitionCaptureStoreStatus.OperationConflict, document.Revision);
+                    ? RecognitionCaptureStoreStatus.AlreadyApplied
+                    : RecognitionCaptureStoreStatus.IdentityConflict, document.Revision);
             }
 
             // A capture of a different drawing than the document holds is treated as a clashing
             // operation, not a stale one.
             if (document.DrawingIdentity != artifact.Manifest.DrawingIdentity)
             {
-                return new(RecognitionCaptureStoreStatus.OperationConflict, document.Revision);
+                return new(RecognitionCaptureStoreStatus.IdentityConflict, document.Revision);
             }
 
             // An operation id already used by any other recognition record counts as a clash, so
@@ -72,7 +72,7 @@ SELECT (SELECT COUNT(*) FROM recognition_events WHERE operation_id=$op)+(SELECT 
                 token, ("$op", artifact.OperationId)).ConfigureAwait(false);
             if (Convert.ToInt64(operationUse) != 0)
             {
-                return new(RecognitionCaptureStoreStatus.OperationConflict, document.Revision);
+                return new(RecognitionCaptureStoreStatus.IdentityConflict, document.Revision);
             }
 
             // Rejects reuse of the artifact id anywhere, or of the capture id within the same
@@ -86,7 +86,7 @@ SELECT COUNT(*) FROM recognition_capture_artifacts WHERE artifact_id=$a OR (docu
                 ("$c", artifact.Manifest.CaptureId)).ConfigureAwait(false);
             if (Convert.ToInt64(capture) != 0)
             {
-                return new(RecognitionCaptureStoreStatus.OperationConflict, document.Revision);
+                return new(RecognitionCaptureStoreStatus.IdentityConflict, document.Revision);
             }
 
             // The revision is compared only after every identity check, so a stale revision
@@ -105,7 +105,7 @@ SELECT COUNT(*) FROM recognition_capture_artifacts WHERE document_id=$d;
             // transaction that also holds the other checks.
             if (Convert.ToInt64(stored) >= 16)
             {
-                return new(RecognitionCaptureStoreStatus.StorageLimitExceeded, document.Revision);
+                return new(RecognitionCaptureStoreStatus.CapacityExceeded, document.Revision);
             }
 
             await Execute(c, transaction,
@@ -124,7 +124,7 @@ VALUES ($a,$d,$c,$op,$client,$rev,$json,$bytes,$at);
             // is committed.
             token.ThrowIfCancellationRequested();
             transaction.Commit();
-            return new(RecognitionCaptureStoreStatus.Created, document.Revision);
+            return new(RecognitionCaptureStoreStatus.Written, document.Revision);
         }
         finally
         {

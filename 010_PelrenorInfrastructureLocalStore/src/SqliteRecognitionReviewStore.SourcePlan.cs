@@ -26,21 +26,21 @@ public sealed partial class SqliteRecognitionReviewStore
         await using var c = await OpenAsync(token);
         await using var t = c.BeginTransaction();
         // Idempotency check. The same operation id with the same request digest and document is
-        // reported as Replayed without writing. Any other reuse of that id is a conflict. Both
+        // reported as AlreadyApplied without writing. Any other reuse of that id is a conflict. Both
         // outcomes return before commit, so the transaction is disposed and nothing is written.
         var same = await ReadAudit(c, t, "operation_id=$op", token,
             ("$op", audit.OperationId));
         if (same is not null)
             return new(same.RequestSha256 == value.RequestSha256 && same.Audit.DocumentId == audit.DocumentId
-                ? RecognitionStoreWriteStatus.Replayed : RecognitionStoreWriteStatus.DuplicateOperationConflict);
+                ? RecognitionStoreWriteStatus.AlreadyApplied : RecognitionStoreWriteStatus.IdentityConflict);
         // The operation id may already be used by a different record kind. That is a conflict even
         // though no audit row matched.
         if (await RecognitionOperationExists(c, t, audit.OperationId, token))
-            return new(RecognitionStoreWriteStatus.DuplicateOperationConflict);
+            return new(RecognitionStoreWriteStatus.IdentityConflict);
         var gr = await ReadGeneration(c, t, "document_id=$d AND generation_id=$g", token,
             ("$d", audit.DocumentId), ("$g", audit.GenerationId));
         var g = gr?.Generation;
-        if (g is null) return new(RecognitionStoreWriteStatus.Conflict);
+        if (g is null) return new(RecognitionStoreWriteStatus.NotFound);
         // The null-forgiving operator assumes every stored generation's plan row exists. A missing
         // plan throws a NullReferenceException here instead of returning Conflict.
         var plan = (await ReadSourcePlan(c, t, "document_id=$d AND plan_id=$p", token,
@@ -71,7 +71,7 @@ public sealed partial class SqliteRecognitionReviewStore
         // partial rows.
         token.ThrowIfCancellationRequested();
         t.Commit();
-        return new(RecognitionStoreWriteStatus.Inserted);
+        return new(RecognitionStoreWriteStatus.Written);
     }
 
     /// <summary>
@@ -113,27 +113,13 @@ public sealed partial class SqliteRecognitionReviewStore
     }
 
     /// <summary>
-    /// Shared reader for generation-scoped tables. Only the first matching row is used, so the
-    /// predicate should match one row at most. The row's JSON is rejected if it exceeds 4,194,304
-    /// characters or its stored hash does not match, and this is checked before any
-    /// deserialization.
+    /// Shared reader for generation-scoped tables: One checks the row's JSON budget, its stored
+    /// hash and its indexed columns before the record is returned.
     /// </summary>
-    private static async Task<T?> ReadGenerationRecord<T>(
+    private static Task<T?> ReadGenerationRecord<T>(
         SqliteConnection c,SqliteTransaction t,string table,string predicate,CancellationToken token,
         params (string Name,object Value)[] args) where T:class
-    {
-        // The table name and predicate are spliced into the SQL text, so callers pass only fixed
-        // literals. The values travel separately as parameters.
-        await using var q=Command(c,t,$"SELECT request_sha256,record_json,record_hash FROM {table} WHERE {predicate};",args);
-        await using var r=await q.ExecuteReaderAsync(token);
-        if(!await r.ReadAsync(token))return null;
-        var j=r.GetString(1);
-        if(j.Length>4_194_304||RecognitionReviewStorage.Hash(j)!=r.GetString(2))
-            throw new InvalidDataException("Recognition generation row was changed.");
-        var p=JsonSerializer.Deserialize<T>(j,SourcePlanJson)??
-            throw new InvalidDataException("Recognition generation row is missing.");
-        return p;
-    }
+        => One<T>(c,t,table,predicate,token,args);
 
     private static void ValidateGeneration(CadRecognizedSourceGeneration g)
     {
@@ -192,82 +178,13 @@ public sealed partial class SqliteRecognitionReviewStore
         return result.AsReadOnly();
     }
 
-    public async Task<RecognitionStoreWriteResult> PutSourcePlanAsync(
+    /// <summary>
+    /// StoreSourcePlanAsync checks the plan against the current document, capture and review
+    /// inside one transaction before it inserts it.
+    /// </summary>
+    public Task<RecognitionStoreWriteResult> PutSourcePlanAsync(
         StoredRecognizedSourcePlan stored,CancellationToken token)
-    {
-        Ready();
-        ValidateSourcePlan(stored);
-        var plan=stored.Plan;
-        var json=JsonSerializer.Serialize(stored,SourcePlanJson);
-        Budget(json);
-        await using var connection=await OpenAsync(token).ConfigureAwait(false);
-        // Serializable isolation keeps the replay check, run matching, batch and capacity writes
-        // consistent against concurrent writers.
-        await using var transaction=(SqliteTransaction)await connection
-            .BeginTransactionAsync(System.Data.IsolationLevel.Serializable,token);
-        var same=await ReadSourcePlan(connection,transaction,
-            "operation_id=$op",token,("$op",plan.OperationId));
-        if(same is not null)return new(same.RequestSha256==stored.RequestSha256 &&
-            same.Plan.DocumentId==plan.DocumentId?RecognitionStoreWriteStatus.Replayed:
-            RecognitionStoreWriteStatus.DuplicateOperationConflict);
-        if(await RecognitionOperationExists(connection,transaction,plan.OperationId,token))
-            return new(RecognitionStoreWriteStatus.DuplicateOperationConflict);
-        if(await ReadCaptureRecord(connection,transaction,
-            "document_id=$d AND artifact_id=$a",token,
-            ("$d",plan.DocumentId),("$a",plan.CaptureArtifactId))is null)
-            return new(RecognitionStoreWriteStatus.Conflict);
-        // The capture's attempts are scanned. The plan is accepted only when at least one run is
-        // complete and exactly one complete run has the plan's fingerprint. That run must also
-        // have the plan's run id and updated-at value.
-        var runsQuery=Command(connection,transaction,
-            "SELECT record_json,record_hash FROM recognition_attempts WHERE document_id=$d AND artifact_id=$a;",
-            ("$d",plan.DocumentId),("$a",plan.CaptureArtifactId));
-        var matches=0;bool complete=false;CadRecognitionRun? selected=null;
-        await using(var runs=await runsQuery.ExecuteReaderAsync(token))
-        while(await runs.ReadAsync(token)){
-            var runJson=runs.GetString(0);
-            // Run rows are capped at 262,144 characters, which is smaller than the plan and
-            // generation cap.
-            if(runJson.Length>262_144||RecognitionReviewStorage.Hash(runJson)!=runs.GetString(1))
-                throw new InvalidDataException("Recognition run row was changed.");
-            var parsed=JsonSerializer.Deserialize<StoredRecognitionRun>(runJson,SourcePlanJson)??
-                throw new InvalidDataException("Recognition run was missing.");
-            if(parsed.Run.Status!=CadRecognitionRunStatus.Complete)continue;
-            complete=true;
-            if(parsed.Run.Fingerprint!=plan.RunFingerprint)continue;
-            matches++;if(matches==1)selected=parsed.Run;
-        }
-        // No complete run means recognition has not finished, which is a Conflict. Zero or several
-        // matching runs, or a matching run whose id or timestamp differs, is a
-        // FingerprintMismatch.
-        if(!complete)return new(RecognitionStoreWriteStatus.Conflict);
-        if(matches!=1||selected is null||
-            selected.Id!=plan.RunId||selected.UpdatedAt!=plan.RunUpdatedAt)
-            return new(RecognitionStoreWriteStatus.FingerprintMismatch);
-        // The generated batch is written first, and any non-Inserted result (for example a replay
-        // or conflict) is returned without committing. The plan is inserted only after the batch
-        // succeeds.
-        var result=await ApplyGeneratedSourceBatchAsync(connection,transaction,stored.Batch,
-            stored.BatchRequestSha256,token);
-        if(result.Status!=RecognitionStoreWriteStatus.Inserted)return result;
-        var observed=Timestamp(plan.CreatedAt);
-        await Execute(connection,transaction,
-            "INSERT INTO recognition_source_plans VALUES ($id,$d,$op,$a,$at,$j,$h);",token,
-            ("$id",plan.Id),("$d",plan.DocumentId),("$op",plan.OperationId),
-            ("$a",plan.CaptureArtifactId),("$at",observed),("$j",json),
-            ("$h",RecognitionReviewStorage.Hash(json)));
-        // Capacity must be present and must insert within the same transaction. Otherwise the
-        // whole plan write is abandoned with an exception.
-        var capacity=await ApplyGeneratedSourceCapacityAsync(connection,transaction,
-            stored.Capacity!,token);
-        if(capacity.Status!=RecognitionStoreWriteStatus.Inserted)
-            throw new InvalidDataException("Generated source capacity was not stored.");
-        token.ThrowIfCancellationRequested();
-        transaction.Commit();
-        // The batch result is returned, not a new Inserted value, so any revision it carries
-        // reaches the caller.
-        return result;
-    }
+        => StoreSourcePlanAsync(stored,token);
 
     private static async Task<StoredRecognizedSourcePlan?> ReadSourcePlan(
         SqliteConnection connection,SqliteTransaction? transaction,string predicate,
@@ -296,9 +213,9 @@ public sealed partial class SqliteRecognitionReviewStore
     }
 
     /// <summary>
-    /// Rules for a plan: 1 to 2000 rows with distinct ordinal text keys, and 1 to 5000 total
-    /// sources. Every source reference id must be unique across rows, so the distinct count equals
-    /// the sum of SourceCount. For example, two rows with counts 3 and 2 need 5 distinct reference
+    /// Rules for a plan: 1 to 2000 rows with distinct ordinal line ids, and 1 to 5000 total
+    /// members. Every member id must be unique across rows, so the distinct count equals
+    /// the sum of the member counts. For example, two rows with counts 3 and 2 need 5 distinct reference
     /// ids.
     /// </summary>
     private static void ValidateSourcePlan(StoredRecognizedSourcePlan stored)
@@ -309,10 +226,10 @@ public sealed partial class SqliteRecognitionReviewStore
         if(CadRecognizedSourcePlan.ComputeHash(plan)!=plan.PlanSha256||
            CadRecognizedSourcePlan.ComputeStyleHash(plan.Style)!=plan.Style.Fingerprint ||
            plan.Rows.Count is<1 or>2000 ||
-           plan.Rows.Select(x=>x.TextKey).Distinct(StringComparer.Ordinal).Count()!=plan.Rows.Count ||
-           plan.Rows.Sum(x=>(long)x.SourceCount) is<1 or>5000 ||
-           plan.Rows.SelectMany(x=>x.SourceMembers).Select(x=>x.SourceReferenceId)
-              .Distinct(StringComparer.Ordinal).Count()!=plan.Rows.Sum(x=>x.SourceCount))
+           plan.Rows.Select(x=>x.LineId).Distinct(StringComparer.Ordinal).Count()!=plan.Rows.Count ||
+           plan.Rows.Sum(x=>(long)x.Members.Count) is<1 or>5000 ||
+           plan.Rows.SelectMany(x=>x.Members).Select(x=>x.Id)
+              .Distinct(StringComparer.Ordinal).Count()!=plan.Rows.Sum(x=>x.Members.Count))
             throw new ArgumentException("Source plan identity or member coverage is invalid.");
         // Each row needs text matching its hash, finite positive height and width, and a set
         // confirmation time.
@@ -361,17 +278,17 @@ public sealed partial class SqliteRecognitionReviewStore
         await using var c=await OpenAsync(token);await using var t=c.BeginTransaction();
         var same=await ReadSourcePreview(c,t,"operation_id=$id",token,("$id",p.OperationId));
         if(same is not null)return new(same.RequestSha256==stored.RequestSha256&&
-            same.Preview.DocumentId==p.DocumentId?RecognitionStoreWriteStatus.Replayed:
-            RecognitionStoreWriteStatus.DuplicateOperationConflict);
+            same.Preview.DocumentId==p.DocumentId?RecognitionStoreWriteStatus.AlreadyApplied:
+            RecognitionStoreWriteStatus.IdentityConflict);
         if(await RecognitionOperationExists(c,t,p.OperationId,token))
-            return new(RecognitionStoreWriteStatus.DuplicateOperationConflict);
+            return new(RecognitionStoreWriteStatus.IdentityConflict);
         // The preview must target the current plan with an identical plan hash and identical
         // document and review revisions. Any drift is reported as a revision conflict, not a
         // missing plan.
         var plan=await CurrentSourcePlan(c,t,p.DocumentId,p.PlanId,token);
         if(plan is null||plan.PlanSha256!=p.PlanSha256||
             p.DocumentRevision!=plan.DocumentRevision||p.ReviewRevision!=plan.ReviewRevision)
-            return new(RecognitionStoreWriteStatus.DuplicateDocumentRevisionConflict);
+            return new(RecognitionStoreWriteStatus.RevisionConflict);
         // The measurement is validated against the plan before the capacity count, so invalid
         // input throws before any count or write.
         CadRecognizedSourcePreview.ValidateMeasurement(plan,p.Measurement,p.CreatedAt);
@@ -385,8 +302,8 @@ public sealed partial class SqliteRecognitionReviewStore
             token,("$id",p.Id),("$d",p.DocumentId),("$op",p.OperationId),("$plan",p.PlanId),
             ("$at",Timestamp(p.CreatedAt)),("$j",json),("$h",RecognitionReviewStorage.Hash(json)));
         token.ThrowIfCancellationRequested();t.Commit();
-        // The document revision is returned with Inserted so the caller learns which revision the
+        // The document revision is returned with Written so the caller learns which revision the
         // preview was bound to.
-        return new(RecognitionStoreWriteStatus.Inserted,p.DocumentRevision);
+        return new(RecognitionStoreWriteStatus.Written,p.DocumentRevision);
     }
 }

@@ -200,146 +200,25 @@ PRAGMA user_version=5;
     }
 
     /// <summary>
-    /// Idempotent put. An exact replay returns DuplicateMatch. The same artifact ID with different
-    /// content throws. An operation ID already used by a different artifact returns
-    /// OperationIdentifierConflict. Quota is checked only for genuinely new artifacts.
+    /// Idempotent put, stored by CommitCaptureOnceAsync: an exact replay returns AlreadyApplied, a
+    /// reused operation, artifact or capture id returns IdentityConflict, and the quota is checked
+    /// only for genuinely new artifacts.
     /// </summary>
-    public async Task<RecognitionCaptureStoreResult> PutCaptureArtifactAsync(StoredRecognitionCaptureArtifact artifact, CancellationToken token)
-    {
-        // Validation runs before a connection opens, so a bad input never starts a transaction.
-        ValidateCapture(artifact);
-        // Matches either the artifact ID or the operation ID inside the document. LIMIT 2 covers
-        // the case where each key hits a different row; only the first row read decides the
-        // result.
-        const string q = """
-SELECT artifact_id,document_id,capture_id,operation_id,client_instance_id,expected_document_revision,
-    manifest_json,payload,stored_at FROM recognition_capture_artifacts
-WHERE document_id=$d AND (artifact_id=$a OR operation_id=$op)
-LIMIT 2
-""";
-        const string count = "SELECT COUNT(*) FROM recognition_capture_artifacts WHERE document_id=$d;";
-        const string bytes = "SELECT COALESCE(SUM(length(payload)),0) FROM recognition_capture_artifacts WHERE document_id=$d;";
-        const string insert = """
-INSERT INTO recognition_capture_artifacts VALUES ($id,$d,$c,$op,$client,$r,$json,$bytes,$at)
-""";
-        await using var connection = await OpenAsync(token).ConfigureAwait(false);
-        await using var transaction = connection.BeginTransaction(deferred: true);
-        // A missing document is reported as a revision conflict against revision 0.
-        var current =
-            await Document(connection, transaction, artifact.DocumentId, token).ConfigureAwait(false)
-            ?? throw new RecognitionDocumentConflictException(0, artifact.ExpectedDocumentRevision);
-        // The manifest's drawing identity must equal the document's; otherwise the input is
-        // rejected as an argument error.
-        if (current.DrawingIdentity != artifact.Manifest.DrawingIdentity)
-            throw new ArgumentException("Drawing identity differs.");
-        await VerifyDocumentLedger(connection, transaction, current, token).ConfigureAwait(false);
-        await using (var same = connection.CreateCommand())
-        {
-            same.Transaction = transaction;
-            same.CommandText = q;
-            Bind(same, ("$d", artifact.DocumentId), ("$a", artifact.ArtifactId), ("$op", artifact.OperationId));
-            await using var reader = await same.ExecuteReaderAsync(token).ConfigureAwait(false);
-            var hit = false;
-            while (await reader.ReadAsync(token).ConfigureAwait(false))
-            {
-                hit = true;
-                var existing = ReadCaptureRow(reader);
-                if (
-                    existing.ArtifactId == artifact.ArtifactId
-                    && existing.DocumentId == artifact.DocumentId
-                    && !SameCaptureOperation(existing, artifact)
-                )
-                    throw new DuplicationException("采集工件标识冲突。");
-                // The existing row is verified before it is reported, so a duplicate answer never
-                // rests on a damaged row.
-                await Verify(connection, transaction, [existing], token).ConfigureAwait(false);
-                return new(
-                    existing.ArtifactId == artifact.ArtifactId
-                    && existing.DocumentId == artifact.DocumentId
-                    && SameCaptureOperation(existing, artifact)
-                        ? RecognitionCaptureStoreStatus.DuplicateMatch
-                        : RecognitionCaptureStoreStatus.OperationIdentifierConflict,
-                    existing.ArtifactId
-                );
-            }
-            if (hit)
-                throw new DuplicationException("采集工件重复判定失败。");
-        }
-        await using (var command = connection.CreateCommand())
-        {
-            command.Transaction = transaction;
-            command.CommandText = count;
-            Bind(command, ("$d", artifact.DocumentId));
-            var rows = System.Convert.ToInt64(await command.ExecuteScalarAsync(token).ConfigureAwait(false));
-            command.CommandText = bytes;
-            Bind(command, ("$d", artifact.DocumentId));
-            var size = System.Convert.ToInt64(await command.ExecuteScalarAsync(token).ConfigureAwait(false));
-            // The new payload length is subtracted from the quota instead of being added to the
-            // stored size. The long cast keeps the product out of int range. Example: 15 rows
-            // holding 130,000,000 bytes plus a new 5,000,000-byte payload gives 134,217,728 −
-            // 5,000,000 = 129,217,728. The stored size exceeds that, so the result is
-            // CapacityExceeded.
-            if (
-                rows >= CaptureDocumentLimit
-                || size > CaptureByteLimit * (long)CaptureDocumentLimit - artifact.Bytes.LongLength
-            )
-                return new(RecognitionCaptureStoreStatus.CapacityExceeded);
-        }
-        await using (var command = connection.CreateCommand())
-        {
-            command.Transaction = transaction;
-            command.CommandText = insert;
-            Bind(
-                command,
-                ("$id", artifact.ArtifactId),
-                ("$d", artifact.DocumentId),
-                ("$c", artifact.Manifest.CaptureId),
-                ("$op", artifact.OperationId),
-                ("$client", artifact.ClientInstanceId),
-                ("$r", artifact.ExpectedDocumentRevision),
-                ("$json", RecognitionProcessingWireCodec.SerializeCaptureArtifactManifest(artifact.Manifest)),
-                ("$bytes", artifact.Bytes),
-                ("$at", Timestamp(artifact.StoredAt))
-            );
-            await command.ExecuteNonQueryAsync(token).ConfigureAwait(false);
-        }
-        // A cancellation that arrives after the insert rolls everything back, because the
-        // transaction is disposed without a commit.
-        token.ThrowIfCancellationRequested();
-        await transaction.CommitAsync(token).ConfigureAwait(false);
-        return new(RecognitionCaptureStoreStatus.NewlySaved, artifact.ArtifactId);
-    }
+    public Task<RecognitionCaptureStoreResult> PutCaptureArtifactAsync(StoredRecognitionCaptureArtifact artifact, CancellationToken token)
+        => CommitCaptureOnceAsync(artifact, token);
 
     /// <summary>
     /// The predicate is placed into the SQL text, so callers pass only fixed predicates and supply
-    /// all values through parameters. No row gives null; more than one row is corruption.
+    /// all values through parameters. No row gives null; the row is decoded and checked by
+    /// CaptureAsync.
     /// </summary>
-    private static async Task<StoredRecognitionCaptureArtifact?> ReadCapture(
+    private static Task<StoredRecognitionCaptureArtifact?> ReadCapture(
         SqliteConnection connection,
         SqliteTransaction transaction,
         string predicate,
         CancellationToken token,
         params (string, object)[] parameters
-    )
-    {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = $"""
-SELECT artifact_id,document_id,capture_id,operation_id,client_instance_id,expected_document_revision,
-    manifest_json,payload,stored_at FROM recognition_capture_artifacts WHERE {predicate}
-""";
-        Bind(command, parameters);
-        await using var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false);
-        var rows = new List<StoredRecognitionCaptureArtifact>();
-        while (await reader.ReadAsync(token).ConfigureAwait(false))
-            rows.Add(ReadCaptureRow(reader));
-        if (rows.Count is 0)
-            return null;
-        if (rows.Count != 1)
-            throw new LocalStoreCorruptionException("采集工件查询结果异常。");
-        await Verify(connection, transaction, rows, token).ConfigureAwait(false);
-        return rows[0];
-    }
+    ) => CaptureAsync(connection, transaction, predicate, parameters, token);
 
     /// <summary>
     /// Full replay equality: every identifying field, the manifest by value equality, and the
@@ -421,7 +300,7 @@ SELECT artifact_id,document_id,capture_id,operation_id,client_instance_id,expect
 
     /// <summary>
     /// Keyset paging ordered by document_id. One extra row is fetched to compute whether more pages
-    /// exist. The total count is read in the same deferred transaction as the page.
+    /// exist; the last document of a full page is then the cursor for the next one.
     /// </summary>
     public async Task<RecognitionDocumentPage> ListRecognitionDocumentsAsync(
         string? drawingIdentity,
@@ -444,330 +323,107 @@ SELECT artifact_id,document_id,capture_id,operation_id,client_instance_id,expect
         Ready();
         await using var connection = await OpenAsync(token).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction(deferred: true);
-        await using var total = connection.CreateCommand();
-        total.Transaction = transaction;
-        total.CommandText =
-            drawingIdentity is null
-                ? "SELECT COUNT(*) FROM recognition_documents;"
-                : "SELECT COUNT(*) FROM recognition_documents WHERE drawing_identity=$d;";
-        if (drawingIdentity is not null)
-            Bind(total, ("$d", drawingIdentity));
-        var totalCount = Convert.ToInt64(await total.ExecuteScalarAsync(token).ConfigureAwait(false));
-
-        // The second statement reports whether the meta format row passes this predicate; its
-        // result becomes the schema-current flag.
-        const string schemaPredicate =
-            "(length(CAST(meta.format AS BLOB))<=128 AND meta.format GLOB '*[^ -~]*')";
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = string.Create(
-            CultureInfo.InvariantCulture,
-            $"""
-        SELECT d.document_id, d.revision,
-            CASE WHEN EXISTS (SELECT 1 FROM recognition_regions r
-                WHERE r.document_id=d.document_id AND r.review_revision=0) THEN 0
-              ELSE 1 END AS pending,
-            CASE WHEN EXISTS (
-                    SELECT 1 FROM recognition_run_artifacts a
-                    JOIN recognition_runs r ON r.run_id=a.run_id
-                    WHERE r.document_id=d.document_id AND r.status='running')
-              THEN 1 WHEN EXISTS (
-                    SELECT 1 FROM recognition_runs r
-                    WHERE r.document_id=d.document_id AND r.status='running') THEN 2
-              WHEN EXISTS (
-                    SELECT 1 FROM recognition_runs r
-                    WHERE r.document_id=d.document_id AND r.status IN ('failed','timed_out'))
-              THEN 3 ELSE 0 END AS process_status,
-            CASE WHEN EXISTS (
-                    SELECT 1 FROM recognition_capture_artifacts c
-                    WHERE c.document_id=d.document_id) THEN 1 ELSE 0 END AS has_capture,
-            CASE WHEN plan.plan_id IS NULL THEN 0
-              WHEN audit.audit_id IS NULL THEN 1
-              WHEN audit.stale=1 OR current_latest.generation_id=audit.generation_id THEN 2 ELSE 4 END AS latest_status,
-            CASE WHEN response.generation_id IS NULL THEN 0
-              WHEN gen.generation_id=response.generation_id THEN 2
-              ELSE 4 END AS preview_status
-        FROM recognition_documents d
-        LEFT JOIN recognition_meta meta ON 1=1
-        LEFT JOIN recognition_source_plans plan ON plan.document_id=d.document_id
-        LEFT JOIN recognition_source_previews preview ON preview.preview_id=(
-              SELECT candidate.preview_id FROM recognition_source_previews candidate
-              WHERE candidate.document_id=d.document_id
-              ORDER BY candidate.created_at DESC,candidate.preview_id DESC LIMIT 1)
-        LEFT JOIN recognition_source_preview_responses response
-              ON response.preview_id=preview.preview_id
-        LEFT JOIN recognition_source_generations gen
-              ON gen.generation_id=response.generation_id AND gen.document_id=d.document_id
-        LEFT JOIN recognition_source_audits audit ON audit.audit_id=(
-              SELECT candidate.audit_id FROM recognition_source_audits candidate
-              WHERE candidate.document_id=d.document_id
-              ORDER BY candidate.observed_at DESC,candidate.audit_id DESC LIMIT 1)
-        LEFT JOIN recognition_source_generations audit_gen
-              ON audit_gen.generation_id=audit.generation_id AND audit_gen.document_id=d.document_id
-        LEFT JOIN recognition_source_generations current_latest ON current_latest.generation_id=(
-              SELECT candidate.generation_id FROM recognition_source_generations candidate
-              WHERE candidate.document_id=d.document_id
-              ORDER BY candidate.created_at DESC,candidate.generation_id DESC LIMIT 1)
-        WHERE ($d IS NULL OR d.document_id>$d)
-          AND ($t IS NULL OR d.drawing_identity=$t)
-        ORDER BY d.document_id
-        LIMIT $n;
-SELECT COUNT(*) FROM recognition_meta meta WHERE meta.rowid=1 AND {schemaPredicate};
-"""
-        );
         // A null cursor or filter is bound as DBNull, which makes the "$x IS NULL OR" clauses
         // match every row.
-        Bind(
-            command,
+        await using var command = Command(
+            connection,
+            transaction,
+            """
+SELECT d.document_id, d.drawing_identity, d.revision, d.created_at,
+    (SELECT COUNT(*) FROM recognition_capture_artifacts c WHERE c.document_id=d.document_id)
+FROM recognition_documents d
+WHERE ($d IS NULL OR d.document_id>$d)
+  AND ($t IS NULL OR d.drawing_identity=$t)
+ORDER BY d.document_id
+LIMIT $n;
+""",
             ("$d", (object?)afterDocumentId ?? DBNull.Value),
             ("$t", (object?)drawingIdentity ?? DBNull.Value),
             ("$n", pageSize + 1)
         );
-        await using var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false);
-        var rows = new List<(
-            string DocumentId,
-            long Revision,
-            int Pending,
-            int Process,
-            bool HasCapture,
-            byte Latest,
-            byte Preview
-        )>();
-        while (await reader.ReadAsync(token).ConfigureAwait(false))
-        {
-            var documentId = reader.GetString(0);
-            Id(documentId);
-            // The revision is read as a double and truncated to a long before range validation.
-            var revision = (long)reader.GetDouble(1);
-            var pending = reader.GetInt64(2);
-            var process = reader.GetInt64(3);
-            var cap = reader.GetInt64(4) != 0;
-            var latest = reader.GetInt64(5);
-            var preview = reader.GetInt64(6);
-            Revision(revision);
-            // Rows whose computed codes fall outside the known ranges are dropped from the page.
-            if (pending is 0 or 1 && process is >= 0 and <= 3 && latest is >= 0 and <= 4
-                && preview is >= 0 and <= 4)
-                rows.Add((documentId, revision, (int)pending, (int)process, cap, (byte)latest, (byte)preview));
-        }
-        var schemaCurrent = false;
-        // The flag stays false unless the second result set exists and its count is exactly 1.
-        if (await reader.NextResultAsync(token).ConfigureAwait(false) && await reader.ReadAsync(token).ConfigureAwait(false))
-            schemaCurrent = reader.GetInt64(0) == 1;
-        var summaries = rows
-            .Take(pageSize)
-            .Select(row => new RecognitionDocumentSummary(
-                row.DocumentId,
-                row.Revision,
-                row.Pending is 0
-                    ? RecognitionDocumentPendingState.Present
-                    : RecognitionDocumentPendingState.None,
-                row.Process switch
-                {
-                    0 => RecognitionDocumentProcessStatus.None,
-                    1 => RecognitionDocumentProcessStatus.Running,
-                    2 => RecognitionDocumentProcessStatus.Abnormal,
-                    _ => RecognitionDocumentProcessStatus.Terminal,
-                },
-                row.HasCapture,
-                row.Preview switch
-                {
-                    0 => RecognitionDocumentSourceSummaryState.NoPreview,
-                    2 => RecognitionDocumentSourceSummaryState.LatestPreview,
-                    _ => RecognitionDocumentSourceSummaryState.HistoricalPreview,
-                },
-                row.Latest switch
-                {
-                    0 => RecognitionDocumentSourceSummaryState.PlanOnly,
-                    1 => RecognitionDocumentSourceSummaryState.GeneratedWithoutAudit,
-                    2 => RecognitionDocumentSourceSummaryState.LatestGenerated,
-                    _ => RecognitionDocumentSourceSummaryState.HistoricalGenerated,
-                }
-            ))
-            .ToArray();
-        // More pages exist only if the extra probe row came back.
-        return new(summaries, rows.Count > pageSize, totalCount, schemaCurrent);
-    }
-
-    /// <summary>
-    /// Lists capture summaries, for one document or for all. Every owning document must exist and
-    /// pass its ledger check, and every manifest must deserialize; otherwise the call throws
-    /// corruption. An empty table gives an empty list.
-    /// </summary>
-    public async Task<IReadOnlyList<RecognitionCaptureCatalogItem>> ListRecognitionCapturesAsync(
-        string? documentId,
-        CancellationToken token
-    )
-    {
-        if (documentId is not null)
-            Id(documentId);
-        Ready();
-        await using var connection = await OpenAsync(token).ConfigureAwait(false);
-        await using var transaction = connection.BeginTransaction(deferred: true);
-        var rows = new List<(
-            string ArtifactId,
-            string DocumentId,
-            DateTimeOffset StoredAt,
-            long ExpectedRevision,
-            string Manifest
-        )>();
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = documentId is null
-            ? "SELECT artifact_id,document_id,stored_at,expected_document_revision,manifest_json "
-                + "FROM recognition_capture_artifacts "
-                + "ORDER BY document_id,artifact_id;"
-            : "SELECT artifact_id,document_id,stored_at,expected_document_revision,manifest_json "
-                + "FROM recognition_capture_artifacts WHERE document_id=$d ORDER BY artifact_id;";
-        if (documentId is not null)
-            Bind(command, ("$d", documentId));
+        var rows = new List<RecognitionCatalogDocument>();
         await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
         {
             while (await reader.ReadAsync(token).ConfigureAwait(false))
             {
-                var artifactId = reader.GetString(0);
-                var ownerDocumentId = reader.GetString(1);
-                ArtifactId(artifactId);
-                Id(ownerDocumentId);
-                var revision = (long)reader.GetDouble(3);
-                Revision(revision);
-                rows.Add(
-                    (
-                        artifactId,
-                        ownerDocumentId,
-                        DateTimeOffset.Parse(
-                            reader.GetString(2),
-                            CultureInfo.InvariantCulture,
-                            DateTimeStyles.None
-                        ),
-                        revision,
-                        reader.GetString(4)
-                    )
-                );
+                var documentId = reader.GetString(0);
+                var identity = reader.GetString(1);
+                var revision = reader.GetInt64(2);
+                // Stored identity and revision go through the same checks as input; a failure
+                // counts as corruption.
+                try { Id(documentId); Sha(identity); Revision(revision); }
+                catch (ArgumentException exception) { throw new LocalStoreCorruptionException("识别文档身份或版本无效。", exception); }
+                rows.Add(new(
+                    new RecognitionDocumentInfo(documentId, identity, revision),
+                    DateTimeOffset.Parse(reader.GetString(3), CultureInfo.InvariantCulture, DateTimeStyles.None),
+                    reader.GetInt32(4)));
             }
         }
-        if (rows.Count is 0)
-            return [];
+        // More pages exist only if the extra probe row came back.
+        return new(
+            rows.Take(pageSize).ToArray(),
+            rows.Count > pageSize ? rows[pageSize - 1].Document.Id : null);
+    }
 
-        // Without a filter the limit counts distinct documents; with a filter it counts rows. More
-        // than 50 is treated as corruption.
-        if (documentId is null ? rows.Select(r => r.DocumentId).Distinct().Count() > 50 : rows.Count > 50)
-            throw new LocalStoreCorruptionException("采集摘要集合超过单页上限。");
-        var owners = new Dictionary<string, string>(StringComparer.Ordinal);
-        var manifests = new Dictionary<string, RecognitionDocumentManifest>(StringComparer.Ordinal);
-        var ownerDocuments = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var byDocument in rows.GroupBy(static r => r.DocumentId))
+    /// <summary>
+    /// Lists the captures of one document by artifact id, without their payloads. Every manifest
+    /// must deserialize and name the document's drawing; otherwise the call throws corruption. An
+    /// unknown document gives an empty list.
+    /// </summary>
+    public async Task<IReadOnlyList<RecognitionCaptureCatalogItem>> ListRecognitionCapturesAsync(
+        string documentId,
+        CancellationToken token
+    )
+    {
+        Id(documentId);
+        Ready();
+        await using var connection = await OpenAsync(token).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        var document = await Document(connection, transaction, documentId, token).ConfigureAwait(false);
+        if (document is null)
+            return [];
+        var items = new List<RecognitionCaptureCatalogItem>();
+        await using var command = Command(
+            connection,
+            transaction,
+            "SELECT artifact_id,capture_id,expected_document_revision,manifest_json,stored_at "
+                + "FROM recognition_capture_artifacts WHERE document_id=$d ORDER BY artifact_id;",
+            ("$d", documentId)
+        );
+        await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
         {
-            var document = await Document(connection, transaction, byDocument.Key, token).ConfigureAwait(false);
-            if (document is null)
-                throw new LocalStoreCorruptionException("采集工件所属标准物料不存在。");
-            ownerDocuments.Add(byDocument.Key);
-            foreach (var (artifactId, _, _, _, manifestJson) in byDocument)
+            while (await reader.ReadAsync(token).ConfigureAwait(false))
             {
-                manifests.Add(
-                    artifactId,
-                    RecognitionProcessingWireCodec.DeserializeManifest(manifestJson)
-                        ?? throw new LocalStoreCorruptionException("采集任务清单无效。")
-                );
-                owners.Add(artifactId, document.DrawingIdentity);
+                try
+                {
+                    var artifactId = reader.GetString(0);
+                    ArtifactId(artifactId);
+                    var revision = reader.GetInt64(2);
+                    Revision(revision);
+                    var metadataText = reader.GetString(3);
+                    if (metadataText.Length > 2048)
+                        throw new InvalidDataException("Capture metadata length is invalid.");
+                    var manifest = JsonSerializer.Deserialize<RecognitionCaptureManifest>(metadataText, CaptureJson)
+                        ?? throw new JsonException();
+                    if (manifest.CaptureId != reader.GetString(1) || manifest.DrawingIdentity != document.DrawingIdentity)
+                        throw new InvalidDataException("Capture index differs.");
+                    items.Add(new(
+                        artifactId,
+                        manifest,
+                        revision,
+                        DateTimeOffset.Parse(reader.GetString(4), CultureInfo.InvariantCulture, DateTimeStyles.None)));
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException and not SqliteException)
+                {
+                    throw new LocalStoreCorruptionException("采集摘要无效。", exception);
+                }
             }
-            // The ledger is verified once per owning document, after its manifests are parsed.
-            await VerifyDocumentLedger(connection, transaction, document, token)
-                .ConfigureAwait(false);
-        }
-        // Each artifact ID must map to exactly one owner; duplicate IDs would already have thrown
-        // in Add.
-        if (owners.Count != rows.Count)
-            throw new LocalStoreCorruptionException("采集摘要结果不完整。");
-        if (documentId is null)
-            await AppendRelated(
-                    owners,
-                    connection,
-                    transaction,
-                    "SELECT artifact_id,drawing_identity FROM recognition_capture_artifacts;",
-                    token,
-                    ("$none", DBNull.Value)
-                )
-                .ConfigureAwait(false);
-        (string? DrawingIdentity, string LibraryState) owner = (null, "missing");
-        if (documentId is not null && ownerDocuments.Count is 0)
-        {
-            owner = await FindCaptureInDefinedLibraryAsync(connection, transaction, documentId, token)
-                .ConfigureAwait(false);
-        }
-        else if (documentId is not null)
-        {
-            owner.LibraryState = "active";
-        }
-        if (
-            documentId is not null
-            && rows.Count is 0
-            && owner.LibraryState is not "missing" and not "active"
-        )
-            throw new LocalStoreCorruptionException("采集摘要所属素材库定义无效。");
-        var local = documentId is null
-            ? await ListDocumentPartsAsync(connection, transaction, token).ConfigureAwait(false)
-            : await ListDocumentPartsAsync(connection, transaction, token, documentId)
-                .ConfigureAwait(false);
-        // Parts of documents that own captures get IsGenerated only when the operation ID is the
-        // generation prefix followed by exactly 32 lowercase hex digits. Other parts have their
-        // mapping fields cleared.
-        local = local.Select(
-                p => ownerDocuments.Contains(p.DocumentId)
-                    ? p with
-                    {
-                        IsGenerated = ownerDocuments.Contains(p.DocumentId)
-                            && p.OperationId.StartsWith("drawing-source-generation_create-", StringComparison.Ordinal)
-                            && Regex.IsMatch(
-                                p.OperationId["drawing-source-generation_create-".Length..],
-                                "^[a-f0-9]{32}$",
-                                RegexOptions.CultureInvariant,
-                                TimeSpan.FromSeconds(1)
-                            ),
-                    }
-                    : p with
-                    {
-                    MappingId = null,
-                    IsObsoleteMapping = null,
-                    IsGenerated = null,
-                    }
-            )
-            .ToArray();
-        var evidence = new Dictionary<string, DrawingParseEvidence?>(StringComparer.Ordinal);
-        foreach (var (artifactId, _, _, _, _) in rows)
-        {
-            var factors = local
-                .Where(p =>
-                    p.Owner?.Kind == DrawingPartOwnerKind.RecognitionCaptureArtifact
-                    && p.Owner.OwnerId == artifactId
-                )
-                .ToArray();
-            // All parts owned by one artifact must carry the same parse metadata. An artifact with
-            // no parts gets null evidence.
-            DrawingParseEvidence? value = factors.Length is 0 ? null : factors[0].ParseMetadata;
-            if (factors.Any(factor => !Same(factor.ParseMetadata, value)))
-                throw new LocalStoreCorruptionException("素材库与解析权威结果冲突。");
-            evidence.Add(artifactId, value);
         }
         // A document holding more than 16 captures breaks the put-time quota and is reported as
         // corruption.
-        if (rows.GroupBy(static r => r.DocumentId).Any(static c => c.Count() > CaptureDocumentLimit))
+        if (items.Count > CaptureDocumentLimit)
             throw new LocalStoreCorruptionException("采集摘要超过单材料上限。");
-        return rows
-            .Select(r => new RecognitionCaptureCatalogItem(
-                r.ArtifactId,
-                r.DocumentId,
-                r.StoredAt,
-                r.ExpectedRevision,
-                manifests[r.ArtifactId].CaptureId,
-                manifests[r.ArtifactId].Width,
-                manifests[r.ArtifactId].Height,
-                manifests[r.ArtifactId].SelectedArea,
-                manifests[r.ArtifactId].ByteLength,
-                r.ExpectedRevision is 0 ? CaptureDocumentState.Fresh : CaptureDocumentState.Stale,
-                evidence[r.ArtifactId]
-            ))
-            .ToArray();
+        return items;
     }
 
     /// <summary>
@@ -1109,7 +765,7 @@ SELECT operation_id,document_id,region_id,mapping_id,kind,base_document_revision
     }
     /// <summary>
     /// Idempotent create at revision 0. An existing document with the same drawing identity gives
-    /// DuplicateMatch; a different identity gives IdentifierConflict. Both report the stored
+    /// AlreadyApplied; a different identity gives IdentityConflict. Both report the stored
     /// revision and write nothing.
     /// </summary>
     public async Task<RecognitionStoreWriteResult> CreateDocumentAsync(
@@ -1135,8 +791,8 @@ SELECT operation_id,document_id,region_id,mapping_id,kind,base_document_revision
             await VerifyDocumentLedger(connection, transaction, existing, cancellationToken).ConfigureAwait(false);
             return new(
                 existing.DrawingIdentity == drawingIdentity
-                    ? RecognitionStoreWriteStatus.DuplicateMatch
-                    : RecognitionStoreWriteStatus.IdentifierConflict,
+                    ? RecognitionStoreWriteStatus.AlreadyApplied
+                    : RecognitionStoreWriteStatus.IdentityConflict,
                 existing.Revision
             );
         }
@@ -1152,6 +808,6 @@ SELECT operation_id,document_id,region_id,mapping_id,kind,base_document_revision
             .ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return new(RecognitionStoreWriteStatus.NewlySaved, 0, 0);
+        return new(RecognitionStoreWriteStatus.Written, 0, 0);
     }
 }
