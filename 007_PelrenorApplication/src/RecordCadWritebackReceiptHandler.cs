@@ -127,8 +127,7 @@ public sealed class RecordCadWritebackReceiptHandler
     }
 
     /// <summary>
-    /// Items in any outcome other than Applied, Missing or Mismatched are left out of all three
-    /// counts.
+    /// Each item counts once, as Applied, Skipped or Failed.
     /// </summary>
     private static RecordCadWritebackReceiptResult CreateResult(
         WorkspaceRevision revision,
@@ -137,7 +136,7 @@ public sealed class RecordCadWritebackReceiptHandler
         return new RecordCadWritebackReceiptResult(
             revision,
             System.Linq.Enumerable.Count(receipt.Items, item => item.Outcome == CadWritebackItemOutcome.Applied),
-            System.Linq.Enumerable.Count(receipt.Items, item => item.Outcome == CadWritebackItemOutcome.Missing),
-            System.Linq.Enumerable.Count(receipt.Items, item => item.Outcome == CadWritebackItemOutcome.Mismatched));
+            System.Linq.Enumerable.Count(receipt.Items, item => item.Outcome == CadWritebackItemOutcome.Skipped),
+            System.Linq.Enumerable.Count(receipt.Items, item => item.Outcome == CadWritebackItemOutcome.Failed));
     }
 }

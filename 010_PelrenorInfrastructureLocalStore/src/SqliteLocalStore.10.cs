@@ -14,7 +14,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
     /// known.
     /// </summary>
     public async Task<WorkspaceStoreWriteResult> CommitReviewIfRevisionAsync(
-        WorkspaceOperationId operationId,
+        OperationId operationId,
         Workspace workspace,
         WorkspaceRevision expectedRevision,
         CancellationToken cancellationToken)
@@ -35,9 +35,9 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         if (entries.Any(entry => entry.Scope != first.Scope || entry.Action != first.Action || entry.CreatedAt != first.CreatedAt) || !first.Scope.ExplicitUnitIds.SequenceEqual(entries.Select(entry => entry.UnitId))) throw new ArgumentException("Review operation scope is inconsistent.", nameof(workspace));
         // Each action needs its matching payload on every item, or the action-specific columns
         // below would be stored as NULL.
-        if (first.Action == ReviewAction.ApplyCandidate && entries.Any(entry => entry.Candidate is null)) throw new ArgumentException("Candidate review event payload is inconsistent.", nameof(workspace));
-        if (first.Action == ReviewAction.Decide && entries.Any(entry => entry.Decision is null)) throw new ArgumentException("Decision review event payload is inconsistent.", nameof(workspace));
-        if (first.Action == ReviewAction.Protect && entries.Any(entry => entry.Protection is null)) throw new ArgumentException("Protection review event payload is inconsistent.", nameof(workspace));
+        if (first.Action == ReviewAction.ApplyCandidate && entries.Any(entry => entry.CandidateId is null)) throw new ArgumentException("Candidate review event payload is inconsistent.", nameof(workspace));
+        if (first.Action == ReviewAction.SetReviewDecision && entries.Any(entry => entry.Decision is null)) throw new ArgumentException("Decision review event payload is inconsistent.", nameof(workspace));
+        if (first.Action == ReviewAction.SetProtection && entries.Any(entry => entry.Protection is null)) throw new ArgumentException("Protection review event payload is inconsistent.", nameof(workspace));
 
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
@@ -48,7 +48,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         if (revision is null)
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.WorkspaceMissing, null);
+            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.NotFound, null);
         }
 
         if (revision != expectedRevision)
@@ -59,11 +59,11 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
 
         // This is tested only after the revision matches. A replayed batch whose earlier commit
         // already moved the revision is therefore reported as RevisionConflict, not
-        // DuplicateOperation.
+        // OperationConflict.
         if (await ReviewOperationExistsAsync(connection, transaction, operationId, cancellationToken).ConfigureAwait(false))
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.DuplicateOperation, revision);
+            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.OperationConflict, revision);
         }
 
         await using (var command = connection.CreateCommand())

@@ -24,7 +24,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         }
         // SingleOrDefault throws if two operations share this id; no match yields null and is
         // rejected below.
-        var record = workspace.TranslationOperations.SingleOrDefault(candidate => candidate.Id == operationId);
+        var record = workspace.TranslationOperations.SingleOrDefault(candidate => candidate.OperationId == operationId);
         if (record is null
             || record.Scope.BaseRevision != expectedRevision
             || record.ResultRevision != workspace.Revision)
@@ -45,12 +45,12 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         if (currentRevision is null)
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.WorkspaceMissing, null);
+            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.NotFound, null);
         }
         if (currentRevision != expectedRevision)
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.Conflict, currentRevision);
+            return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.RevisionConflict, currentRevision);
         }
         var operation = await ReadOperationHeaderAsync(
                 connection,
@@ -84,7 +84,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
             throw new LocalStoreCorruptionException("Persisted operation scope changed before commit.");
         }
         // An empty candidate list passes this check.
-        if (record.Candidates.Any(candidate => candidate.Language != operation.TargetLanguage))
+        if (record.Candidates.Any(candidate => candidate.TargetLanguage != operation.TargetLanguage))
         {
             throw new LocalStoreCorruptionException("Candidate language does not match its translation operation.");
         }
@@ -113,7 +113,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                         cancellationToken)
                     .ConfigureAwait(false);
                 await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-                return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.Conflict, observed);
+                return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.RevisionConflict, observed);
             }
         }
 

@@ -256,7 +256,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
 
                 // Every candidate must be in the operation's language; one mismatch rejects the
                 // whole workspace.
-                if (candidates.Any(candidate => candidate.Language != header2.Language))
+                if (candidates.Any(candidate => candidate.TargetLanguage != header2.TargetLanguage))
                 {
                     throw new LocalStoreCorruptionException(
                         "Candidate language does not match its translation operation.");
@@ -306,7 +306,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 // with the stored hash ordinally detects any drift in the selections, mode,
                 // language, layer or policy that produced it.
                 var plan = workspace.CadWritebackOperations
-                    .Single(candidate => candidate.OperationId == cadHeader.OperationId)
+                    .Single(candidate => candidate.Plan.OperationId == cadHeader.OperationId)
                     .Plan;
                 // The domain assigns the revision itself, so checking it against the stored result
                 // revision catches histories whose numbering does not follow the replay order.
@@ -369,32 +369,31 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 {
                     workspace = reviewHeader.Action switch
                     {
-                        ReviewAction.Candidate => workspace.ApplyCandidate(
+                        ReviewAction.ApplyCandidate => workspace.ApplyCandidate(
                             reviewHeader.OperationId,
                             reviewScope,
                             reviewItems
-                                .Select(static candidate => new CandidateSelection(
-                                    candidate.UnitId,
-                                    candidate.ResultText!))
+                                .Select(static candidate => candidate.ManualCandidate is not null
+                                    ? CandidateSelection.Manual(candidate.ManualCandidate)
+                                    : CandidateSelection.Existing(candidate.UnitId, candidate.CandidateId!.Value))
                                 .ToArray(),
                             reviewHeader.AppliedAt),
-                        ReviewAction.Decision => workspace.SetReviewDecision(
+                        ReviewAction.SetReviewDecision => workspace.SetReviewDecision(
                             reviewHeader.OperationId,
                             reviewScope,
                             reviewItems.Select(static candidate =>
                                 new ReviewDecisionSelection(
                                     candidate.UnitId,
-                                    candidate.PreviousDecision,
-                                    candidate.NewDecision!.Value)),
+                                    candidate.Decision!.Value,
+                                    candidate.Reason)),
                             reviewHeader.AppliedAt),
-                        ReviewAction.Protection => workspace.SetProtection(
+                        ReviewAction.SetProtection => workspace.SetProtection(
                             reviewHeader.OperationId,
                             reviewScope,
                             reviewItems.Select(static candidate =>
                                 new ProtectionSelection(
                                     candidate.UnitId,
-                                    candidate.PreviousProtection,
-                                    candidate.NewProtection!.Value)),
+                                    candidate.Protection!.Value)),
                             reviewHeader.AppliedAt),
                         _ => throw new LocalStoreCorruptionException(
                             $"Review operation '{reviewHeader.OperationId}' has an unsupported action.")

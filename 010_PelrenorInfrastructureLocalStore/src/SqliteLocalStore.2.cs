@@ -58,17 +58,17 @@ ORDER BY ordinal;
             // above, so reordering that list requires changing every GetX index here.
             var candidate = new CadLayoutCandidate(
                 reader.GetString(4),
-                unitId: unitId,
-                candidateId: candidateId,
-                sourceFingerprint: sourceFingerprint,
-                targetText: reader.GetString(3),
-                strategy: ParseCadLayoutStrategy(reader.GetString(7)),
-                priority: reader.GetInt32(8),
-                textHeight: reader.GetDouble(9),
-                widthFactor: reader.GetDouble(10),
-                mtextWidth: reader.IsDBNull(11) ? null : reader.GetDouble(11),
-                positionPolicy: reader.GetString(12),
-                policyVersion: reader.GetString(13),
+                UnitId: unitId,
+                TranslationCandidateId: candidateId,
+                SourceFingerprint: sourceFingerprint,
+                TargetText: reader.GetString(3),
+                Strategy: ParseCadLayoutStrategy(reader.GetString(7)),
+                Priority: reader.GetInt32(8),
+                TextHeight: reader.GetDouble(9),
+                WidthFactor: reader.GetDouble(10),
+                MTextWidth: reader.IsDBNull(11) ? null : reader.GetDouble(11),
+                PositionPolicy: reader.GetString(12),
+                PolicyVersion: reader.GetString(13),
                 candidateHash);
             // The stored probe is rebuilt with a fixed true flag and a null argument. Only probes
             // that satisfied those conditions are persisted as plan items, so neither value is
@@ -86,11 +86,11 @@ ORDER BY ordinal;
                 null,
                 ParseStorageTime(reader.GetString(19)));
             selections.Add(new CadWritebackSelection(
-                unitId: unitId,
-                candidateId: candidateId,
-                layoutCandidate: candidate,
-                providerProbe: providerProbe,
-                adoptionSource: adoptionSource));
+                UnitId: unitId,
+                CandidateId: candidateId,
+                LayoutCandidate: candidate,
+                LayoutProbe: providerProbe,
+                AdoptionSource: adoptionSource));
         }
 
         return selections;
@@ -485,7 +485,7 @@ WHERE workspace_id = $workspace_id AND revision = $expected_revision;
     {
         ProtectionPolicy.None => "none",
         ProtectionPolicy.ManualLocked => "manual_locked",
-        ProtectionPolicy.ExcludedFromAutomation => "excluded_from_auto",
+        ProtectionPolicy.ExcludedFromAuto => "excluded_from_auto",
         _ => throw new ArgumentOutOfRangeException(nameof(policy)),
     };
 
@@ -493,7 +493,7 @@ WHERE workspace_id = $workspace_id AND revision = $expected_revision;
     {
         "none" => ProtectionPolicy.None,
         "manual_locked" => ProtectionPolicy.ManualLocked,
-        "excluded_from_auto" => ProtectionPolicy.ExcludedFromAutomation,
+        "excluded_from_auto" => ProtectionPolicy.ExcludedFromAuto,
         _ => throw new LocalStoreCorruptionException("Unknown protection policy '" + value + "'."),
     };
 

@@ -8,22 +8,6 @@ namespace Pelrenor.Infrastructure.LocalStore;
 
 public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
 {
-    private sealed partial record StoredOperationHeader(
-        OperationId OperationId,
-        WorkspaceId WorkspaceId,
-        ScopeId ScopeId,
-        WorkspaceRevision BaseRevision,
-        ScopeOrigin CreatedFrom,
-        DateTimeOffset ScopeCreatedAt,
-        string TargetLanguage,
-        OperationExecutionStatus Status,
-        DateTimeOffset StartedAt,
-        DateTimeOffset? FinishedAt,
-        WorkspaceRevision? ResultRevision,
-        string? ErrorCode,
-        TranslationOperationOutcome? Outcome,
-        TranslationOperationMetrics Metrics);
-
     /// <summary>
     /// Unlike the translation run header, AppliedAt and ResultRevision are non-nullable, so a
     /// stored review always carries the revision it produced.

@@ -33,23 +33,4 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
     /// strings.
     /// </summary>
     private sealed record StoredQaFinding(string Code, string Severity, string Message);
-    private sealed partial record StoredCadWritebackOperationHeader(
-        OperationId OperationId,
-        WorkspaceId WorkspaceId,
-        ScopeId ScopeId,
-        WorkspaceRevision BaseRevision,
-        ScopeOrigin CreatedFrom,
-        DateTimeOffset ScopeCreatedAt,
-        string DrawingIdentity,
-        string DrawingInstanceId,
-        string Mode,
-        string TargetLanguage,
-        string TargetLayer,
-        string DeliveryPolicy,
-        string PlanHash,
-        DateTimeOffset PlannedAt,
-        WorkspaceRevision PlanResultRevision,
-        DateTimeOffset? ReceiptCompletedAt,
-        WorkspaceRevision? ReceiptResultRevision,
-        string HostVersion);
 }

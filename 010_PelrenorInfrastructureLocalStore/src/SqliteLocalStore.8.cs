@@ -75,7 +75,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return new WorkspaceStoreWriteResult(
-                WorkspaceStoreWriteStatus.Stale,
+                WorkspaceStoreWriteStatus.RevisionConflict,
                 persistedRevision.Value);
         }
 

@@ -215,7 +215,7 @@ ORDER BY ordinal;
                         "Existing review candidate payload is invalid.");
                 }
             }
-            else if (action == ReviewAction.Candidate)
+            else if (action == ReviewAction.ApplyCandidate)
             {
                 throw new LocalStoreCorruptionException(
                     "Candidate review event is missing candidate payload.");
@@ -223,7 +223,7 @@ ORDER BY ordinal;
             // For decision and protection actions, candidate_kind and every candidate payload
             // column must be NULL. candidate_id itself is checked by the action-specific rules
             // below.
-            if (action != ReviewAction.Candidate &&
+            if (action != ReviewAction.ApplyCandidate &&
                 (candidateKind is not null ||
                  !reader.IsDBNull(3) ||
                  !reader.IsDBNull(4) ||
@@ -252,7 +252,7 @@ ORDER BY ordinal;
             // 1024 characters, contain no NUL and have no leading or trailing whitespace. For
             // example, " ok" or a 1025-character reason is rejected as corrupt. It must carry no
             // candidate and no protection setting.
-            if (action == ReviewAction.Decision)
+            if (action == ReviewAction.SetReviewDecision)
             {
                 if (candidateId is not null ||
                     candidate is not null ||
@@ -267,7 +267,7 @@ ORDER BY ordinal;
             }
             // A protection event carries only a protection setting: no candidate, no decision and
             // no reason, not even an empty string.
-            if (action == ReviewAction.Protection)
+            if (action == ReviewAction.SetProtection)
             {
                 if (candidateId is not null ||
                     candidate is not null ||
@@ -281,7 +281,7 @@ ORDER BY ordinal;
             }
             // A candidate event may carry a candidate, either manual or existing, but no decision,
             // protection or reason.
-            if (action == ReviewAction.Candidate &&
+            if (action == ReviewAction.ApplyCandidate &&
                 (decision is not null ||
                  protection is not null ||
                  reason is not null))
@@ -349,7 +349,7 @@ WHERE operation_id = $operation_id;
             : ParseTranslationOutcome(reader.GetString(12));
         // metrics_json is optional, but when present it goes through DeserializeMetrics rather
         // than being kept as raw text.
-        TranslationExecutionMetrics? metrics =
+        TranslationOperationMetrics? metrics =
             reader.IsDBNull(13)
                 ? null
                 : DeserializeMetrics(reader.GetString(13));
