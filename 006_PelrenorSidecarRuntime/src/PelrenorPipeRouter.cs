@@ -450,7 +450,7 @@ public sealed class PelrenorPipeRouter
             // client sees the task finish.
             if (unitsToTranslate.Length == 0)
             {
-                progress.Report(new TranslationProgress(0, 0, "completed"));
+                ((IProgress<TranslationProgress>)progress).Report(new TranslationProgress(0, 0, "completed"));
                 translatedSession = session;
             }
             else
@@ -799,7 +799,7 @@ public sealed class PelrenorPipeRouter
     {
         public string SessionId { get; set; } = string.Empty;
 
-        public JsonElement Summary { get; set; }
+        public JsonElement? Summary { get; set; }
 
         public List<WritebackUnitResult>? Results { get; set; }
     }

@@ -1,5 +1,6 @@
 using Serilog;
 using Pelrenor.Contracts.Pipe;
+using Pelrenor.Sidecar.Infrastructure;
 
 namespace Pelrenor.Plugin.AutoCAD;
 
@@ -9,7 +10,7 @@ namespace Pelrenor.Plugin.AutoCAD;
 public sealed class PelrenorPluginRuntime
 {
     private static readonly ILogger Log = Serilog.Log.ForContext<PelrenorPluginRuntime>();
-    private PluginPipeConnection? connection;
+    private PelrenorPipeConnection? connection;
 
     static PelrenorPluginRuntime()
     {
@@ -30,7 +31,7 @@ public sealed class PelrenorPluginRuntime
         await DisconnectAsync().ConfigureAwait(false);
         // Assigned before the handshake, so if the handshake throws, IsConnected stays true with
         // this connection.
-        connection = await PluginPipeConnection.ConnectAsync(pipeName, cancellationToken).ConfigureAwait(false);
+        connection = await PelrenorPipeConnection.ConnectAsync(pipeName, ".", cancellationToken).ConfigureAwait(false);
         var handshake = PipeEnvelopeFactory.CreateRequest(
             command: "handshake",
             source: PipeSource.Plugin,

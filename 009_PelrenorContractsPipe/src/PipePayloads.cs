@@ -24,7 +24,8 @@ public enum PipeMessageType
     Request = 1,
     Response = 2,
     Event = 3,
-    Error = 4
+    Error = 4,
+    Command = 5
 }
 
 [Obfuscation(Exclude = true, Feature = "renaming")]

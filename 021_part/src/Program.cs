@@ -86,7 +86,7 @@ static async Task RunDemoAsync(string pipeName)
 
     var handshake = PipeEnvelopeFactory.CreateRequest(
         "handshake",
-        PipeSource.autocad,
+        PipeSource.Plugin,
         new
         {
             plugin_name = "Pelrenor AutoCAD Plugin DevHarness",
@@ -101,7 +101,7 @@ static async Task RunDemoAsync(string pipeName)
                 "writeback.clone_to_layer"
             }
         },
-        id: RequestId);
+        requestId: RequestId);
 
     await client.SendAsync(handshake, timeout.Token);
     var handshakeResult = await client.ReceiveAsync(timeout.Token)
@@ -109,7 +109,7 @@ static async Task RunDemoAsync(string pipeName)
 
     // The server-issued session id drives every later request; the constant is only used when the
     // property holds JSON null, while a missing property throws.
-    var sessionIdFromHandshake = handshakeResult.Payload.GetProperty("session_id").GetString()
+    var sessionIdFromHandshake = handshakeResult.Payload.GetProperty("sidecar_session_id").GetString()
         ?? SessionId;
 
     Console.WriteLine($"{handshakeResult.Command}: {handshakeResult.Payload}");
@@ -118,9 +118,9 @@ static async Task RunDemoAsync(string pipeName)
     // Step 2: ping
     var ping = PipeEnvelopeFactory.CreateRequest(
         "ping",
-        PipeSource.autocad,
+        PipeSource.Plugin,
         new { session_id = sessionIdFromHandshake },
-        id: "req_dev_000002");
+        requestId: "req_dev_000002");
     await client.SendAsync(ping, timeout.Token);
     var pong = await client.ReceiveAsync(timeout.Token)
         ?? throw new InvalidOperationException("Pipe server closed before pong.");
@@ -153,9 +153,9 @@ static async Task<PelrenorPipeRouter> CreateRouterAsync()
     // client later uses.
     var state = new SidecarSessionState(SessionId, null, reportDir);
 
-    // Load translator config from P1 config
+    // Load translator config from P1 config (config/pelrenor.p1.json is copied beside the program)
     var configPath = Environment.GetEnvironmentVariable("TW_CONFIG")
-        ?? Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "config", "pelrenor.p1.json");
+        ?? Path.Combine(AppContext.BaseDirectory, "config", "pelrenor.p1.json");
     Log.Information("Loading translator config from {Path}", configPath);
     var translatorConfig = TranslatorConfig.LoadFromP1Config(configPath);
 
@@ -242,7 +242,7 @@ static async Task RunCorePipelineDemoAsync(
     // Step 4: translate_request
     var translateRequest = PipeEnvelopeFactory.CreateRequest(
         "translate_request",
-        PipeSource.autocad,
+        PipeSource.Plugin,
         new
         {
             session_id = sessionId,
@@ -252,13 +252,15 @@ static async Task RunCorePipelineDemoAsync(
             use_glossary = true,
             use_memory = true
         },
-        id: "req_dev_000004");
+        requestId: "req_dev_000004");
 
     Log.Debug("Core pipeline demo: translate request sent");
 
     await client.SendAsync(translateRequest, cancellationToken);
-    var translateResult = await client.ReceiveAsync(cancellationToken)
-        ?? throw new InvalidOperationException("Pipe server closed before translate_result.");
+    // The router acknowledges at once and pushes progress and the result later as events.
+    var translateAck = await ReceiveUntilAsync(client, "translate_ack", cancellationToken);
+    Console.WriteLine($"{translateAck.Command}: {translateAck.Payload}");
+    var translateResult = await ReceiveUntilAsync(client, "translate_result", cancellationToken);
 
     // Only the summary is printed because the full translate payload can be large.
     Console.WriteLine($"{translateResult.Command}: {translateResult.Payload.GetProperty("summary")}");
@@ -269,7 +271,7 @@ static async Task RunCorePipelineDemoAsync(
     // Step 5: report_request → report_result
     var reportRequest = PipeEnvelopeFactory.CreateRequest(
         "report_request",
-        PipeSource.autocad,
+        PipeSource.Plugin,
         new
         {
             session_id = sessionId,
@@ -277,36 +279,33 @@ static async Task RunCorePipelineDemoAsync(
             include_review_items = true,
             include_applied_decisions = true
         },
-        id: "req_dev_000005");
+        requestId: "req_dev_000005");
 
     await client.SendAsync(reportRequest, cancellationToken);
-    var reportResult = await client.ReceiveAsync(cancellationToken)
-        ?? throw new InvalidOperationException("Pipe server closed before report_result.");
+    var reportResult = await ReceiveUntilAsync(client, "report_result", cancellationToken);
 
     var reportCount = reportResult.Payload.GetProperty("reports").GetArrayLength();
-    Console.WriteLine($"{reportResult.Command}: reports={reportCount}, total_units={reportResult.Payload.GetProperty("summary").GetProperty("total_units").GetInt32()}");
+    Console.WriteLine($"{reportResult.Command}: reports={reportCount}, total_units={reportResult.Payload.GetProperty("report").GetProperty("summary").GetProperty("total_units").GetInt32()}");
     Log.Information("Core pipeline demo: report generated, {Count} reports", reportCount);
     Log.Debug("{Step} completed", "report");
 
     // Step 6: writeback_request → writeback_result
-    var writebackFromPipeline = await client.ReceiveAsync(cancellationToken)
-        ?? throw new InvalidOperationException("Pipe server closed before writeback_request.");
+    var writebackFromPipeline = await ReceiveUntilAsync(client, "writeback_request", cancellationToken);
 
-    var writebackRequested = writebackFromPipeline.Payload.GetProperty("summary").GetProperty("requested").GetInt32();
-    Console.WriteLine($"{writebackFromPipeline.Command}: requested={writebackRequested}, blocked={writebackFromPipeline.Payload.GetProperty("summary").GetProperty("blocked").GetInt32()}");
+    var writebackRequested = writebackFromPipeline.Payload.GetProperty("summary").GetProperty("operation_count").GetInt32();
+    Console.WriteLine($"{writebackFromPipeline.Command}: requested={writebackRequested}, blocked={writebackFromPipeline.Payload.GetProperty("summary").GetProperty("blocked_unit_count").GetInt32()}");
 
     // 模拟 AutoCAD 写入版本成功
-    var writebackVersion = PipeEnvelopeFactory.CreateEvent(
-        "req_dev_000006",
+    var writebackVersion = PipeEnvelopeFactory.CreateRequest(
         "writeback_result",
-        PipeSource.autocad,
+        PipeSource.Plugin,
         new
         {
             session_id = sessionId,
-            units = writebackFromPipeline.Payload.GetProperty("units").EnumerateArray().Select(unit => new
+            results = writebackFromPipeline.Payload.GetProperty("operations").EnumerateArray().Select(unit => new
             {
                 unit_id = unit.GetProperty("unit_id").GetString()!,
-                success = true
+                status = "written"
             }).ToArray(),
             summary = new
             {
@@ -314,14 +313,30 @@ static async Task RunCorePipelineDemoAsync(
                 written = writebackRequested,
                 failed = 0
             }
-        });
+        },
+        requestId: "req_dev_000006");
 
     await client.SendAsync(writebackVersion, cancellationToken);
-    var writebackAck = await client.ReceiveAsync(cancellationToken)
-        ?? throw new InvalidOperationException("Pipe server closed before writeback_result_ack.");
+    var writebackAck = await ReceiveUntilAsync(client, "writeback_result_ack", cancellationToken);
 
     Console.WriteLine($"{writebackAck.Command}: {writebackAck.Payload}");
     Log.Debug("{Step} completed", "writeback");
+}
+
+// Reads frames until the named reply; events pushed meanwhile (translate_progress ...) are printed
+// and skipped, and an error reply or translate_error ends the demo.
+static async Task<PipeEnvelope> ReceiveUntilAsync(PelrenorPipeConnection client, string command, CancellationToken cancellationToken)
+{
+    while (true)
+    {
+        var envelope = await client.ReceiveAsync(cancellationToken)
+            ?? throw new InvalidOperationException($"Pipe server closed before {command}.");
+        if (envelope.Command == command && !envelope.IsError)
+            return envelope;
+        if (envelope.IsError || envelope.Command == "translate_error")
+            throw new InvalidOperationException($"{envelope.Command} failed: {envelope.Error?.Message ?? envelope.Payload.ToString()}");
+        Console.WriteLine($"{envelope.Command}: {envelope.Payload}");
+    }
 }
 
 // Runs without the pipe: imports the fixture directly, fakes translation and round-trips the

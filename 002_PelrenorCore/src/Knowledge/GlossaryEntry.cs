@@ -21,8 +21,8 @@ public sealed record GlossaryEntry(
     string TargetLanguage,
     string Domain,
     int Priority,
-    bool DoNotTranslate,
-    string Notes)
+    bool DoNotTranslate = false,
+    string Notes = "")
 {
     /// <summary>
     /// Determines whether the entry applies to a given domain tag.

@@ -12,5 +12,10 @@ public enum TranslationUnitStatus
     Draft,
     Approved,
     Written,
-    Failed
+    Failed,
+
+    // Other names for the states above; declared after them, so text and JSON keep the first name.
+    Pending = Extracted,
+    Translated = Draft,
+    Drafted = Draft
 }

@@ -5,8 +5,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Pelrenor.Core.Knowledge;
 using Pelrenor.Core.Sessions;
-using Pelrenor.TranslationPipe.Client;
-using Pelrenor.TranslationPipe.Contracts;
 
 namespace Pelrenor.Core.Translation;
 

@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Reflection;
-using Pelrenor.Core.Extraction;
 using Pelrenor.Core.Sessions;
-using Pelrenor.Core.Snapshot;
 
 namespace Pelrenor.Core.Writeback;
 
@@ -13,5 +11,6 @@ namespace Pelrenor.Core.Writeback;
 public enum WritebackValidationProfile
 {
     Standard,
-    QuickTranslationSafetyOnly
+    QuickTranslationSafetyOnly,
+    Strict
 }

@@ -3,29 +3,30 @@ using System.IO.Pipes;
 using Serilog;
 using Pelrenor.Contracts.Pipe;
 
-namespace Pelrenor.Plugin.AutoCAD;
+namespace Pelrenor.Sidecar.Infrastructure;
 
 /// <summary>
 /// Each frame is a 4-byte little-endian length followed by that many bytes of JSON. Sends are
-/// serialized by writeLock; reads take no lock.
+/// serialized by writeLock; reads take no lock. The client side connects with ConnectAsync; the
+/// server wraps each accepted pipe in one too.
 /// </summary>
-public sealed class PluginPipeConnection : IAsyncDisposable
+public sealed class PelrenorPipeConnection : IAsyncDisposable
 {
-    private static readonly ILogger Log = Serilog.Log.ForContext<PluginPipeConnection>();
+    private static readonly ILogger Log = Serilog.Log.ForContext<PelrenorPipeConnection>();
     private const int InitialReadBufferSize = 64 * 1024;
-    private readonly NamedPipeClientStream stream;
+    private readonly PipeStream stream;
     private readonly SemaphoreSlim writeLock = new(1, 1);
 
-    private PluginPipeConnection(NamedPipeClientStream stream)
+    internal PelrenorPipeConnection(PipeStream stream)
     {
         this.stream = stream;
     }
 
-    public static async Task<PluginPipeConnection> ConnectAsync(string pipeName, CancellationToken cancellationToken = default)
+    public static async Task<PelrenorPipeConnection> ConnectAsync(string pipeName, string serverName = ".", CancellationToken cancellationToken = default)
     {
         Log.Debug("Pipe connecting to {PipeName}", pipeName);
         var client = new NamedPipeClientStream(
-            serverName: ".",
+            serverName: serverName,
             pipeName: pipeName,
             direction: PipeDirection.InOut,
             options: PipeOptions.Asynchronous);
@@ -33,7 +34,7 @@ public sealed class PluginPipeConnection : IAsyncDisposable
         {
             await client.ConnectAsync(cancellationToken).ConfigureAwait(false);
             Log.Information("Pipe connected to {PipeName}", pipeName);
-            return new PluginPipeConnection(client);
+            return new PelrenorPipeConnection(client);
         }
         catch
         {
@@ -65,14 +66,14 @@ public sealed class PluginPipeConnection : IAsyncDisposable
         }
     }
 
-    public async Task<PipeEnvelope> ReceiveAsync(CancellationToken cancellationToken = default)
+    public async Task<PipeEnvelope?> ReceiveAsync(CancellationToken cancellationToken = default)
     {
         var lengthBytes = await ReadExactAsync(sizeof(uint), cancellationToken).ConfigureAwait(false);
         if (lengthBytes is null)
         {
             // Null means the peer closed cleanly between frames; callers treat it as end of
             // stream.
-            return null!;
+            return null;
         }
 
         var length = BinaryPrimitives.ReadUInt32LittleEndian(lengthBytes);
