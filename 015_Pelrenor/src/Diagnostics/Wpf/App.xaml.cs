@@ -93,7 +93,7 @@ public partial class App : Application
             }
 
             // Warning and Skipped overall results still return 0; only Fail gives a nonzero exit.
-            return result.Report.OverallStatus == Pelrenor.Core.Diagnostics.DiagnosticStatus.Fail ? 1 : 0;
+            return result.Report.OverallStatus == Pelrenor.Core.Diagnostics.DiagnosticStatus.Failed ? 1 : 0;
         }
         catch (Exception exception)
         {

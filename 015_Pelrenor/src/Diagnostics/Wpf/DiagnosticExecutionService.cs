@@ -80,9 +80,9 @@ public sealed class DiagnosticExecutionService
     /// </summary>
     private static DiagnosticStatus DetermineOverallStatus(IReadOnlyList<TranslationDiagnosticStep> steps)
     {
-        if (steps.Any(step => step.Status == DiagnosticStatus.Fail))
+        if (steps.Any(step => step.Status == DiagnosticStatus.Failed))
         {
-            return DiagnosticStatus.Fail;
+            return DiagnosticStatus.Failed;
         }
 
         if (steps.Any(step => step.Status == DiagnosticStatus.Warning))
@@ -92,6 +92,6 @@ public sealed class DiagnosticExecutionService
 
         return steps.All(step => step.Status == DiagnosticStatus.Skipped)
             ? DiagnosticStatus.Skipped
-            : DiagnosticStatus.Pass;
+            : DiagnosticStatus.Passed;
     }
 }

@@ -47,9 +47,9 @@ public sealed class DiagnosticStepItem : INotifyPropertyChanged
     /// </summary>
     public string StatusText => _status switch
     {
-        DiagnosticStatus.Pass => "通过",
+        DiagnosticStatus.Passed => "通过",
         DiagnosticStatus.Warning => "警告",
-        DiagnosticStatus.Fail => "失败",
+        DiagnosticStatus.Failed => "失败",
         _ => "跳过"
     };
 
@@ -59,9 +59,9 @@ public sealed class DiagnosticStepItem : INotifyPropertyChanged
     /// </summary>
     public Brush StatusBrush => _status switch
     {
-        DiagnosticStatus.Pass => new SolidColorBrush(Color.FromRgb(21, 128, 61)),
+        DiagnosticStatus.Passed => new SolidColorBrush(Color.FromRgb(21, 128, 61)),
         DiagnosticStatus.Warning => new SolidColorBrush(Color.FromRgb(161, 98, 7)),
-        DiagnosticStatus.Fail => new SolidColorBrush(Color.FromRgb(194, 65, 59)),
+        DiagnosticStatus.Failed => new SolidColorBrush(Color.FromRgb(194, 65, 59)),
         _ => new SolidColorBrush(Color.FromRgb(100, 116, 139))
     };
 

@@ -150,28 +150,28 @@ public partial class DiagnosticsWindow : Window
         var report = result.Report;
         OverallTextBlock.Text = report.OverallStatus switch
         {
-            DiagnosticStatus.Pass => "全部通过",
+            DiagnosticStatus.Passed => "全部通过",
             DiagnosticStatus.Warning => "存在警告",
-            DiagnosticStatus.Fail => "诊断失败",
+            DiagnosticStatus.Failed => "诊断失败",
             _ => "已完成"
         };
         OverallBadge.Background = new SolidColorBrush(report.OverallStatus switch
         {
-            DiagnosticStatus.Pass => Color.FromRgb(220, 252, 231),
+            DiagnosticStatus.Passed => Color.FromRgb(220, 252, 231),
             DiagnosticStatus.Warning => Color.FromRgb(254, 249, 195),
-            DiagnosticStatus.Fail => Color.FromRgb(254, 226, 226),
+            DiagnosticStatus.Failed => Color.FromRgb(254, 226, 226),
             _ => Color.FromRgb(238, 242, 246)
         });
         OverallTextBlock.Foreground = new SolidColorBrush(report.OverallStatus switch
         {
-            DiagnosticStatus.Pass => Color.FromRgb(21, 128, 61),
+            DiagnosticStatus.Passed => Color.FromRgb(21, 128, 61),
             DiagnosticStatus.Warning => Color.FromRgb(161, 98, 7),
-            DiagnosticStatus.Fail => Color.FromRgb(194, 65, 59),
+            DiagnosticStatus.Failed => Color.FromRgb(194, 65, 59),
             _ => Color.FromRgb(71, 85, 105)
         });
         // The summary prefers the first failed step, then the first warning, then a fixed
         // all-clear message.
-        var failure = report.Steps.FirstOrDefault(step => step.Status == DiagnosticStatus.Fail);
+        var failure = report.Steps.FirstOrDefault(step => step.Status == DiagnosticStatus.Failed);
         var warning = report.Steps.FirstOrDefault(step => step.Status == DiagnosticStatus.Warning);
         SummaryTextBlock.Text = failure?.Summary ?? warning?.Summary ?? "DNS、TCP、TLS、HTTPS 和供应商请求均未发现阻断。";
         ReportPathTextBlock.Text = result.Files.JsonPath;

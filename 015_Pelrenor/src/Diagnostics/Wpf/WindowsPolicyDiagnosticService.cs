@@ -34,10 +34,10 @@ public sealed class WindowsPolicyDiagnosticService
     private static TranslationDiagnosticStep BuildRuntimeStep(PowerShellRuntimeCheckResult runtime)
     {
         if (runtime.IsReady)
-            return new("powershell_runtime", "Windows 深度策略采集（可选）", DiagnosticStatus.Succeeded, runtime.Code, "可选的 Windows 深度策略采集已就绪。", runtime.Detail, 0);
+            return new("powershell_runtime", "Windows 深度策略采集（可选）", DiagnosticStatus.Passed, runtime.Code, "可选的 Windows 深度策略采集已就绪。", runtime.Detail, 0);
         // A failed runtime check still yields a step, whose detail says the app's other features
-        // are unaffected.
+        // are unaffected; the collection is optional, so the step is skipped rather than failed.
         var detail = runtime.Summary + Environment.NewLine + runtime.Detail + Environment.NewLine + "同文安装、启动、翻译和普通网络诊断不受影响。";
-        return new("powershell_runtime", "Windows 深度策略采集（可选）", DiagnosticStatus.Failed, runtime.Code, "已跳过可选的 Windows 深度策略采集。", detail, 0);
+        return new("powershell_runtime", "Windows 深度策略采集（可选）", DiagnosticStatus.Skipped, runtime.Code, "已跳过可选的 Windows 深度策略采集。", detail, 0);
     }
 }

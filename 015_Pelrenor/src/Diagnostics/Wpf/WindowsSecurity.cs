@@ -12,6 +12,11 @@ public static class WindowsSecurity
     /// </summary>
     public static bool IsElevated()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return Environment.IsPrivilegedProcess;
+        }
+
         using WindowsIdentity identity = WindowsIdentity.GetCurrent();
         var principal = new WindowsPrincipal(identity);
         // This checks the current process token. Under UAC, a non-elevated process run by an
