@@ -81,8 +81,8 @@ internal sealed class TranslationQualityWorkflowSteps
             new TranslationStageSnapshot(
                 "prepare",
                 RepairRound: 0,
-                AffectedUnitCount: 0,
-                Summary: $"范围 {scopeIds.Count} 项，保护人工译文 {protectedManualIds.Count} 项"));
+                IssueCount: 0,
+                Message: $"范围 {scopeIds.Count} 项，保护人工译文 {protectedManualIds.Count} 项"));
     }
 
     public async Task<TranslationWorkflowStep<TranslationWorkflowState>> DraftAsync(
@@ -122,8 +122,8 @@ internal sealed class TranslationQualityWorkflowSteps
         var snapshot = new TranslationStageSnapshot(
             "draft",
             state.RepairRound,
-            AffectedUnitCount: 0,
-            Summary: $"生成初稿 {draftIds.Count} 项；人工译文未交给模型",
+            IssueCount: 0,
+            Message: $"生成初稿 {draftIds.Count} 项；人工译文未交给模型",
             Units: BuildUnitSnapshots(session, draftIds));
 
         return new TranslationWorkflowStep<TranslationWorkflowState>(updatedState, snapshot);

@@ -91,3 +91,71 @@ internal sealed class DeterministicRepairer : ITranslationRepairer
             StringComparer.Ordinal));
     }
 }
+
+/// <summary>
+/// Runs the steps in order: prepare, draft, then validate and repair until validation decides the
+/// outcome. Every stage reports started, its summary snapshot and completed (or failed, before the
+/// exception goes on to the caller).
+/// </summary>
+public sealed class TranslationWorkflow
+{
+    private readonly TranslationQualityWorkflowSteps _steps;
+
+    public TranslationWorkflow(ITranslator draftTranslator, ITranslationRepairer repairer)
+    {
+        _steps = new TranslationQualityWorkflowSteps(draftTranslator, repairer);
+    }
+
+    public async Task<TranslationWorkflowResult> RunAsync(
+        TranslationWorkflowRequest request,
+        IProgress<TranslationWorkflowProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        var reporter = new TranslationWorkflowProgressReporter(progress);
+        var state = await RunStageAsync(reporter, "prepare", 0, () => Task.FromResult(_steps.Prepare(request))).ConfigureAwait(false);
+        state = await RunStageAsync(reporter, "draft", 0, () => _steps.DraftAsync(state, cancellationToken)).ConfigureAwait(false);
+        while (true)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var current = state;
+            var decision = await RunStageAsync(reporter, "validate", current.RepairRound, () => Task.FromResult(_steps.Validate(current))).ConfigureAwait(false);
+            if (decision.Result is not null)
+            {
+                Log.Information(
+                    "Agent workflow finished. Outcome={Outcome} DraftPasses={DraftPasses} RepairPasses={RepairPasses} Issues={Issues}",
+                    decision.Result.Outcome,
+                    decision.Result.DraftPasses,
+                    decision.Result.RepairPasses,
+                    decision.Result.Issues.Count);
+                return decision.Result;
+            }
+
+            var workItem = new TranslationWorkflowRepairWorkItem(decision.State, decision.RepairRequest!);
+            state = await RunStageAsync(reporter, "repair", workItem.Request.RepairRound, () => _steps.RepairAsync(workItem, cancellationToken)).ConfigureAwait(false);
+        }
+    }
+
+    private static async Task<T> RunStageAsync<T>(
+        TranslationWorkflowProgressReporter reporter,
+        string stage,
+        int repairRound,
+        Func<Task<TranslationWorkflowStep<T>>> run)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        reporter.Report(stage, "started", TimeSpan.Zero, repairRound, 0, string.Empty);
+        TranslationWorkflowStep<T> step;
+        try
+        {
+            step = await run().ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            reporter.Report(stage, "failed", stopwatch.Elapsed, repairRound, 0, exception.Message);
+            throw;
+        }
+
+        reporter.ReportSnapshot(step.Snapshot, stopwatch.Elapsed);
+        reporter.Report(stage, "completed", stopwatch.Elapsed, step.Snapshot.RepairRound, step.Snapshot.IssueCount, step.Snapshot.Message);
+        return step.Value;
+    }
+}

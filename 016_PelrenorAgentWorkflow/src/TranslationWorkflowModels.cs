@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Knowledge;
-using Pelrenor.Core.Models;
 using Pelrenor.Core.Sessions;
 using Pelrenor.Core.Translation;
 

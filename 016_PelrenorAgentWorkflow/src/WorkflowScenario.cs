@@ -1,6 +1,5 @@
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Knowledge;
-using Pelrenor.Core.Models;
 using Pelrenor.Core.Sessions;
 using Pelrenor.Core.Translation;
 

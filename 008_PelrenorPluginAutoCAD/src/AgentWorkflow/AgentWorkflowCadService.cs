@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Pelrenor.Contracts.Pipe;
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Projects;
 using Pelrenor.Core.Sessions;
@@ -28,7 +29,7 @@ internal sealed record AgentWorkflowCadSelection(
 {
     /// <summary>
     /// Only the languages, domain, glossary paths and session are serialized. The colour mode and
-    /// layer options are left out.
+    /// layer options are left out. Keys are the workflow input's snake_case names (PipeJson).
     /// </summary>
     public string SerializeWorkflowInput()
         => JsonSerializer.Serialize(new
@@ -36,9 +37,9 @@ internal sealed record AgentWorkflowCadSelection(
             sourceLanguage = SourceLanguage,
             targetLanguage = TargetLanguage,
             domain = Domain,
-            glossaryRefs = GlossaryPaths,
+            glossaryPaths = GlossaryPaths,
             session = Session
-        });
+        }, PipeJson.Options);
 }
 
 internal sealed record AgentWorkflowWritebackRequest(
