@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -288,11 +289,11 @@ internal sealed class CadLayoutReviewWindowManager
             throw new InvalidOperationException("当前图纸的 当前工作区 绑定已损坏，请重新生成工作区。", exception);
         }
         var resolution = WorkspaceBindingResolver.Resolve(persisted, fileIdentity);
-        if (resolution == WorkspaceBindingState.Missing)
+        if (resolution == WorkspaceBindingState.Unbound)
             throw new InvalidOperationException("当前图纸没有 当前工作区 绑定，请先生成工作区。");
         if (resolution == WorkspaceBindingState.BoundToOtherDrawing)
             throw new InvalidOperationException("当前图纸的 当前工作区 绑定属于另一张图纸，未自动继承。");
-        // Missing and BoundToOtherDrawing were handled above, so persisted is expected to be
+        // Unbound and BoundToOtherDrawing were handled above, so persisted is expected to be
         // non-null here.
         if (!string.Equals(persisted!.WorkspaceId, session.Binding.WorkspaceId, StringComparison.Ordinal) ||
             !string.Equals(persisted.DrawingIdentity, session.Binding.DrawingIdentity, StringComparison.Ordinal) ||

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Pelrenor.Client.Local;
 using Pelrenor.Contracts.Local;
 using Pelrenor.Plugin.AutoCAD.LocalRuntime;
-using Pelrenor.Plugin.AutoCAD.LocalRuntime.Recognition;
 
 namespace Pelrenor.Plugin.AutoCAD.UI;
 
@@ -96,7 +95,7 @@ internal sealed partial class CadRecognitionInputWindowManager
         // review.
         var result = await client.UpdateRecognitionReviewAsync(
             review.Document.DocumentId, review.Document.Revision,
-            token: token, idempotencyKey: Guid.NewGuid().ToString("N"),
+            operationId: Guid.NewGuid().ToString("N"),
             request: new()
             {
                 RegionId = review.Original.RegionId,
@@ -104,7 +103,8 @@ internal sealed partial class CadRecognitionInputWindowManager
                 ExpectedReviewRevision = review.ReviewRevision,
                 ChangedAt = DateTimeOffset.UtcNow,
                 Change = change
-            });
+            },
+            cancellationToken: token);
         // Only these three statuses count as success; any other status, such as a revision
         // conflict, aborts before the reload so the window keeps its previous review.
         if (result.Status is not ("written" or "already_applied" or "no_change"))
@@ -309,7 +309,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             return false;
         if (action == "source_history")
         {
-            await RefreshSourceHistoryAsync(window, client, id, token);
+            await LoadSourceHistoryAsync(client, token, id, window);
             if (Live(id))
                 window.ShowStatus(
                     "本区域计划与生成目录已刷新；目录不核对当前 CAD，不会重放模型或生成。");

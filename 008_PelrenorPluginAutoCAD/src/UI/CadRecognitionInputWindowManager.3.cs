@@ -43,7 +43,7 @@ internal sealed partial class CadRecognitionInputWindowManager
     private async Task RunSourcePlanActionAsync(string action, CadRecognitionInputWindow window, LocalClient client, Guid id, CancellationToken token)
     {
         if (await RunSourceHistoryActionAsync(action, window, client, id, token)) return;
-        if (await RunSourceGenerationActionAsync(action, window, client, id, token)) return;
+        if (await HandleSourceGenerationActionAsync(action, client, token, window, id)) return;
         if (await RunSourcePreviewActionAsync(action, window, client, id, token)) return;
         if (action == "source_preview_flow")
         {

@@ -41,7 +41,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             var latestCorrection = orderedRuns.LastOrDefault(x => x.Stage == "text_correction");
             if (latestCorrection != null)
             {
-                await LoadTextCorrectionAsync(window, client, document.Document.DocumentId, latestCorrection, id, token);
+                await LoadTextCorrectionAsync(window, latestCorrection, document.Document.DocumentId, client, token, id);
                 if (!Live(id)) return;
             }
             window.ShowStatus("已恢复区域和最近成功校对；可用的历史 AI 建议一并载入。新模型请求 0；定位、预览或生成前仍需核对当前 CAD。");
@@ -62,7 +62,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             _saveOperationId = null; _uploadArtifactId = null; _uploadRevision = null;
             window.SetRuns(orderedRuns, localOcr?.RunId);
             Render(window);
-            await RefreshSourceHistoryAsync(window, client, id, token);
+            await LoadSourceHistoryAsync(client, token, id, window);
             if (!Live(id)) return;
             window.ShowStatus(restoreReview ? "已恢复输入；此区域尚无成功 OCR 结果，可以明确开始识别。" : "已恢复输入，未载入校对。定位前需核对当前 CAD。");
         }
@@ -82,7 +82,7 @@ internal sealed partial class CadRecognitionInputWindowManager
     {
         if (run.Stage == "text_correction")
         {
-            await LoadTextCorrectionAsync(window, client, documentId, run, id, token);
+            await LoadTextCorrectionAsync(window, run, documentId, client, token, id);
             return;
         }
         if (run.Status != "completed") { window.ShowStatus($"运行 {run.RunId}：{LocalRunFailure(run)} 未创建可用校对结果；没有自动重跑。"); return; }
@@ -124,7 +124,7 @@ internal sealed partial class CadRecognitionInputWindowManager
         window.SetTasks(_tasks, documentId);
         window.SetRegions(catalog.Items, run.CaptureArtifactId);
         window.SetRuns(runs.Items.Where(x => x.Stage == "local_recognition"), run.RunId);
-        await RefreshSourceHistoryAsync(window, client, id, token);
+        await LoadSourceHistoryAsync(client, token, id, window);
         if (!Live(id)) return;
         window.ShowStatus($"已载入 {correction.Lines.Count} 个完整文字行。选择初始或最终渲染候选，保存修改并逐行确认；还没有生成 CAD 文字。");
     }

@@ -58,7 +58,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             // unsaved input is never overwritten.
             if (action == "refresh" && _input.Capture is null && regions.Items.Count > 0)
             {
-              await LoadSelectedRegionAsync(window, client, id, true, token);
+              await RestoreLatestAsync(window, client, task.Document.DocumentId, id, token, true);
             }
           }
         }
@@ -85,7 +85,7 @@ internal sealed partial class CadRecognitionInputWindowManager
         }
         else if (action is "load" or "resume")
         {
-          await LoadSelectedRegionAsync(window, client, id, action == "resume", token);
+          await RestoreLatestAsync(window, client, window.SelectedTask?.Document.DocumentId ?? string.Empty, id, token, action == "resume");
         }
         else if (action == "save")
         {
@@ -97,7 +97,7 @@ internal sealed partial class CadRecognitionInputWindowManager
         }
         else
         {
-          await RunRecognitionActionAsync(action, window, client, id, token);
+          await RunActionAsync(action, window, client, id, token);
         }
       }
       catch (OperationCanceledException) when (waiting.IsCancellationRequested)

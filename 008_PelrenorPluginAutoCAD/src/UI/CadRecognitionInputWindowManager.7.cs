@@ -14,7 +14,7 @@ internal sealed partial class CadRecognitionInputWindowManager
     /// </summary>
     private async Task RunActionAsync(string action, CadRecognitionInputWindow window, LocalClient client, Guid id, CancellationToken token)
     {
-        if (await RunTextCorrectionActionAsync(action, window, client, id, token).ConfigureAwait(true))
+        if (await PerformTextCorrectionActionAsync(window, client, action, token, id).ConfigureAwait(true))
             return;
         if (action is "recognize" or "recognize_with_snapshot")
         {

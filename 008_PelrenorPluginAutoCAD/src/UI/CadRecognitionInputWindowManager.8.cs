@@ -1,3 +1,4 @@
+using System.IO;
 using Serilog;
 using Pelrenor.Client.Local;
 using Pelrenor.Contracts.Local;
@@ -296,4 +297,15 @@ internal sealed partial class CadRecognitionInputWindowManager
 
         return true;
     }
+
+    // The flow's next steps, each posted to the dispatcher by the handler above and run only while
+    // the same window is live. Saving an authorization first needs the native prepare
+    // measurement, whose completion requests source_save_generation.
+    private void RequestSourceGenerationSave(Guid id) { if (Live(id)) Request("source_prepare_generation"); }
+
+    private void RequestSourceGenerationExecute(Guid id) { if (Live(id)) Request("source_execute_generation"); }
+
+    private void BeginSourceGenerationCommit(Guid id) { if (Live(id)) Request("source_commit_generation"); }
+
+    private void BeginSourceWorkspaceHandoff(Guid id) { if (Live(id)) Request("source_handoff_workspace"); }
 }

@@ -63,7 +63,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             // dropped.
             if (!Live(id)) return true;
             _pendingTextCorrectionOperation = null;
-            await LoadTextCorrectionAsync(window, client, review.Document.DocumentId, result, id, token);
+            await LoadTextCorrectionAsync(window, result, review.Document.DocumentId, client, token, id);
             return true;
         }
         if (action == "text_ai_query")
@@ -77,7 +77,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             // Only a finished or failed status clears pending. While the status is "running", new
             // runs stay blocked.
             if (result.Status != "running") _pendingTextCorrectionOperation = null;
-            await LoadTextCorrectionAsync(window, client, document, result, id, token);
+            await LoadTextCorrectionAsync(window, result, document, client, token, id);
             return true;
         }
         if (action == "text_ai_adopt")

@@ -251,7 +251,7 @@ internal sealed partial class CadRecognitionInputWindowManager
             or "source_prepare_generation" or "source_commit_generation"
             or "source_audit_generation" or "source_recover_receipt"
             or "source_handoff_workspace" or "source_split") QueueNative(action);
-        else _ = RunAsync(action);
+        else _ = LoadTasksAsync(action);
     }
 
     async Task SaveAsync(
