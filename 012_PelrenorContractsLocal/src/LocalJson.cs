@@ -5,7 +5,7 @@ namespace Pelrenor.Contracts.Local;
 
 /// <summary>
 /// The one set of JSON options both ends of the local pipe use. Names are snake_case lower
-/// ("ExpectedRevision" is "expected_revision"), nulls are written, and unknown members are
+/// ("ExpectedRevision" is "expected_revision"), nulls are left out, and unknown members are
 /// ignored here; callers that must refuse them copy these options and add Disallow. Host and
 /// client must serialize identically, because some checks compare serialized text.
 /// </summary>
@@ -24,6 +24,7 @@ public static class LocalJson
             PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
             DictionaryKeyPolicy = JsonNamingPolicy.SnakeCaseLower,
             PropertyNameCaseInsensitive = false,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             WriteIndented = false,
             Converters =
             {
