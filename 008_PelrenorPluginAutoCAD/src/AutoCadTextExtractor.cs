@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Pelrenor.Core.Projects;
+using Pelrenor.Plugin.AutoCAD.LocalRuntime;
 
 namespace Pelrenor.Plugin.AutoCAD;
 
@@ -192,13 +192,13 @@ public sealed class AutoCadTextExtractor
                 document = new
                 {
                     fileName = Path.GetFileName(drawingPath),
-                    pathHash = DrawingPathIdentity.ComputePathHash(drawingPath),
+                    pathHash = CadDrawingIdentity.ComputePathHash(drawingPath),
                     host = "autocad",
                     currentLayout = ReadCurrentLayout(database)
                 },
                 entities = entries
             };
-            return PipeEnvelopeFactory.CreateEvent(requestId, "extract_result", PipeSource.Autocad, payload);
+            return PipeEnvelopeFactory.CreateEvent(requestId, "extract_result", PipeSource.Plugin, payload);
         }
     }
 
@@ -234,7 +234,7 @@ public sealed class AutoCadTextExtractor
     /// order survives, so "Text" and "TEXT " give one entry. The sort uses the current culture, so
     /// the order can differ between machines.
     /// </summary>
-    private static string[] ReadLayerNames(Database database, Transaction transaction)
+    internal static string[] ReadLayerNames(Database database, Transaction transaction)
     {
         List<string> layerNames = new List<string>();
         LayerTable layerTable = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
@@ -262,7 +262,7 @@ public sealed class AutoCadTextExtractor
     /// Same rules as ReadLayerNames: erased and blank entries are skipped, names are trimmed,
     /// de-duplicated ignoring case and sorted by the current culture.
     /// </summary>
-    private static string[] ReadTextStyleNames(Database database, Transaction transaction)
+    internal static string[] ReadTextStyleNames(Database database, Transaction transaction)
     {
         List<string> textStyleNames = new List<string>();
         TextStyleTable textStyleTable = (TextStyleTable)transaction.GetObject(database.TextStyleTableId, OpenMode.ForRead);
@@ -737,16 +737,16 @@ public sealed class AutoCadTextExtractor
             CadEntityTextSupport.ExtractForTranslation(entity, text);
 
         return new CadTextEntity(
-            StableId: $"handle_{entity.Handle}",
-            PersistentRefId: entity.Handle.ToString(),
-            EntityType: entity.GetType().Name,
+            EntityId: $"handle_{entity.Handle}",
+            ObjectHandle: entity.Handle.ToString(),
+            ObjectType: entity.GetType().Name,
             Space: owner.Space,
             LayoutName: owner.LayoutName,
-            LayerSnapshot: layer,
-            AnchorSnapshot: anchor,
-            ExtentsOrBBox: extents,
-            TextStyleSnapshot: style,
-            OriginalText: text,
+            Layer: layer,
+            Anchor: anchor,
+            BoundingBox: extents,
+            Style: style,
+            SourceText: text,
             NormalizedText: rawText,
             Placeholders: tokens);
     }

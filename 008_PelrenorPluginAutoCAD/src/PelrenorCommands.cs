@@ -21,9 +21,8 @@ public sealed class PelrenorCommands
     [CommandMethod("TW_SHOW_PANEL")]
     public void ShowPanel()
     {
-        // Checked first so a required update blocks the panel even in headless hosts;
-        // enforceRequired makes a required update refuse the command.
-        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(enforceRequired: true))
+        // Checked first so a required update blocks the panel even in headless hosts.
+        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable())
         {
             return;
         }

@@ -55,7 +55,7 @@ public sealed class PelrenorPluginApplication : IExtensionApplication
         // A required update stops startup here: no UI is built, but startup telemetry is still
         // sent so blocked installs are counted.
         var updateEvaluation = PluginUpdatePolicyManager.Instance.Initialize();
-        if (updateEvaluation.Availability == UpdateAvailability.Required)
+        if (updateEvaluation.Availability == UpdateAvailability.Blocked)
         {
             if (!isHeadless)
             {
@@ -85,7 +85,7 @@ public sealed class PelrenorPluginApplication : IExtensionApplication
             }
             catch (Exception ex)
             {
-                PluginTelemetry.CaptureException(ex, TelemetryOperation.PluginInitialize, TelemetryFailureCode.InternalError);
+                PluginTelemetry.CaptureException(ex, TelemetryOperation.PluginInitialize, TelemetryFailureCode.InitializationFailed);
                 // Rethrown after capture so the host still sees the initialization failure.
                 throw;
             }

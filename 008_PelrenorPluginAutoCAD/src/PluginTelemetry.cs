@@ -64,7 +64,7 @@ internal static class PluginTelemetry
                     return;
                 }
 
-                _controller?.CaptureStartup(TelemetryOperation.PluginStart);
+                _controller?.CaptureStartup(TelemetryOperation.PluginInitialize);
             }
         }
         catch
@@ -76,7 +76,7 @@ internal static class PluginTelemetry
     public static void CaptureException(
         Exception exception,
         TelemetryOperation operation,
-        TelemetryFailureCode failureCode = TelemetryFailureCode.Unknown)
+        TelemetryFailureCode failureCode = TelemetryFailureCode.Unexpected)
     {
         try
         {

@@ -31,10 +31,9 @@ public sealed class CadDevelopmentCommands
     [CommandMethod("TW_DEV_CAD_PERSISTED_VERIFY")]
     public void VerifyPersistedCadOutput()
     {
-        // The first check allows a deferred update and returns silently, before any result file
-        // exists. The stricter check inside the try makes a blocked policy appear in the result
-        // JSON as a failure.
-        if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable(allowDeferred: true)) { return; }
+        // A blocked policy returns here, before any result file exists. The check inside the try
+        // reports a block as a failure in the result JSON.
+        if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable()) { return; }
         string resultPath = ResolvePersistedVerificationResultPath();
         var result = new CadPersistedVerificationResult
         {
@@ -49,7 +48,7 @@ public sealed class CadDevelopmentCommands
         // command ends.
         try
         {
-            if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable(allowDeferred: false))
+            if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable())
             {
                 throw new InvalidOperationException("当前版本策略不允许执行保存重开验收。");
             }
@@ -136,7 +135,7 @@ public sealed class CadDevelopmentCommands
     [CommandMethod("TW_DEV_CAD_VERTICAL_SLICE", CommandFlags.NoMultiple)]
     public void RunCadVerticalSlice()
     {
-        if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable(allowDeferred: true)) { return; }
+        if (!Updates.PluginUpdatePolicyManager.Instance.EnsureAvailable()) { return; }
         string resultPath = ResolveResultPath();
         var result = new CadVerticalSliceResult
         {
@@ -217,7 +216,7 @@ public sealed class CadDevelopmentCommands
                     sourceLanguage,
                     targetLanguage,
                     domain,
-                    expectedWorkspaceStateVersion: "snapshot_empty");
+                    knowledgeSnapshotId: "snapshot_empty");
             // Read again later because the configuration is reloaded from the assembly on every
             // call. The values used here are those from this single load.
             result.WorkspaceId = preparation.WorkspaceId;

@@ -70,11 +70,11 @@ public sealed class CadRecognitionCaptureCommands
                 lease.DrawingInstanceId,
                 lease.ActivationEpoch,
                 input.RegionId,
-                window);
+                window, CancellationToken.None);
             // A second capture of the same window must produce the same SourceFingerprint, or the
             // result is not repeatable.
             var repeated = extractor.Capture(
-                document.Database, sourcePath, lease.DrawingInstanceId, lease.ActivationEpoch, input.RegionId, window);
+                document.Database, sourcePath, lease.DrawingInstanceId, lease.ActivationEpoch, input.RegionId, window, CancellationToken.None);
             result.Usable = CadRecognitionCaptureValidation.IsUsable(result.Capture);
             result.StableFingerprint = result.Capture.SourceFingerprint == repeated.SourceFingerprint;
             result.SourceCountsUnchanged = beforeCounts == ReadCounts(document.Database);
@@ -165,7 +165,7 @@ public sealed class CadRecognitionCaptureCommands
                 Y = Math.Max(first.Value.Y, second.Value.Y)
             }
         };
-        CadRecognitionCaptureValidation.Bounds(window, requireFinite: true);
+        CadRecognitionCaptureValidation.Bounds(window, window: true);
         return window;
     }
 
@@ -326,7 +326,7 @@ public sealed class CadRecognitionCaptureCommands
         // lease, and MatchesCurrent must refuse a capture taken under epoch 1 against it.
         CadRecognitionCaptureDto Capture(long epoch = 1) => extractor.Capture(
             database, new string('a', 64), "synthetic-instance", epoch,
-            "synthetic-region", window);
+            "synthetic-region", window, CancellationToken.None);
         var capture = Capture(1);
         var hatch = capture.Members.First(value => value.ObjectType == "Hatch");
         var hatchBounds = CadRecognitionCaptureExtractor.HatchBounds(hatch.Geometry);

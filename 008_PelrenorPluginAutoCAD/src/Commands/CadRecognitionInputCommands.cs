@@ -21,7 +21,7 @@ public sealed class CadRecognitionInputCommands
     {
         // Both entry points check the update policy and the host UI before any document work is
         // done.
-        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(userInitiated: true)) return;
+        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable()) return;
         if (PluginHostEnvironment.IsHeadless)
         {
             Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n散线输入窗口需要完整 AutoCAD 图形界面。");
@@ -56,7 +56,7 @@ public sealed class CadRecognitionInputCommands
     [CommandMethod("TW_INTERNAL_RECOVERY_ACTION")]
     public void ExecuteRecoveryAction()
     {
-        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(userInitiated: true)) return;
+        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable()) return;
         if (PluginHostEnvironment.IsHeadless) return;
         RunNativeAction();
     }

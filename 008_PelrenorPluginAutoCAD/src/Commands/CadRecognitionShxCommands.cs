@@ -18,13 +18,17 @@ public sealed class CadRecognitionShxCommands
     [CommandMethod("TW_INTERNAL_RECOGNITION_SHX", CommandFlags.Modal)]
     public void MatchSnapshot()
     {
-        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(selectUpdate: true)) return;
+        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable()) return;
         string? root = null;
         bool settingsChanged = false;
         try
         {
             using var process = Process.GetCurrentProcess();
-            string executable = process.MainModule?.FileName ?? throw new InvalidOperationException();
+            // Outside Windows the host's version lives in its managed entry assembly, not in the
+            // native launcher that is the main module.
+            string executable = (OperatingSystem.IsWindows()
+                ? process.MainModule?.FileName
+                : Assembly.GetEntryAssembly()?.Location) ?? throw new InvalidOperationException();
             FileVersionInfo info = FileVersionInfo.GetVersionInfo(executable);
             // Only the console host with file version 25.1 is accepted; any other host or version
             // throws before the job is read.
@@ -166,7 +170,7 @@ public sealed class CadRecognitionShxCommands
             File.WriteAllBytes(Path.Combine(root, "shx-native.json"), resultBytes);
             document.Editor.WriteMessage("\nTW_INTERNAL_SHX_OK\n");
         }
-        catch (Exception exception)
+        catch (System.Exception exception)
         {
             if (settingsChanged && root is not null && Directory.Exists(root))
                 File.WriteAllBytes(Path.Combine(root, "shx-error.json"), JsonSerializer.SerializeToUtf8Bytes(

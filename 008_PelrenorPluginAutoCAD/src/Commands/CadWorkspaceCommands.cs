@@ -168,7 +168,7 @@ public sealed class CadWorkspaceCommands
             }
 
             var client = LocalClientFactory.CreateForCurrentUser(typeof(CadWorkspaceCommands).Assembly);
-            var info = client.ConnectAsync().GetAwaiter().GetResult();
+            var info = client.ConnectAsync(CancellationToken.None).GetAwaiter().GetResult();
             // One key covers both Open attempts, so the recreate retry after a source_changed or
             // not_found error counts as the same workspace operation for the service.
             var workspaceOperationIdempotencyKey = $"workspace-{Guid.NewGuid():N}";
@@ -185,7 +185,7 @@ public sealed class CadWorkspaceCommands
                     workspaceOperationIdempotencyKey,
                     CancellationToken.None,
                     () => CadDocumentControllerRegistry.IsCurrent(lease, document, drawingIdentity),
-                    allowExplicitRecreate: rebuild is not null);
+                    rebuild: rebuild is not null);
             }
             catch (LocalRemoteException exception) when (
                 exception.Code is "cad.source_changed" or "workspace.not_found")
@@ -210,7 +210,7 @@ public sealed class CadWorkspaceCommands
                     workspaceOperationIdempotencyKey,
                     CancellationToken.None,
                     () => CadDocumentControllerRegistry.IsCurrent(lease, document, drawingIdentity),
-                    allowExplicitRecreate: true);
+                    rebuild: true);
             }
             // Checked again because Open can take a while. The path hash is recomputed from the
             // current name, so a drawing that was renamed or saved elsewhere in the meantime
@@ -347,7 +347,7 @@ public sealed class CadWorkspaceCommands
             // the preview is refused.
             if (string.IsNullOrWhiteSpace(targetLanguage))
             {
-                targetLanguage = request.Client.GetSettingsAsync().GetAwaiter().GetResult().Settings.DefaultTargetLanguage;
+                targetLanguage = request.Client.GetSettingsAsync(CancellationToken.None).GetAwaiter().GetResult().Settings.DefaultTargetLanguage;
             }
             if (string.IsNullOrWhiteSpace(targetLanguage))
             {
@@ -568,7 +568,7 @@ public sealed class CadWorkspaceCommands
                     request.OperationId,
                     request.Session.WorkspaceId,
                     request.Session.Revision,
-                    request.PlanRequest)
+                    request.PlanRequest, CancellationToken.None)
                 .GetAwaiter().GetResult();
             var receipt = new CadWritebackExecutor().Execute(
                 activeDocument,
@@ -605,7 +605,7 @@ public sealed class CadWorkspaceCommands
                     request.OperationId,
                     pendingReceipt.WorkspaceId,
                     pendingReceipt.Plan.Revision,
-                    pendingReceipt.Receipt)
+                    pendingReceipt.Receipt, CancellationToken.None)
                 .GetAwaiter().GetResult();
             coordinator.CompleteReceiptRegistration(pendingReceipt.WorkspaceId);
             report = CadLayoutReviewWritebackReport.FromReceipt(pendingReceipt.Receipt, registrationPending: false, "CAD 执行回执已登记。");

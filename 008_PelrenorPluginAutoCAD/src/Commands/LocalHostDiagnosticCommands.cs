@@ -27,7 +27,7 @@ public sealed class LocalHostDiagnosticCommands
         WriteCommandLine(editor, $"日志文件：{PluginLogging.LogFilePath}");
         try
         {
-            if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(showMessage: true))
+            if (!PluginUpdatePolicyManager.Instance.EnsureAvailable())
             {
                 WriteCommandLine(editor, "已停止：当前版本策略不允许执行 LocalHost 诊断。");
                 return;
@@ -36,7 +36,7 @@ public sealed class LocalHostDiagnosticCommands
             var progress = new ConcurrentQueue<string>();
             // Progress callbacks may fire on worker threads, so they only enqueue; all editor
             // output stays on the command thread, which drains the queue.
-            var diagnosticTask = LocalHostDiagnosticService.RunAsync(progress: progress.Enqueue);
+            var diagnosticTask = LocalHostDiagnosticService.RunAsync(CancellationToken.None, progress: progress.Enqueue);
             // Polls in 250 ms slices instead of awaiting so queued progress lines reach the
             // command line while the diagnostic is still running.
             while (!diagnosticTask.IsCompleted)

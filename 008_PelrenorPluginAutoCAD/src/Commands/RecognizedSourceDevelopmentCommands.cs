@@ -28,7 +28,7 @@ public sealed class RecognizedSourceDevelopmentCommands
     [CommandMethod("TW_DEV_RECOGNIZED_SOURCE_PLAN")]
     public void VerifySourcePlan()
     {
-        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable(showPrompt: true))
+        if (!PluginUpdatePolicyManager.Instance.EnsureAvailable())
         {
             return;
         }
@@ -332,13 +332,14 @@ public sealed class RecognizedSourceDevelopmentCommands
         Dictionary<string, List<CadRecognitionCaptureMemberDto>> groups,
         RecognizedSourceStyleDto style)
     {
-        using var identity = WindowsIdentity.GetCurrent();
+        // Outside Windows the user name stands in for the SID, as in LocalClientOptions.
+        using var identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
         var options = LocalClientOptions.ForCurrentUser();
         // The pipe name is derived from the current user's SID, joined with "|development|" and
         // the input suffix. BindRollbackPreviewsThroughHost must build the same name to reach the
         // same host.
         options.PipeName = LocalEndpointNames.FromSid(
-            identity.User!.Value + "|development|" + input.EndpointSuffix).PipeName;
+            (identity?.User!.Value ?? Environment.UserName) + "|development|" + input.EndpointSuffix).PipeName;
         options.ConnectTimeout = TimeSpan.FromSeconds(3);
         // A launch retry count of zero means the client connects only to a host that is already
         // running.
@@ -476,10 +477,10 @@ public sealed class RecognizedSourceDevelopmentCommands
         RecognizedSourceNativeProbeDto original,
         RecognizedSourceNativeProbeDto offset)
     {
-        using var identity = WindowsIdentity.GetCurrent();
+        using var identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
         var options = LocalClientOptions.ForCurrentUser();
         options.PipeName = LocalEndpointNames.FromSid(
-            identity.User!.Value + "|development|" + input.EndpointSuffix).PipeName;
+            (identity?.User!.Value ?? Environment.UserName) + "|development|" + input.EndpointSuffix).PipeName;
         options.LaunchRetryCount = 0;
         var client = new LocalClient(options);
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));

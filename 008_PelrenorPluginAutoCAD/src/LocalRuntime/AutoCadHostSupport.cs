@@ -18,7 +18,11 @@ internal static class AutoCadHostSupport
         try
         {
             using var process = Process.GetCurrentProcess();
-            var path = process.MainModule?.FileName;
+            // Outside Windows the host's version lives in its managed entry assembly, not in the
+            // native launcher that is the main module.
+            var path = OperatingSystem.IsWindows()
+                ? process.MainModule?.FileName
+                : System.Reflection.Assembly.GetEntryAssembly()?.Location;
             if (string.IsNullOrWhiteSpace(path))
             {
                 return false;

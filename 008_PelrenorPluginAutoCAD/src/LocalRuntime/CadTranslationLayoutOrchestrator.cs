@@ -68,7 +68,7 @@ internal sealed class CadTranslationLayoutOrchestrator
             {
                 CadDocument = cadDocument,
                 Units = workspaceUnits.ToList()
-            }).GetAwaiter().GetResult();
+            }, CancellationToken.None).GetAwaiter().GetResult();
         // The blocking client call can outlast the drawing. The lease and drawing identity are
         // checked again before the binding is written into the document.
         if (!CadDocumentControllerRegistry.IsCurrent(lease, document, cadDocument.DrawingIdentity))
@@ -97,7 +97,7 @@ internal sealed class CadTranslationLayoutOrchestrator
                 Domain = domain,
                 Intent = "translate",
                 KnowledgeSnapshotId = knowledgeSnapshotId
-            }).GetAwaiter().GetResult();
+            }, null, CancellationToken.None).GetAwaiter().GetResult();
 
         // ToDictionary throws if LocalHost returns two candidates for one unit.
         Dictionary<string, TranslationCandidateDto> candidateByUnit = translation.Candidates.ToDictionary(
@@ -144,7 +144,7 @@ internal sealed class CadTranslationLayoutOrchestrator
                     Intent = "shorten_for_layout",
                     ShorteningConstraints = constraints,
                     KnowledgeSnapshotId = knowledgeSnapshotId
-                }).GetAwaiter().GetResult();
+                }, null, CancellationToken.None).GetAwaiter().GetResult();
             // The whole shortening batch is rejected if any candidate carries another intent. This
             // check runs before anything is merged, so a non-shortened text can never replace an
             // initial candidate.
@@ -186,7 +186,7 @@ internal sealed class CadTranslationLayoutOrchestrator
             "selection",
             [.. translationUnits.Select(static unit => unit.UnitId)],
             cadDocument.DrawingIdentity,
-            cadDocument.DrawingInstanceId).GetAwaiter().GetResult();
+            cadDocument.DrawingInstanceId, CancellationToken.None).GetAwaiter().GetResult();
         // The projection load is also a blocking round trip, so the drawing is checked once more
         // before the result is returned.
         if (!CadDocumentControllerRegistry.IsCurrent(lease, document, cadDocument.DrawingIdentity))
@@ -328,7 +328,7 @@ internal sealed class CadTranslationLayoutOrchestrator
                 ScopeId = "cad-layout-candidate-scope-" + pass + "-" + identity,
                 CreatedFrom = "selection",
                 Selections = [.. selections]
-            }).GetAwaiter().GetResult();
+            }, CancellationToken.None).GetAwaiter().GetResult();
         // AutoCAD only measures here. The fit decision comes from LocalHost in the evaluate call
         // below.
         CadLayoutProbeExecution probe = new CadLayoutProbeExecutor().Execute(
@@ -340,7 +340,7 @@ internal sealed class CadTranslationLayoutOrchestrator
             "cad-layout-evaluate-" + pass + "-" + identity,
             workspaceId,
             revision,
-            probe.EvaluationRequest).GetAwaiter().GetResult();
+            probe.EvaluationRequest, CancellationToken.None).GetAwaiter().GetResult();
         return new CadLayoutCycle(candidates, probe, decision);
     }
 

@@ -49,7 +49,7 @@ public sealed class PluginUpdatePolicyManager
         // A startup block counts as already applied, so ApplyBlockedUi won't call
         // ShowUpdateRequired until a refresh clears the block and resets this flag.
         _blockedUiApplied = _initiallyBlocked;
-        _graceUntilUtc = evaluation.Availability == UpdateAvailability.Grace ? evaluation.GraceUntilUtc : null;
+        _graceUntilUtc = evaluation.Availability == UpdateAvailability.GracePeriod ? evaluation.GraceUntilUtc : null;
         ScheduleNextGraceCheck();
 
         // Not awaited. The finished task is picked up in OnApplicationIdle, so panel and
@@ -98,7 +98,7 @@ public sealed class PluginUpdatePolicyManager
 
         // The grace notice shows once per process. A headless call with reportHeadlessNotice false
         // leaves the flag unset, so a later reporting call can still show it.
-        if (evaluation.Availability == UpdateAvailability.Grace &&
+        if (evaluation.Availability == UpdateAvailability.GracePeriod &&
             !_graceNoticeShown &&
             (!PluginHostEnvironment.IsHeadless || reportHeadlessNotice))
         {
@@ -246,7 +246,7 @@ public sealed class PluginUpdatePolicyManager
         }
 
         // Grace without a GraceUntilUtc is treated as not in grace, which stops polling.
-        if (evaluation.Availability == UpdateAvailability.Grace && evaluation.GraceUntilUtc is not null)
+        if (evaluation.Availability == UpdateAvailability.GracePeriod && evaluation.GraceUntilUtc is not null)
         {
             _graceUntilUtc = evaluation.GraceUntilUtc;
             ScheduleNextGraceCheck();
@@ -315,6 +315,19 @@ public sealed class PluginUpdatePolicyManager
             return;
         }
 
+        if (AskToOpenDownload(evaluation, downloadPrompt))
+        {
+            OpenDownload(evaluation);
+        }
+    }
+
+    /// <summary>
+    /// NoInlining keeps the WPF message box out of ShowNotice's JIT, so headless hosts never load
+    /// the UI assemblies.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool AskToOpenDownload(UpdatePolicyEvaluation evaluation, string downloadPrompt)
+    {
         var result = System.Windows.MessageBox.Show(
             $"{downloadPrompt}\n\n是否前往公开下载页面？",
             evaluation.Availability == UpdateAvailability.Blocked ? "同文需要更新" : "发现同文新版本",
@@ -322,11 +335,7 @@ public sealed class PluginUpdatePolicyManager
             evaluation.Availability == UpdateAvailability.Blocked
                 ? System.Windows.MessageBoxImage.Warning
                 : System.Windows.MessageBoxImage.Information);
-
-        if (result == System.Windows.MessageBoxResult.Yes)
-        {
-            OpenDownload(evaluation);
-        }
+        return result == System.Windows.MessageBoxResult.Yes;
     }
 
     private static void WriteMessage(string message)

@@ -1,0 +1,133 @@
+using System.Reflection;
+using Pelrenor.Contracts.Local;
+using Pelrenor.Plugin.AutoCAD.LocalRuntime;
+using Pelrenor.Plugin.AutoCAD.UI;
+using Xunit;
+
+namespace Pelrenor.Plugin.AutoCAD.Tests;
+
+/// <summary>
+/// The plug-in's screens: their commands in the console host (which has no UI), and the UI-free
+/// rules the windows rest on: the layout review grid and the writeback plan it asks for, the
+/// workspace grid's row projection, and the recognition window's check of host plan replies.
+/// </summary>
+[Collection("cad")]
+public sealed class CadScreenModelTests(CadConsole cad)
+{
+    [Fact]
+    public void Screen_commands_stop_before_their_windows_in_the_console_host()
+    {
+        var (output, _) = cad.Run(cad.CopyTestData("sample.dwg"), new Dictionary<string, string>(),
+            ["TW_SHOW_PANEL", "TW_WORKSPACE", "TW_RECOVER_TEXT", "TW_INTERNAL_WORKSPACE_LAYOUT", "TW_INTERNAL_WORKSPACE_LOCATE", "TW_INTERNAL_LAYOUT_PREVIEW_REFRESH", "TW_INTERNAL_LAYOUT_WRITEBACK"]);
+
+        Assert.Contains("无法打开翻译工作区：翻译工作区只支持 AutoCAD 图形界面。", output);
+        Assert.Contains("散线输入窗口需要完整 AutoCAD 图形界面。", output);
+        Assert.Contains("没有等待执行的工作区版面 preview 请求。", output);
+        Assert.Contains("没有等待执行的版面写回请求。", output);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void LayoutReviewOffersReadyRecommendationsAndPlansOnlyIncludedOnesAsUserAdoptions()
+    {
+        var candidates = new BuildCadLayoutCandidatesResultDto { Items = [Set("u1"), Set("u2"), Set("u3")] };
+        var evaluation = new EvaluateCadLayoutRequestDto { Items = [Probes("u1"), Probes("u2"), Probes("u3")] };
+        var decision = new EvaluateCadLayoutResultDto
+        {
+            Items = [Decision("u1", "preview_ready"), Decision("u2", "shorter_translation_required"), Decision("u3", "preview_ready")]
+        };
+        var model = new CadLayoutReviewModel(candidates, evaluation, decision, Projection("u1", "u2", "u3"));
+        var changes = 0;
+        model.SelectionChanged += (_, _) => changes++;
+
+        Assert.Equal(["u1", "u3"], model.Items.Select(item => item.UnitId));
+        Assert.Equal((1, 2), (model.BlockedCount, model.IncludedCount));
+        Assert.Equal("source u3", model.Items[1].SourceText);
+
+        model.Items[0].IsIncluded = false;
+        var plan = model.CreatePlanRequest("scope-1", "en", "PELRENOR_TRANSLATION_EN");
+
+        Assert.Equal(1, changes);
+        Assert.Equal(["layout-u3"], model.GetPreviewChoices().Select(choice => choice.Candidate.CandidateId));
+        Assert.Equal(("scope-1", "en", "PELRENOR_TRANSLATION_EN", "clone_to_layer", "formal"),
+            (plan.ScopeId, plan.TargetLanguage, plan.TargetLayer, plan.Mode, plan.DeliveryPolicy));
+        var adoption = Assert.Single(plan.Adoptions);
+        Assert.Equal(("u3", "tc-u3", "layout-u3", "user"),
+            (adoption.UnitId, adoption.TranslationCandidateId, adoption.LayoutCandidateId, adoption.Source));
+        Assert.Equal(["u3"], plan.LayoutEvidence.Select(item => item.UnitId));
+
+        model.IncludeAllRecommendations();
+        Assert.Equal((2, 2), (changes, model.IncludedCount));
+        foreach (var item in model.Items) item.IsIncluded = false;
+        Assert.Throws<InvalidOperationException>(() => model.CreatePlanRequest("scope-2", "en", "L"));
+    }
+
+    [Fact]
+    public void WorkspaceRowShowsTheCurrentCandidateAndItsQaCodesOnce()
+    {
+        var unit = new WorkspaceUnitProjection(
+            "u1", "s1", "原文", "fp", "2A", "MText", "c2", "approved", "manual_locked",
+            [
+                Candidate("c1", "first", "baidu", null),
+                Candidate("c2", "second", "deepseek", 0.876, "qa.length", "translation.request_reused", "qa.length")
+            ]);
+
+        var row = new CadWorkspaceRow(unit);
+
+        Assert.Equal(("MText / 2A", "second", "en", "c2"), (row.ObjectInfo, row.CurrentTargetText, row.TargetLanguage, row.SelectedCandidateId));
+        Assert.Equal("qa.length, translation.request_reused", row.QaSummary);
+        Assert.Equal(
+            ["en · 百度: first", "en · DeepSeek · 同次重复复用 · 0.88: second"],
+            row.CandidateOptions.Select(option => option.DisplayText));
+    }
+
+    [Fact]
+    public void RecognitionWindowAcceptsOnlyHostPlansItCanRecompute()
+    {
+        var verify = typeof(CadWorkspaceRow).Assembly
+            .GetType("Pelrenor.Plugin.AutoCAD.UI.CadRecognitionInputWindowManager")!
+            .GetMethod("VerifySourcePlan", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var plan = new RecognizedSourcePlanDto
+        {
+            Id = "plan-1", DocumentId = "recognition_1", MappingId = "mapping-1", DocumentRevision = 3, ReviewRevision = 2,
+            Style = new RecognizedSourceStyleDto { Handle = "11", Name = "Standard", FontFile = "txt.shx" },
+            Rows = [new RecognizedSourcePlanRowDto { LineId = "line-1", Text = "阀门", ObjectType = "DBText", Height = 2.5 }]
+        };
+        plan.Style.Fingerprint = RecognizedSourcePlanFingerprint.Style(plan.Style);
+        plan.PlanSha256 = RecognizedSourcePlanFingerprint.Compute(plan);
+
+        verify.Invoke(null, [plan]);
+        plan.Rows[0].Text = "阀";
+        Assert.IsType<InvalidDataException>(Assert.Throws<TargetInvocationException>(() => verify.Invoke(null, [plan])).InnerException);
+        plan.Rows[0].Text = "阀门";
+        plan.TargetLayer = "0";
+        Assert.IsType<InvalidDataException>(Assert.Throws<TargetInvocationException>(() => verify.Invoke(null, [plan])).InnerException);
+    }
+
+    private static CadLayoutCandidateSetDto Set(string unit) => new()
+    {
+        UnitId = unit, TranslationCandidateId = "tc-" + unit, SourceHandle = "H" + unit, SourceObjectType = "DBText",
+        Candidates = [new CadLayoutCandidateDto { CandidateId = "layout-" + unit, UnitId = unit, CandidateHash = "hash-" + unit, TargetText = "target " + unit, Strategy = "natural", TextHeight = 2.5, WidthFactor = 1 }]
+    };
+
+    private static CadLayoutProbeSetDto Probes(string unit) => new()
+    {
+        UnitId = unit, TranslationCandidateId = "tc-" + unit,
+        Probes = [new CadLayoutProbeResultDto { CandidateHash = "hash-" + unit, MeasurementSucceeded = true }]
+    };
+
+    private static CadLayoutDecisionDto Decision(string unit, string status) => new()
+    {
+        UnitId = unit, TranslationCandidateId = "tc-" + unit, Status = status,
+        RecommendedCandidateId = status == "preview_ready" ? "layout-" + unit : null
+    };
+
+    private static WorkspaceProjection Projection(params string[] units) => new(
+        "workspace-1", 4, "scope", 4, "drawing", "instance",
+        units.Select(unit => new WorkspaceUnitProjection(unit, "s" + unit, "source " + unit, "fp", "H" + unit, "DBText", "tc-" + unit, "undecided", "none", [])).ToArray(),
+        []);
+
+    private static WorkspaceCandidateProjection Candidate(string id, string text, string source, double? confidence, params string[] qaCodes) => new(
+        id, "u1", "fp", text, source, "translate", confidence, DateTimeOffset.UnixEpoch,
+        qaCodes.Select(code => new TranslationQaFindingDto { Code = code }).ToArray(), "en");
+}
