@@ -25,6 +25,23 @@ public sealed record TranslationSession(
     /// Raised by each writeback result that touched any unit.
     /// </summary>
     public int Revision { get; init; }
+
+    /// <summary>
+    /// The plug-in's project binding: the drawing file, its project and drawing ids in the
+    /// ProjectStore, and the glossary files attached to it.
+    /// </summary>
+    public string? DwgFilePath { get; init; }
+
+    public string? ProjectId { get; init; }
+
+    public string? DrawingId { get; init; }
+
+    public string[]? GlossaryRefs { get; init; }
+
+    /// <summary>
+    /// One entry per extraction run into this session; units list the batches that found them.
+    /// </summary>
+    public IReadOnlyList<ExtractionBatch>? ExtractionBatches { get; init; }
 }
 
 [Obfuscation(Feature = "renaming", Exclude = true)]
@@ -49,6 +66,11 @@ public sealed record TranslationUnit(
     /// Fingerprint of the source text TargetText was made from; see TranslationResultSafety.
     /// </summary>
     public string TargetSourceFingerprint { get; init; } = string.Empty;
+
+    /// <summary>
+    /// Numbers of the extraction batches (TranslationSession.ExtractionBatches) that found this unit.
+    /// </summary>
+    public int[]? ExtractionBatches { get; init; }
 }
 
 /// <summary>

@@ -17,5 +17,13 @@ public enum TranslationUnitStatus
     // Other names for the states above; declared after them, so text and JSON keep the first name.
     Pending = Extracted,
     Translated = Draft,
-    Drafted = Draft
+    Drafted = Draft,
+    NeedsReview = Draft,
+    Reviewed = Approved,
+    WrittenBack = Written,
+    extracted = Extracted,
+    translated = Draft,
+    reviewed = Approved,
+    written = Written,
+    failed = Failed
 }

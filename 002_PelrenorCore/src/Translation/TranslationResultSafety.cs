@@ -28,6 +28,15 @@ public static class TranslationResultSafety
            && !string.Equals(unit.TargetSourceFingerprint, ComputeSourceFingerprint(unit.SourceText), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// The units WritebackPlanBuilder would write: a target that is not empty, failed, stale or
+    /// already written.
+    /// </summary>
+    public static bool IsWritebackEligible(TranslationUnit unit)
+        => !string.IsNullOrWhiteSpace(unit.TargetText)
+           && unit.Status is not (TranslationUnitStatus.Failed or TranslationUnitStatus.Written)
+           && !HasStaleTarget(unit);
+
+    /// <summary>
     /// Units without a usable translation: no target, a failed one, a mock placeholder or a stale
     /// one. Everything else (translated, approved, written, manual) is kept.
     /// </summary>

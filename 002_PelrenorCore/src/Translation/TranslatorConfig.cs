@@ -47,8 +47,36 @@ public sealed record TranslatorConfig
     [JsonPropertyName("composia_model")]
     public string ComposiaModel { get; init; } = "gpt-5.6-sol";
 
+    /// <summary>
+    /// Baidu AI Cloud machine translation: the API key and secret key buy an access token at the
+    /// token endpoint; term ids name the custom term bases the translate endpoint applies.
+    /// </summary>
+    [JsonPropertyName("baidu_api_key")]
+    public string BaiduApiKey { get; init; } = string.Empty;
+
+    [JsonPropertyName("baidu_secret_key")]
+    public string BaiduSecretKey { get; init; } = string.Empty;
+
+    [JsonPropertyName("baidu_term_ids")]
+    public string BaiduTermIds { get; init; } = string.Empty;
+
+    [JsonPropertyName("baidu_token_endpoint")]
+    public string BaiduTokenEndpoint { get; init; } = "https://aip.baidubce.com/oauth/2.0/token";
+
+    [JsonPropertyName("baidu_endpoint")]
+    public string BaiduEndpoint { get; init; } = "https://aip.baidubce.com/rpc/2.0/mt/texttrans/v1";
+
     [JsonPropertyName("quick_translation")]
     public QuickTranslationSettings QuickTranslation { get; init; } = new();
+
+    /// <summary>
+    /// The configured term ids as Baidu takes them: trimmed, de-duplicated, comma-separated
+    /// ("a; b,a" gives "a,b"); empty when none are set.
+    /// </summary>
+    public string ResolveBaiduTermIds()
+        => string.Join(",", (BaiduTermIds ?? string.Empty)
+            .Split([',', ';', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+            .Distinct(StringComparer.Ordinal));
 
     public TranslatorConfig WithTranslator(string translator)
         => this with { Translator = translator.Trim().ToLowerInvariant() };

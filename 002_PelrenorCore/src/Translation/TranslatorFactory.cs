@@ -25,8 +25,28 @@ public static class TranslatorFactory
             "" or "mock" => new MockTranslator(),
             "deepseek" => CreateRemote("deepseek", config.Endpoint, config.Model, config.ApiKey),
             "composia_codex" => CreateRemote("composia_codex", config.ComposiaEndpoint, config.ComposiaModel, config.ComposiaApiKey),
+            "baidu_translator" => (ITranslator?)TryCreateBaidu(config) ?? CreateRemote("baidu_translator", config.BaiduEndpoint, string.Empty, string.Empty),
             var other => throw new NotSupportedException($"Translator '{other}' is not available in this build.")
         };
+    }
+
+    /// <summary>
+    /// The Baidu translator, or null when its API key or secret key is not configured.
+    /// </summary>
+    public static BaiduTranslator? TryCreateBaidu(TranslatorConfig config)
+    {
+        ArgumentNullException.ThrowIfNull(config);
+        if (string.IsNullOrWhiteSpace(config.BaiduApiKey) || string.IsNullOrWhiteSpace(config.BaiduSecretKey))
+        {
+            return null;
+        }
+
+        return new BaiduTranslator(
+            config.BaiduApiKey.Trim(),
+            config.BaiduSecretKey.Trim(),
+            config.ResolveBaiduTermIds(),
+            new Uri(config.BaiduTokenEndpoint),
+            new Uri(config.BaiduEndpoint));
     }
 
     private static ITranslator CreateRemote(string translator, string endpoint, string model, string apiKey)

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Pelrenor.Contracts.Pipe;
 using Pelrenor.Core.Documents;
-using Pelrenor.Core.Projects;
+using Pelrenor.Plugin.AutoCAD.LocalRuntime;
 using Pelrenor.Core.Sessions;
 using Pelrenor.Core.Writeback;
 using Pelrenor.Plugin.AutoCAD.QuickTranslation;
@@ -79,7 +79,7 @@ internal static class AgentWorkflowCadService
             Array.Empty<QaFinding>())).ToArray();
         return new TranslationSession(
             sessionId,
-            new DrawingSnapshot(Path.GetFileName(document.Name), DrawingPathIdentity.ComputePathHash(document.Name), "AutoCAD", string.Empty),
+            new DrawingSnapshot(Path.GetFileName(document.Name), CadDrawingIdentity.ComputePathHash(document.Name), "AutoCAD", string.Empty),
             units,
             DateTimeOffset.UtcNow)
         {

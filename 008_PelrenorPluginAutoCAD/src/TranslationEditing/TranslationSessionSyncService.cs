@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Pelrenor.Core.Projects;
 using Pelrenor.Core.Sessions;
+using Pelrenor.Plugin.AutoCAD.LocalRuntime;
 using Pelrenor.Core.Translation;
 
 namespace Pelrenor.Plugin.AutoCAD.TranslationEditing;
@@ -35,7 +36,7 @@ internal sealed class TranslationSessionSyncService
         try
         {
             var store = new ProjectStore();
-            var currentPathHash = DrawingPathIdentity.ComputePathHash(dwgFilePath);
+            var currentPathHash = CadDrawingIdentity.ComputePathHash(dwgFilePath);
             var updatedTotal = 0;
             foreach (var project in store.ScanProjects())
             {
@@ -92,7 +93,7 @@ internal sealed class TranslationSessionSyncService
                         project.ProjectId,
                         drawing.DrawingId,
                         next,
-                        isActive: true);
+                        bindActiveDwg: true);
                     updatedTotal += updatedInSession;
                 }
             }
@@ -120,7 +121,7 @@ internal sealed class TranslationSessionSyncService
     {
         return string.Equals(currentPath, candidatePath, StringComparison.OrdinalIgnoreCase) ||
             (!string.IsNullOrWhiteSpace(candidatePath) &&
-             string.Equals(currentHash, DrawingPathIdentity.ComputePathHash(candidatePath),
+             string.Equals(currentHash, CadDrawingIdentity.ComputePathHash(candidatePath),
                  StringComparison.OrdinalIgnoreCase));
     }
 }
