@@ -124,7 +124,8 @@ public sealed class ProviderStandIn : IDisposable
 
     /// <summary>
     /// The last user message is either the worker's JSON ({"target_language", "units":[{"id",
-    /// "text","protected_tokens"}]}), answered with {"translations":[{"id","text"}]}, or plain text,
+    /// "text","protected_tokens"}]}), answered with {"translations":[{"id","text"}]}, Core's JSON
+    /// with "units" keyed by id, answered with {"translations":{"id":"text"}}, or plain text,
     /// answered with its pseudo-translation line by line. Usage counts one token per character.
     /// </summary>
     private (int, JsonNode) ChatCompletions(string? authorization, string text)
@@ -197,6 +198,18 @@ public sealed class ProviderStandIn : IDisposable
                     ["id"] = unit?["id"]?.GetValue<string>(),
                     ["text"] = PseudoTranslate(unit?["text"]?.GetValue<string>() ?? string.Empty, target, tokens),
                 });
+            }
+
+            answer = new JsonObject { ["translations"] = translations }.ToJsonString();
+        }
+        else if (units is JsonObject unitMap)
+        {
+            // Core's sidecar translator sends {"units": {"<id>": "<text>"}} and reads the same shape back.
+            var target = JsonNode.Parse(user)?["target_language"]?.GetValue<string>() ?? "en";
+            var translations = new JsonObject();
+            foreach (var (id, unitText) in unitMap)
+            {
+                translations[id] = PseudoTranslate(unitText?.GetValue<string>() ?? string.Empty, target, []);
             }
 
             answer = new JsonObject { ["translations"] = translations }.ToJsonString();
