@@ -436,13 +436,13 @@ public partial class AgentWorkflowWindow : Window
                     row.ApplyDraft(result);
                     break;
                 case "validate":
-                    row.ApplyValidation(result, isRevalidate: false);
+                    row.ApplyValidation(result, isRevalidation: false);
                     break;
                 case "repair":
                     row.ApplyRepair(result);
                     break;
                 case "revalidate":
-                    row.ApplyValidation(result, isRevalidate: true);
+                    row.ApplyValidation(result, isRevalidation: true);
                     break;
             }
         }

@@ -7,7 +7,7 @@ internal sealed class TranslationEditorWindowManager
     private static readonly Serilog.ILogger Log =
         Serilog.Log.ForContext<TranslationEditorWindowManager>();
 
-    private TranslationEditorWindow? _currentWindow;
+    private WorkspaceEditorWindow? _currentWindow;
     private string? _documentKey;
 
     public static TranslationEditorWindowManager Instance { get; } = new();
@@ -16,7 +16,7 @@ internal sealed class TranslationEditorWindowManager
     {
     }
 
-    public void Register(TranslationEditorWindow window, string documentKey)
+    public void Register(WorkspaceEditorWindow window, string documentKey)
     {
         // Keeps at most one editor open.
         CloseCurrent();

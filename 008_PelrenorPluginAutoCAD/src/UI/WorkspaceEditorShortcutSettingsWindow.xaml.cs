@@ -99,14 +99,14 @@ internal partial class WorkspaceEditorShortcutSettingsWindow : Window
         // Gestures are compared ignoring case, as in the item lists. Only the first clashing
         // gesture is reported.
         var duplicate = settings.Entries()
-            .GroupBy(entry => entry.Gesture, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(entry => entry.Binding, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault(group => group.Count() > 1);
         // Returning without setting DialogResult keeps the dialog open so the clash can be
         // resolved.
         if (duplicate != null)
         {
             MessageBox.Show(
-                $"快捷键“{duplicate.Key}”被多个操作使用：\n\n{string.Join("、", duplicate.Select(entry => entry.Action))}",
+                $"快捷键“{duplicate.Key}”被多个操作使用：\n\n{string.Join("、", duplicate.Select(entry => entry.Label))}",
                 "快捷键冲突",
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);

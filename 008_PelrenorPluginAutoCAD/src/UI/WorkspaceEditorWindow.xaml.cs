@@ -589,7 +589,7 @@ public partial class WorkspaceEditorWindow : Window
         GlossaryCandidateSearchBox.Text = string.Empty;
         GlossaryCandidateList.ItemsSource = choices;
         GlossaryCandidateList.SelectedIndex = choices.Count > 0 ? 0 : -1;
-        GlossaryCandidatePopup.PlacementTarget = editor ?? SegmentList;
+        GlossaryCandidatePopup.PlacementTarget = (UIElement)editor ?? SegmentList;
         GlossaryCandidatePopup.IsOpen = true;
         // Focus is deferred so that the popup's content exists before the search box is focused.
         Dispatcher.BeginInvoke(new Action(() =>

@@ -1,5 +1,4 @@
 using System.Reflection;
-using Pelrenor.Plugin.AutoCAD.Models;
 namespace Pelrenor.Plugin.AutoCAD.ViewModels;
 
 [Obfuscation(Feature = "renaming", Exclude = true)]

@@ -20,6 +20,7 @@ using Pelrenor.Core.Projects;
 using Pelrenor.Core.Sessions;
 using Pelrenor.Core.Writeback;
 using Pelrenor.Plugin.AutoCAD.Writeback;
+using Pelrenor.Plugin.AutoCAD.LocalRuntime;
 using Pelrenor.Plugin.AutoCAD.UI;
 using Pelrenor.Core.Translation;
 using AutoCadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -182,7 +183,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
             }
         }
     }
-    public ObservableCollection<TermHitItem> TermHits { get; } = [];
+    public ObservableCollection<WorkspaceEditorTermHit> TermHits { get; } = [];
     public ObservableCollection<DetailQaItem> DetailQaItems { get; } = [];
 
     // ── 术语抽屉 ──
@@ -364,10 +365,10 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
         // A path with no file name, such as an empty path, gets the "未保存的图纸" label.
         if (string.IsNullOrWhiteSpace(fileName)) fileName = "未保存的图纸";
         return new TranslationSession(
-            sessionId: $"ws_placeholder_{DateTimeOffset.UtcNow:yyyyMMddHHmmss}",
-            drawing: new DrawingSnapshot(fileName, DrawingPathIdentity.ComputePathHash(dwgFilePath), "autocad", "Model"),
-            units: Array.Empty<TranslationUnit>(),
-            extractedAt: DateTimeOffset.UtcNow)
+            SessionId: $"ws_placeholder_{DateTimeOffset.UtcNow:yyyyMMddHHmmss}",
+            Drawing: new DrawingSnapshot(fileName, CadDrawingIdentity.ComputePathHash(dwgFilePath), "autocad", "Model"),
+            Units: Array.Empty<TranslationUnit>(),
+            ExtractedAt: DateTimeOffset.UtcNow)
         {
             ProjectId = projectId,
             DrawingId = drawingId,
@@ -766,7 +767,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
             TranslationProgressText = "已取消";
         } catch (Exception ex) {
             Log.Error(ex, "Translate failed");
-            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Translate, Pelrenor.Telemetry.TelemetryFailureCode.TranslationFailed);
+            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Translate, Pelrenor.Telemetry.TelemetryFailureCode.ProviderFailed);
             MessageBox.Show($"翻译失败：{ex.Message}", "错误");
         } finally {
             IsTranslating = false;
@@ -810,7 +811,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
             Log.Information("Saved: {ProjectId}/{DrawingId}", _projectId, _drawingId);
         } catch (Exception ex) {
             Log.Error(ex, "Save failed");
-            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Save, Pelrenor.Telemetry.TelemetryFailureCode.FileStateInvalid);
+            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Save, Pelrenor.Telemetry.TelemetryFailureCode.IoFailed);
             MessageBox.Show("保存失败：" + ex.Message, "错误");
         }
     }
@@ -905,7 +906,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
                 "回写完成");
         } catch (Exception ex) {
             Log.Error(ex, "Writeback failed");
-            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Write, Pelrenor.Telemetry.TelemetryFailureCode.WritebackFailed);
+            PluginTelemetry.CaptureException(ex, Pelrenor.Telemetry.TelemetryOperation.Writeback, Pelrenor.Telemetry.TelemetryFailureCode.TransactionFailed);
             WritebackStatusText = "回写失败";
             MessageBox.Show("回写失败：" + ex.Message, "错误");
         } finally {
