@@ -87,7 +87,7 @@ internal sealed partial class RecognitionTextCorrectionCommandService
             input.LineId, suggestion.ProposedSourceText, run.RunId,
             suggestion.Uncertainties.Select((reason, index) => CadRecognitionIssue.Create(
                 "ai-uncertainty-" + RecognitionWorkerFiles.Hash(Encoding.UTF8.GetBytes(run.RunId + "\0" + input.LineId + "\0" + index.ToString(CultureInfo.InvariantCulture))),
-                CadRecognitionIssueKind.ContentReview, reason)));
+                CadRecognitionIssueKind.Uncertainty, reason)));
         // The store checks both the document revision and the review revision, plus the operation
         // id. Any concurrent edit surfaces as RevisionConflict rather than overwriting it.
         var write = await _documents.CommitReviewChangeAsync(request.Scope.Id, request.ExpectedRevision, run.RegionId, run.SourceMappingId,

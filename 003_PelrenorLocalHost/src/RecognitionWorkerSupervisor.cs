@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using Pelrenor.Application;
 namespace Pelrenor.LocalHost;
 internal sealed record RecognitionWorkerExecution(string Status,string? ErrorCode,IReadOnlyList<RecognitionRunArtifactBytes>Artifacts);
-internal sealed class RecognitionWorkerSupervisor
+internal sealed partial class RecognitionWorkerSupervisor
 {
     private const string Protocol="pelrenor-recognition-worker.v2";
     private readonly string _bundleRoot;

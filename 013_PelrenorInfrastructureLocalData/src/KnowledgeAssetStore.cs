@@ -34,3 +34,12 @@ public sealed record KnowledgeSnapshot(
     string SnapshotId,
     DateTimeOffset CreatedAt,
     IReadOnlyList<KnowledgeSnapshotAsset> Assets);
+
+/// <summary>
+/// A snapshot whose every asset was rehashed against its manifest and the snapshot record; Assets
+/// carry their managed content paths for the translation worker.
+/// </summary>
+internal sealed record VerifiedKnowledgeSnapshot(
+    string SnapshotId,
+    DateTimeOffset CreatedAt,
+    IReadOnlyList<KnowledgeAsset> Assets);
