@@ -29,15 +29,10 @@ public sealed class AnalyzeCadGroupingHandler
         ArgumentNullException.ThrowIfNull(command);
         try
         {
-            var workspace = await _store.LoadAsync(command.Scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(_store, command.Scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<CadGroupingAnalysis>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, command.Scope) is { } scopeError)
-            {
-                return ApplicationResult<CadGroupingAnalysis>.Failure(scopeError);
+                return ApplicationResult<CadGroupingAnalysis>.Failure(loaded.Error!);
             }
 
             try

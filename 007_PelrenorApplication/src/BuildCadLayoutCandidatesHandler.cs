@@ -24,15 +24,10 @@ public sealed class BuildCadLayoutCandidatesHandler
         ArgumentNullException.ThrowIfNull(command);
         try
         {
-            var workspace = await _store.LoadAsync(command.Scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(_store, command.Scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<BuildCadLayoutCandidatesResult>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, command.Scope) is { } scopeError)
-            {
-                return ApplicationResult<BuildCadLayoutCandidatesResult>.Failure(scopeError);
+                return ApplicationResult<BuildCadLayoutCandidatesResult>.Failure(loaded.Error!);
             }
 
             try

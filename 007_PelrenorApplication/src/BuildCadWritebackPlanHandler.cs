@@ -53,15 +53,10 @@ public sealed class BuildCadWritebackPlanHandler
         ArgumentNullException.ThrowIfNull(command);
         try
         {
-            var workspace = await _store.LoadAsync(command.Scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(_store, command.Scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<CadWritebackPlan>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, command.Scope) is { } scopeError)
-            {
-                return ApplicationResult<CadWritebackPlan>.Failure(scopeError);
+                return ApplicationResult<CadWritebackPlan>.Failure(loaded.Error!);
             }
 
             Workspace updated;

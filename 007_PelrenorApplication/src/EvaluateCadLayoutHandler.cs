@@ -61,15 +61,10 @@ public sealed class EvaluateCadLayoutHandler
         ArgumentNullException.ThrowIfNull(command);
         try
         {
-            var workspace = await _store.LoadAsync(command.Scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(_store, command.Scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<EvaluateCadLayoutResult>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, command.Scope) is { } scopeError)
-            {
-                return ApplicationResult<EvaluateCadLayoutResult>.Failure(scopeError);
+                return ApplicationResult<EvaluateCadLayoutResult>.Failure(loaded.Error!);
             }
 
             try

@@ -47,15 +47,10 @@ public sealed class GetWorkspaceHandler
         ArgumentNullException.ThrowIfNull(command);
         try
         {
-            var workspace = await _store.LoadAsync(command.Scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(_store, command.Scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<GetWorkspaceResult>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, command.Scope) is { } scopeError)
-            {
-                return ApplicationResult<GetWorkspaceResult>.Failure(scopeError);
+                return ApplicationResult<GetWorkspaceResult>.Failure(loaded.Error!);
             }
 
             var units = new List<WorkspaceUnitSnapshot>(command.Scope.ExplicitUnitIds.Count);

@@ -27,15 +27,10 @@ internal static class ReviewMutation
         ArgumentNullException.ThrowIfNull(scope);
         try
         {
-            var workspace = await store.LoadAsync(scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
-            if (workspace is null)
+            var loaded = await WorkspaceErrors.LoadScopeAsync(store, scope, cancellationToken).ConfigureAwait(false);
+            if (loaded.Value is not { } workspace)
             {
-                return ApplicationResult<ReviewMutationResult>.Failure(WorkspaceErrors.NotFound());
-            }
-
-            if (WorkspaceErrors.CheckScope(workspace, scope) is { } scopeError)
-            {
-                return ApplicationResult<ReviewMutationResult>.Failure(scopeError);
+                return ApplicationResult<ReviewMutationResult>.Failure(loaded.Error!);
             }
 
             Workspace updated;

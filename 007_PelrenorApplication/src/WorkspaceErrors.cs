@@ -36,8 +36,22 @@ internal static class WorkspaceErrors
     };
 
     /// <summary>
-    /// A scope is usable only at the revision of the workspace it was loaded for.
+    /// The scope's workspace; NotFound without one, and a revision conflict unless the workspace is
+    /// at the scope's base revision (a scope is usable only at that revision).
     /// </summary>
-    public static ApplicationError? CheckScope(Workspace workspace, OperationScope scope) =>
-        scope.BaseRevision != workspace.Revision ? RevisionConflict(workspace.Revision) : null;
+    public static async Task<ApplicationResult<Workspace>> LoadScopeAsync(
+        IWorkspaceStore store,
+        OperationScope scope,
+        CancellationToken cancellationToken)
+    {
+        var workspace = await store.LoadAsync(scope.WorkspaceId, cancellationToken).ConfigureAwait(false);
+        if (workspace is null)
+        {
+            return ApplicationResult<Workspace>.Failure(NotFound());
+        }
+
+        return scope.BaseRevision != workspace.Revision
+            ? ApplicationResult<Workspace>.Failure(RevisionConflict(workspace.Revision))
+            : ApplicationResult<Workspace>.Success(workspace);
+    }
 }

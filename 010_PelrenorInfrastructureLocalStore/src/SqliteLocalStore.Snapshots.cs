@@ -275,15 +275,7 @@ WHERE workspace_id = $workspace_id;
         long? revision,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("$workspace_id", workspaceId.Value);
-        if (revision is { } value)
-        {
-            command.Parameters.AddWithValue("$revision", value);
-        }
-
+        await using var command = CreateSnapshotCommand(connection, transaction, sql, workspaceId, revision);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         var sources = new List<CadSourceSnapshot>();
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -363,15 +355,7 @@ ORDER BY ordinal;
         long? revision,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("$workspace_id", workspaceId.Value);
-        if (revision is { } value)
-        {
-            command.Parameters.AddWithValue("$revision", value);
-        }
-
+        await using var command = CreateSnapshotCommand(connection, transaction, sql, workspaceId, revision);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         var units = new List<TranslationUnit>();
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -415,29 +399,26 @@ ORDER BY ordinal;
         for (var ordinal = 0; ordinal < sources.Count; ordinal++)
         {
             var source = sources[ordinal];
-            await using var command = connection.CreateCommand();
-            command.Transaction = transaction;
-            command.CommandText = revision is null
-                ? $"""
+            await using var command = CreateSnapshotCommand(
+                connection,
+                transaction,
+                revision is null
+                    ? $"""
 INSERT INTO cad_sources(workspace_id, ordinal, {CadSourceColumns})
 VALUES ($workspace_id, $ordinal, $source_id, $object_handle, $object_type, $space, $layout_name,
     $owner_handle, $layer_name, $layer_locked, $layer_visible, $raw_text, $normalized_text,
     $source_fingerprint, $anchor_json, $rotation, $normal_json, $bounds_json, $style_json,
     $mtext_width, $protected_runs_json, $extracted_at_utc);
 """
-                : $"""
+                    : $"""
 INSERT INTO cad_scope_source_snapshots(workspace_id, revision, ordinal, {CadSourceColumns})
 VALUES ($workspace_id, $revision, $ordinal, $source_id, $object_handle, $object_type, $space, $layout_name,
     $owner_handle, $layer_name, $layer_locked, $layer_visible, $raw_text, $normalized_text,
     $source_fingerprint, $anchor_json, $rotation, $normal_json, $bounds_json, $style_json,
     $mtext_width, $protected_runs_json, $extracted_at_utc);
-""";
-            command.Parameters.AddWithValue("$workspace_id", workspaceId.Value);
-            if (revision is { } value)
-            {
-                command.Parameters.AddWithValue("$revision", value);
-            }
-
+""",
+                workspaceId,
+                revision);
             command.Parameters.AddWithValue("$ordinal", ordinal);
             command.Parameters.AddWithValue("$source_id", source.Id.Value);
             command.Parameters.AddWithValue("$object_handle", source.ObjectHandle);
@@ -466,29 +447,26 @@ VALUES ($workspace_id, $revision, $ordinal, $source_id, $object_handle, $object_
         for (var ordinal = 0; ordinal < units.Count; ordinal++)
         {
             var unit = units[ordinal];
-            await using var command = connection.CreateCommand();
-            command.Transaction = transaction;
-            command.CommandText = revision is null
-                ? """
+            await using var command = CreateSnapshotCommand(
+                connection,
+                transaction,
+                revision is null
+                    ? """
 INSERT INTO workspace_units(
     workspace_id, unit_id, source_id, ordinal, source_text, source_fingerprint,
     protected_runs_json, context_json)
 VALUES ($workspace_id, $unit_id, $source_id, $ordinal, $source_text, $source_fingerprint,
     $protected_runs_json, $context_json);
 """
-                : """
+                    : """
 INSERT INTO cad_scope_unit_snapshots(
     workspace_id, revision, unit_id, source_id, ordinal, source_text, source_fingerprint,
     protected_runs_json, context_json)
 VALUES ($workspace_id, $revision, $unit_id, $source_id, $ordinal, $source_text, $source_fingerprint,
     $protected_runs_json, $context_json);
-""";
-            command.Parameters.AddWithValue("$workspace_id", workspaceId.Value);
-            if (revision is { } value)
-            {
-                command.Parameters.AddWithValue("$revision", value);
-            }
-
+""",
+                workspaceId,
+                revision);
             command.Parameters.AddWithValue("$unit_id", unit.Id.Value);
             command.Parameters.AddWithValue("$source_id", unit.SourceId.Value);
             command.Parameters.AddWithValue("$ordinal", ordinal);
@@ -502,6 +480,28 @@ VALUES ($workspace_id, $revision, $unit_id, $source_id, $ordinal, $source_text, 
                 StorageJson));
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// A command in the transaction with $workspace_id bound, and $revision when there is one.
+    /// </summary>
+    private static SqliteCommand CreateSnapshotCommand(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        string sql,
+        WorkspaceId workspaceId,
+        long? revision)
+    {
+        var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        command.Parameters.AddWithValue("$workspace_id", workspaceId.Value);
+        if (revision is { } value)
+        {
+            command.Parameters.AddWithValue("$revision", value);
+        }
+
+        return command;
     }
 
     private static StoredQaFinding ToStoredQaFinding(TranslationQaFinding finding) =>

@@ -131,7 +131,7 @@ internal static class Program
             {
                 Outcome = result.Outcome.ToString(),
                 Message = $"工作流结束：{result.Outcome}；初稿 {result.DraftPasses} 次，定向修正 {result.RepairPasses} 次，未解决的严重问题 {openIssues} 项。",
-                Units = result.Session.Units.Select(ToSnapshot).ToArray(),
+                Units = TranslationQualityWorkflowSteps.BuildUnitSnapshots(result.Session, result.Session.Units.Select(static unit => unit.UnitId)),
                 Session = result.Session,
                 Issues = result.Issues,
                 DraftPasses = result.DraftPasses,
@@ -152,16 +152,6 @@ internal static class Program
             return false;
         }
     }
-
-    private static TranslationStageUnitSnapshot ToSnapshot(TranslationUnit unit)
-        => new(
-            unit.UnitId,
-            unit.SourceText,
-            unit.NormalizedText,
-            unit.TargetText,
-            unit.TranslationSource,
-            unit.TargetSourceFingerprint,
-            unit.QaFindings);
 
     private static void Write(TranslationWorkflowEvent workflowEvent)
     {

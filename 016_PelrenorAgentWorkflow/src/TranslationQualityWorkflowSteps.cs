@@ -359,7 +359,7 @@ internal sealed class TranslationQualityWorkflowSteps
                 "模型修正结果包含空译文：" + string.Join(", ", emptyIds) + "。");
     }
 
-    private static IReadOnlyList<TranslationStageUnitSnapshot> BuildUnitSnapshots(
+    internal static IReadOnlyList<TranslationStageUnitSnapshot> BuildUnitSnapshots(
         TranslationSession session,
         IEnumerable<string> unitIds)
     {

@@ -6,6 +6,7 @@
 // keys it was started with and answers bad requests with the services' error shapes.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -36,6 +37,19 @@ public sealed class ProviderStandIn : IDisposable
     }
 
     public Uri Origin { get; }
+
+    /// <summary>
+    /// A stand-in on a free 127.0.0.1 port that takes <paramref name="key"/> as its chat and both
+    /// Baidu keys.
+    /// </summary>
+    public static ProviderStandIn OnFreePort(string key)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return new ProviderStandIn(port, key, key, key);
+    }
 
     /// <summary>
     /// Seconds a Baidu access token lives; a test may shorten it.

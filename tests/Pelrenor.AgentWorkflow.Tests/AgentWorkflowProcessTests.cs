@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Knowledge;
 using Pelrenor.Core.Sessions;
@@ -19,11 +17,7 @@ public sealed class AgentWorkflowProcessTests
     [Fact]
     public async Task ProcessClientDraftsValidatesAndRepairsThroughTheWorkflowProgram()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new ProviderStandIn(port, "sk-test", "sk-test", "sk-test");
+        using var server = ProviderStandIn.OnFreePort("sk-test");
         var configPath = Path.Combine(Path.GetTempPath(), $"pelrenor-agent-{Guid.NewGuid():N}.json");
         void Configure(string key) => File.WriteAllText(configPath,
             $$$"""{"translation":{"translator":"deepseek","endpoint":"{{{server.Origin}}}chat/completions","api_key":"{{{key}}}","model":"deepseek-chat"}}""");

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Knowledge;
 using Pelrenor.Core.Sessions;
@@ -21,11 +19,7 @@ public sealed class LegacyEditorTests
     [Fact]
     public async Task Workflow_runner_feeds_the_program_events_to_the_window_rows_and_cancels()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new ProviderStandIn(port, "sk-test", "sk-test", "sk-test");
+        using var server = ProviderStandIn.OnFreePort("sk-test");
         var directory = Directory.CreateTempSubdirectory("pelrenor-agent-").FullName;
         var configPath = Path.Combine(directory, "pelrenor.p1.json");
         File.WriteAllText(configPath, $$$"""{"translation":{"translator":"deepseek","endpoint":"{{{server.Origin}}}chat/completions","api_key":"sk-test","model":"deepseek-chat"}}""");

@@ -40,7 +40,7 @@ public sealed class TranslationWorkerTests
     [InlineData("baidu", null)]
     public async Task HttpProviderTranslatesThroughItsServiceApi(string providerId, string? model)
     {
-        using var server = StartStandIn();
+        using var server = ProviderStandIn.OnFreePort("sk-test");
         await using var worker = WorkerProcess.Start(server.Origin.ToString());
         Assert.Equal(WorkerMessageKinds.Initialized, (await worker.InitializeAsync(providerId, Credentials(providerId, "sk-test"))).Kind);
 
@@ -57,7 +57,7 @@ public sealed class TranslationWorkerTests
     [Fact]
     public async Task ProviderAndInitializationErrorsComeBackAsTheirCodes()
     {
-        using var server = StartStandIn();
+        using var server = ProviderStandIn.OnFreePort("sk-test");
         await using var worker = WorkerProcess.Start(server.Origin.ToString());
 
         await worker.SendAsync(Translate("early", Unit("u1", "楼层")));
@@ -174,15 +174,6 @@ public sealed class TranslationWorkerTests
             silent.Stop();
             held.ForEach(socket => socket.Dispose());
         }
-    }
-
-    private static ProviderStandIn StartStandIn()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return new ProviderStandIn(port, "sk-test", "sk-test", "sk-test");
     }
 
     private static Dictionary<string, string> Credentials(string providerId, string key) =>

@@ -208,30 +208,7 @@ public sealed class AgentWorkflowProcessClient : ITranslationWorkflowAgentClient
             Retire(AgentWorkflowWorkerRetirementReason.ProcessExit);
         }
 
-        var viaDotnet = ExecutablePath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
-        if (!File.Exists(ExecutablePath))
-        {
-            throw new FileNotFoundException("找不到工作流程序：" + ExecutablePath, ExecutablePath);
-        }
-
-        var startInfo = new ProcessStartInfo(viaDotnet ? "dotnet" : ExecutablePath)
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(ExecutablePath)) ?? string.Empty
-        };
-        if (viaDotnet)
-        {
-            startInfo.ArgumentList.Add(ExecutablePath);
-        }
-
-        var worker = Process.Start(startInfo) ?? throw new IOException("无法启动工作流程序：" + ExecutablePath);
+        var worker = StartProgram(ExecutablePath);
         // The program logs to stderr; reading it keeps the pipe from filling up.
         worker.ErrorDataReceived += (_, e) =>
         {
@@ -244,6 +221,38 @@ public sealed class AgentWorkflowProcessClient : ITranslationWorkflowAgentClient
         Log.Information("Agent workflow worker started. Pid={Pid} Path={Path}", worker.Id, ExecutablePath);
         _worker = worker;
         return worker;
+    }
+
+    /// <summary>
+    /// Starts the workflow program with redirected UTF-8 stdin, stdout and stderr in its own folder;
+    /// a .dll runs through dotnet.
+    /// </summary>
+    public static Process StartProgram(string executablePath)
+    {
+        var viaDotnet = executablePath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
+        if (!File.Exists(executablePath))
+        {
+            throw new FileNotFoundException("找不到工作流程序：" + executablePath, executablePath);
+        }
+
+        var startInfo = new ProcessStartInfo(viaDotnet ? "dotnet" : executablePath)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardInputEncoding = new UTF8Encoding(false),
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(executablePath)) ?? string.Empty
+        };
+        if (viaDotnet)
+        {
+            startInfo.ArgumentList.Add(executablePath);
+        }
+
+        return Process.Start(startInfo) ?? throw new IOException("无法启动工作流程序：" + executablePath);
     }
 
     private void Retire(string reason)

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using Pelrenor.Contracts.Pipe;
 using Pelrenor.Core.Translation;
@@ -70,30 +69,7 @@ public sealed class AgentWorkflowRunner : IDisposable
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!File.Exists(ExecutablePath))
-        {
-            throw new FileNotFoundException("找不到工作流程序：" + ExecutablePath, ExecutablePath);
-        }
-
-        var viaDotnet = ExecutablePath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
-        var startInfo = new ProcessStartInfo(viaDotnet ? "dotnet" : ExecutablePath)
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(ExecutablePath)) ?? string.Empty
-        };
-        if (viaDotnet)
-        {
-            startInfo.ArgumentList.Add(ExecutablePath);
-        }
-
-        using var process = Process.Start(startInfo) ?? throw new IOException("无法启动工作流程序：" + ExecutablePath);
+        using var process = AgentWorkflowProcessClient.StartProgram(ExecutablePath);
         lock (_sync)
         {
             _process = process;

@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Pelrenor.Core.Diagnostics;
+using Pelrenor.RuntimePrerequisites;
 
 namespace Pelrenor.Diagnostics.Wpf;
 
@@ -162,21 +163,8 @@ public sealed class WindowsPolicyCollector
     private static async Task<WindowsPolicyCommandResult> RunScriptAsync(string pwshPath, string script, string pattern, CancellationToken cancellationToken)
     {
         var stopwatch = Stopwatch.StartNew();
-        var startInfo = new ProcessStartInfo(pwshPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8
-        };
-        foreach (var argument in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-EncodedCommand" })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        startInfo.ArgumentList.Add(Convert.ToBase64String(Encoding.Unicode.GetBytes(Prelude + script)));
+        var startInfo = DefaultPowerShellRuntimeEnvironment.CreateStartInfo(
+            pwshPath, "-ExecutionPolicy", "Bypass", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(Prelude + script)));
         startInfo.Environment[PatternVariable] = pattern;
 
         string output;
