@@ -76,7 +76,7 @@ public sealed class PluginCommandTests(CadConsole cad)
         Assert.True(slice.GetProperty("success").GetBoolean(), output + slice);
         Assert.Equal(6, slice.GetProperty("applied_count").GetInt32());
         Assert.True(slice.GetProperty("fault_probe_passed").GetBoolean());
-        var targets = JsonDocument.Parse(File.ReadAllText(saved)).RootElement.GetProperty("objects").EnumerateArray()
+        var targets = JsonDocument.Parse(File.ReadAllText(saved)["AC1032\n".Length..]).RootElement.GetProperty("objects").EnumerateArray()
             .Where(entity => entity.TryGetProperty("layer", out var layer) && layer.GetString() == "PELRENOR_TRANSLATION_EN")
             .ToList();
         Assert.Equal(6, targets.Count);
@@ -156,11 +156,11 @@ public sealed class PluginCommandTests(CadConsole cad)
             ["PELRENOR_RECOGNITION_SHX_PLUGIN"] = cad.Plugin
         }, [], script: script);
 
-        // The job passes every check and reaches AutoCAD's -PDFSHXTEXT, which the stand-in does not
-        // have: the command reports that in shx-error.json, as it does any native failure.
-        Assert.Contains("TW_INTERNAL_SHX_FAILED", output);
-        Assert.Equal("native_shx_failed", CadConsole.Json(Path.Combine(job, "shx-error.json")).GetProperty("outcome").GetString());
-        Assert.False(File.Exists(Path.Combine(job, "shx-native.json")));
+        // The job passes every check and reaches AutoCAD's -PDFSHXTEXT; the stand-in's holds no SHX
+        // font glyphs, so all eight members stay geometry and the result has no candidates.
+        Assert.Contains("TW_INTERNAL_SHX_OK", output);
+        Assert.Equal(8, CadConsole.Json(Path.Combine(job, "shx-native.json")).GetProperty("remaining_geometry_count").GetInt32());
+        Assert.False(File.Exists(Path.Combine(job, "shx-error.json")));
     }
 
     private JsonElement Verify(string saved, string manifest)

@@ -5,7 +5,7 @@
 // a new one, loads the /ld plug-ins (NETLOAD), then reads commands and prompt answers: the /c lines
 // first, then the script, or else the console input. It ends at QUIT or at the end of its input,
 // calling each plug-in's IExtensionApplication.Terminate. Host commands: NETLOAD, QSAVE, SAVEAS,
-// QUIT; a line starting with "(" is an AutoLISP expression (Lisp.cs).
+// QUIT, -PDFSHXTEXT (PdfShxText.cs); a line starting with "(" is an AutoLISP expression (Lisp.cs).
 using System.Text;
 using AcMgd.StandIn;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -186,6 +186,7 @@ internal static class Program
         });
         CommandTable.Register(quit);
         CommandTable.Register(quit with { GlobalName = "EXIT" });
+        PdfShxText.Register();
     }
 
     private static void Netload(string path)

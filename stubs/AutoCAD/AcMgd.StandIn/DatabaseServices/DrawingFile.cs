@@ -6,6 +6,7 @@
 //                    "position": [0, 0, 0], "textString": "...", ... }, ... ] }
 // Each object's keys are its state fields; handles (and references to objects) are hexadecimal
 // strings; points and vectors are [x, y, z]; colours "BYLAYER", "BYBLOCK", "7" or "r,g,b".
+// A file may begin with the line "AC1032" (the DWG version string a real DWG starts with).
 // A hand-written file may leave out the header (a new drawing's tables are then created first),
 // any handle (one is assigned), an entity's ownerId (model space) and any field (its default).
 using System.IO;
@@ -54,12 +55,17 @@ internal static class DrawingFile
         };
         var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        File.WriteAllText(path, root.ToJsonString(Indented) + "\n", new UTF8Encoding(false));
+        // Saved drawings begin with the DWG version line, as a real DWG begins with its version string.
+        File.WriteAllText(path, "AC1032\n" + root.ToJsonString(Indented) + "\n", new UTF8Encoding(false));
     }
 
     internal static void Read(Database database, string path)
     {
         var bytes = File.ReadAllBytes(path);
+        // A file may start with a DWG version line ("AC1032") before its JSON, as a real DWG starts
+        // with its version string; what follows must still be a stand-in drawing.
+        if (bytes.Length > 7 && bytes.AsSpan(0, 7).SequenceEqual("AC1032\n"u8))
+            bytes = bytes[7..];
         if (bytes.Length >= 4 && bytes[0] == 'A' && bytes[1] == 'C' && bytes[2] == '1')
             throw new Exception(ErrorStatus.InvalidDwgVersion, "This is a real DWG file; the AutoCAD stand-in reads only its own plain drawing files (" + Format + ").");
         JsonObject root;
