@@ -1,8 +1,12 @@
 using System.Reflection;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Pelrenor.Client.Local;
 using Pelrenor.Contracts.Local;
 using Pelrenor.Plugin.AutoCAD.LocalRuntime;
 using Pelrenor.Plugin.AutoCAD.UI;
 using Xunit;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Pelrenor.Plugin.AutoCAD.Tests;
 
@@ -25,6 +29,79 @@ public sealed class CadScreenModelTests(CadConsole cad)
         Assert.Contains("没有等待执行的工作区版面 preview 请求。", output);
         Assert.Contains("没有等待执行的版面写回请求。", output);
         Assert.DoesNotContain("Exception", output);
+    }
+
+    /// <summary>
+    /// TW_WORKSPACE on the same drawing after the window's translate and adopt, and again after
+    /// TW_INTERNAL_LAYOUT_WRITEBACK: each moved the workspace to a new revision, which the drawing's
+    /// binding must follow for Open to load the bound workspace.
+    /// </summary>
+    [Fact]
+    public void WorkspaceReopensOnItsDrawingAfterWindowChangesAndAWriteback()
+    {
+        var database = new Database(false, true);
+        database.ReadDwgFile(cad.CopyTestData("sample.dwg"), FileOpenMode.OpenForReadAndAllShare, true, null);
+        var documents = CoreApplication.DocumentManager;
+        var document = (Document)typeof(DocumentCollection).GetMethod("Add", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(documents, [database])!;
+        Environment.SetEnvironmentVariable("PELRENOR_DEV_LOCALHOST_PIPE", cad.PipeName);
+        Assembly.SetEntryAssembly(Assembly.LoadFrom(Path.ChangeExtension(CadConsole.ConsolePath, ".dll")));
+        try
+        {
+            var client = LocalClientFactory.CreateForCurrentUser();
+            var settings = client.GetSettingsAsync(CancellationToken.None).GetAwaiter().GetResult();
+            settings.Settings.ProviderId = "fixture";
+            client.UpdateSettingsAsync(settings.Settings, settings.Revision, CancellationToken.None).GetAwaiter().GetResult();
+            var session = Open(client, document, "reopen-1");
+            var units = session.ExplicitUnitIds.ToList();
+
+            // The window's translate and adopt actions, each followed by its reload at the new revision.
+            var translated = client.TranslateScopeAsync("reopen-translate", session.WorkspaceId, session.Projection.Revision, new TranslateScopeRequestDto
+            {
+                ScopeId = "reopen-translate-scope", ExplicitUnitIds = units, SourceLanguage = "zh-CN", TargetLanguage = "en", Domain = "cad"
+            }, null, CancellationToken.None).GetAwaiter().GetResult();
+            var adopted = client.ApplyCandidateAsync("reopen-apply", session.WorkspaceId, translated.Revision, new ApplyCandidateRequestDto
+            {
+                ScopeId = "reopen-apply-scope", ExplicitUnitIds = units,
+                Selections = translated.Candidates.Select(candidate => new CandidateSelectionDto { UnitId = candidate.UnitId, CandidateId = candidate.CandidateId }).ToList()
+            }, CancellationToken.None).GetAwaiter().GetResult();
+            WorkspaceBindingStore.Advance(document, session.Lease, session.Binding, adopted.Revision);
+
+            var reopened = Open(client, document, "reopen-2");
+            Assert.Equal(session.WorkspaceId, reopened.WorkspaceId);
+            Assert.All(reopened.Projection.Units, unit => Assert.NotNull(unit.CurrentCandidateId));
+
+            // The layout review's writeback of every ready unit, as the review window queues it.
+            var selections = reopened.Projection.Units.Select(unit => new CadLayoutTranslationSelectionDto { UnitId = unit.UnitId, TranslationCandidateId = unit.CurrentCandidateId! }).ToArray();
+            var cycle = new CadTranslationLayoutOrchestrator().PrepareExistingCandidates(client, document, reopened.Lease, reopened.Projection, reopened.Extraction.Units, selections, "reopen-layout");
+            var review = new CadLayoutReviewSession(document, reopened.Lease, reopened.WorkspaceId, reopened.Projection.Revision, reopened.Projection, reopened.Binding,
+                "en", "PELRENOR_TRANSLATION_EN", cycle, () => true);
+            var plan = new CadLayoutReviewModel(cycle.Candidates, cycle.Probe.EvaluationRequest, cycle.Decision, reopened.Projection).CreatePlanRequest("reopen-writeback-scope", "en", "PELRENOR_TRANSLATION_EN");
+            // The fixture's candidates are synthetic: written under the development policy, as TW_DEV_CAD_VERTICAL_SLICE does.
+            plan.DeliveryPolicy = "development_fixture";
+            plan.Adoptions.ForEach(adoption => adoption.Source = "development_fixture");
+            typeof(CadLayoutReviewWindowManager).GetField("_pendingWriteback", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .SetValue(CadLayoutReviewWindowManager.Instance, new CadLayoutReviewWritebackRequest(review, "reopen-writeback", plan));
+            // The command runs to its last step, the report to the review window, which needs WPF.
+            Assert.IsType<FileNotFoundException>(Record.Exception(new Commands.CadWorkspaceCommands().ExecuteLayoutWriteback));
+            Assert.False(CadLayoutReviewWindowManager.Instance.HasPendingReceipt(reopened.WorkspaceId));
+
+            Assert.Equal(reopened.WorkspaceId, Open(client, document, "reopen-3").WorkspaceId);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PELRENOR_DEV_LOCALHOST_PIPE", null);
+            typeof(DocumentCollection).GetMethod("Close", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(documents, [document]);
+        }
+    }
+
+    /// <summary>TW_WORKSPACE_ALL's path into the coordinator: every supported text, a lease, one extraction.</summary>
+    private static CadWorkspaceSession Open(LocalClient client, Document document, string operation)
+    {
+        var identity = CadDrawingIdentity.ComputePathHash(document.Name);
+        var lease = CadDocumentControllerRegistry.Capture(document, identity);
+        var objectIds = CadSnapshotExtractor.CollectAllSupported(document);
+        var extraction = new CadSnapshotExtractor().Extract(document, objectIds, identity, lease.DrawingInstanceId);
+        return new CadWorkspaceCoordinator().Open(client, document, lease, extraction, objectIds, operation, CancellationToken.None);
     }
 
     [Fact]

@@ -9,8 +9,10 @@ using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace Pelrenor.Plugin.AutoCAD.Tests;
 
 /// <summary>
-/// The rules the commands rest on, in this process against the stand-in library.
+/// The rules the commands rest on, in this process against the stand-in library. In the "cad"
+/// collection, so its drawing never takes the active document from the workspace test's.
 /// </summary>
+[Collection("cad")]
 public sealed class PluginRuleTests
 {
     [Fact]

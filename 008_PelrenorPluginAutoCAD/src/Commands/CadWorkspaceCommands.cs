@@ -601,12 +601,13 @@ public sealed class CadWorkspaceCommands
         {
             // executionClient and pendingReceipt are always set here, because every path that
             // leaves them null returns from the catch above.
-            executionClient.RecordCadWritebackReceiptAsync(
+            var recorded = executionClient.RecordCadWritebackReceiptAsync(
                     request.OperationId,
                     pendingReceipt.WorkspaceId,
                     pendingReceipt.Plan.Revision,
                     pendingReceipt.Receipt, CancellationToken.None)
                 .GetAwaiter().GetResult();
+            WorkspaceBindingStore.Advance(activeDocument, request.Session.Lease, request.Session.Binding, recorded.Revision);
             coordinator.CompleteReceiptRegistration(pendingReceipt.WorkspaceId);
             report = CadLayoutReviewWritebackReport.FromReceipt(pendingReceipt.Receipt, registrationPending: false, "CAD 执行回执已登记。");
         }

@@ -98,6 +98,22 @@ internal static class WorkspaceBindingStore
         transaction.Commit();
     }
 
+    /// <summary>
+    /// After a change made from this drawing moved the workspace on (a workspace window action, a
+    /// registered writeback), the drawing's binding follows it to that revision: Open loads the
+    /// bound workspace at the binding's revision and the layout review compares it exactly.
+    /// </summary>
+    public static WorkspaceBinding Advance(
+        Autodesk.AutoCAD.ApplicationServices.Document document,
+        CadDocumentOperationLease lease,
+        WorkspaceBinding binding,
+        long revision)
+    {
+        var advanced = binding with { LastKnownRevision = revision, BoundAtUtc = DateTimeOffset.UtcNow };
+        BindCurrentDrawing(document, lease, advanced);
+        return advanced;
+    }
+
     internal static class WorkspaceBindingCodec
     {
         internal static ResultBuffer Encode(WorkspaceBinding binding) =>

@@ -28,7 +28,7 @@ internal sealed class CadWorkspaceWindow : Window
     private static readonly Brush ErrorBrush = new SolidColorBrush(Color.FromRgb(185, 28, 28));
     private static readonly Brush PendingBrush = new SolidColorBrush(Color.FromRgb(30, 64, 175));
 
-    private readonly CadWorkspaceSession _session;
+    private CadWorkspaceSession _session;
     private readonly LocalClient _client;
     private readonly CadWorkspaceLanguages _languages;
     private readonly Func<bool> _isCurrent;
@@ -348,6 +348,9 @@ internal sealed class CadWorkspaceWindow : Window
             wait.CancellationToken,
             _isCurrent);
         if (!_lifetime.IsCurrent(wait)) return string.Empty;
+        // The drawing's binding and the session a layout preview carries follow the new revision.
+        if (projection.Revision != _session.Binding.LastKnownRevision)
+            _session = _session with { Binding = WorkspaceBindingStore.Advance(_session.Document, _session.Lease, _session.Binding, projection.Revision) };
         ShowProjection(projection);
         return message;
     }
