@@ -72,9 +72,9 @@ public sealed record CadRecognizedSourceReceipt(
                 Handle(target.Handle);
                 CadRecognizedSourcePreview.Sha(target.TargetFingerprint);
                 // Each target must reproduce its frozen row's type and text hash and the measured
-                // bounds, and its handle must be one of the plan's member handles.
+                // bounds, and, being a new object, its handle must not be one of the plan's member handles.
                 if (target.ObjectType != row.ObjectType || target.TextSha256 != row.TextSha256 || target.Bounds != measured.Bounds ||
-                    !plan.Rows.SelectMany(x => x.Members).Any(x => x.Handle == target.Handle))
+                    plan.Rows.SelectMany(x => x.Members).Any(x => x.Handle == target.Handle))
                 {
                     throw new ArgumentException("Generated target does not match its frozen line.");
                 }

@@ -420,9 +420,9 @@ public sealed class PelrenorPipeRouter
         Log.Information("Translation task started: sessionId={SessionId}", sessionId[..Math.Min(12, sessionId.Length)]);
         try
         {
-            // These callbacks are posted rather than run inline. Progress events are enqueued as
-            // they are handled, alongside whatever the task enqueues itself.
-            var progress = new Progress<TranslationProgress>(p =>
+            // These callbacks run inline, so every progress event is enqueued before the task
+            // enqueues its result.
+            var progress = new InlineProgress<TranslationProgress>(p =>
             {
                 var progressPayload = new
                 {
@@ -793,6 +793,12 @@ public sealed class PelrenorPipeRouter
 
     [Obfuscation(Feature = "renaming", Exclude = true)]
     private sealed record ReportPayload(string Format, string? Content, string? Path);
+
+    /// <summary>Reports on the caller's thread, unlike Progress&lt;T&gt;, which posts to the thread pool.</summary>
+    private sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
 
     [Obfuscation(Feature = "renaming", Exclude = true)]
     private sealed class WritebackResultPayload

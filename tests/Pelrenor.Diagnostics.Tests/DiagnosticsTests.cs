@@ -75,7 +75,7 @@ public sealed class DiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task NetworkService_ReportsRejectedKey_RefusedPort_AndUntrustedCertificate()
+    public async Task NetworkService_ReportsRejectedKey_RefusedPort_UntrustedCertificate_AndProbesTheConfiguredBaiduAddresses()
     {
         using var provider = StartStandIn("right-key");
         var service = new TranslationNetworkDiagnosticService();
@@ -99,6 +99,12 @@ public sealed class DiagnosticsTests : IDisposable
         var tls = untrusted.Steps.Single(step => step.Stage == "tls");
         Assert.Equal(("tls.certificate_untrusted", DiagnosticStatus.Failed), (tls.Code, tls.Status));
         Assert.Contains("CN=pelrenor-test", tls.Detail);
+
+        // Baidu is probed at the configured addresses, without a chat-completion request.
+        var baiduConfig = TranslatorConfig.Default with { BaiduEndpoint = new Uri(provider.Origin, "/rpc/2.0/mt/texttrans/v1").ToString(), BaiduTokenEndpoint = new Uri(provider.Origin, "/oauth/2.0/token").ToString() };
+        var baidu = await service.RunAsync(baiduConfig, options with { RequestedProvider = "baidu" }, null, CancellationToken.None);
+        Assert.Equal((baiduConfig.BaiduEndpoint, baiduConfig.BaiduTokenEndpoint), (baidu.Endpoint, baidu.SecondaryEndpoint));
+        Assert.Equal(["dns.ok", "tcp.ok", "tls.not_applicable", "https.reachable", "provider.credentials_not_configured"], baidu.Steps.Select(step => step.Code));
     }
 
     [Fact]

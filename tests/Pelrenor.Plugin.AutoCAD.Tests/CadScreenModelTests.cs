@@ -32,9 +32,10 @@ public sealed class CadScreenModelTests(CadConsole cad)
     }
 
     /// <summary>
-    /// TW_WORKSPACE on the same drawing after the window's translate and adopt, and again after
-    /// TW_INTERNAL_LAYOUT_WRITEBACK: each moved the workspace to a new revision, which the drawing's
-    /// binding must follow for Open to load the bound workspace.
+    /// TW_WORKSPACE on the same drawing after the window's translate and adopt, again after
+    /// TW_INTERNAL_LAYOUT_WRITEBACK, and again after a receipt registered by the review window's
+    /// retry: each moved the workspace to a new revision, which the drawing's binding must follow
+    /// for Open to load the bound workspace.
     /// </summary>
     [Fact]
     public void WorkspaceReopensOnItsDrawingAfterWindowChangesAndAWriteback()
@@ -85,7 +86,17 @@ public sealed class CadScreenModelTests(CadConsole cad)
             Assert.IsType<FileNotFoundException>(Record.Exception(new Commands.CadWorkspaceCommands().ExecuteLayoutWriteback));
             Assert.False(CadLayoutReviewWindowManager.Instance.HasPendingReceipt(reopened.WorkspaceId));
 
-            Assert.Equal(reopened.WorkspaceId, Open(client, document, "reopen-3").WorkspaceId);
+            var again = Open(client, document, "reopen-3");
+            Assert.Equal(reopened.WorkspaceId, again.WorkspaceId);
+
+            // A writeback whose receipt registration failed, registered by the review window's retry.
+            var retryCycle = new CadTranslationLayoutOrchestrator().PrepareExistingCandidates(client, document, again.Lease, again.Projection, again.Extraction.Units, selections, "retry-layout");
+            var retryReview = review with { Lease = again.Lease, Revision = again.Projection.Revision, Projection = again.Projection, Binding = again.Binding, Layout = retryCycle };
+            var retryPlan = client.BuildCadWritebackPlanAsync("retry-writeback", again.WorkspaceId, again.Projection.Revision, plan, CancellationToken.None).GetAwaiter().GetResult();
+            var receipt = new CadWritebackExecutor().Execute(document, again.Lease, again.WorkspaceId, retryPlan, "test");
+            CadLayoutReviewWindowManager.Instance.RetainReceipt(new PendingCadWritebackReceipt(again.WorkspaceId, retryPlan, receipt, retryReview));
+            Assert.False(CadLayoutReviewWindowManager.Instance.RetryReceiptAsync(again.WorkspaceId).GetAwaiter().GetResult().ReceiptPending);
+            Assert.Equal(reopened.WorkspaceId, Open(client, document, "reopen-4").WorkspaceId);
         }
         finally
         {

@@ -235,12 +235,12 @@ public sealed class RecognitionStoreTests : IDisposable
         var preview = CadRecognizedSourcePreview.Create(plan, "preview-1", "op-preview", "client-1", measurement, "autocad_transient", session, now, now);
         var adoption = CadRecognizedSourceAdoption.Create(plan, preview, "adoption-1", "op-adopt", "client-1", session, preview.PreviewSha256, true, measurement, now);
         var generation = CadRecognizedSourceGeneration.Create(plan, preview, adoption, "generation-1", "op-generation", "client-1", measurement, now);
-        var target = new CadRecognizedSourceTarget("line-1", "2A", plan.Rows[0].ObjectType, plan.Rows[0].TextSha256, Sha("target"), measurement.Rows[0].Bounds);
+        var target = new CadRecognizedSourceTarget("line-1", "3B", plan.Rows[0].ObjectType, plan.Rows[0].TextSha256, Sha("target"), measurement.Rows[0].Bounds);
         var unsigned = new CadRecognizedSourceReceipt(generation.Id, generation.GenerationSha256, plan.Id, plan.PlanSha256, Drawing, "instance-1", 1,
             "committed", plan.SourceFingerprint, plan.SourceFingerprint, 100, 101, generation.AuthorizedAt, null, [target], "");
         var receipt = unsigned with { ReceiptSha256 = CadRecognizedSourceReceipt.ComputeHash(unsigned) };
         var audit = CadRecognizedSourceAudit.Create(plan, generation, receipt, "audit-1", "op-audit", Drawing, "instance-1", 1, DateTimeOffset.UtcNow, true, "present",
-            [new CadRecognizedSourceObservedTarget("line-1", "2A", Sha("target"), generation.GenerationSha256, receipt.ReceiptSha256)], DateTimeOffset.UtcNow);
+            [new CadRecognizedSourceObservedTarget("line-1", "3B", Sha("target"), generation.GenerationSha256, receipt.ReceiptSha256)], DateTimeOffset.UtcNow);
 
         var previewPut = await store.PutSourcePreviewAsync(new(preview, Sha("preview-request")), Ct);
         var adoptionPut = await store.PutSourceAdoptionAsync(new(adoption, Sha("adopt-request")), measurement, Ct);

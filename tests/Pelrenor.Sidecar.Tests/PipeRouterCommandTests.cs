@@ -69,9 +69,10 @@ public sealed class PipeRouterCommandTests
             pushed.Add(await sidecar.Client.ReceiveAsync(sidecar.Token) ?? throw new EndOfStreamException());
         }
 
-        var progress = pushed.Single(envelope => envelope.Command == "translate_progress");
+        // Every progress frame is queued before the result.
+        Assert.Equal(["translate_progress", "translate_result"], pushed.Select(envelope => envelope.Command));
+        var (progress, result) = (pushed[0], pushed[1]);
         Assert.Equal((3, "completed"), (progress.Payload.GetProperty("translated_units").GetInt32(), progress.Payload.GetProperty("status").GetString()));
-        var result = pushed.Single(envelope => envelope.Command == "translate_result");
 
         var summary = result.Payload.GetProperty("summary");
         Assert.Equal(3, summary.GetProperty("translated_count").GetInt32());

@@ -332,16 +332,17 @@ public sealed class TranslationNetworkDiagnosticService
     }
 
     /// <summary>
-    /// DeepSeek and ComposiaStack take endpoint, key and model from the config. The config holds no
-    /// Baidu or Azure settings, so those are checked at their public endpoints without a provider
-    /// request (ApiKey null).
+    /// DeepSeek and ComposiaStack take endpoint, key and model from the config; Baidu takes its
+    /// translation and token endpoints from it, as BaiduTranslator does. The config holds no Azure
+    /// settings, so Azure is checked at its public endpoint. Baidu and Azure take no chat-completion
+    /// provider request (ApiKey null).
     /// </summary>
     private static ProviderTarget? ResolveTarget(string provider, TranslatorConfig config) => provider switch
     {
         "mock" => new ProviderTarget(string.Empty, string.Empty, null, string.Empty),
         "deepseek" => new ProviderTarget(config.Endpoint, string.Empty, config.ApiKey, config.Model),
         "composia_codex" => new ProviderTarget(config.ComposiaEndpoint, string.Empty, config.ComposiaApiKey, config.ComposiaModel),
-        "baidu_translator" => new ProviderTarget("https://aip.baidubce.com/rpc/2.0/mt/texttrans/v1", "https://aip.baidubce.com/oauth/2.0/token", null, string.Empty),
+        "baidu_translator" => new ProviderTarget(config.BaiduEndpoint, config.BaiduTokenEndpoint, null, string.Empty),
         "azure_translator" => new ProviderTarget("https://api.cognitive.microsofttranslator.com/translate?api-version=3.0", string.Empty, null, string.Empty),
         _ => null,
     };

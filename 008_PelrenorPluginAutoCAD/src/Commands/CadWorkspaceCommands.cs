@@ -579,7 +579,7 @@ public sealed class CadWorkspaceCommands
             // The receipt is retained with the coordinator before registration is tried. If
             // registration throws, the completed CAD execution stays on record, and
             // CompleteReceiptRegistration clears it only after the service accepts it.
-            pendingReceipt = new PendingCadWritebackReceipt(request.Session.WorkspaceId, plan, receipt);
+            pendingReceipt = new PendingCadWritebackReceipt(request.Session.WorkspaceId, plan, receipt, request.Session);
             coordinator.RetainReceipt(pendingReceipt);
         }
         catch (Exception exception)
@@ -607,8 +607,7 @@ public sealed class CadWorkspaceCommands
                     pendingReceipt.Plan.Revision,
                     pendingReceipt.Receipt, CancellationToken.None)
                 .GetAwaiter().GetResult();
-            WorkspaceBindingStore.Advance(activeDocument, request.Session.Lease, request.Session.Binding, recorded.Revision);
-            coordinator.CompleteReceiptRegistration(pendingReceipt.WorkspaceId);
+            coordinator.CompleteReceiptRegistration(pendingReceipt, recorded.Revision);
             report = CadLayoutReviewWritebackReport.FromReceipt(pendingReceipt.Receipt, registrationPending: false, "CAD 执行回执已登记。");
         }
         catch (Exception exception)

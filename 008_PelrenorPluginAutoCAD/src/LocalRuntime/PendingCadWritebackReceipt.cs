@@ -4,9 +4,10 @@ namespace Pelrenor.Plugin.AutoCAD.LocalRuntime;
 
 /// <summary>
 /// Pairs a writeback plan with its receipt under the owning workspace id, held until the result is
-/// applied.
+/// applied. The review session names the drawing whose workspace binding follows the recorded revision.
 /// </summary>
 internal sealed record PendingCadWritebackReceipt(
     string WorkspaceId,
     CadWritebackPlanDto Plan,
-    CadWritebackReceiptDto Receipt);
+    CadWritebackReceiptDto Receipt,
+    CadLayoutReviewSession Session);

@@ -152,6 +152,23 @@ internal sealed class CadLayoutReviewWindowManager
         _pendingReceipts.Remove(workspaceId);
     }
 
+    /// <summary>
+    /// Clears a receipt the LocalHost has recorded, then moves the drawing's workspace binding to the
+    /// recorded revision. A failed advance is logged; it leaves the recorded receipt registered.
+    /// </summary>
+    public void CompleteReceiptRegistration(PendingCadWritebackReceipt pending, long recordedRevision)
+    {
+        CompleteReceiptRegistration(pending.WorkspaceId);
+        try
+        {
+            WorkspaceBindingStore.Advance(pending.Session.Document, pending.Session.Lease, pending.Session.Binding, recordedRevision);
+        }
+        catch (Exception exception)
+        {
+            Log.Warning(exception, "CAD receipt recorded; the drawing's workspace binding did not advance");
+        }
+    }
+
     public bool HasPendingReceipt(string workspaceId)
     {
         return _pendingReceipts.ContainsKey(workspaceId);
@@ -180,13 +197,13 @@ internal sealed class CadLayoutReviewWindowManager
                     ExplicitUnitIds = pending.Plan.Items.Select(static item => item.UnitId).ToList()
                 },
                 CancellationToken.None);
-            await client.RecordCadWritebackReceiptAsync(
+            var recorded = await client.RecordCadWritebackReceiptAsync(
                 pending.Receipt.OperationId,
                 pending.WorkspaceId,
                 operations.Revision,
                 pending.Receipt,
                 CancellationToken.None);
-            CompleteReceiptRegistration(pending.WorkspaceId);
+            CompleteReceiptRegistration(pending, recorded.Revision);
             return CadLayoutReviewWritebackReport.FromReceipt(pending.Receipt, false, "原回执已登记。");
         }
         catch (Exception exception)
