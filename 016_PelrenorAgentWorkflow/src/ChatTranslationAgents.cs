@@ -123,63 +123,6 @@ internal static class WorkflowChatProtocol
 }
 
 /// <summary>
-/// Draft step: one chat request per batch that GlossaryTranslator hands over.
-/// </summary>
-internal sealed class ChatDraftTranslator : IGlossaryAwareTranslator
-{
-    private const string SystemPrompt =
-        "You translate text from CAD drawings. Answer with one JSON object " +
-        "{\"translations\":[{\"id\":\"<unit id>\",\"text\":\"<translation>\"}]} that names every unit id exactly once. " +
-        "Copy every token in protected_tokens and every CAD format token such as ⟨F1⟩ into the translation unchanged. " +
-        "Use the glossary target for every glossary term in a unit. Keep the line breaks of the source text.";
-
-    private readonly IChatClient _chatClient;
-
-    public ChatDraftTranslator(IChatClient chatClient)
-    {
-        _chatClient = chatClient;
-    }
-
-    public string SourceLabel => "agent_workflow_draft";
-
-    public int BatchSize => 20;
-
-    public async Task<string> TranslateTextAsync(string sourceText, string targetLanguage, CancellationToken cancellationToken = default)
-        => (await TranslateBatchAsync([sourceText], targetLanguage, cancellationToken).ConfigureAwait(false))[0];
-
-    public Task<IReadOnlyList<string>> TranslateBatchAsync(IReadOnlyList<string> sourceTexts, string targetLanguage, CancellationToken cancellationToken = default)
-        => TranslateBatchWithGlossaryAsync(sourceTexts, string.Empty, targetLanguage, string.Empty, Array.Empty<GlossaryEntry>(), cancellationToken);
-
-    public async Task<IReadOnlyList<string>> TranslateBatchWithGlossaryAsync(
-        IReadOnlyList<string> sourceTexts,
-        string sourceLanguage,
-        string targetLanguage,
-        string domain,
-        IReadOnlyList<GlossaryEntry> glossaryTerms,
-        CancellationToken cancellationToken = default)
-    {
-        var ids = Enumerable.Range(1, sourceTexts.Count).Select(static index => index.ToString()).ToArray();
-        var request = new JsonObject
-        {
-            ["source_language"] = sourceLanguage,
-            ["target_language"] = targetLanguage,
-            ["domain"] = domain,
-            ["glossary"] = WorkflowChatProtocol.Glossary(glossaryTerms),
-            ["units"] = new JsonArray(ids.Select((id, index) => (JsonNode?)new JsonObject
-            {
-                ["id"] = id,
-                ["text"] = sourceTexts[index],
-                ["protected_tokens"] = WorkflowChatProtocol.ProtectedTokens(sourceTexts[index], glossaryTerms)
-            }).ToArray())
-        };
-        var texts = await WorkflowChatProtocol.TranslateAsync(_chatClient, SystemPrompt, request, cancellationToken).ConfigureAwait(false);
-        return ids.Select(id => texts.TryGetValue(id, out var text)
-            ? text
-            : throw new InvalidDataException("模型返回的结果缺少单元 " + id + "。")).ToArray();
-    }
-}
-
-/// <summary>
 /// Repair step: sends only the failing units with their current translation, the findings to fix
 /// and their glossary terms. Missing or blank answers are left to the steps' response check.
 /// </summary>

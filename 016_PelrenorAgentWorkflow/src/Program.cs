@@ -96,10 +96,12 @@ internal static class Program
             // Settings are read for every request, so a changed model or key applies to the next run.
             var configPath = Environment.GetEnvironmentVariable("TW_CONFIG")
                              ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Pelrenor", "pelrenor.p1.json");
-            var (chatClient, model) = WorkflowChatClientFactory.Create(TranslatorConfig.LoadFromP1Config(configPath));
+            var config = TranslatorConfig.LoadFromP1Config(configPath);
+            var (chatClient, model) = WorkflowChatClientFactory.Create(config);
             using (chatClient)
             {
-                var workflow = new TranslationWorkflow(new ChatDraftTranslator(chatClient), new ChatRepairer(chatClient));
+                // The draft goes through Core's configured translator; the repair step asks the same model.
+                var workflow = new TranslationWorkflow(TranslatorFactory.CreateFallback(config), new ChatRepairer(chatClient));
                 return await RunRequestAsync(requestId, request, workflow, model, cancellationToken);
             }
         }

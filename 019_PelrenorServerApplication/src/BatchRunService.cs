@@ -86,10 +86,8 @@ public sealed class BatchRunService
         var warnings = CreateWarnings(run);
         // The run is saved only after all of its fields are computed. A replay returns exactly
         // what was stored.
-        var saved = _store.Save(run, effectiveIdempotencyKey);
-        return ReferenceEquals(saved, run)
-            ? new CreateBatchRunResult(ToResponse(run), false, warnings)
-            : new CreateBatchRunResult(ToResponse(saved), true, Array.Empty<string>());
+        _store.Save(run, effectiveIdempotencyKey);
+        return new CreateBatchRunResult(ToResponse(run), false, warnings);
     }
 
     public BatchRunResponse? Find(string runId)

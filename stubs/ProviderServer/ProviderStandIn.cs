@@ -52,9 +52,9 @@ public sealed class ProviderStandIn : IDisposable
     }
 
     /// <summary>
-    /// Seconds a Baidu access token lives; a test may shorten it.
+    /// Seconds a Baidu access token lives.
     /// </summary>
-    public long BaiduTokenLifetimeSeconds { get; set; } = 2_592_000;
+    private const long BaiduTokenLifetimeSeconds = 2_592_000;
 
     public Action<string>? Log { get; set; }
 
@@ -137,8 +137,8 @@ public sealed class ProviderStandIn : IDisposable
     }
 
     /// <summary>
-    /// The last user message is either the worker's JSON ({"target_language", "units":[{"id",
-    /// "text","protected_tokens"}]}), answered with {"translations":[{"id","text"}]}, Core's JSON
+    /// The last user message is either the worker's or the agent workflow repairer's JSON ({"target_language",
+    /// "units":[{"id","text","protected_tokens"}]}), answered with {"translations":[{"id","text"}]}, Core's JSON
     /// with "units" keyed by id, answered with {"translations":{"id":"text"}}, or plain text,
     /// answered with its pseudo-translation line by line. Usage counts one token per character.
     /// </summary>

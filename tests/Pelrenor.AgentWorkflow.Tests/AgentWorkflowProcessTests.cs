@@ -53,8 +53,8 @@ public sealed class AgentWorkflowProcessTests
                 [
                     ("[en] 房泵防消", "agent_workflow_repair"),
                     ("Site Plan", "glossary"),
-                    ("[en] 管水给DN100", "agent_workflow_draft"),
-                    ("[en] 层楼 ⟨F1⟩\n[en] 高标", "agent_workflow_draft"),
+                    ("[en] 管水给DN100", "agent_workflow_repair"),
+                    ("[en] 层楼 ⟨F1⟩\n[en] 高标", "deepseek"),
                     ("Plant Room", "manual")
                 ],
                 result.Units.Select(unit => (unit.TargetText, unit.TranslationSource)));

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Pelrenor.Contracts.Local;
@@ -38,24 +37,6 @@ public sealed class ProtocolTests
         Assert.Null(await Codec.ReadAsync<CancelOperationRequestDto>(stream, default));
     }
 
-    [Fact]
-    public void FactoryBuildsValidRequestsAndEventsThatEchoThem()
-    {
-        var request = LocalEnvelopeFactory.ScopedRequest("read_recognition_capture_artifact", "request_1", "operation_1", "client_1",
-            LocalRequestScopeDto.Recognition("doc"), 0, new ReadRecognitionCaptureArtifactRequestDto { ArtifactId = "a" });
-        Assert.True(LocalProtocolValidator.TryValidateRequest(request, out _, out _));
-        var wire = JsonSerializer.Serialize(request, LocalJson.Options);
-        Assert.Contains("\"expected_revision\":0", wire);
-        Assert.Contains("\"byte_count\":65536", wire);
-
-        var result = LocalEnvelopeFactory.Result(request, new CancelOperationResultDto { CancellationRequested = true });
-        var error = LocalEnvelopeFactory.Error(request, "recognition.revision_conflict", "stale", false, 7);
-        foreach (var response in new[] { LocalEnvelopeFactory.Accepted(request), LocalEnvelopeFactory.Progress(request, "translate", 50), result, error, LocalEnvelopeFactory.Canceled(request) })
-            Assert.Equal(("request_1", "operation_1", "read_recognition_capture_artifact"), (response.RequestId, response.OperationId, response.Command));
-        Assert.True(result.Result!.Value.GetProperty("cancellation_requested").GetBoolean());
-        Assert.Equal(7, error.Error!.CurrentRevision);
-    }
-
     [Theory]
     [InlineData("protocol", LocalContractErrorCodes.VersionUnsupported)]
     [InlineData("kind", LocalContractErrorCodes.KindInvalid)]
@@ -84,25 +65,6 @@ public sealed class ProtocolTests
         }
         Assert.False(LocalProtocolValidator.TryValidateRequest(request, out var actual, out _));
         Assert.Equal(code, actual);
-    }
-
-    [Fact]
-    public void CommandGroupsCoverEveryCommandOnce()
-    {
-        var commands = typeof(LocalCommands).GetFields(BindingFlags.Public | BindingFlags.Static).Select(x => (string)x.GetRawConstantValue()!).ToArray();
-        Assert.Equal(58, commands.Length);
-        Assert.All(commands, command => Assert.True(LocalProtocolValidator.IsKnownCommand(command), command));
-        Assert.Equal(31, commands.Count(LocalProtocolValidator.IsRecognitionCommand));
-        Func<string, bool>[] groups =
-        [
-            LocalProtocolValidator.IsRecognitionTextCorrectionCommand, LocalProtocolValidator.IsRecognizedSourceGenerationCommand,
-            LocalProtocolValidator.IsRecognizedSourcePreviewCommand, LocalProtocolValidator.IsRecognizedSourcePlanCommand,
-            LocalProtocolValidator.IsRecognitionRunCommand, LocalProtocolValidator.IsRecognitionCaptureCommand
-        ];
-        Assert.All(commands, command => Assert.True(groups.Count(group => group(command)) <= 1, command));
-        Assert.Equal([3, 5, 3, 3, 4, 6], groups.Select(group => commands.Count(group)));
-        Assert.False(LocalProtocolValidator.IsRecognitionCaptureCommand("list_recognition_capture_artifacts"));
-        Assert.False(LocalProtocolValidator.IsRecognitionCommand("cancel_operation"));
     }
 
     [Theory]

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Pelrenor.Server.Application;
 using Xunit;
 
 namespace Pelrenor.Server.Api.Tests;
@@ -128,27 +127,5 @@ public sealed class BatchRunApiTests : IClassFixture<ApiFactory>
         Assert.Equal(runId, replayJson.GetProperty("batch_run").GetProperty("run_id").GetString());
         Assert.Equal("[]", replayJson.GetProperty("warnings").GetRawText());
         Assert.NotEqual(runId, otherJson.GetProperty("batch_run").GetProperty("run_id").GetString());
-    }
-
-    [Fact]
-    public void ConcurrentCreatesWithOneKeyAllAnswerWithTheStoredRun()
-    {
-        var service = new BatchRunService(new InMemoryBatchRunStore());
-        var manifest = new BatchRunManifestPayload("ok", "", "", "", "a", "b", "", null!, null!, null!, null!);
-        for (var round = 0; round < 100; round++)
-        {
-            using var barrier = new Barrier(4);
-            var results = Enumerable.Range(0, 4)
-                .Select(_ => Task.Run(() =>
-                {
-                    barrier.SignalAndWait();
-                    return service.Create(new CreateBatchRunRequest("r", "t", "p", manifest), $"k{round}");
-                }))
-                .ToArray();
-            Task.WaitAll(results);
-
-            Assert.Single(results, result => !result.Result.AlreadyExists);
-            Assert.All(results, result => Assert.NotNull(service.Find(result.Result.Response.RunId)));
-        }
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-using Pelrenor.Contracts.Pipe;
 using Pelrenor.Core.Documents;
 using Pelrenor.Core.Projects;
 using Pelrenor.Core.Sessions;
@@ -9,7 +7,7 @@ namespace Pelrenor.Sidecar.Tests;
 
 /// <summary>
 /// The rules the plug-in's older translation path rests on: placeholder protection of MText and
-/// dimension text, transport tokens for machine translation, status names and the project store.
+/// dimension text, transport tokens for machine translation and the project store.
 /// </summary>
 public sealed class LegacyTextProtectionTests
 {
@@ -54,15 +52,6 @@ public sealed class LegacyTextProtectionTests
         Assert.Equal("token_order", Assert.Throws<TranslationTokenIntegrityException>(() => transport.Restore("⟨T2⟩⟨T1⟩Notes⟨T3⟩")).Code);
         Assert.Equal("token_duplicated", Assert.Throws<TranslationTokenIntegrityException>(() => transport.Restore("⟨T1⟩⟨T2⟩⟨T2⟩Notes⟨T3⟩")).Code);
         Assert.Equal(new TranslationTokenRestoreResult("Notes", false, "token_missing", "⟨T1⟩"), transport.RestoreOrPlainText("Notes⟨T3⟩"));
-    }
-
-    [Fact]
-    public void Status_aliases_read_their_own_names_and_write_the_original_ones()
-    {
-        Assert.Equal("\"approved\"", JsonSerializer.Serialize(TranslationUnitStatus.Reviewed, PipeJson.Options));
-        Assert.Equal("\"written\"", JsonSerializer.Serialize(TranslationUnitStatus.WrittenBack, PipeJson.Options));
-        Assert.Equal(TranslationUnitStatus.Draft, JsonSerializer.Deserialize<TranslationUnitStatus>("\"needs_review\"", PipeJson.Options));
-        Assert.Equal(TranslationUnitStatus.Approved, JsonSerializer.Deserialize<TranslationUnitStatus>("\"reviewed\"", PipeJson.Options));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using Pelrenor.Plugin.AutoCAD.ViewModels;
+
 namespace Pelrenor.Plugin.AutoCAD.Services;
 
 /// <summary>
@@ -25,16 +27,7 @@ public sealed record NewProjectResult
 public static class ProjectMatchService
 {
     /// <summary>
-    /// The languages a project can be created with: the translator's language codes, in the order
-    /// the workspace lists them.
+    /// The languages a project can be created with: the workspace's list.
     /// </summary>
-    public static IReadOnlyList<ProjectLanguage> Languages { get; } =
-    [
-        new("zh", "中文"), new("en", "英语"), new("jp", "日语"), new("kor", "韩语"),
-        new("fra", "法语"), new("de", "德语"), new("ru", "俄语"), new("spa", "西班牙语"),
-        new("pt", "葡萄牙语"), new("it", "意大利语"), new("ara", "阿拉伯语"), new("vie", "越南语"),
-        new("cht", "繁体中文")
-    ];
-
-    public sealed record ProjectLanguage(string Code, string DisplayName);
+    public static IReadOnlyList<LanguageItem> Languages => WorkspaceViewModel.Languages;
 }

@@ -52,8 +52,8 @@ public partial class NewProjectDialog : Window
             // Both combos list the same languages, with source defaulting to zh and target to en.
             // If a code is absent, nothing is selected and Create_Click falls back to the same
             // codes.
-            SourceLangCombo.Items.Add(new ComboBoxItem { Content = lang.DisplayName, Tag = lang.Code, IsSelected = lang.Code == "zh" });
-            TargetLangCombo.Items.Add(new ComboBoxItem { Content = lang.DisplayName, Tag = lang.Code, IsSelected = lang.Code == "en" });
+            SourceLangCombo.Items.Add(new ComboBoxItem { Content = lang.Label, Tag = lang.Code, IsSelected = lang.Code == "zh" });
+            TargetLangCombo.Items.Add(new ComboBoxItem { Content = lang.Label, Tag = lang.Code, IsSelected = lang.Code == "en" });
         }
     }
 

@@ -74,7 +74,7 @@ internal sealed class PaletteSetManager
     private static UIElement BuildUpdateRequiredPanel(UpdatePolicyEvaluation evaluation)
     {
         var panel = Panel($"{PelrenorProductVersion.DisplayName} 需要更新");
-        panel.Children.Add(Text(UpdateNotice(evaluation), Brushes.DarkRed));
+        panel.Children.Add(Text(PluginUpdatePolicyManager.Notice(evaluation) ?? "当前同文版本已停用，请安装最新版本。", Brushes.DarkRed));
         if (evaluation.Policy?.DownloadUri is not null)
         {
             var download = new Button { Content = "前往公开下载页面", Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 5, 10, 5) };
@@ -82,16 +82,6 @@ internal sealed class PaletteSetManager
             panel.Children.Add(download);
         }
         return panel;
-    }
-
-    /// <summary>The same wording as the update manager's blocked notice, for the panel.</summary>
-    internal static string UpdateNotice(UpdatePolicyEvaluation evaluation)
-    {
-        var policy = evaluation.Policy;
-        if (policy is null) return "当前同文版本已停用，请安装最新版本。";
-        var notice = $"当前同文版本的使用期限已结束，所有同文功能已停用。\n\n请安装 v{policy.LatestVersion.ToString(3)} 或更高版本。";
-        var details = string.Join("\n", new[] { policy.Headline, policy.FormatHighlights() }.Where(text => !string.IsNullOrWhiteSpace(text)));
-        return details.Length == 0 ? notice : notice + "\n\n" + details;
     }
 
     private static StackPanel Panel(string title)

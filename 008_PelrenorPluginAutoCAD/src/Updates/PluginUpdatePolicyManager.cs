@@ -290,19 +290,13 @@ public sealed class PluginUpdatePolicyManager
 
     private void ShowNotice(UpdatePolicyEvaluation evaluation, bool reportHeadlessNotice = true)
     {
-        var policy = evaluation.Policy;
-        if (policy is null)
+        var downloadPrompt = Notice(evaluation);
+        if (downloadPrompt is null)
         {
             // With no policy no notice appears, yet EnsureAvailable still returns false when
             // blocked.
             return;
         }
-
-        var downloadPrompt = evaluation.Availability == UpdateAvailability.Blocked
-            ? $"当前同文版本的使用期限已结束，所有同文功能已停用。\n\n请安装 v{policy.LatestVersion.ToString(3)} 或更高版本。"
-            : $"发现同文 v{policy.LatestVersion.ToString(3)}。当前版本将在 {evaluation.RemainingDays} 天后停止使用。";
-
-        downloadPrompt += $"\n\n{policy.Headline}\n{policy.FormatHighlights()}";
 
         if (PluginHostEnvironment.IsHeadless)
         {
@@ -319,6 +313,18 @@ public sealed class PluginUpdatePolicyManager
         {
             OpenDownload(evaluation);
         }
+    }
+
+    /// <summary>The blocked or grace-period notice with the policy's headline and highlights; null without a policy.</summary>
+    internal static string? Notice(UpdatePolicyEvaluation evaluation)
+    {
+        var policy = evaluation.Policy;
+        if (policy is null) return null;
+        var downloadPrompt = evaluation.Availability == UpdateAvailability.Blocked
+            ? $"当前同文版本的使用期限已结束，所有同文功能已停用。\n\n请安装 v{policy.LatestVersion.ToString(3)} 或更高版本。"
+            : $"发现同文 v{policy.LatestVersion.ToString(3)}。当前版本将在 {evaluation.RemainingDays} 天后停止使用。";
+
+        return downloadPrompt + $"\n\n{policy.Headline}\n{policy.FormatHighlights()}";
     }
 
     /// <summary>

@@ -77,12 +77,15 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
     [ObservableProperty] private LanguageItem _selectedSourceLanguage;
     [ObservableProperty] private LanguageItem _selectedTargetLanguage;
 
-    public ObservableCollection<LanguageItem> SourceLanguages { get; } = new() {
+    /// <summary>The translator's language codes in source order; the new-project dialog offers the same list.</summary>
+    internal static IReadOnlyList<LanguageItem> Languages { get; } = [
         new("zh", "中文"), new("en", "英语"), new("jp", "日语"), new("kor", "韩语"),
         new("fra", "法语"), new("de", "德语"), new("ru", "俄语"), new("spa", "西班牙语"),
         new("pt", "葡萄牙语"), new("it", "意大利语"), new("ara", "阿拉伯语"), new("vie", "越南语"),
         new("cht", "繁体中文")
-    };
+    ];
+
+    public ObservableCollection<LanguageItem> SourceLanguages { get; } = new(Languages);
 
     public ObservableCollection<LanguageItem> TargetLanguages { get; } = new() {
         new("en", "英语"), new("zh", "中文"), new("jp", "日语"), new("kor", "韩语"),
