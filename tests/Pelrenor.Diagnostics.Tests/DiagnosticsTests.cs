@@ -104,7 +104,7 @@ public sealed class DiagnosticsTests : IDisposable
         var baiduConfig = TranslatorConfig.Default with { BaiduEndpoint = new Uri(provider.Origin, "/rpc/2.0/mt/texttrans/v1").ToString(), BaiduTokenEndpoint = new Uri(provider.Origin, "/oauth/2.0/token").ToString() };
         var baidu = await service.RunAsync(baiduConfig, options with { RequestedProvider = "baidu" }, null, CancellationToken.None);
         Assert.Equal((baiduConfig.BaiduEndpoint, baiduConfig.BaiduTokenEndpoint), (baidu.Endpoint, baidu.SecondaryEndpoint));
-        Assert.Equal(["dns.ok", "tcp.ok", "tls.not_applicable", "https.reachable", "provider.credentials_not_configured"], baidu.Steps.Select(step => step.Code));
+        Assert.Equal(["dns.ok", "tcp.ok", "tls.not_applicable", "https.reachable", "provider.test_not_applicable"], baidu.Steps.Select(step => step.Code));
     }
 
     [Fact]

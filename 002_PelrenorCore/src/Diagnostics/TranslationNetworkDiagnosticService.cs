@@ -253,7 +253,7 @@ public sealed class TranslationNetworkDiagnosticService
         }
         else if (target.ApiKey is null)
         {
-            report(ProviderStage, DiagnosticStatus.Skipped, "provider.credentials_not_configured", "配置文件不含该服务的凭据，未发送鉴权请求。", string.Empty, 0);
+            report(ProviderStage, DiagnosticStatus.Skipped, "provider.test_not_applicable", "该服务不接受对话补全鉴权请求，未发送。", string.Empty, 0);
         }
         else if (string.IsNullOrWhiteSpace(target.ApiKey))
         {
