@@ -1,7 +1,6 @@
 // Stand-in for Autodesk.AutoCAD.ApplicationServices (+ .Core) of AutoCAD 2026 (25.1): the
 // application object, its system variables, the open documents with their events and locks.
 // Plain replacement, not Autodesk code.
-using System.IO;
 using System.Collections;
 using System.Globalization;
 using AcMgd.StandIn;
@@ -18,14 +17,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static Version Version => Core.Application.Version;
 
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-
         /// <summary>Shows a WPF window beside the host (AutoCAD would parent it to its main window).</summary>
         public static void ShowModelessWindow(System.Windows.Window formToShow) => formToShow.Show();
-
-        public static bool? ShowModalWindow(System.Windows.Window formToShow) => formToShow.ShowDialog();
     }
 
     public sealed class Document : DisposableWrapper
@@ -44,8 +37,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         /// <summary>The drawing's file path, or "DrawingN.dwg" for a drawing never saved.</summary>
         public string Name => string.IsNullOrEmpty(Database.Filename) ? _name : Database.Filename;
-
-        public TransactionManager TransactionManager => Database.TransactionManager;
 
         internal int LockCount { get; set; }
         internal Queue<string> PendingInput { get; } = new();
@@ -84,8 +75,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentDestroyedEventArgs : EventArgs
     {
-        internal DocumentDestroyedEventArgs(string fileName) => FileName = fileName;
-        public string FileName { get; }
+        internal DocumentDestroyedEventArgs() { }
     }
 
     public delegate void DocumentDestroyedEventHandler(object sender, DocumentDestroyedEventArgs e);
@@ -98,12 +88,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal DocumentCollection() { }
 
-        public event DocumentCollectionEventHandler? DocumentCreated;
         public event DocumentCollectionEventHandler? DocumentActivated;
         public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
         public event DocumentDestroyedEventHandler? DocumentDestroyed;
-
-        public int Count => _documents.Count;
 
 #nullable disable annotations
         public Document MdiActiveDocument
@@ -129,7 +116,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             database.DisableUndoRecording(false);
             var document = new Document(database, name);
             _documents.Add(document);
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
             MdiActiveDocument = document;
             return document;
         }
@@ -138,7 +124,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             if (!_documents.Contains(document)) return;
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
-            var fileName = document.Name;
             _documents.Remove(document);
             if (ReferenceEquals(_active, document))
             {
@@ -147,7 +132,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
             document.Database.Dispose();
             document.Dispose();
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(fileName));
+            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs());
         }
     }
 }
@@ -158,8 +143,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         private static readonly Dictionary<string, object> Variables = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["ACADVER"] = "25.1s (stand-in)",
-            ["CMDECHO"] = (short)1,
             ["FILEDIA"] = (short)1,
             ["SAVETIME"] = (short)10,
             ["TRUSTEDPATHS"] = string.Empty,
@@ -167,7 +150,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["PDFSHXBESTFONT"] = (short)1,
         };
 
-        private static readonly HashSet<string> ReadOnly = new(StringComparer.OrdinalIgnoreCase) { "ACADVER", "DBMOD", "DWGNAME", "DWGPREFIX" };
+        private static readonly HashSet<string> ReadOnly = new(StringComparer.OrdinalIgnoreCase) { "DBMOD" };
 
         public static DocumentCollection DocumentManager { get; } = new();
 
@@ -177,9 +160,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static event EventHandler? Idle;
 
         /// <summary>
-        /// Host and drawing variables: DBMOD, TILEMODE, CLAYER, TEXTSIZE, INSUNITS, DWGNAME and
-        /// DWGPREFIX come from the active drawing; the others are kept by the host. An unknown name
-        /// is InvalidInput, as in AutoCAD.
+        /// Host and drawing variables: DBMOD comes from the active drawing; the others are kept by
+        /// the host. An unknown name is InvalidInput, as in AutoCAD.
         /// </summary>
         public static object GetSystemVariable(string name)
         {
@@ -187,14 +169,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             switch (name.ToUpperInvariant())
             {
                 case "DBMOD": return database?.DbMod ?? (short)0;
-                case "TILEMODE": return (short)(database?.TileMode ?? true ? 1 : 0);
-                case "CLAYER" when database is not null: return database.Clayer.Target is LayerTableRecord layer ? layer.name : "0";
-                case "TEXTSIZE" when database is not null: return database.Textsize;
-                case "INSUNITS" when database is not null: return (short)database.Insunits;
-                case "DWGNAME": return Path.GetFileName(DocumentManager.MdiActiveDocument?.Name ?? string.Empty);
-                case "DWGPREFIX":
-                    var path = DocumentManager.MdiActiveDocument?.Database.Filename;
-                    return string.IsNullOrEmpty(path) ? Environment.CurrentDirectory + Path.DirectorySeparatorChar : Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
             }
             return Variables.TryGetValue(name, out var value) ? value : throw new Exception(ErrorStatus.InvalidInput, "Unknown system variable: " + name);
         }
@@ -203,14 +177,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             ArgumentNullException.ThrowIfNull(value);
             if (ReadOnly.Contains(name)) throw new Exception(ErrorStatus.InvalidInput, "Read-only system variable: " + name);
-            var database = DocumentManager.MdiActiveDocument?.Database;
-            switch (name.ToUpperInvariant())
-            {
-                case "TILEMODE" when database is not null: database.TileMode = Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0; return;
-                case "CLAYER" when database is not null: database.Clayer = database.FindLayer(Convert.ToString(value, CultureInfo.InvariantCulture)!) is { IsNull: false } id ? id : throw new Exception(ErrorStatus.InvalidInput); return;
-                case "TEXTSIZE" when database is not null: database.Textsize = Convert.ToDouble(value, CultureInfo.InvariantCulture); return;
-                case "INSUNITS" when database is not null: database.Insunits = (UnitsValue)Convert.ToInt32(value, CultureInfo.InvariantCulture); return;
-            }
             if (!Variables.TryGetValue(name, out var current)) throw new Exception(ErrorStatus.InvalidInput, "Unknown system variable: " + name);
             try
             {

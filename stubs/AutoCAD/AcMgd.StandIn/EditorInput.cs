@@ -1,8 +1,8 @@
 // Stand-in for Autodesk.AutoCAD.EditorInput of AutoCAD 2026: the command-line editor. Prompts are
 // written to the console and answered from the host's input (see Host.cs):
-//   selection  "ALL", "L"(ast), "P"(revious) or hexadecimal handles, an empty answer ends it;
-//   point      "x,y[,z]" ("@dx,dy" relative to a corner's base point);
-//   keyword    the keyword, any unambiguous start of it, or its letter shown as "(Y)" in the prompt;
+//   selection  hexadecimal handles, an empty answer ends it;
+//   point      "x,y[,z]";
+//   keyword    the keyword;
 //   string     the word (or the whole line when spaces are allowed).
 // "*Cancel*" cancels a prompt. There is no screen: views are kept as values, regens draw nothing.
 // Plain replacement, not Autodesk code.
@@ -77,12 +77,10 @@ public sealed class KeywordCollection : IEnumerable
 
     public int Count => _keywords.Count;
     public string Default { get; set; } = string.Empty;
-    public Keyword this[int index] => _keywords[index];
 
     public void Add(string globalName) => Add(globalName, globalName, globalName);
     public void Add(string globalName, string localName) => Add(globalName, localName, localName);
     public void Add(string globalName, string localName, string displayName) => _keywords.Add(new Keyword(globalName, localName, displayName));
-    public void Clear() => _keywords.Clear();
     public IEnumerator GetEnumerator() => _keywords.GetEnumerator();
     internal IReadOnlyList<Keyword> Items => _keywords;
 }
@@ -93,14 +91,13 @@ public abstract class PromptOptions
 
     public string Message { get; set; }
     public KeywordCollection Keywords { get; } = new();
-    public bool AppendKeywordsToMessage { get; set; } = true;
 
     /// <summary>The prompt as shown: the message, plus "[A/B] &lt;default&gt;:" when keywords are listed apart from it.</summary>
     internal virtual string Text
     {
         get
         {
-            if (Keywords.Count == 0 || !AppendKeywordsToMessage || Message.Contains('[')) return Message;
+            if (Keywords.Count == 0 || Message.Contains('[')) return Message;
             var text = Message.TrimEnd().TrimEnd(':') + " [" + string.Join("/", Keywords.Items.Select(item => item.DisplayName)) + "]";
             return text + (Keywords.Default.Length > 0 ? " <" + Keywords.Default + ">" : string.Empty) + ": ";
         }
@@ -123,7 +120,6 @@ public sealed class PromptKeywordOptions : PromptOptions
     }
 
     public bool AllowNone { get; set; }
-    public bool AllowArbitraryInput { get; set; }
 }
 
 public sealed class PromptStringOptions : PromptOptions
@@ -140,27 +136,17 @@ public sealed class PromptStringOptions : PromptOptions
 public class PromptPointOptions : PromptOptions
 {
     public PromptPointOptions(string message) : base(message) { }
-
-    public bool AllowNone { get; set; }
-    public Point3d BasePoint { get; set; }
-    public bool UseBasePoint { get; set; }
 }
 
 public sealed class PromptCornerOptions : PromptOptions
 {
-    public PromptCornerOptions(string message, Point3d basePoint) : base(message) => BasePoint = basePoint;
-
-    public Point3d BasePoint { get; set; }
-    public bool UseDashedLine { get; set; }
+    public PromptCornerOptions(string message, Point3d basePoint) : base(message) { }
 }
 
 public sealed class PromptSelectionOptions
 {
     public string MessageForAdding { get; set; } = string.Empty;
-    public string MessageForRemoval { get; set; } = string.Empty;
     public bool RejectObjectsOnLockedLayers { get; set; }
-    public bool SingleOnly { get; set; }
-    public bool AllowDuplicates { get; set; }
 }
 
 public sealed class SelectionFilter
@@ -185,7 +171,6 @@ public sealed class SelectionSet : IEnumerable
     private SelectionSet(ObjectId[] ids) => _ids = ids;
 
     public int Count => _ids.Length;
-    public SelectedObject this[int index] => new(_ids[index]);
 
     public static SelectionSet FromObjectIds(ObjectId[] ids) => new(ids?.Distinct().ToArray() ?? []);
 
@@ -197,7 +182,6 @@ public sealed class SelectionSet : IEnumerable
 public sealed class Editor
 {
     private ObjectId[] _implied = [];
-    private ObjectId[] _previous = [];
     private readonly ViewTableRecord _view = new();
 
     internal Editor(Document document) => Document = document;
@@ -210,8 +194,6 @@ public sealed class Editor
 
     public void WriteMessage(string message, params object[] parameter) => HostInput.Write(string.Format(CultureInfo.CurrentCulture, message, parameter));
 
-    public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
-
     public PromptResult GetString(PromptStringOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
@@ -219,13 +201,6 @@ public sealed class Editor
         if (answer is not string text || IsCancel(text)) return new PromptResult(PromptStatus.Cancel, string.Empty);
         if (text.Length == 0 && options.UseDefaultValue) text = options.DefaultValue;
         return new PromptResult(PromptStatus.OK, text);
-    }
-
-    public PromptResult GetKeywords(string message, params string[] globalKeywords)
-    {
-        var options = new PromptKeywordOptions(message);
-        foreach (var keyword in globalKeywords) options.Keywords.Add(keyword);
-        return GetKeywords(options);
     }
 
     public PromptResult GetKeywords(PromptKeywordOptions options)
@@ -242,7 +217,6 @@ public sealed class Editor
             }
             var keyword = MatchKeyword(options.Keywords.Items, text);
             if (keyword is not null) return new PromptResult(PromptStatus.OK, keyword.GlobalName);
-            if (options.AllowArbitraryInput) return new PromptResult(PromptStatus.OK, text);
             WriteMessage("\nInvalid option keyword.");
         }
     }
@@ -252,15 +226,13 @@ public sealed class Editor
     public PromptPointResult GetPoint(PromptPointOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
-        return ReadPoint(options.Text, options.AllowNone, options.UseBasePoint ? options.BasePoint : null, options.Keywords.Items);
+        return ReadPoint(options.Text, options.Keywords.Items);
     }
-
-    public PromptPointResult GetCorner(string message, Point3d basePoint) => GetCorner(new PromptCornerOptions(message, basePoint));
 
     public PromptPointResult GetCorner(PromptCornerOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
-        return ReadPoint(options.Text, false, options.BasePoint, options.Keywords.Items);
+        return ReadPoint(options.Text, options.Keywords.Items);
     }
 
     public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
@@ -281,14 +253,12 @@ public sealed class Editor
             if (answer is string cancel && IsCancel(cancel)) return new PromptSelectionResult(PromptStatus.Cancel, null);
             if (answer is string { Length: 0 }) break;
             var found = answer is SelectionSet given ? given.GetObjectIds() : Pick((string)answer);
-            var accepted = found.Where(id => Accepts(id, filter, options.RejectObjectsOnLockedLayers) && (options.AllowDuplicates || !picked.Contains(id))).ToList();
+            var accepted = found.Where(id => Accepts(id, filter, options.RejectObjectsOnLockedLayers) && !picked.Contains(id)).ToList();
             picked.AddRange(accepted);
             WriteMessage("\n" + accepted.Count + " found");
-            if (options.SingleOnly && picked.Count > 0) break;
         }
         if (picked.Count == 0) return new PromptSelectionResult(PromptStatus.Error, null);
-        _previous = picked.ToArray();
-        return new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(_previous));
+        return new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(picked.ToArray()));
     }
 
     /// <summary>The pick-first set (objects selected before the command), if any is left.</summary>
@@ -301,8 +271,6 @@ public sealed class Editor
     }
 
     public void SetImpliedSelection(ObjectId[] selectedObjects) => _implied = selectedObjects?.ToArray() ?? [];
-
-    public void SetImpliedSelection(SelectionSet selectionSet) => _implied = selectionSet?.GetObjectIds() ?? [];
 
     internal void ClearImpliedSelection() => _implied = [];
 
@@ -353,55 +321,31 @@ public sealed class Editor
         _ => value.ToString(),
     };
 
-    private PromptPointResult ReadPoint(string prompt, bool allowNone, Point3d? basePoint, IReadOnlyList<Keyword> keywords)
+    private PromptPointResult ReadPoint(string prompt, IReadOnlyList<Keyword> keywords)
     {
         while (true)
         {
             if (HostInput.ReadWord(prompt) is not string text || IsCancel(text)) return new PromptPointResult(PromptStatus.Cancel, Point3d.Origin);
-            if (text.Length == 0)
-            {
-                if (allowNone) return new PromptPointResult(PromptStatus.None, Point3d.Origin);
-                continue;
-            }
+            if (text.Length == 0) continue;
             var keyword = MatchKeyword(keywords, text);
             if (keyword is not null) return new PromptPointResult(PromptStatus.Keyword, Point3d.Origin, keyword.GlobalName);
-            var relative = text.StartsWith('@') && basePoint is not null;
-            var parts = text.TrimStart('@').Split(',');
+            var parts = text.Split(',');
             var values = new double[3];
             if (parts.Length is 2 or 3 && parts.Select((part, index) => double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out values[index])).All(ok => ok))
-            {
-                var point = new Point3d(values[0], values[1], values[2]);
-                return new PromptPointResult(PromptStatus.OK, relative ? basePoint!.Value + (point - Point3d.Origin) : point);
-            }
+                return new PromptPointResult(PromptStatus.OK, new Point3d(values[0], values[1], values[2]));
             WriteMessage("\nInvalid point.");
         }
     }
 
     private static Keyword? MatchKeyword(IReadOnlyList<Keyword> keywords, string text)
-    {
-        var exact = keywords.FirstOrDefault(item => string.Equals(item.GlobalName, text, StringComparison.OrdinalIgnoreCase)
+        => keywords.FirstOrDefault(item => string.Equals(item.GlobalName, text, StringComparison.OrdinalIgnoreCase)
             || string.Equals(item.LocalName, text, StringComparison.OrdinalIgnoreCase));
-        if (exact is not null) return exact;
-        var alias = keywords.FirstOrDefault(item => Regex.Match(item.LocalName, @"\(([^)]+)\)") is { Success: true } match
-            && string.Equals(match.Groups[1].Value, text, StringComparison.OrdinalIgnoreCase));
-        if (alias is not null) return alias;
-        var starts = keywords.Where(item => item.GlobalName.StartsWith(text, StringComparison.OrdinalIgnoreCase)).ToList();
-        return starts.Count == 1 ? starts[0] : null;
-    }
 
     private static bool IsCancel(string text) => HostInput.CancelWords.Contains(text, StringComparer.OrdinalIgnoreCase);
 
     private ObjectId[] Pick(string text)
     {
         var database = Document.Database;
-        var space = database.CurrentSpaceId.Target as BlockTableRecord;
-        var inSpace = space?.entities.Where(id => id.IsValid && !id.IsErased).ToList() ?? new List<ObjectId>();
-        switch (text.ToUpperInvariant())
-        {
-            case "ALL": return inSpace.ToArray();
-            case "L" or "LAST": return inSpace.Count == 0 ? [] : [inSpace[^1]];
-            case "P" or "PREVIOUS": return _previous.Where(id => id.IsValid && !id.IsErased).ToArray();
-        }
         var result = new List<ObjectId>();
         foreach (var part in text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {

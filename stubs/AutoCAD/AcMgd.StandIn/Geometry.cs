@@ -16,8 +16,6 @@ public readonly struct Point2d : IEquatable<Point2d>
     public bool Equals(Point2d other) => X == other.X && Y == other.Y;
     public override bool Equals(object? obj) => obj is Point2d other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(X, Y);
-    public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-    public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
 }
 
@@ -30,7 +28,6 @@ public readonly struct Point3d : IEquatable<Point3d>
     public static Point3d Origin => new(0, 0, 0);
 
     public double DistanceTo(Point3d point) => (this - point).Length;
-    public bool IsEqualTo(Point3d point) => DistanceTo(point) <= 1e-10;
 
     public Point3d TransformBy(Matrix3d m)
     {
@@ -71,7 +68,6 @@ public readonly struct Vector3d : IEquatable<Vector3d>
 
     public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
     public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-    public Vector3d Negate() => new(-X, -Y, -Z);
     public bool IsEqualTo(Vector3d v) => (this - v).Length <= 1e-10;
 
     public Vector3d TransformBy(Matrix3d m) => new(
@@ -80,11 +76,7 @@ public readonly struct Vector3d : IEquatable<Vector3d>
         m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
 
     public static Vector3d operator *(Vector3d v, double s) => new(v.X * s, v.Y * s, v.Z * s);
-    public static Vector3d operator *(double s, Vector3d v) => v * s;
-    public static Vector3d operator /(Vector3d v, double s) => new(v.X / s, v.Y / s, v.Z / s);
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Vector3d operator -(Vector3d v) => v.Negate();
     public bool Equals(Vector3d other) => X == other.X && Y == other.Y && Z == other.Z;
     public override bool Equals(object? obj) => obj is Vector3d other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -215,14 +207,11 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
     public bool Equals(Matrix3d other) => IsEqualTo(other);
     public override bool Equals(object? obj) => obj is Matrix3d other && Equals(other);
     public override int GetHashCode() => 0;
-    public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-    public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
     public override string ToString() => "(" + string.Join(",", ToArray().Select(v => v.ToString(CultureInfo.InvariantCulture))) + ")";
 }
 
 public sealed class Point2dCollection : Collection<Point2d>, IDisposable
 {
-    public Point2dCollection() { }
     public Point2dCollection(Point2d[] points) : base(new List<Point2d>(points)) { }
     public void Dispose() { }
 }
@@ -236,7 +225,6 @@ public sealed class Point3dCollection : Collection<Point3d>, IDisposable
 
 public sealed class DoubleCollection : Collection<double>, IDisposable
 {
-    public DoubleCollection() { }
     public DoubleCollection(double[] values) : base(new List<double>(values)) { }
     public void Dispose() { }
 }
@@ -244,7 +232,6 @@ public sealed class DoubleCollection : Collection<double>, IDisposable
 public sealed class IntegerCollection : Collection<int>, IDisposable
 {
     public IntegerCollection() { }
-    public IntegerCollection(int[] values) : base(new List<int>(values)) { }
     public void Dispose() { }
 }
 

@@ -53,8 +53,6 @@ public sealed class TransientManager
 
     public static TransientManager CurrentTransientManager { get; } = new();
 
-    internal int Count => _transients.Count;
-
     public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
     {
         ArgumentNullException.ThrowIfNull(drawable);
@@ -65,10 +63,4 @@ public sealed class TransientManager
 
     public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers)
         => _transients.RemoveAll(item => ReferenceEquals(item.Drawable, drawable)) > 0;
-
-    public bool UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers)
-        => _transients.Any(item => ReferenceEquals(item.Drawable, drawable));
-
-    public void EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
-        => _transients.RemoveAll(item => item.Mode == mode && item.SubMode == subDrawingMode);
 }

@@ -14,8 +14,8 @@ namespace AcMgd.StandIn;
 /// <summary>The answers to prompts: a stack of sources, the host's base input at the bottom.</summary>
 internal static class HostInput
 {
-    /// <summary>Answer that cancels the prompt (AutoCAD scripts write it as *Cancel* or ^C).</summary>
-    internal static readonly string[] CancelWords = ["*Cancel*", "^C"];
+    /// <summary>Answer that cancels the prompt (AutoCAD scripts write it as *Cancel*).</summary>
+    internal static readonly string[] CancelWords = ["*Cancel*"];
 
     private static readonly List<Frame> Frames = new();
 
@@ -103,7 +103,6 @@ internal static class HostInput
         internal bool Echo { get; } = echo;
         internal bool FallThrough { get; } = fallThrough;
         internal abstract bool TryRead(bool wholeLine, out object? item);
-        internal abstract bool HasMore();
     }
 
     private sealed class ArgumentFrame(IEnumerable<object?> items) : Frame(true, false)
@@ -115,8 +114,6 @@ internal static class HostInput
             item = _items.Count > 0 ? _items.Dequeue() ?? string.Empty : null;
             return item is not null;
         }
-
-        internal override bool HasMore() => _items.Count > 0;
     }
 
     private sealed class LineFrame(IEnumerable<TextReader> readers, bool echo, bool fallThrough) : Frame(echo, fallThrough)
@@ -151,7 +148,7 @@ internal static class HostInput
             return true;
         }
 
-        internal override bool HasMore()
+        internal bool HasMore()
         {
             if (_rest is not null) return true;
             var line = NextLine();
@@ -264,8 +261,6 @@ internal static class ExtensionLoader
 {
     private static readonly List<(Assembly Assembly, IExtensionApplication? Application)> Loaded = new();
 
-    internal static IReadOnlyList<IExtensionApplication> Applications => Loaded.Where(item => item.Application is not null).Select(item => item.Application!).ToList();
-
     internal static Assembly Load(string path)
     {
         var fullPath = Path.GetFullPath(path);
@@ -273,13 +268,11 @@ internal static class ExtensionLoader
         var assembly = Assembly.LoadFrom(fullPath);
         if (Loaded.Any(item => item.Assembly == assembly)) return assembly;
         var types = LoadableTypes(assembly);
-        var commandTypes = assembly.GetCustomAttributes<CommandClassAttribute>().Select(attribute => attribute.Type).ToList();
-        foreach (var type in commandTypes.Count > 0 ? commandTypes : types)
+        foreach (var type in types)
             foreach (var method in CommandMethods(type))
                 foreach (var command in method.GetCustomAttributes<CommandMethodAttribute>())
                     CommandTable.Register(new CommandEntry(command.GlobalName, command.Flags, document => Invoke(document, method)));
-        var applicationType = assembly.GetCustomAttribute<ExtensionApplicationAttribute>()?.Type
-            ?? types.FirstOrDefault(type => typeof(IExtensionApplication).IsAssignableFrom(type) && type is { IsAbstract: false, IsInterface: false });
+        var applicationType = types.FirstOrDefault(type => typeof(IExtensionApplication).IsAssignableFrom(type) && type is { IsAbstract: false, IsInterface: false });
         var application = applicationType is null ? null : (IExtensionApplication)Activator.CreateInstance(applicationType, nonPublic: true)!;
         Loaded.Add((assembly, application));
         application?.Initialize();

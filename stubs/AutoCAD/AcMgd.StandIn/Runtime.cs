@@ -1,5 +1,5 @@
 // Stand-in for Autodesk.AutoCAD.Runtime (AutoCAD 2026 managed API): base wrappers, the host's
-// exception with its ErrorStatus, and the attributes/interface a plug-in uses to register with the
+// exception with its ErrorStatus, and the attribute/interface a plug-in uses to register with the
 // host. Plain replacement, not Autodesk code.
 namespace Autodesk.AutoCAD.Runtime;
 
@@ -33,7 +33,6 @@ public enum ErrorStatus
 /// <summary>The host's own exception: its Message is the "e" + ErrorStatus name, as AutoCAD prints it.</summary>
 public class Exception : System.Exception
 {
-    public Exception() : this(ErrorStatus.OK) { }
     public Exception(ErrorStatus errorStatus) : base("e" + errorStatus) => ErrorStatus = errorStatus;
     public Exception(ErrorStatus errorStatus, string message) : base(message) => ErrorStatus = errorStatus;
     public ErrorStatus ErrorStatus { get; }
@@ -90,31 +89,13 @@ public enum CommandFlags
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public sealed class CommandMethodAttribute : Attribute
 {
-    public CommandMethodAttribute(string globalName) : this(null, globalName, null, CommandFlags.Modal) { }
-    public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, null, flags) { }
-    public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(groupName, globalName, null, flags) { }
-    public CommandMethodAttribute(string? groupName, string globalName, string? localizedNameId, CommandFlags flags)
+    public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
+    public CommandMethodAttribute(string globalName, CommandFlags flags)
     {
-        GroupName = groupName;
         GlobalName = globalName;
-        LocalizedNameId = localizedNameId;
         Flags = flags;
     }
 
-    public string? GroupName { get; }
     public string GlobalName { get; }
-    public string? LocalizedNameId { get; }
     public CommandFlags Flags { get; }
-}
-
-[AttributeUsage(AttributeTargets.Assembly)]
-public sealed class ExtensionApplicationAttribute(Type? type) : Attribute
-{
-    public Type? Type { get; } = type;
-}
-
-[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-public sealed class CommandClassAttribute(Type type) : Attribute
-{
-    public Type Type { get; } = type;
 }

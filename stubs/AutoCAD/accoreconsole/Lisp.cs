@@ -1,5 +1,5 @@
 // Stand-in for the AutoLISP of AutoCAD 2026's core console: enough of it for the scripts that
-// drive the console (setq, quote, getvar, setvar, getenv, strcat, command, princ, prompt).
+// drive the console (setq, getvar, setvar, getenv, strcat, command).
 // Not Autodesk software.
 using System.Globalization;
 using System.Text;
@@ -49,8 +49,6 @@ internal sealed class Lisp(Document document)
                 var args = list.Skip(1).ToList();
                 switch (head.Name.ToLowerInvariant())
                 {
-                    case "quote":
-                        return args.FirstOrDefault();
                     case "setq":
                         object? value = null;
                         for (var index = 0; index + 1 < args.Count; index += 2)
@@ -77,9 +75,6 @@ internal sealed class Lisp(Document document)
                 return Environment.GetEnvironmentVariable(Text(args, 0));
             case "strcat":
                 return string.Concat(args.Select((_, index) => Text(args, index)));
-            case "princ" or "prompt":
-                if (args.Count > 0) HostInput.Write(args[0] as string ?? Format(args[0]));
-                return args.FirstOrDefault();
             case "command":
                 return Command(args);
             default:
@@ -140,11 +135,6 @@ internal sealed class Lisp(Document document)
             return list;
         }
         if (c == ')') throw new LispError("extra right paren on input");
-        if (c == '\'')
-        {
-            position++;
-            return new List<object?> { new Symbol("quote"), Read(text, ref position) };
-        }
         if (c == '"')
         {
             var builder = new StringBuilder();
@@ -161,7 +151,7 @@ internal sealed class Lisp(Document document)
             return builder.ToString();
         }
         var start = position;
-        while (position < text.Length && !char.IsWhiteSpace(text[position]) && text[position] is not ('(' or ')' or '\'' or '"')) position++;
+        while (position < text.Length && !char.IsWhiteSpace(text[position]) && text[position] is not ('(' or ')' or '"')) position++;
         var atom = text[start..position];
         if (int.TryParse(atom, NumberStyles.Integer, CultureInfo.InvariantCulture, out var integer)) return integer;
         if (double.TryParse(atom, NumberStyles.Float, CultureInfo.InvariantCulture, out var real)) return real;

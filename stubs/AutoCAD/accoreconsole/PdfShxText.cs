@@ -34,7 +34,7 @@ internal static class PdfShxText
             var word = ((string)answer).Trim();
             if (word.Length == 0) break;
             if (HostInput.CancelWords.Contains(word, StringComparer.OrdinalIgnoreCase)) return;
-            if (picked.Count == 0 && word.TrimStart('_').Length >= 2 && "SETTINGS".StartsWith(word.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
+            if (picked.Count == 0 && string.Equals(word.TrimStart('_'), "SETTINGS", StringComparison.OrdinalIgnoreCase))
             {
                 Settings(document);
                 return;
@@ -59,8 +59,8 @@ internal static class PdfShxText
     {
         while (HostInput.ReadWord("\nEnter an option [Add/Remove] <eXit>: ") is string option && option.TrimStart('_').Length > 0)
         {
-            var add = "ADD".StartsWith(option.TrimStart('_'), StringComparison.OrdinalIgnoreCase);
-            if (!add && !"REMOVE".StartsWith(option.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
+            var add = string.Equals(option.TrimStart('_'), "ADD", StringComparison.OrdinalIgnoreCase);
+            if (!add && !string.Equals(option.TrimStart('_'), "REMOVE", StringComparison.OrdinalIgnoreCase))
             {
                 document.Editor.WriteMessage("\nInvalid option keyword.");
                 continue;

@@ -1,11 +1,10 @@
 // Stand-in for AutoCAD 2026's core console (accoreconsole.exe, release 25.1). Not Autodesk software.
-//   accoreconsole [/i drawing] [/s script] [/ld plugin.dll]... [/c "input line"]...
-//                 [/l lang] [/p profile] [/product name] [/isolate user folder] [/readonly]
+//   accoreconsole [/i drawing] [/s script] [/ld plugin.dll]... [/c "input line"]... [/l lang]
 // Opens the drawing (a stand-in drawing file, see AcMgd.StandIn/DatabaseServices/DrawingFile.cs) or
 // a new one, loads the /ld plug-ins (NETLOAD), then reads commands and prompt answers: the /c lines
 // first, then the script, or else the console input. It ends at QUIT or at the end of its input,
-// calling each plug-in's IExtensionApplication.Terminate. Host commands: NETLOAD, QSAVE, SAVEAS,
-// QUIT, -PDFSHXTEXT (PdfShxText.cs); a line starting with "(" is an AutoLISP expression (Lisp.cs).
+// calling each plug-in's IExtensionApplication.Terminate. Host commands: NETLOAD, QUIT,
+// -PDFSHXTEXT (PdfShxText.cs); a line starting with "(" is an AutoLISP expression (Lisp.cs).
 using System.Text;
 using AcMgd.StandIn;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -19,11 +18,9 @@ namespace AcCoreConsole.StandIn;
 internal static class Program
 {
     private const string Usage =
-        "Usage: accoreconsole [/i drawing] [/s script] [/ld plugin.dll]... [/c \"input line\"]...\n" +
-        "                     [/l lang] [/p profile] [/product name] [/isolate user folder] [/readonly]";
+        "Usage: accoreconsole [/i drawing] [/s script] [/ld plugin.dll]... [/c \"input line\"]... [/l lang]";
 
     private static bool _quit;
-    private static bool _readOnly;
 
     private static int Main(string[] args)
     {
@@ -45,9 +42,7 @@ internal static class Program
                     case "/s": script = Value(); break;
                     case "/ld": modules.Add(Value()); break;
                     case "/c": lines.Add(Value()); break;
-                    case "/l" or "/p" or "/product": Value(); break;
-                    case "/isolate": Value(); Value(); break;
-                    case "/readonly": _readOnly = true; break;
+                    case "/l": Value(); break;
                     case "/?" or "/h" or "/help": Console.WriteLine(Usage); return 0;
                     default: throw new ArgumentException("Unknown option " + option);
                 }
@@ -148,34 +143,7 @@ internal static class Program
             var path = HostInput.ReadLine("\nAssembly file name: ") as string;
             if (!string.IsNullOrWhiteSpace(path)) Netload(path);
         }));
-        CommandTable.Register(new CommandEntry("QSAVE", CommandFlags.Modal, document =>
-        {
-            var path = document.Database.Filename;
-            if (string.IsNullOrEmpty(path))
-            {
-                var answer = document.Editor.GetString(new PromptStringOptions("\nSave drawing as: ") { AllowSpaces = true });
-                if (answer.Status != PromptStatus.OK || answer.StringResult.Length == 0) return;
-                path = answer.StringResult;
-            }
-            Save(document, path);
-        }));
-        CommandTable.Register(new CommandEntry("SAVEAS", CommandFlags.Modal, document =>
-        {
-            var format = document.Editor.GetKeywords(new PromptKeywordOptions(
-                "\nCurrent file format: stand-in drawing\nEnter file format [2000/2004/2007/2010/2013/2018] <2018>: ", "2000 2004 2007 2010 2013 2018")
-            { AllowNone = true });
-            if (format.Status == PromptStatus.Cancel) return;
-            var answer = document.Editor.GetString(new PromptStringOptions("\nSave drawing as: ") { AllowSpaces = true, DefaultValue = document.Name, UseDefaultValue = true });
-            if (answer.Status != PromptStatus.OK || answer.StringResult.Length == 0) return;
-            var path = Path.GetFullPath(answer.StringResult);
-            if (File.Exists(path) && !string.Equals(path, document.Database.Filename, StringComparison.Ordinal))
-            {
-                var replace = document.Editor.GetKeywords(new PromptKeywordOptions("\nA drawing with this name already exists.\nDo you want to replace it? [Yes/No] <N>: ", "Yes No") { AllowNone = true });
-                if (replace.StringResult != "Yes") return;
-            }
-            Save(document, path);
-        }));
-        var quit = new CommandEntry("QUIT", CommandFlags.Modal, document =>
+        CommandTable.Register(new CommandEntry("QUIT", CommandFlags.Modal, document =>
         {
             if (Convert.ToInt32(CoreApplication.GetSystemVariable("DBMOD")) != 0)
             {
@@ -183,9 +151,7 @@ internal static class Program
                 if (discard.StringResult != "Yes") return;
             }
             _quit = true;
-        });
-        CommandTable.Register(quit);
-        CommandTable.Register(quit with { GlobalName = "EXIT" });
+        }));
         PdfShxText.Register();
     }
 
@@ -200,12 +166,5 @@ internal static class Program
             throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.FileAccessErr,
                 "Cannot load assembly. Error details: " + error.GetType().FullName + ": " + error.Message);
         }
-    }
-
-    private static void Save(Document document, string path)
-    {
-        if (_readOnly) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.FileAccessErr, "The drawing was opened read-only (/readonly).");
-        document.Database.SaveAs(path, DwgVersion.Current);
-        HostInput.Write("\nSaved " + document.Database.Filename + "\n");
     }
 }

@@ -22,18 +22,6 @@ public class BlockReference : Entity
 
     internal BlockReference() { }
 
-    public BlockReference(Point3d position, ObjectId blockTableRecord)
-    {
-        this.position = position;
-        this.blockTableRecord = blockTableRecord;
-    }
-
-    public Point3d Position { get => position; set { AssertWriteEnabled(); position = value; } }
-    public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = TextLayout.NormalizeAngle(value); } }
-    public Scale3d ScaleFactors { get => scaleFactors; set { AssertWriteEnabled(); scaleFactors = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value.GetNormal(); } }
-    public ObjectId BlockTableRecord { get => blockTableRecord; set { AssertWriteEnabled(); blockTableRecord = value; } }
-    public string Name => blockTableRecord.Target is BlockTableRecord block ? block.name : string.Empty;
     public AttributeCollection AttributeCollection => new(this);
     public override Matrix3d Ecs => Matrix3d.PlaneToWorld(normal);
 
@@ -78,19 +66,6 @@ public class BlockReference : Entity
     internal IReadOnlyList<AttributeReference> AttributeObjects()
         => database is null ? pendingAttributes : attributes.Select(id => id.Target).OfType<AttributeReference>().Where(item => !item.erased).ToList();
 
-    internal ObjectId AppendAttribute(AttributeReference attribute)
-    {
-        AssertWriteEnabled();
-        if (database is null)
-        {
-            pendingAttributes.Add(attribute);
-            return ObjectId.Null;
-        }
-        var id = database.AddObject(attribute, ObjectId);
-        attributes.Add(id);
-        return id;
-    }
-
     internal override IEnumerable<DBObject> PendingParts => pendingAttributes;
 
     internal override void CopyCollections() => attributes = new List<ObjectId>(attributes);
@@ -128,10 +103,6 @@ public sealed class AttributeCollection : IEnumerable
     private readonly BlockReference _owner;
 
     internal AttributeCollection(BlockReference owner) => _owner = owner;
-
-    public int Count => _owner.AttributeObjects().Count;
-
-    public ObjectId AppendAttribute(AttributeReference attributeReference) => _owner.AppendAttribute(attributeReference);
 
     public IEnumerator<ObjectId> GetEnumerator()
         => _owner.attributes.Where(id => id.IsValid && !id.IsErased).ToList().GetEnumerator();
@@ -259,11 +230,6 @@ public class RotatedDimension : Dimension
 
     public RotatedDimension() { }
 
-    public Point3d XLine1Point { get => xLine1Point; set { AssertWriteEnabled(); xLine1Point = value; } }
-    public Point3d XLine2Point { get => xLine2Point; set { AssertWriteEnabled(); xLine2Point = value; } }
-    public Point3d DimLinePoint { get => dimLinePoint; set { AssertWriteEnabled(); dimLinePoint = value; } }
-    public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
-
     public override double Measurement
         => Math.Abs((xLine2Point - xLine1Point).DotProduct(new Vector3d(Math.Cos(rotation), Math.Sin(rotation), 0)));
 
@@ -355,7 +321,6 @@ public class Hatch : Entity
     public Hatch() { }
 
     public string PatternName => patternName;
-    public HatchPatternType PatternType => patternType;
     public bool IsSolidFill => string.Equals(patternName, "SOLID", StringComparison.OrdinalIgnoreCase);
     public bool Associative { get => associative; set { AssertWriteEnabled(); associative = value; } }
     public HatchStyle HatchStyle { get => hatchStyle; set { AssertWriteEnabled(); hatchStyle = value; } }

@@ -226,8 +226,6 @@ public class Ellipse : Curve
     public double RadiusRatio { get => radiusRatio; set { AssertWriteEnabled(); radiusRatio = value; } }
     public double StartParam { get => startParam; set { AssertWriteEnabled(); startParam = value; } }
     public double EndParam { get => endParam; set { AssertWriteEnabled(); endParam = value; } }
-    public double StartAngle => AngleOf(startParam);
-    public double EndAngle => AngleOf(endParam);
     public override Matrix3d Ecs => Matrix3d.PlaneToWorld(normal);
 
     public override Extents3d GeometricExtents
@@ -251,8 +249,6 @@ public class Ellipse : Curve
     }
 
     private double ParamOf(double angle) => Math.Atan2(Math.Sin(angle), radiusRatio * Math.Cos(angle));
-
-    private double AngleOf(double parameter) => TextLayout.NormalizeAngle(Math.Atan2(radiusRatio * Math.Sin(parameter), Math.Cos(parameter)));
 
     internal override void TransformCore(Matrix3d transform)
     {
@@ -316,7 +312,6 @@ public class Polyline : Curve
         vertices.Insert(index, new PolylineVertex { x = pt.X, y = pt.Y, bulge = bulge, startWidth = startWidth, endWidth = endWidth });
     }
 
-    public Point2d GetPoint2dAt(int index) => new(vertices[Check(index)].x, vertices[Check(index)].y);
     public Point3d GetPoint3dAt(int index) => CurveGeometry.ToWorld(normal, vertices[Check(index)].x, vertices[Check(index)].y, elevation);
     public double GetBulgeAt(int index) => vertices[Check(index)].bulge;
     public double GetStartWidthAt(int index) => vertices[Check(index)].startWidth;
@@ -416,20 +411,6 @@ public class Polyline2d : Curve, System.Collections.IEnumerable
     public double DefaultEndWidth { get => defaultEndWidth; set { AssertWriteEnabled(); defaultEndWidth = value; } }
     public bool LinetypeGenerationOn { get => linetypeGenerationOn; set { AssertWriteEnabled(); linetypeGenerationOn = value; } }
     public override Matrix3d Ecs => Matrix3d.PlaneToWorld(normal);
-
-    public ObjectId AppendVertex(Vertex2d vertexToAppend)
-    {
-        ArgumentNullException.ThrowIfNull(vertexToAppend);
-        AssertWriteEnabled();
-        if (database is null)
-        {
-            pending.Add(vertexToAppend);
-            return ObjectId.Null;
-        }
-        var id = database.AddObject(vertexToAppend, ObjectId);
-        vertices.Add(id);
-        return id;
-    }
 
     /// <summary>The ids of the vertices, in order.</summary>
     public IEnumerator<ObjectId> GetEnumerator() => vertices.Where(id => id.IsValid && !id.IsErased).ToList().GetEnumerator();

@@ -38,8 +38,6 @@ public readonly struct Handle : IEquatable<Handle>
     public bool Equals(Handle other) => Value == other.Value;
     public override bool Equals(object? obj) => obj is Handle other && Equals(other);
     public override int GetHashCode() => Value.GetHashCode();
-    public static bool operator ==(Handle a, Handle b) => a.Equals(b);
-    public static bool operator !=(Handle a, Handle b) => !a.Equals(b);
 }
 
 /// <summary>Names one object of one open database (the database plus the object's handle).</summary>
@@ -60,7 +58,6 @@ public readonly struct ObjectId : IEquatable<ObjectId>
     public Handle Handle => new(_handle);
     public bool IsValid => Target is not null;
     public bool IsErased => Target?.erased ?? false;
-    public bool IsResident => IsValid;
 
     internal DBObject? Target => _database?.Lookup(_handle);
 
@@ -81,14 +78,12 @@ public sealed class ObjectIdCollection : System.Collections.ObjectModel.Collecti
 
 public class ObjectEventArgs : EventArgs
 {
-    internal ObjectEventArgs(DBObject dbObject) => DBObject = dbObject;
-    public DBObject DBObject { get; }
+    internal ObjectEventArgs() { }
 }
 
 public class ObjectErasedEventArgs : ObjectEventArgs
 {
-    internal ObjectErasedEventArgs(DBObject dbObject, bool erased) : base(dbObject) => Erased = erased;
-    public bool Erased { get; }
+    internal ObjectErasedEventArgs() { }
 }
 
 public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
@@ -135,7 +130,6 @@ public class Database : RXObject
     public ObjectId BlockTableId => header.blockTable;
     public ObjectId LayerTableId => header.layerTable;
     public ObjectId TextStyleTableId => header.textStyleTable;
-    public ObjectId LinetypeTableId => header.linetypeTable;
     public ObjectId NamedObjectsDictionaryId => header.namedObjects;
     public SecurityParameters SecurityParameters { get; } = new();
     public bool UndoRecording => _undoRecording;
@@ -144,22 +138,10 @@ public class Database : RXObject
     /// <summary>DBMOD: set to 1 when a change is committed, back to 0 when the drawing is saved.</summary>
     internal short DbMod { get; set; }
 
-    public ObjectId Clayer
-    {
-        get => header.clayer;
-        set { RequireRecord<LayerTableRecord>(value); header.clayer = value; }
-    }
-
     public ObjectId Textstyle
     {
         get => header.textstyle;
         set { RequireRecord<TextStyleTableRecord>(value); header.textstyle = value; }
-    }
-
-    public double Textsize
-    {
-        get => header.textsize;
-        set => header.textsize = value;
     }
 
     public UnitsValue Insunits
@@ -228,8 +210,6 @@ public class Database : RXObject
         ArgumentNullException.ThrowIfNull(mapping);
         var destination = id.Database ?? throw new Exception(ErrorStatus.NullObjectId);
         var owner = id.Target as BlockTableRecord ?? throw new Exception(ErrorStatus.WrongObjectType);
-        mapping.OriginalDatabase = this;
-        mapping.DestinationDatabase = destination;
         using (destination.InternalEdit())
         {
             foreach (var sourceId in identifiers)
@@ -238,7 +218,7 @@ public class Database : RXObject
                     throw new Exception(ErrorStatus.WrongDatabase);
                 var copy = CloneForWblock(entity, destination, mapping, cloning);
                 var newId = owner.AppendEntity(copy);
-                mapping.Add(new IdPair(sourceId, newId, true, true, true));
+                mapping.Add(new IdPair(sourceId, newId));
                 CloneExtensionDictionary(entity, copy, mapping);
             }
         }
@@ -277,12 +257,12 @@ public class Database : RXObject
         var existing = destination.FindRecord(tableId, record.name);
         if (!existing.IsNull && cloning != DuplicateRecordCloning.Replace)
         {
-            mapping.Add(new IdPair(sourceId, existing, false, false, true));
+            mapping.Add(new IdPair(sourceId, existing));
             return existing;
         }
         var copy = (SymbolTableRecord)record.Clone();
         var newId = existing.IsNull ? table.AddInternal(copy) : ReplaceRecord(table, existing, copy);
-        mapping.Add(new IdPair(sourceId, newId, true, false, true));
+        mapping.Add(new IdPair(sourceId, newId));
         copy.RemapReferences(reference => MapRecord(reference, destination, mapping, cloning));
         if (record is BlockTableRecord block && copy is BlockTableRecord blockCopy)
         {
@@ -291,7 +271,7 @@ public class Database : RXObject
             {
                 if (entityId.Target is not Entity member || member.erased) continue;
                 var memberCopy = CloneForWblock(member, destination, mapping, cloning);
-                mapping.Add(new IdPair(entityId, blockCopy.AppendEntity(memberCopy), true, false, true));
+                mapping.Add(new IdPair(entityId, blockCopy.AppendEntity(memberCopy)));
             }
         }
         return newId;
@@ -322,7 +302,7 @@ public class Database : RXObject
                     ? new TypedValue(value.TypeCode, mapping.Contains(reference) ? mapping.Lookup(reference).Value : ObjectId.Null)
                     : value).ToArray();
             var newId = target.SetAt(entry.key, memberCopy);
-            mapping.Add(new IdPair(entry.value, newId, true, false, true));
+            mapping.Add(new IdPair(entry.value, newId));
             if (member is DBDictionary nestedSource) CloneDictionaryEntries(nestedSource, (DBDictionary)memberCopy, mapping);
         }
     }
@@ -357,7 +337,7 @@ public class Database : RXObject
         _objects[handle] = value;
         TransactionManager.TopTransaction?.Added(value);
         value.OnAddedToDatabase();
-        if (!IsEditingInternally || TransactionManager.TopTransaction is not null) ObjectAppended?.Invoke(this, new ObjectEventArgs(value));
+        if (!IsEditingInternally || TransactionManager.TopTransaction is not null) ObjectAppended?.Invoke(this, new ObjectEventArgs());
         return value.ObjectId;
     }
 
@@ -368,9 +348,9 @@ public class Database : RXObject
         value.database = null;
     }
 
-    internal void RaiseModified(DBObject value) => ObjectModified?.Invoke(this, new ObjectEventArgs(value));
+    internal void RaiseModified() => ObjectModified?.Invoke(this, new ObjectEventArgs());
 
-    internal void RaiseErased(DBObject value, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(value, erased));
+    internal void RaiseErased() => ObjectErased?.Invoke(this, new ObjectErasedEventArgs());
 
     internal ObjectId FindRecord(ObjectId tableId, string name)
     {
@@ -439,8 +419,6 @@ public class TransactionManager : RXObject
     public Transaction TopTransaction => _active.Count == 0 ? null : _active[^1];
 #nullable restore
 
-    public int NumberOfActiveTransactions => _active.Count;
-
     public Transaction StartTransaction() => Start(new Transaction(this));
 
     public OpenCloseTransaction StartOpenCloseTransaction() => Start(new OpenCloseTransaction(this));
@@ -482,8 +460,6 @@ public class Transaction : DisposableWrapper
         _manager = manager;
         _seedAtStart = manager.Database.header.handseed;
     }
-
-    public TransactionManager TransactionManager => _manager;
 
     public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
 
@@ -576,7 +552,7 @@ public class Transaction : DisposableWrapper
                 if (value.database is not null) changed.Add(value.database);
             foreach (var changedDatabase in changed) changedDatabase.DbMod = 1;
             foreach (var value in _snapshots.Keys)
-                value.database?.RaiseModified(value);
+                value.database?.RaiseModified();
         }
         else
         {
@@ -586,7 +562,7 @@ public class Transaction : DisposableWrapper
             if (_added.Count > 0) database.header.handseed = Math.Min(database.header.handseed, _seedAtStart);
             foreach (var value in _writeOpened) value.writeOpenCount--;
             foreach (var value in _snapshots.Keys)
-                value.database?.RaiseModified(value);
+                value.database?.RaiseModified();
         }
         _ended = true;
         _manager.Remove(this);
@@ -600,31 +576,19 @@ public class OpenCloseTransaction : Transaction
 
 public sealed class IdPair
 {
-    public IdPair(ObjectId key, ObjectId value, bool isCloned, bool isPrimary, bool isOwnerXlated)
+    public IdPair(ObjectId key, ObjectId value)
     {
         Key = key;
         Value = value;
-        IsCloned = isCloned;
-        IsPrimary = isPrimary;
-        IsOwnerXlated = isOwnerXlated;
     }
 
     public ObjectId Key { get; }
     public ObjectId Value { get; }
-    public bool IsCloned { get; }
-    public bool IsPrimary { get; }
-    public bool IsOwnerXlated { get; }
 }
 
 public sealed class IdMapping : DisposableWrapper, IEnumerable
 {
     private readonly Dictionary<ObjectId, IdPair> _pairs = new();
-
-#nullable disable annotations
-    public Database OriginalDatabase { get; internal set; }
-    public Database DestinationDatabase { get; internal set; }
-#nullable restore
-
 
     public void Add(IdPair pair) => _pairs[pair.Key] = pair;
 
@@ -688,6 +652,4 @@ public class HostApplicationServices
 public static class SymbolUtilityServices
 {
     public static ObjectId GetBlockModelSpaceId(Database db) => db.FindBlock(BlockTableRecord.ModelSpace);
-
-    public static ObjectId GetBlockPaperSpaceId(Database db) => db.FindBlock(BlockTableRecord.PaperSpace);
 }

@@ -410,9 +410,6 @@ public class AttributeReference : DBText
     internal bool invisible;
 
     public AttributeReference() { }
-
-    public string Tag { get => tag; set { AssertWriteEnabled(); tag = value; } }
-    public bool Invisible { get => invisible; set { AssertWriteEnabled(); invisible = value; } }
 }
 
 public class MText : Entity
