@@ -139,7 +139,7 @@ public sealed class SentryTelemetry : ITelemetry
             Dsn = telemetryOptions.Dsn,
             Environment = telemetryOptions.Environment,
             Release = telemetryOptions.Release,
-            SendDefaultPii = true,
+            SendDefaultPii = false,
             MaxBreadcrumbs = 0,
             TracesSampleRate = 0.0,
             AttachStacktrace = true,
