@@ -46,6 +46,9 @@ public sealed class CoreRulesTests
         Assert.Equal(session.Units[0].SourceEntity.Layer, unit.SourceEntity.Layer);
         Assert.Contains("\"status\": \"draft\"", File.ReadAllText(store.GetSessionPath("tw_rules")));
 
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.SaveAsync(session with { Revision = 4 }, new CancellationToken(true)));
+        Assert.Equal(3, (await store.LoadAsync("tw_rules")).Revision);
+
         File.Copy(store.GetSessionPath("tw_rules"), store.GetSessionPath("tw_copy"));
         await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync("tw_copy"));
         Assert.Throws<ArgumentException>(() => store.GetSessionPath("../tw_rules"));

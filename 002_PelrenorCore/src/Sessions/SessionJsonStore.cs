@@ -75,12 +75,18 @@ public sealed class SessionJsonStore
         // also creates the hidden workspace folder.
         Directory.CreateDirectory(SessionsDirectory);
         string path = GetSessionPath(session.SessionId);
-        using FileStream stream = File.Create(path);
-        await JsonSerializer
-            .SerializeAsync(stream, session, JsonOptions, cancellationToken);
-        // Read while the stream is still open; since File.Create truncates, the length equals the
-        // bytes just written, e.g. 2048 for a 2 KB session.
-        long size = stream.Length;
+        string tempPath = path + ".tmp";
+        long size;
+        using (FileStream stream = File.Create(tempPath))
+        {
+            await JsonSerializer
+                .SerializeAsync(stream, session, JsonOptions, cancellationToken);
+            // Read while the stream is still open; since File.Create truncates, the length equals the
+            // bytes just written, e.g. 2048 for a 2 KB session.
+            size = stream.Length;
+        }
+
+        File.Move(tempPath, path, overwrite: true);
         Log.Information("Session saved: id={SessionId}, path={Path}, size={Size} bytes", session.SessionId, path, size);
     }
 
