@@ -666,12 +666,14 @@ public sealed class Workspace
             throw new InvalidOperationException("Writeback selections must exactly match the ordered explicit scope.");
         }
 
-        // ToDictionary throws if two operations hold the same candidate ID; CompleteTranslation
-        // keeps IDs unique, so this should not happen. Only candidates from translation runs are
-        // looked up here, so a manual candidate recorded in ReviewHistory cannot be named in a
-        // writeback selection.
+        // ToDictionary throws if two candidates share an ID; CompleteTranslation and ApplyCandidate
+        // keep IDs unique, so this should not happen. Candidates from translation runs and manual
+        // candidates recorded in ReviewHistory are both looked up here.
         var candidatesById = TranslationOperations
             .SelectMany(static operation => operation.Candidates)
+            .Concat(ReviewHistory
+                .Where(static entry => entry.ManualCandidate is not null)
+                .Select(static entry => entry.ManualCandidate!))
             .ToDictionary(static candidate => candidate.Id);
         var items = new List<CadWritebackPlanItem>(ordered.Length);
         foreach (var selection in ordered)

@@ -220,6 +220,26 @@ public sealed class WorkspaceUseCaseTests : IDisposable
     }
 
     [Fact]
+    public async Task WritebackPlan_TakesAManualCandidate()
+    {
+        var store = await _fixture.CreateAsync(1);
+        var manual = CandidateId.Parse("manual-1");
+        var applied = (await new ApplyCandidateHandler(store).HandleAsync(new ApplyCandidateCommand(
+            OperationId.Parse("op-apply"), _fixture.Scope("scope-apply", R1, WorkspaceFixture.U1),
+            [new ApplyCandidateSelection(WorkspaceFixture.U1, null, manual, "Hand text", "en")]), default)).Value!;
+        var set = Assert.Single((await new BuildCadLayoutCandidatesHandler(store).HandleAsync(new BuildCadLayoutCandidatesCommand(
+            _fixture.Scope("scope-layout", applied.Revision, WorkspaceFixture.U1),
+            [new CadLayoutTranslationSelection(WorkspaceFixture.U1, manual)]), default)).Value!.Items);
+        var plan = await new BuildCadWritebackPlanHandler(store, null, null).HandleAsync(new BuildCadWritebackPlanCommand(
+            OperationId.Parse("op-plan"), _fixture.Scope("scope-plan", applied.Revision, WorkspaceFixture.U1),
+            [WorkspaceFixture.Probes(set, _ => true)],
+            [new CadLayoutAdoption(set.Unit.Id, manual, set.Candidates[0].CandidateId, CadLayoutAdoptionSource.QuickPolicy)],
+            "clone_to_layer", "en", "TW_EN", "quick"), default);
+        Assert.True(plan.IsSuccess, plan.Error?.Message);
+        Assert.Equal("Hand text", Assert.Single(plan.Value!.Items).TargetText);
+    }
+
+    [Fact]
     public async Task GetOperationStatus_UnknownOrForeignOperationIsNotFound()
     {
         var store = await _fixture.CreateAsync(1);
