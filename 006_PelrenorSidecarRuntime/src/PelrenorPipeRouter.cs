@@ -493,7 +493,10 @@ public sealed class PelrenorPipeRouter
 
                 // The session is saved before the counts are taken. If saving throws, the client
                 // gets a translate_error and no translate_result.
-                SaveSession(qaSession);
+                if (!TrySaveSession(session, qaSession))
+                {
+                    throw new InvalidOperationException("Session changed during translation: " + sessionId);
+                }
                 SaveTargetLanguage(qaSession.SessionId, options.TargetLanguage);
 
                 translatedCount = qaSession.Units.Count(unit => !string.IsNullOrWhiteSpace(unit.TargetText));
@@ -847,6 +850,20 @@ public sealed class PelrenorPipeRouter
         lock (_sessionLock)
         {
             _sessions[session.SessionId] = session;
+        }
+    }
+
+    private bool TrySaveSession(TranslationSession expected, TranslationSession session)
+    {
+        lock (_sessionLock)
+        {
+            if (!ReferenceEquals(_sessions.GetValueOrDefault(session.SessionId), expected))
+            {
+                return false;
+            }
+
+            _sessions[session.SessionId] = session;
+            return true;
         }
     }
 
