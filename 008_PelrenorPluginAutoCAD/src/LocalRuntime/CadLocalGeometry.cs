@@ -42,7 +42,7 @@ internal static class CadLocalGeometry
             candidateBounds.CenterY < minY - tolerance || candidateBounds.CenterY > maxY + tolerance)
             return null;
         if (points.Any(point =>
-                (!IsNear(point.X, minX, tolerance) && !IsNear(point.X, maxX, tolerance)) ||
+                (!IsNear(point.X, minX, tolerance) && !IsNear(point.X, maxX, tolerance)) &&
                 (!IsNear(point.Y, minY, tolerance) && !IsNear(point.Y, maxY, tolerance))) ||
             !HasCorner(points, minX, minY, tolerance) ||
             !HasCorner(points, maxX, minY, tolerance) ||
