@@ -57,6 +57,15 @@ public sealed class PluginRuleTests
     }
 
     [Fact]
+    public void MText_format_codes_are_protected_and_a_toggle_leaves_its_words_to_translate()
+    {
+        var text = CadProtectedContentCodec.Extract("MText", @"{\fArial;\LPump room;}");
+
+        Assert.Equal("⟨F1⟩⟨F2⟩⟨F3⟩Pump room;⟨F4⟩", text.NormalizedText);
+        Assert.Equal(["{", @"\fArial;", @"\L", "}"], text.ProtectedRuns.Select(run => run.OriginalText));
+    }
+
+    [Fact]
     public void Writeback_refuses_a_stale_batch_and_a_repeated_operation()
     {
         // The host check reads the running host's version; here the host is the stand-in console.

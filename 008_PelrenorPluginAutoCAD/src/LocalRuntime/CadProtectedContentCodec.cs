@@ -6,11 +6,12 @@ namespace Pelrenor.Plugin.AutoCAD.LocalRuntime;
 internal static class CadProtectedContentCodec
 {
     /// <summary>
-    /// Matches an argument code up to ';', a bare one-letter code, or a brace. P and p are excluded
-    /// from both code forms, so paragraph breaks are left for the newline conversion below.
+    /// Matches an argument code up to ';', a bare one-letter code, or a brace. The toggles K, L and O
+    /// take no argument, so only the bare form matches them. P is excluded from both code forms, so
+    /// paragraph breaks are left for the newline conversion below.
     /// </summary>
     private static readonly Regex MTextFormatRegex = new(
-        @"(\\[A-OQ-Za-z][^;{}]+;|\\[A-OQ-Za-oq-z]|[{}])",
+        @"(\\[A-JMNQ-Za-jmnp-z][^;{}]+;|\\[A-OQ-Za-oq-z]|[{}])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex MarkerRegex = new(
