@@ -196,7 +196,8 @@ internal sealed class WorkspaceProjectionService
             throw new InvalidDataException("workspace projection 的当前候选不在候选集合中。");
         // Null passes the check that follows and is later mapped to "undecided" or "none"; any
         // other value outside the known set is rejected.
-        if (!IsReviewDecision(unit.ReviewDecision) || !IsProtectionPolicy(unit.ProtectionPolicy))
+        if ((unit.ReviewDecision is not null && !IsReviewDecision(unit.ReviewDecision))
+            || (unit.ProtectionPolicy is not null && !IsProtectionPolicy(unit.ProtectionPolicy)))
             throw new InvalidDataException("workspace projection unit 的审校状态无效。");
 
         return new WorkspaceUnitProjection(
