@@ -581,7 +581,7 @@ public partial class AgentWorkflowWindow : Window
             return;
         }
 
-        Dispatcher.BeginInvoke(action, DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(action, DispatcherPriority.Normal);
     }
 
     private void AppendLog(string message)
