@@ -15,7 +15,8 @@ public sealed class TranslationUnitRow : INotifyPropertyChanged
         "Unit", "SourceText", "Target", "StatusLabel", "Status", "ObjectType", "Handle", "LayerName", "Layer",
         "Confidence", "ConfidencePercent", "SourceLabel", "TranslationSourceLabel", "BatchLabel", "HasChanged",
         "Risk", "LayerLockedText", "LayerLockedColor", "LayerLockedTextColor", "LayerVisibleText",
-        "LayerVisibleColor", "LayerVisibleTextColor"
+        "LayerVisibleColor", "LayerVisibleTextColor", "Space", "CoordX", "CoordY", "CoordZ", "Font", "TextHeight",
+        "Alignment", "GroupKey"
     };
 
     private TranslationUnit _unit;
