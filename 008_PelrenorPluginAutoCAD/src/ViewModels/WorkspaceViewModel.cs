@@ -743,10 +743,11 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
                     scopeSet.Contains(u.UnitId) && resultMap.TryGetValue(u.UnitId, out var r) ? r : u).ToArray(),
             };
 
-            RebuildRows();
             // Rebuilding the batch list also resets the selected batch item and _batchFilter to
             // the default batch.
             BuildBatchFilter();
+            RebuildRows();
+            OnPropertyChanged(nameof(TranslateButtonLabel));
             TranslationProgressText = "翻译完成";
 
             var failed = result.Units.Count(u => u.Status == TranslationUnitStatus.failed);
@@ -1185,11 +1186,12 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
         // Fallback order: the task config, then the session's language, then the translator
         // config, then "en".
         var tl = _taskConfig?.TargetLanguage ?? _session.TargetLanguage ?? _config.TargetLanguage ?? "en";
+        var domain = _taskConfig?.Domain ?? "";
         // Unlike the writeback fields, these assignments run their Changed handlers outside the
         // sync flag, so each change saves the task config.
         SelectedSourceLanguage = SourceLanguages.FirstOrDefault(l => l.Code == sl) ?? SourceLanguages[0];
         SelectedTargetLanguage = TargetLanguages.FirstOrDefault(l => l.Code == tl) ?? TargetLanguages[0];
-        SelectedDomainItem = DomainItems.FirstOrDefault(d => d.Key == (_taskConfig?.Domain ?? "")) ?? DomainItems[0];
+        SelectedDomainItem = DomainItems.FirstOrDefault(d => d.Key == domain) ?? DomainItems[0];
         var wm = WritebackModes.NormalizeOrDefault(config.WritebackMode);
         SelectedWritebackModeItem = WritebackModeItems.FirstOrDefault(w => w.Key == wm) ?? WritebackModeItems[0];
         IsConsolidateLayer = config.ConsolidateLayer;
@@ -1351,6 +1353,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
     partial void OnSelectedTargetLanguageChanged(LanguageItem value) {
         OnPropertyChanged(nameof(TargetLanguageLabel));
         SaveTaskConfig();
+        // While loading, LoadDataAsync builds the rows and runs the prefill itself.
+        if (IsLoading) return;
         // A new target language discards every target in memory. The prefill then loads what the
         // drawing holds for the new language, and rows are rebuilt before and after it.
         if (_session.Units.Any(u => !string.IsNullOrWhiteSpace(u.TargetText))) {
