@@ -86,9 +86,9 @@ public static class TranslationMetaXrecord
 
             foreach (ObjectId entId in btr)
             {
-                // Every entity is opened for write, even those without metadata, because Erase
-                // needs a write-open object and the decision is only known after Read.
-                if (transaction.GetObject(entId, OpenMode.ForWrite) is not Entity entity)
+                // Every entity is opened for read; it is upgraded to write only once Read has
+                // decided it is to be erased, because Erase needs a write-open object.
+                if (transaction.GetObject(entId, OpenMode.ForRead) is not Entity entity)
                 {
                     continue;
                 }
@@ -115,6 +115,11 @@ public static class TranslationMetaXrecord
                     && !meta.GetSourceHandles().Any(sourceHandles.Contains))
                 {
                     continue;
+                }
+
+                if (!entity.IsWriteEnabled)
+                {
+                    entity.UpgradeOpen();
                 }
 
                 entity.Erase();
