@@ -110,8 +110,9 @@ namespace Pelrenor.Client.Local
                 throw new FileNotFoundException("Manifest LocalHost executable was not found.", ExecutablePath);
             }
 
-            // The file is hashed and then started by path in separate steps; the file is reopened
-            // between them.
+            // The file is held open without write or delete sharing from hashing until the process
+            // has started, so it cannot be replaced between those steps.
+            using FileStream heldStream = new FileStream(ExecutablePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             string actualSha256 = ComputeSha256(ExecutablePath);
             if (!string.Equals(actualSha256, Sha256, StringComparison.OrdinalIgnoreCase))
             {
