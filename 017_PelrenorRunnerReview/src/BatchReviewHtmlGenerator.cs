@@ -55,8 +55,22 @@ public sealed class BatchReviewHtmlGenerator
         {
             // This document is disposed at the end of the block. ReadReport must copy everything
             // into strings and records, and no JsonElement from it may be kept in the model.
-            using var reportDocument = JsonDocument.Parse(File.ReadAllText(qaJsonPath));
-            report = ReadReport(reportDocument.RootElement, qaJsonPath);
+            try
+            {
+                using var reportDocument = JsonDocument.Parse(File.ReadAllText(qaJsonPath));
+                if (reportDocument.RootElement.ValueKind == JsonValueKind.Object)
+                {
+                    report = ReadReport(reportDocument.RootElement, qaJsonPath);
+                }
+                else
+                {
+                    warnings.Add("QA JSON report root is not an object; review page will show manifest only.");
+                }
+            }
+            catch (JsonException)
+            {
+                warnings.Add("QA JSON report could not be parsed; review page will show manifest only.");
+            }
         }
         else
         {

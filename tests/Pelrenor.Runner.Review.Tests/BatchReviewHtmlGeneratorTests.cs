@@ -72,6 +72,10 @@ public sealed class BatchReviewHtmlGeneratorTests : IDisposable
         Assert.Equal(["No QA JSON report was available; review page will show manifest only."], result.Warnings);
         Assert.Equal(0, PageData(html).GetProperty("units").GetArrayLength());
 
+        File.WriteAllText(Path.Combine(_runDir, "cut.qa.json"), """{"summary":""");
+        result = Generate("""{"status":"succeeded","reports":["cut.qa.json"]}""", out _);
+        Assert.Equal(["QA JSON report could not be parsed; review page will show manifest only."], result.Warnings);
+
         Assert.Throws<FileNotFoundException>(() => new BatchReviewHtmlGenerator().Generate(
             new BatchReviewOptions(Path.Combine(_runDir, "none.json"), Path.Combine(_runDir, "x.html"))));
     }
