@@ -188,7 +188,7 @@ internal sealed class LocalRecognitionCommandService
     /// The whole response envelope is serialized only to measure it. Anything over 8388608 bytes (8
     /// MiB) is replaced by an error, and the stored review is left untouched.
     /// </summary>
-    private static LocalResponseEnvelope BoundedReviewResult(LocalRequestEnvelope request,GetRecognitionReviewResultDto review){var result=LocalEnvelopeFactory.Result(request,review);return JsonSerializer.SerializeToUtf8Bytes(result,LocalJson.Options).Length>8388608?LocalEnvelopeFactory.Error(request,"protocol.frame_too_large","校对记录超过单次读取上限，请使用更小选区；原记录已保留。"):result;}
+    private static LocalResponseEnvelope BoundedReviewResult(LocalRequestEnvelope request,GetRecognitionReviewResultDto review){var result=LocalEnvelopeFactory.Result(request,review);return JsonSerializer.SerializeToUtf8Bytes(result,LocalJson.Options).Length>LocalProtocol.MaxFrameBytes?LocalEnvelopeFactory.Error(request,"protocol.frame_too_large","校对记录超过单次读取上限，请使用更小选区；原记录已保留。"):result;}
     /// <summary>
     /// Maps a store write into the mutation reply. Idempotent replays ("already_applied") and no-op
     /// writes ("no_change") count as successes with their own status.

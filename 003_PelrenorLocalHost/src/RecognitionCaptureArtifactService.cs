@@ -86,12 +86,12 @@ internal sealed class RecognitionCaptureArtifactService
         if (document.Revision != request.ExpectedRevision) Stale(document.Revision);
         // At most 8 pending uploads in total and 2 per document. The limits are checked only after
         // replay handling, so retries of existing uploads still succeed when full.
-        if (_uploads.Count >= 8 || _uploads.Values.Count(x => x.DocumentId == request.Scope.Id) >= 2)
+        if (_uploads.Count >= RecognitionCaptureArtifactLimits.MaxUploads || _uploads.Values.Count(x => x.DocumentId == request.Scope.Id) >= RecognitionCaptureArtifactLimits.MaxUploadsPerDocument)
             throw new CaptureFailure("recognition.artifact_capacity", "临时采集上传已达到上限，请完成、取消或等待现有上传过期。");
         // The id is the prefix plus a 32-character lowercase "N" Guid, which is exactly the shape
         // ArtifactId() accepts. The upload lives 10 minutes from Begin and is not extended by
         // appends.
-        var upload = new Upload("capture_artifact_" + Guid.NewGuid().ToString("N"), request.Scope.Id, request.OperationId, request.ClientInstanceId, request.ExpectedRevision, manifest, _clock.GetUtcNow().AddMinutes(10));
+        var upload = new Upload("capture_artifact_" + Guid.NewGuid().ToString("N"), request.Scope.Id, request.OperationId, request.ClientInstanceId, request.ExpectedRevision, manifest, _clock.GetUtcNow().AddSeconds(RecognitionCaptureArtifactLimits.UploadLifetimeSeconds));
         _uploads.Add(upload.Id, upload);
         return LocalEnvelopeFactory.Result(request, Status(upload));
     }
@@ -108,7 +108,7 @@ internal sealed class RecognitionCaptureArtifactService
         // Re-encoding and comparing rejects whitespace, missing padding and other non-canonical
         // forms, so each byte range has exactly one accepted spelling. Writing the offset bound as
         // ByteLength minus chunk length keeps the sum from overflowing int.
-        if (chunk.Length <= 0 || chunk.Length > 64 * 1024 || Convert.ToBase64String(chunk) != payload.Base64 ||
+        if (chunk.Length <= 0 || chunk.Length > RecognitionCaptureArtifactLimits.ChunkBytes || Convert.ToBase64String(chunk) != payload.Base64 ||
             payload.Offset < 0 || payload.Offset > upload.Manifest.ByteLength - chunk.Length)
             throw new ArgumentException("Chunk range is invalid.");
         token.ThrowIfCancellationRequested();
@@ -206,7 +206,7 @@ internal sealed class RecognitionCaptureArtifactService
     private async Task<LocalResponseEnvelope> ReadArtifact(LocalRequestEnvelope request, ReadRecognitionCaptureArtifactRequestDto payload, CancellationToken token)
     {
         ArtifactId(payload.ArtifactId);
-        if (payload.ByteCount <= 0 || payload.ByteCount > 64 * 1024 || payload.Offset < 0)
+        if (payload.ByteCount <= 0 || payload.ByteCount > RecognitionCaptureArtifactLimits.ChunkBytes || payload.Offset < 0)
             throw new ArgumentException("Read range is invalid.");
         var artifact = await Stored(request.Scope.Id, payload.ArtifactId, token).ConfigureAwait(false);
         // An offset equal to the length is allowed and returns an empty chunk with EndOfArtifact

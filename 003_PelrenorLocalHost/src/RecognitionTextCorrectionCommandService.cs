@@ -33,7 +33,7 @@ internal sealed partial class RecognitionTextCorrectionCommandService
                     var result = LocalEnvelopeFactory.Result(request, await ReadResultAsync(request.Scope.Id, input.RunId, token).ConfigureAwait(false));
                     // The whole envelope is serialised once just to measure it. Results over 8 MiB
                     // are refused with an error, and the stored artifacts are left untouched.
-                    return JsonSerializer.SerializeToUtf8Bytes(result, LocalJson.Options).Length <= 8 * 1024 * 1024
+                    return JsonSerializer.SerializeToUtf8Bytes(result, LocalJson.Options).Length <= LocalProtocol.MaxFrameBytes
                         ? result
                         : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "文本建议超过单次读取上限；完整工件保留，请缩小下一次识别区域。");
                 }

@@ -153,9 +153,9 @@ internal sealed class RecognizedSourceGenerationCommandService
             CadRecognizedSourceGeneration g = value.Generation; StoredRecognizedSourcePlan plan = (await _plans.GetSourcePlanAsync(request.Scope.Id, g.PlanId, token)) ?? throw new System.IO.InvalidDataException("Generation plan is missing."); if (plan.Plan.DocumentId != g.DocumentId || plan.Plan.PlanSha256 != g.PlanSha256 || plan.Plan.DrawingIdentity != g.DrawingIdentity || plan.Plan.DrawingInstanceId != g.DrawingInstanceId || plan.Plan.ActivationEpoch != g.ActivationEpoch || plan.Plan.DocumentRevision != g.DocumentRevision) throw new System.IO.InvalidDataException("Generation plan binding changed."); StoredRecognizedSourceReceipt? receipt = await _generations.GetSourceReceiptAsync(request.Scope.Id, g.Id, token); if (receipt is not null) { CadRecognizedSourcePreview preview = (await _previews.GetSourcePreviewAsync(request.Scope.Id, g.PreviewId, token))?.Preview ?? throw new System.IO.InvalidDataException("Generation preview is missing."); CadRecognizedSourceReceipt.Validate(plan.Plan, g, preview, receipt.Receipt); } StoredRecognizedSourceAudit? audit = await _generations.GetLatestSourceAuditAsync(request.Scope.Id, g.Id, token); if (audit is not null && (audit.Audit.GenerationId != g.Id || audit.Audit.DocumentId != plan.Plan.DocumentId || audit.Audit.DrawingIdentity != plan.Plan.DrawingIdentity)) throw new System.IO.InvalidDataException("Generation audit binding changed."); items.Add(new RecognizedSourceGenerationSummaryDto { GenerationId = g.Id, OperationId = g.OperationId, PlanId = plan.Plan.Id, PlanSha256 = plan.Plan.PlanSha256, RegionId = plan.Plan.RegionId, MappingId = plan.Plan.MappingId, PositionMode = plan.Plan.PositionMode, RowCount = plan.Plan.Rows.Count, AuthorizedAt = g.AuthorizedAt, ExpiresAt = g.ExpiresAt, ReceiptOutcome = receipt?.Receipt.Outcome, RegisteredAt = receipt?.RegisteredAt, LastAuditedAt = audit?.Audit.ObservedAt });
         }
         var result = LocalEnvelopeFactory.Result(request, new ListRecognizedSourceGenerationsResultDto { Items = items });
-        // The 8388608-byte limit is 8 MiB of serialized envelope. A larger list becomes a
+        // The frame limit is 8 MiB of serialized envelope. A larger list becomes a
         // frame_too_large error; nothing is truncated or deleted.
-        return JsonSerializer.SerializeToUtf8Bytes(result, LocalJson.Options).Length <= 8388608 ? result : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "生成目录超过响应额度，历史记录保留。");
+        return JsonSerializer.SerializeToUtf8Bytes(result, LocalJson.Options).Length <= LocalProtocol.MaxFrameBytes ? result : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "生成目录超过响应额度，历史记录保留。");
     }
     private async Task<LocalResponseEnvelope> Result(LocalRequestEnvelope request, CadRecognizedSourceGeneration g, CancellationToken token)
     {
@@ -164,7 +164,7 @@ internal sealed class RecognizedSourceGenerationCommandService
         var envelope = LocalEnvelopeFactory.Result(request, result);
         // The same 8 MiB limit applies to a single generation with all of its audits. Too many
         // audits make the fetch fail while the records stay stored.
-        return JsonSerializer.SerializeToUtf8Bytes(envelope, LocalJson.Options).Length <= 8388608 ? envelope : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "生成历史超过响应额度，记录已保留。");
+        return JsonSerializer.SerializeToUtf8Bytes(envelope, LocalJson.Options).Length <= LocalProtocol.MaxFrameBytes ? envelope : LocalEnvelopeFactory.Error(request, "protocol.frame_too_large", "生成历史超过响应额度，记录已保留。");
     }
     /// <summary>
     /// AlreadyApplied counts as success, so an idempotent store write with the same content passes.

@@ -7,7 +7,7 @@ namespace Pelrenor.LocalHost;
 
 internal sealed class RecognizedSourcePreviewCommandService
 {
-    private const int MaximumResponseBytes = 8388608;
+    private const int MaximumResponseBytes = LocalProtocol.MaxFrameBytes;
     private readonly IRecognitionReviewStore _reviews;
     private readonly IRecognizedSourcePlanStore _plans;
     private readonly IRecognizedSourcePreviewStore _previews;

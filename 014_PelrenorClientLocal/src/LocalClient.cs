@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrenor.Contracts.Local;
 namespace Pelrenor.Client.Local;
-public sealed partial class LocalClient{private readonly LocalClientOptions _options;private readonly LengthPrefixedJsonFrameCodec _codec=new(8388608);private readonly string _clientInstanceId="client_"+Guid.NewGuid().ToString("N");
+public sealed partial class LocalClient{private readonly LocalClientOptions _options;private readonly LengthPrefixedJsonFrameCodec _codec=new(LocalProtocol.MaxFrameBytes);private readonly string _clientInstanceId="client_"+Guid.NewGuid().ToString("N");
 public LocalClient(LocalClientOptions options){_options=options??throw new ArgumentNullException(nameof(options));_options.Validate();}
 /// <summary>
 /// Every call opens its own pipe session and closes it afterwards. This call only proves that a
@@ -53,17 +53,17 @@ private async Task<NamedPipeClientStream>ConnectPipeAsync(CancellationToken canc
 /// The hello runs under the system scope with revision 0 and declares compatibility revision 30.
 /// The revision checked in the reply below must stay equal to this value.
 /// </summary>
-private async Task<LocalHelloInfo>PerformHelloAsync(NamedPipeClientStream stream,CancellationToken cancellationToken){var request=LocalEnvelopeFactory.ScopedRequest("hello","request_"+Guid.NewGuid().ToString("N"),"hello_"+Guid.NewGuid().ToString("N"),_clientInstanceId,LocalRequestScopeDto.System(),0,new HelloRequestDto{CompatibilityRevision=30,ClientBuild=_options.ClientBuild});
+private async Task<LocalHelloInfo>PerformHelloAsync(NamedPipeClientStream stream,CancellationToken cancellationToken){var request=LocalEnvelopeFactory.ScopedRequest("hello","request_"+Guid.NewGuid().ToString("N"),"hello_"+Guid.NewGuid().ToString("N"),_clientInstanceId,LocalRequestScopeDto.System(),0,new HelloRequestDto{CompatibilityRevision=LocalProtocol.CompatibilityRevision,ClientBuild=_options.ClientBuild});
 // A remote compatibility rejection is rewrapped under the same code. The new message adds guidance
 // and keeps the host's original message at the end.
-HelloResultDto hello;try{hello=await SendAndReadTerminalAsync<HelloResultDto>(stream,request,null,cancellationToken).ConfigureAwait(false);}catch(LocalRemoteException ex)when(string.Equals(ex.Code,"protocol.compatibility_mismatch",StringComparison.Ordinal)){throw new LocalClientException("protocol.compatibility_mismatch",$"LocalHost hello rejected client compatibility revision {30}; "+"当前连接很可能仍由旧版或 Debug Host 占用，请结束该 Host 后重新启动同一安装目录的 Host。"+$"原始消息：{ex.Message}",innerException:ex);}
+HelloResultDto hello;try{hello=await SendAndReadTerminalAsync<HelloResultDto>(stream,request,null,cancellationToken).ConfigureAwait(false);}catch(LocalRemoteException ex)when(string.Equals(ex.Code,"protocol.compatibility_mismatch",StringComparison.Ordinal)){throw new LocalClientException("protocol.compatibility_mismatch",$"LocalHost hello rejected client compatibility revision {LocalProtocol.CompatibilityRevision}; "+"当前连接很可能仍由旧版或 Debug Host 占用，请结束该 Host 后重新启动同一安装目录的 Host。"+$"原始消息：{ex.Message}",innerException:ex);}
 // The reply is checked on the client side as well, even after the host accepted it. Both the
 // echoed revision and the build pair must match.
-if(hello.CompatibilityRevision!=30||!LocalBuildCompatibility.AreCompatible(_options.ClientBuild,hello.HostBuild))throw new LocalClientException("protocol.compatibility_mismatch","LocalHost hello is not compatible with this client.");
+if(hello.CompatibilityRevision!=LocalProtocol.CompatibilityRevision||!LocalBuildCompatibility.AreCompatible(_options.ClientBuild,hello.HostBuild))throw new LocalClientException("protocol.compatibility_mismatch","LocalHost hello is not compatible with this client.");
 // MaxFrameBytes must lie between 1 and 8388608, the same cap the frame codec was built with. A
 // host can therefore never announce frames larger than this client will decode. When a manifest is
 // configured, the host build must equal the manifest's expected build, ignoring case.
-if(string.IsNullOrWhiteSpace(hello.HostInstanceId)||hello.MaxFrameBytes<=0||hello.MaxFrameBytes>8388608)throw new LocalClientException("client.result_invalid","LocalHost hello contained invalid identity or resource limits.");if(_options.LaunchManifest!=null&&!string.Equals(_options.LaunchManifest.ExpectedHostBuild,hello.HostBuild,StringComparison.OrdinalIgnoreCase))throw new LocalClientException("client.host_build_mismatch","Connected LocalHost build did not match the trusted deployment manifest.");return new LocalHelloInfo{HostBuild=hello.HostBuild,HostInstanceId=hello.HostInstanceId,MaxFrameBytes=hello.MaxFrameBytes};}
+if(string.IsNullOrWhiteSpace(hello.HostInstanceId)||hello.MaxFrameBytes<=0||hello.MaxFrameBytes>LocalProtocol.MaxFrameBytes)throw new LocalClientException("client.result_invalid","LocalHost hello contained invalid identity or resource limits.");if(_options.LaunchManifest!=null&&!string.Equals(_options.LaunchManifest.ExpectedHostBuild,hello.HostBuild,StringComparison.OrdinalIgnoreCase))throw new LocalClientException("client.host_build_mismatch","Connected LocalHost build did not match the trusted deployment manifest.");return new LocalHelloInfo{HostBuild=hello.HostBuild,HostInstanceId=hello.HostInstanceId,MaxFrameBytes=hello.MaxFrameBytes};}
 private static LocalClientException SequenceError(LocalRequestEnvelope request,string detail,bool accepted)=>new("client.event_sequence_invalid",$"LocalHost event sequence is invalid: {detail}",request.OperationId,accepted);
 private static bool IsConnectFailure(Exception? exception)=>exception is TimeoutException or IOException;
 /// <summary>

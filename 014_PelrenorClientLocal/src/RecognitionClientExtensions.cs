@@ -59,7 +59,7 @@ namespace Pelrenor.Client.Local {
     token.ThrowIfCancellationRequested();
     // Chunks are 65536 bytes except the last. A 150000-byte capture goes as 65536, 65536 and 18928
     // when starting from offset 0.
-    int count = Math.Min(65536, bytes.Length - offset);
+    int count = Math.Min(RecognitionCaptureArtifactLimits.ChunkBytes, bytes.Length - offset);
     var updated = await AppendRecognitionCaptureUploadAsync(client, documentId, expectedRevision, new AppendRecognitionCaptureUploadRequestDto { ArtifactId = status.ArtifactId, Offset = offset, Base64 = Convert.ToBase64String(bytes, offset, count) }, token).ConfigureAwait(false);
     // The service must echo the same artifact, still be uploading, and report exactly offset +
     // count bytes received. Any other count means the two sides disagree on position, so the
@@ -99,7 +99,7 @@ namespace Pelrenor.Client.Local {
      // the status. It must hold 1 to 65536 bytes and not pass the declared length. EndOfArtifact
      // must be true exactly on the chunk that reaches the length. An empty chunk is rejected so
      // the loop always advances.
-     if (block.ArtifactId != artifactId || block.Offset != offset || block.Sha256 != status.Sha256 || raw.Length == 0 || raw.Length > 65536 || offset + raw.Length > status.ByteLength || block.EndOfArtifact != (offset + raw.Length == status.ByteLength)) throw new InvalidDataException("Capture chunk differs.");
+     if (block.ArtifactId != artifactId || block.Offset != offset || block.Sha256 != status.Sha256 || raw.Length == 0 || raw.Length > RecognitionCaptureArtifactLimits.ChunkBytes || offset + raw.Length > status.ByteLength || block.EndOfArtifact != (offset + raw.Length == status.ByteLength)) throw new InvalidDataException("Capture chunk differs.");
      bytes.Write(raw, 0, raw.Length);
     }
     byte[] full = bytes.ToArray();
