@@ -146,7 +146,7 @@ namespace Pelrenor.Contracts.Local
                 throw new JsonException("Capture arrays are required.");
             // Each array is capped at 5000 entries independently, so 5000 members plus 5000
             // diagnostics is still accepted.
-            if (members.GetArrayLength() > 5000 || diagnostics.GetArrayLength() > 5000)
+            if (members.GetArrayLength() > CadRecognitionCaptureFormat.MaxMembers || diagnostics.GetArrayLength() > CadRecognitionCaptureFormat.MaxDiagnostics)
                 throw new ArgumentException("Capture cardinality exceeds its limit.");
             var vertexCount = 0;
             foreach (var member in members.EnumerateArray())
@@ -167,7 +167,7 @@ namespace Pelrenor.Contracts.Local
                 {
                     // A single member may hold at most 1024 hatch loops; this is checked before
                     // the loops are walked, so a huge loop list is not enumerated.
-                    if (loops.GetArrayLength() > 1024)
+                    if (loops.GetArrayLength() > CadRecognitionCaptureFormat.MaxHatchLoops)
                         throw new ArgumentException("Capture loops exceed their limit.");
                     // Loop vertices count toward the same capture-wide budget as the member's own
                     // vertices.
@@ -179,7 +179,7 @@ namespace Pelrenor.Contracts.Local
                 }
                 // The running total is checked after each member, so reading stops at the first
                 // member that pushes it past 100000 instead of after the whole array.
-                if (vertexCount > 100000)
+                if (vertexCount > CadRecognitionCaptureFormat.MaxVertices)
                     throw new ArgumentException("Capture vertices exceed their limit.");
             }
             // Duplicate keys are rejected in every nested object before deserialization, where the

@@ -28,7 +28,7 @@ namespace Pelrenor.Contracts.Local {
             // A zero epoch is allowed; only a negative epoch or an unset timestamp is refused.
             if (value.ActivationEpoch < 0 || value.CapturedAt == default(DateTimeOffset)) Invalid("lease or timestamp");
             Bounds(value.Window, true);
-            if (value.Members == null || value.Diagnostics == null || value.Members.Count > 5000 || value.Diagnostics.Count > 5000) Invalid("capture cardinality");
+            if (value.Members == null || value.Diagnostics == null || value.Members.Count > CadRecognitionCaptureFormat.MaxMembers || value.Diagnostics.Count > CadRecognitionCaptureFormat.MaxDiagnostics) Invalid("capture cardinality");
             var handles = new HashSet<string>(StringComparer.Ordinal);
             var members = new HashSet<string>(StringComparer.Ordinal);
             // The vertex budget is summed across all members, so 100000 caps the whole capture and
@@ -43,7 +43,7 @@ namespace Pelrenor.Contracts.Local {
                 member.MemberId != MemberId(value.DrawingIdentity, member.ObjectHandle) || !members.Add(member.MemberId) ||
                 !handles.Add(member.ObjectHandle)) Invalid("member identity or window");
                 budget += VertexCount(member.Geometry);
-                if (budget > 100000) Invalid("vertex budget");
+                if (budget > CadRecognitionCaptureFormat.MaxVertices) Invalid("vertex budget");
                 Sha(member.GeometryFingerprint);
                 if (member.GeometryFingerprint != MemberFingerprint(member)) Invalid("member fingerprint");
             }
@@ -52,7 +52,7 @@ namespace Pelrenor.Contracts.Local {
                 Handle(diagnostic.ObjectHandle); Id(diagnostic.ObjectType, 128);
                 if (!handles.Add(diagnostic.ObjectHandle)) Invalid("diagnostic duplicates an object");
                 if (!DiagnosticCodes.Contains(diagnostic.Code) || diagnostic.Blocking != IsBlocking(diagnostic.Code)) Invalid("diagnostic code");
-                if (diagnostic.EmptyHatchLoopTypes == null || diagnostic.EmptyHatchLoopTypes.Count > 1024 ||
+                if (diagnostic.EmptyHatchLoopTypes == null || diagnostic.EmptyHatchLoopTypes.Count > CadRecognitionCaptureFormat.MaxHatchLoops ||
                 diagnostic.EmptyHatchLoopTypes.Any(x => x < 0 || x > 1023)) Invalid("empty hatch facts");
                 // Empty-hatch facts belong only to empty_geometry. That code must describe a
                 // non-associative Hatch with zero associated objects, and every other code must
@@ -108,12 +108,12 @@ namespace Pelrenor.Contracts.Local {
             // Colours are packed 24-bit RGB values, from 0 to 0xFFFFFF (16777215).
             if (value.LinetypeScale <= 0 || value.ColorRgb < 0 || value.ColorRgb > 16777215 || value.LayerColorRgb < 0 || value.LayerColorRgb > 16777215) Invalid("display facts");
             var geometry = value.Geometry ?? throw new ArgumentException("Capture geometry is required.");
-            if (geometry.Vertices == null || geometry.Vertices.Count > 100000) Invalid("vertices");
+            if (geometry.Vertices == null || geometry.Vertices.Count > CadRecognitionCaptureFormat.MaxVertices) Invalid("vertices");
             Vector(geometry.Normal); Number(geometry.Thickness); Number(geometry.Elevation);
             if (geometry.ConstantWidth != null) Number(geometry.ConstantWidth.Value);
             Number(geometry.DefaultStartWidth); Number(geometry.DefaultEndWidth);
             Number(geometry.Radius); Number(geometry.StartAngle); Number(geometry.EndAngle); Number(geometry.RadiusRatio); Number(geometry.StartParameter); Number(geometry.EndParameter);
-            if (geometry.HatchLoops == null || geometry.HatchLoops.Count > 1024) Invalid("hatch loops");
+            if (geometry.HatchLoops == null || geometry.HatchLoops.Count > CadRecognitionCaptureFormat.MaxHatchLoops) Invalid("hatch loops");
             if (value.ObjectType != "Ellipse" && (geometry.MajorAxis != null || geometry.RadiusRatio != 0 || geometry.StartParameter != 0 || geometry.EndParameter != 0)) Invalid("ellipse fields");
             if (value.ObjectType != "Hatch" && (geometry.HatchLoops.Count != 0 || geometry.PatternName != "" || geometry.SolidFill || geometry.Associative || geometry.HatchStyle != 0)) Invalid("hatch fields");
             // Only flat, zero-thickness, zero-elevation geometry with non-negative widths is
@@ -132,7 +132,7 @@ namespace Pelrenor.Contracts.Local {
             if (geometry.Kind != kind) Invalid("geometry kind");
             // Every kind except line must lie in the XY plane, with a normal of (0,0,1) within
             // 1e-8.
-            if (kind != "line" && (Math.Abs(geometry.Normal.X) > 1e-8 || Math.Abs(geometry.Normal.Y) > 1e-8 || Math.Abs(geometry.Normal.Z - 1) > 1e-8)) Invalid("normal");
+            if (kind != "line" && (Math.Abs(geometry.Normal.X) > CadRecognitionCaptureFormat.PlaneTolerance || Math.Abs(geometry.Normal.Y) > CadRecognitionCaptureFormat.PlaneTolerance || Math.Abs(geometry.Normal.Z - 1) > CadRecognitionCaptureFormat.PlaneTolerance)) Invalid("normal");
             if (kind == "line" || kind == "polyline") {
                 if (geometry.Vertices.Count < 2 || kind == "line" && geometry.Vertices.Count != 2 || geometry.Center != null || geometry.Radius != 0 || geometry.StartAngle != 0 || geometry.EndAngle != 0) Invalid("linear parameters");
                 foreach (var vertex in geometry.Vertices) {
@@ -171,7 +171,7 @@ namespace Pelrenor.Contracts.Local {
                         // A loop may be empty but not a single point. The whole hatch must still
                         // have at least one vertex.
                         if (loop.Vertices.Count == 1) Invalid("incomplete hatch loop");
-                        count += loop.Vertices.Count; if (count > 100000) Invalid("hatch vertex budget");
+                        count += loop.Vertices.Count; if (count > CadRecognitionCaptureFormat.MaxVertices) Invalid("hatch vertex budget");
                         foreach (var vertex in loop.Vertices) {
                             if (vertex == null) throw new ArgumentException("Hatch vertex is required.");
                             Point(vertex.Point); Number(vertex.Bulge);
@@ -250,11 +250,11 @@ namespace Pelrenor.Contracts.Local {
         /// Any code other than these three blocks use of the capture, including codes added later.
         /// </summary>
         public static bool IsBlocking(string code) { return code != "crosses_boundary" && code != "hidden" && code != "empty_geometry"; }
-        private static void Point(CadVector3Dto value) { Vector(value); if (Math.Abs(value.Z) > 1e-8) Invalid("nonzero plane"); }
+        private static void Point(CadVector3Dto value) { Vector(value); if (Math.Abs(value.Z) > CadRecognitionCaptureFormat.PlaneTolerance) Invalid("nonzero plane"); }
         private static void Vector(CadVector3Dto value) { if (value == null) throw new ArgumentNullException("value"); Number(value.X); Number(value.Y); Number(value.Z); }
         private static void Number(double value) {
             // Rejects NaN, infinity and magnitudes above 1e12, so hashed doubles stay finite.
-            if (double.IsNaN(value) || double.IsInfinity(value) || Math.Abs(value) > 1e12) Invalid("numeric range");
+            if (double.IsNaN(value) || double.IsInfinity(value) || Math.Abs(value) > CadRecognitionCaptureFormat.MaxCoordinate) Invalid("numeric range");
         }
         private static void Id(string value, int max = 128) {
             if (value == null || string.IsNullOrWhiteSpace(value) || value.Length > max || value != value.Trim() || value.Any(char.IsControl)) Invalid("identifier");
