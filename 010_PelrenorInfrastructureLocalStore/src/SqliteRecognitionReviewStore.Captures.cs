@@ -103,7 +103,7 @@ SELECT COUNT(*) FROM recognition_capture_artifacts WHERE document_id=$d;
                 token, ("$d", artifact.DocumentId)).ConfigureAwait(false);
             // Sixteen captures per document is the ceiling. The count and the insert share the
             // transaction that also holds the other checks.
-            if (Convert.ToInt64(stored) >= 16)
+            if (Convert.ToInt64(stored) >= CaptureDocumentLimit)
             {
                 return new(RecognitionCaptureStoreStatus.CapacityExceeded, document.Revision);
             }

@@ -58,8 +58,8 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         {
             ArtifactName(item.Name); Sha(item.Sha256);
             // Only .dwg artifacts carry application/octet-stream, and every other name must use a
-            // JSON or PNG type. Each artifact may be at most 24 MiB, and line 63 caps the total at
-            // 48 MiB.
+            // JSON or PNG type. Each artifact may be at most 24 MiB, and the check after the loop caps
+            // the total at 48 MiB.
             if (item.ByteLength <= 0 || item.ByteLength > 24 * 1024 * 1024 ||
                 item.MediaType is not ("application/json" or "image/png" or "application/octet-stream") ||
                 item.Name.EndsWith(".dwg", StringComparison.Ordinal) != (item.MediaType == "application/octet-stream")) throw new ArgumentException("Invalid run artifact.");
@@ -67,7 +67,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
             // the budget check.
             total += item.ByteLength;
         }
-        if (total > 48 * 1024 * 1024) throw new ArgumentException("Recognition artifacts exceed their budget.");
+        if (total > RunByteLimit) throw new ArgumentException("Recognition artifacts exceed their budget.");
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
     private static RecognitionRunArtifactBytes[] FreezeArtifacts(IReadOnlyList<RecognitionRunArtifactBytes> values)
     {
         ArgumentNullException.ThrowIfNull(values);
-        if (values.Count > 32 || values.Sum(x => x.Descriptor.ByteLength) > 48 * 1024 * 1024)
+        if (values.Count > 32 || values.Sum(x => x.Descriptor.ByteLength) > RunByteLimit)
             throw new ArgumentException("Artifact budget exceeded.");
         var result = values.Select(x => new RecognitionRunArtifactBytes(x.Descriptor, x.Bytes.ToArray())).ToArray();
         // Names are compared with ordinal comparison, so names differing only by case count as

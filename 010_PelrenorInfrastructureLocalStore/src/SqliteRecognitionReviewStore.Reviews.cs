@@ -275,7 +275,7 @@ public sealed partial class SqliteRecognitionReviewStore : IRecognitionCatalogSt
         await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
             while (await reader.ReadAsync(token).ConfigureAwait(false)) ids.Add(reader.GetString(0));
         // More than 16 runs is treated as invalid data rather than cut down to a partial list.
-        if (ids.Count > 16) throw new InvalidDataException("Recognition run count exceeds its limit.");
+        if (ids.Count > RunLimit) throw new InvalidDataException("Recognition run count exceeds its limit.");
         var runs = new List<StoredRecognitionRun>();
         foreach (var id in ids)
             runs.Add(await ReadRun(connection, null, "document_id=$d AND run_id=$r", token,

@@ -107,7 +107,7 @@ public sealed partial class SqliteRecognitionReviewStore :
         if (Convert.ToInt64(await Scalar(connection, transaction,
             "SELECT COUNT(*) FROM recognition_runs WHERE document_id=$d;",
             token, ("$d", run.DocumentId)).ConfigureAwait(false),
-            CultureInfo.InvariantCulture) >= 16L)
+            CultureInfo.InvariantCulture) >= RunLimit)
             return new RecognitionRunWriteResult(
                 RecognitionRunWriteStatus.CapacityExceeded, null);
         // The hash is stored beside the JSON, and DecodeRun checks it on every read.
