@@ -23,7 +23,7 @@ public sealed record TranslationWorkflowProcessInput(
     /// <summary>
     /// 当前工作流输入协议版本。
     /// </summary>
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = TranslationWorkflowLocalProtocol.CurrentVersion;
 
     /// <summary>
     /// 请求 ID。
