@@ -450,7 +450,7 @@ public sealed class PelrenorPipeRouter
             // client sees the task finish.
             if (unitsToTranslate.Length == 0)
             {
-                ((IProgress<TranslationProgress>)progress).Report(new TranslationProgress(0, 0, "completed"));
+                progress.Report(new TranslationProgress(0, 0, "completed"));
                 translatedSession = session;
             }
             else
@@ -459,9 +459,9 @@ public sealed class PelrenorPipeRouter
                 // into the full unit list by UnitId, so the original order is kept and any unit
                 // missing from the result stays unchanged. ToDictionary throws if the result
                 // contains the same UnitId twice.
-                var foregroundSession = session with { Units = unitsToTranslate };
-                var innerTranslator = new GlossaryTranslator(fallbackTranslator);
-                var resultSession = await innerTranslator.TranslateAsync(foregroundSession, knowledgeBase, options, progress, token);
+                var pendingSession = session with { Units = unitsToTranslate };
+                var glossaryTranslator = new GlossaryTranslator(fallbackTranslator);
+                var resultSession = await glossaryTranslator.TranslateAsync(pendingSession, knowledgeBase, options, progress, token);
 
                 var translatedById = resultSession.Units.ToDictionary(
                     static unit => unit.UnitId,
@@ -680,14 +680,14 @@ public sealed class PelrenorPipeRouter
             .Cast<ReportPayload>()
             .ToArray();
 
-        var resultEnvelope = new
+        var resultPayload = new
         {
             session_id = session.SessionId,
             report,
             reports = reportPayloads
         };
 
-        return PipeEnvelopeFactory.CreateResponse(request.RequestId, "report_result", PipeSource.Sidecar, resultEnvelope);
+        return PipeEnvelopeFactory.CreateResponse(request.RequestId, "report_result", PipeSource.Sidecar, resultPayload);
     }
 
     private PipeEnvelope CreateWritebackResultAck(PipeEnvelope request)

@@ -162,7 +162,7 @@ internal sealed class TranslationQualityWorkflowSteps
             .ToArray();
         // Any serious issue with a "translator." code stops repair, and DetermineOutcome reports
         // it as ProviderFailure.
-        var hasProviderTimeout = seriousIssues.Any(issue =>
+        var hasProviderFailure = seriousIssues.Any(issue =>
             issue.Code.StartsWith("translator.", StringComparison.OrdinalIgnoreCase));
         var validatedState = state with
         {
@@ -178,7 +178,7 @@ internal sealed class TranslationQualityWorkflowSteps
 
         // Repair runs only when repairable issues exist and rounds remain. For example, with
         // MaxRepairRounds 2, rounds 0 and 1 can request repair and round 2 must end.
-        if (!hasProviderTimeout
+        if (!hasProviderFailure
             && repairableIssues.Length > 0
             && state.RepairRound < state.Request.MaxRepairRounds)
         {

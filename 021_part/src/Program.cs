@@ -202,13 +202,13 @@ static async Task<PelrenorPipeRouter> CreateRouterAsync()
             }
             if (!string.IsNullOrWhiteSpace(profile.TranslationMemoryPath))
             {
-                var glPath = Path.IsPathRooted(profile.TranslationMemoryPath) ? profile.TranslationMemoryPath : Path.Combine(baseDir, profile.TranslationMemoryPath);
-                if (File.Exists(glPath)) { tm = await JsonTranslationMemoryLoader.LoadAsync(glPath); Log.Information("TM loaded: {Count} entries from {Path}", tm.Entries.Count, glPath); }
+                var tmPath = Path.IsPathRooted(profile.TranslationMemoryPath) ? profile.TranslationMemoryPath : Path.Combine(baseDir, profile.TranslationMemoryPath);
+                if (File.Exists(tmPath)) { tm = await JsonTranslationMemoryLoader.LoadAsync(tmPath); Log.Information("TM loaded: {Count} entries from {Path}", tm.Entries.Count, tmPath); }
             }
             if (!string.IsNullOrWhiteSpace(profile.CorrectionMemoryPath))
             {
-                var glPath = Path.IsPathRooted(profile.CorrectionMemoryPath) ? profile.CorrectionMemoryPath : Path.Combine(baseDir, profile.CorrectionMemoryPath);
-                if (File.Exists(glPath)) { cm = await JsonCorrectionMemoryLoader.LoadAsync(glPath); }
+                var cmPath = Path.IsPathRooted(profile.CorrectionMemoryPath) ? profile.CorrectionMemoryPath : Path.Combine(baseDir, profile.CorrectionMemoryPath);
+                if (File.Exists(cmPath)) { cm = await JsonCorrectionMemoryLoader.LoadAsync(cmPath); }
             }
         }
         var kb = new TranslationKnowledgeBase(glossary, tm, cm);
@@ -296,7 +296,7 @@ static async Task RunCorePipelineDemoAsync(
     Console.WriteLine($"{writebackFromPipeline.Command}: requested={writebackRequested}, blocked={writebackFromPipeline.Payload.GetProperty("summary").GetProperty("blocked_unit_count").GetInt32()}");
 
     // 模拟 AutoCAD 写入版本成功
-    var writebackVersion = PipeEnvelopeFactory.CreateRequest(
+    var writebackResult = PipeEnvelopeFactory.CreateRequest(
         "writeback_result",
         PipeSource.Plugin,
         new
@@ -316,7 +316,7 @@ static async Task RunCorePipelineDemoAsync(
         },
         requestId: "req_dev_000006");
 
-    await client.SendAsync(writebackVersion, cancellationToken);
+    await client.SendAsync(writebackResult, cancellationToken);
     var writebackAck = await ReceiveUntilAsync(client, "writeback_result_ack", cancellationToken);
 
     Console.WriteLine($"{writebackAck.Command}: {writebackAck.Payload}");

@@ -54,9 +54,9 @@ public sealed class PelrenorPipeConnection : IAsyncDisposable
         await this.writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var length = new byte[4];
-            BinaryPrimitives.WriteUInt32LittleEndian(length, checked((uint)json.Length));
-            await this.stream.WriteAsync(length, cancellationToken).ConfigureAwait(false);
+            var lengthPrefix = new byte[4];
+            BinaryPrimitives.WriteUInt32LittleEndian(lengthPrefix, checked((uint)json.Length));
+            await this.stream.WriteAsync(lengthPrefix, cancellationToken).ConfigureAwait(false);
             await this.stream.WriteAsync(json, cancellationToken).ConfigureAwait(false);
             await this.stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
