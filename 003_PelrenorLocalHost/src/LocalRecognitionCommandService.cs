@@ -122,9 +122,9 @@ internal sealed class LocalRecognitionCommandService
                     // A new document must start from revision zero. Any other expectation is
                     // rejected as invalid input.
                     if (request.ExpectedRevision != 0) throw new ArgumentException("initial revision must be zero");
-                    var document = Read<CreateRecognitionDocumentRequestDto>(request);
+                    var input = Read<CreateRecognitionDocumentRequestDto>(request);
                     // The creation time is taken from the host clock in UTC, not from the request.
-                    return Mutation(request, await _review.CreateDocumentAsync(new CreateRecognitionDocumentCommand(documentId, document.DrawingIdentity, DateTimeOffset.UtcNow), token).ConfigureAwait(false));
+                    return Mutation(request, await _review.CreateDocumentAsync(new CreateRecognitionDocumentCommand(documentId, input.DrawingIdentity, DateTimeOffset.UtcNow), token).ConfigureAwait(false));
                 case "get_recognition_document":
                     Read<EmptyLocalRequestDto>(request);
                     RecognitionDocumentInfo? info = await _store.GetDocumentAsync(documentId, token).ConfigureAwait(false);

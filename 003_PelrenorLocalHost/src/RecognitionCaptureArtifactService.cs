@@ -64,12 +64,12 @@ internal sealed class RecognitionCaptureArtifactService
         ValidateManifest(manifest);
         // A completed artifact recorded for this operation id makes Begin a replay. It must match
         // scope, client, revision and manifest exactly, or it is a conflict and not a new upload.
-        var complete = await _artifacts.FindCaptureArtifactOperationAsync(request.OperationId, token).ConfigureAwait(false);
-        if (complete is not null)
+        var replayed = await _artifacts.FindCaptureArtifactOperationAsync(request.OperationId, token).ConfigureAwait(false);
+        if (replayed is not null)
         {
-            if (complete.DocumentId != request.Scope.Id || complete.ClientInstanceId != request.ClientInstanceId || complete.ExpectedDocumentRevision != request.ExpectedRevision || complete.Manifest != manifest)
+            if (replayed.DocumentId != request.Scope.Id || replayed.ClientInstanceId != request.ClientInstanceId || replayed.ExpectedDocumentRevision != request.ExpectedRevision || replayed.Manifest != manifest)
                 Conflict();
-            var completed = await Stored(request.Scope.Id, complete.ArtifactId, token).ConfigureAwait(false);
+            var completed = await Stored(request.Scope.Id, replayed.ArtifactId, token).ConfigureAwait(false);
             return LocalEnvelopeFactory.Result(request, Status(completed));
         }
         // A Begin retried while its upload is still pending returns that same upload. No second
@@ -304,10 +304,10 @@ internal sealed class RecognitionCaptureArtifactService
 
     private sealed class Upload
     {
-        public Upload(string id, string documentId, string operationId, string clientId, long expectedRevision,
+        public Upload(string id, string documentId, string operationId, string clientInstanceId, long expectedRevision,
             RecognitionCaptureManifest manifest, DateTimeOffset expiresAt)
         {
-            Id = id; DocumentId = documentId; OperationId = operationId; ClientInstanceId = clientId;
+            Id = id; DocumentId = documentId; OperationId = operationId; ClientInstanceId = clientInstanceId;
             ExpectedRevision = expectedRevision; Manifest = manifest; ExpiresAt = expiresAt;
             // The initial capacity is the declared length, capped at 8 MiB by ValidateManifest, so
             // appends do not reallocate.

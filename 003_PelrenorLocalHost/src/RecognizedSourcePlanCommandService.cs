@@ -49,7 +49,6 @@ internal sealed class RecognizedSourcePlanCommandService
                 }
                 case "list_recognized_source_plans":
                 {
-                    LocalRequestEnvelope current = request;
                     // The payload is still parsed so a malformed body fails the same way as the
                     // other commands.
                     _ = LocalRecognitionCommandService.Read<EmptyLocalRequestDto>(request);
@@ -57,7 +56,7 @@ internal sealed class RecognizedSourcePlanCommandService
                     if (await _reviews.GetDocumentAsync(request.Scope.Id, token).ConfigureAwait(false) is null)
                         return Missing(request);
                     IReadOnlyList<StoredRecognizedSourcePlan> plans = await _plans.ListSourcePlansAsync(request.Scope.Id, token).ConfigureAwait(false);
-                    return LocalEnvelopeFactory.Result(current, new ListRecognizedSourcePlansResultDto
+                    return LocalEnvelopeFactory.Result(request, new ListRecognizedSourcePlansResultDto
                     {
                         Items = plans.Select(x => new RecognizedSourcePlanSummaryDto
                         {

@@ -18,7 +18,7 @@ internal static class TranslationProviderFactory
     {
         // The guarded fixture arm must come before the plain one; with the order swapped,
         // "fixture" would always throw even when fixtures are allowed.
-        ITranslationProvider provider = settings.ProviderId switch
+        return settings.ProviderId switch
         {
             "fixture" when allowFixtureProvider =>
                 new FixtureTranslationProvider(ResolveModel(settings.ModelId, "default")),
@@ -42,7 +42,6 @@ internal static class TranslationProviderFactory
                 maximumUnitsPerRequest: settings.MaxBatchSize),
             _ => throw new WorkerInitializationException("provider.unsupported"),
         };
-        return provider;
     }
 
     private static string RequireCredential(

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Pelrenor.Infrastructure.LocalData;
 
 /// <summary>
-/// 管理不可变知识资产与运行时快照（L3e）。
+/// 管理不可变知识资产与运行时快照。
 /// </summary>
 public sealed class KnowledgeRepository
 {

@@ -80,7 +80,7 @@ namespace Pelrenor.Client.Local
 
             // The build string must yield a major number; the number itself is not used here, only
             // the parse result.
-            if (!LocalBuildCompatibility.TryGetMajor(manifest.ExpectedHostBuild, out int expectedHostMajor))
+            if (!LocalBuildCompatibility.TryGetMajor(manifest.ExpectedHostBuild, out _))
             {
                 throw new InvalidDataException("LocalHost manifest expected_host_build is invalid.");
             }

@@ -77,14 +77,14 @@ namespace Pelrenor.Client.Local
                 return null;
             }
 
-            DirectoryInfo productDirectory = Directory.GetParent(callerDirectory);
-            if (productDirectory == null
-                || !string.Equals(Path.GetFileName(productDirectory.FullName), "plugins", StringComparison.OrdinalIgnoreCase))
+            DirectoryInfo pluginsDirectory = Directory.GetParent(callerDirectory);
+            if (pluginsDirectory == null
+                || !string.Equals(Path.GetFileName(pluginsDirectory.FullName), "plugins", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
 
-            return Directory.GetParent(productDirectory.FullName)?.FullName;
+            return Directory.GetParent(pluginsDirectory.FullName)?.FullName;
         }
     }
 }
