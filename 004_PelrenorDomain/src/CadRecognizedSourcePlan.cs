@@ -81,19 +81,19 @@ public sealed record CadRecognizedSourcePlan(
         // ToDictionary throws on a repeated member id or line id, so duplicates fail before any
         // lines are matched.
         var captured = capturedMembers.ToDictionary(x => x.Id, StringComparer.Ordinal);
-        var confirmedLines = assignments.ToDictionary(x => x.LineId, StringComparer.Ordinal);
+        var assignmentsByLineId = assignments.ToDictionary(x => x.LineId, StringComparer.Ordinal);
         var used = new HashSet<string>(StringComparer.Ordinal);
         var rows = new List<CadRecognizedSourceRow>();
         foreach (var line in source.Lines)
         {
-            if (!confirmedLines.TryGetValue(line.Id, out var row) || row.ConfirmedAt == default
-                || row.ContentVersion != line.ContentVersion || row.TextSha256 != line.Confirmation.TextSha256
-                || row.MemberIds.Count == 0 || row.MemberIds.Count > 5000)
+            if (!assignmentsByLineId.TryGetValue(line.Id, out var assignment) || assignment.ConfirmedAt == default
+                || assignment.ContentVersion != line.ContentVersion || assignment.TextSha256 != line.Confirmation.TextSha256
+                || assignment.MemberIds.Count == 0 || assignment.MemberIds.Count > 5000)
                 throw new ArgumentException("A line needs explicit member confirmation for its current text.");
             var owned = new List<CadRecognizedSourceMember>();
             // Ordinal ordering makes the member order, and so the hash, independent of the order
             // the caller gave.
-            foreach (var memberId in row.MemberIds.Order(StringComparer.Ordinal))
+            foreach (var memberId in assignment.MemberIds.Order(StringComparer.Ordinal))
             {
                 // The member is marked as used before the lookup, so one member claimed by two
                 // lines fails on the second line.
@@ -115,18 +115,18 @@ public sealed record CadRecognizedSourcePlan(
             // The four corners of the axis-aligned line rectangle are projected onto the rotated
             // axes to get its extent in the text's own frame. At an angle of 0 this reduces to the
             // plain min and max X and Y.
-            var raw = new[] { line.Bounds.Min, line.Bounds.Max, new CadVector3(line.Bounds.Min.X, line.Bounds.Max.Y, 0), new CadVector3(line.Bounds.Max.X, line.Bounds.Min.Y, 0) };
-            var left = raw.Min(p => Project(p, xAxis));
-            var bottom = raw.Min(p => Project(p, yAxis));
-            var width = raw.Max(p => Project(p, xAxis)) - left;
+            var corners = new[] { line.Bounds.Min, line.Bounds.Max, new CadVector3(line.Bounds.Min.X, line.Bounds.Max.Y, 0), new CadVector3(line.Bounds.Max.X, line.Bounds.Min.Y, 0) };
+            var left = corners.Min(p => Project(p, xAxis));
+            var bottom = corners.Min(p => Project(p, yAxis));
+            var width = corners.Max(p => Project(p, xAxis)) - left;
             // The height is split evenly across text lines: a 9-unit box holding text with two
             // newlines gives a row height of 3.
-            var rowHeight = (raw.Max(p => Project(p, yAxis)) - bottom) / (line.SourceText.Count(c => c == '\n') + 1);
+            var rowHeight = (corners.Max(p => Project(p, yAxis)) - bottom) / (line.SourceText.Count(c => c == '\n') + 1);
             // This maps the rotated-frame corner (left, bottom) back to drawing coordinates and
             // then adds the offset, which is zero in "original" mode.
             var position = new CadVector3(xAxis.X * left + yAxis.X * bottom + offset.X, xAxis.Y * left + yAxis.Y * bottom + offset.Y, 0);
             rows.Add(new(line.Id, line.SourceText, line.Confirmation.TextSha256, line.ContentVersion,
-                line.RequiresMText ? "MText" : "DBText", position, rowHeight, width, line.AngleDegrees, owned.AsReadOnly(), row.ConfirmedAt));
+                line.RequiresMText ? "MText" : "DBText", position, rowHeight, width, line.AngleDegrees, owned.AsReadOnly(), assignment.ConfirmedAt));
         }
         var plan = new CadRecognizedSourcePlan(id, documentId, operationId, captureArtifactId,
             source.CaptureSha256, sourceFingerprint, source.RegionId, source.MappingId,

@@ -248,7 +248,7 @@ public sealed record TranslationUnitContext
     public string? NextText { get; }
 
     public static TranslationUnitContext Empty { get; } =
-        new((string?)null, null);
+        new(null, null);
 
     /// <summary>
     /// Null means there is no neighbouring text. An empty or whitespace string is kept as given

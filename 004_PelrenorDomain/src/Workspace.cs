@@ -753,7 +753,7 @@ public sealed class Workspace
                     "Writeback requires a fresh, safe native layout decision.");
             }
 
-            var sourceEvidence = new CadWritebackLayout(
+            var writebackLayout = new CadWritebackLayout(
                 candidateLayout.CandidateId,
                 candidateLayout.CandidateHash,
                 selection.AdoptionSource,
@@ -780,7 +780,7 @@ public sealed class Workspace
                 candidate.TargetText,
                 targetLayer.Trim(),
                 source.ProtectedRuns,
-                sourceEvidence));
+                writebackLayout));
         }
 
         // Pairwise overlap check across the batch, quadratic in the number of items. Only items
