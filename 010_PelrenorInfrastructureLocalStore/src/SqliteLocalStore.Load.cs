@@ -74,36 +74,36 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         }
 
         var cadScopeEvents = new Dictionary<long, StoredCadScopeEvent>();
-        foreach (var header2 in cadScopeEventHeaders)
+        foreach (var scopeHeader in cadScopeEventHeaders)
         {
             var scopedSources = await ReadCadScopeSourcesAsync(
                 connection,
                 transaction,
                 workspaceId,
-                header2.Revision,
+                scopeHeader.Revision,
                 cancellationToken).ConfigureAwait(false);
             var scopedUnits = await ReadCadScopeUnitsAsync(
                 connection,
                 transaction,
                 workspaceId,
-                header2.Revision,
+                scopeHeader.Revision,
                 cancellationToken).ConfigureAwait(false);
             // A scope event must carry at least one source and exactly as many unit rows as source
             // rows; an empty or lopsided snapshot cannot be replayed.
             if (scopedSources.Count == 0 || scopedSources.Count != scopedUnits.Count)
             {
                 throw new LocalStoreCorruptionException(
-                    $"范围事件 revision {header2.Revision} 的快照不完整。");
+                    $"范围事件 revision {scopeHeader.Revision} 的快照不完整。");
             }
 
             // Add throws on a repeated revision, but ORDER BY revision over distinct rows plus the
             // duplicate check below mean each scope revision appears once.
             cadScopeEvents.Add(
-                header2.Revision,
+                scopeHeader.Revision,
                 new StoredCadScopeEvent(
-                    header2.InstanceId,
-                    header2.ExtractedAt,
-                    header2.LegacyTranslationSkippedCount,
+                    scopeHeader.InstanceId,
+                    scopeHeader.ExtractedAt,
+                    scopeHeader.LegacyTranslationSkippedCount,
                     scopedSources,
                     scopedUnits));
         }
@@ -119,7 +119,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 header.LegacyTranslationSkippedCount,
                 header.ExtractedAt),
             units);
-        var headers = await ReadCompletedOperationHeadersAsync(
+        var translationHeaders = await ReadCompletedOperationHeadersAsync(
             connection,
             transaction,
             workspaceId,
@@ -137,13 +137,13 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         // ToDictionary throws on a repeated result revision, so two translations, plans or
         // receipts claiming the same revision fail here rather than silently overwriting each
         // other.
-        var operationByResultRevision = headers.ToDictionary(
-            static candidate => candidate.ResultRevision!.Value.Value);
+        var operationByResultRevision = translationHeaders.ToDictionary(
+            static translation => translation.ResultRevision!.Value.Value);
         var cadOperationByResultRevision = cadOperationHeaders.ToDictionary(
-            static candidate => candidate.PlanResultRevision.Value);
+            static operation => operation.PlanResultRevision.Value);
         var cadReceiptByResultRevision = cadOperationHeaders
-            .Where(static candidate => candidate.ReceiptResultRevision is not null)
-            .ToDictionary(static candidate => candidate.ReceiptResultRevision!.Value.Value);
+            .Where(static operation => operation.ReceiptResultRevision is not null)
+            .ToDictionary(static operation => operation.ReceiptResultRevision!.Value.Value);
         // Review headers use TryAdd so a duplicate revision is reported as store corruption
         // instead of a generic ArgumentException.
         var reviewOperationByResultRevision = new Dictionary<long, StoredReviewOperationHeader>();
@@ -161,27 +161,27 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         // Every event kind registers its revision in one shared map, so two different kinds
         // claiming the same revision (for example a review and a receipt both at 7) are caught
         // before replay, as is any revision beyond the header revision.
-        var operationEventCounts = new Dictionary<long, string>();
-        foreach (var completedHeader in headers)
+        var revisionEvents = new Dictionary<long, string>();
+        foreach (var completedHeader in translationHeaders)
         {
             RegisterRevisionEvent(
-                operationEventCounts,
+                revisionEvents,
                 completedHeader.ResultRevision!.Value.Value,
                 "translation",
                 header.Revision.Value);
         }
 
-        foreach (var completedHeader in cadOperationHeaders)
+        foreach (var planHeader in cadOperationHeaders)
         {
             RegisterRevisionEvent(
-                operationEventCounts,
-                completedHeader.PlanResultRevision!.Value,
+                revisionEvents,
+                planHeader.PlanResultRevision!.Value,
                 "writeback_plan",
                 header.Revision.Value);
-            if (completedHeader.ReceiptResultRevision is { } receiptRevision)
+            if (planHeader.ReceiptResultRevision is { } receiptRevision)
             {
                 RegisterRevisionEvent(
-                    operationEventCounts,
+                    revisionEvents,
                     receiptRevision.Value,
                     "writeback_receipt",
                     header.Revision.Value);
@@ -191,7 +191,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         foreach (var reviewHeader in reviewHeaders)
         {
             RegisterRevisionEvent(
-                operationEventCounts,
+                revisionEvents,
                 reviewHeader.ResultRevision!.Value,
                 "review",
                 header.Revision.Value);
@@ -200,7 +200,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         foreach (var cadScopeRevision in cadScopeEvents.Keys)
         {
             RegisterRevisionEvent(
-                operationEventCounts,
+                revisionEvents,
                 cadScopeRevision,
                 "cad_scope",
                 header.Revision.Value);
@@ -226,51 +226,51 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 continue;
             }
 
-            if (operationByResultRevision.TryGetValue(revision, out var header2))
+            if (operationByResultRevision.TryGetValue(revision, out var translationHeader))
             {
                 var scopedUnitIds = await ReadScopeUnitsAsync(
                     connection,
                     transaction,
-                    header2.OperationId,
+                    translationHeader.OperationId,
                     cancellationToken).ConfigureAwait(false);
                 var scope = OperationScope.Create(
-                    header2.ScopeId,
-                    header2.WorkspaceId,
-                    header2.BaseRevision,
+                    translationHeader.ScopeId,
+                    translationHeader.WorkspaceId,
+                    translationHeader.BaseRevision,
                     scopedUnitIds,
-                    header2.CreatedFrom,
-                    header2.ScopeCreatedAt);
+                    translationHeader.CreatedFrom,
+                    translationHeader.ScopeCreatedAt);
                 var candidates = await ReadCandidatesAsync(
                     connection,
                     transaction,
-                    header2.OperationId,
+                    translationHeader.OperationId,
                     cancellationToken).ConfigureAwait(false);
                 // Only operations with a result revision are loaded as completed, yet completion
                 // time, outcome and metrics are still nullable columns and must all be present to
                 // replay.
-                if (header2.FinishedAt is null)
+                if (translationHeader.FinishedAt is null)
                 {
                     throw new LocalStoreCorruptionException(
-                        $"Completed translation operation '{header2.OperationId}' has no completion time.");
+                        $"Completed translation operation '{translationHeader.OperationId}' has no completion time.");
                 }
 
                 // Every candidate must be in the operation's language; one mismatch rejects the
                 // whole workspace.
-                if (candidates.Any(candidate => candidate.TargetLanguage != header2.TargetLanguage))
+                if (candidates.Any(candidate => candidate.TargetLanguage != translationHeader.TargetLanguage))
                 {
                     throw new LocalStoreCorruptionException(
                         "Candidate language does not match its translation operation.");
                 }
 
                 workspace = workspace.CompleteTranslation(
-                    header2.OperationId,
+                    translationHeader.OperationId,
                     scope,
                     candidates,
-                    header2.FinishedAt.Value,
-                    header2.Outcome ?? throw new LocalStoreCorruptionException(
-                        $"Completed translation operation '{header2.OperationId}' has no outcome."),
-                    header2.Metrics ?? throw new LocalStoreCorruptionException(
-                        $"Completed translation operation '{header2.OperationId}' has no metrics."));
+                    translationHeader.FinishedAt.Value,
+                    translationHeader.Outcome ?? throw new LocalStoreCorruptionException(
+                        $"Completed translation operation '{translationHeader.OperationId}' has no outcome."),
+                    translationHeader.Metrics ?? throw new LocalStoreCorruptionException(
+                        $"Completed translation operation '{translationHeader.OperationId}' has no metrics."));
                 continue;
             }
 
@@ -290,7 +290,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                     cadHeader.ScopeId,
                     cadHeader.WorkspaceId,
                     cadHeader.BaseRevision,
-                    selections.Select(static candidate => candidate.UnitId),
+                    selections.Select(static selection => selection.UnitId),
                     cadHeader.CreatedFrom,
                     cadHeader.ScopeCreatedAt);
                 workspace = workspace.PlanCadWriteback(
@@ -306,7 +306,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 // with the stored hash ordinally detects any drift in the selections, mode,
                 // language, layer or policy that produced it.
                 var plan = workspace.CadWritebackOperations
-                    .Single(candidate => candidate.Plan.OperationId == cadHeader.OperationId)
+                    .Single(operation => operation.Plan.OperationId == cadHeader.OperationId)
                     .Plan;
                 // The domain assigns the revision itself, so checking it against the stored result
                 // revision catches histories whose numbering does not follow the replay order.
@@ -359,7 +359,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                     reviewHeader.ScopeId,
                     reviewHeader.WorkspaceId,
                     reviewHeader.BaseRevision,
-                    reviewItems.Select(static candidate => candidate.UnitId),
+                    reviewItems.Select(static item => item.UnitId),
                     reviewHeader.CreatedFrom,
                     reviewHeader.ScopeCreatedAt);
                 // Domain rule violations during review replay surface as InvalidOperationException
@@ -373,27 +373,27 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                             reviewHeader.OperationId,
                             reviewScope,
                             reviewItems
-                                .Select(static candidate => candidate.ManualCandidate is not null
-                                    ? CandidateSelection.Manual(candidate.ManualCandidate)
-                                    : CandidateSelection.Existing(candidate.UnitId, candidate.CandidateId!.Value))
+                                .Select(static item => item.ManualCandidate is not null
+                                    ? CandidateSelection.Manual(item.ManualCandidate)
+                                    : CandidateSelection.Existing(item.UnitId, item.CandidateId!.Value))
                                 .ToArray(),
                             reviewHeader.AppliedAt),
                         ReviewAction.SetReviewDecision => workspace.SetReviewDecision(
                             reviewHeader.OperationId,
                             reviewScope,
-                            reviewItems.Select(static candidate =>
+                            reviewItems.Select(static item =>
                                 new ReviewDecisionSelection(
-                                    candidate.UnitId,
-                                    candidate.Decision!.Value,
-                                    candidate.Reason)),
+                                    item.UnitId,
+                                    item.Decision!.Value,
+                                    item.Reason)),
                             reviewHeader.AppliedAt),
                         ReviewAction.SetProtection => workspace.SetProtection(
                             reviewHeader.OperationId,
                             reviewScope,
-                            reviewItems.Select(static candidate =>
+                            reviewItems.Select(static item =>
                                 new ProtectionSelection(
-                                    candidate.UnitId,
-                                    candidate.Protection!.Value)),
+                                    item.UnitId,
+                                    item.Protection!.Value)),
                             reviewHeader.AppliedAt),
                         _ => throw new LocalStoreCorruptionException(
                             $"Review operation '{reviewHeader.OperationId}' has an unsupported action.")

@@ -24,7 +24,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         }
         // SingleOrDefault throws if two operations share this id; no match yields null and is
         // rejected below.
-        var record = workspace.TranslationOperations.SingleOrDefault(candidate => candidate.OperationId == operationId);
+        var record = workspace.TranslationOperations.SingleOrDefault(operation => operation.OperationId == operationId);
         if (record is null
             || record.Scope.BaseRevision != expectedRevision
             || record.ResultRevision != workspace.Revision)

@@ -60,7 +60,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
         // This is tested only after the revision matches. A replayed batch whose earlier commit
         // already moved the revision is therefore reported as RevisionConflict, not
         // OperationConflict.
-        if (await ReviewOperationExistsAsync(connection, transaction, operationId, cancellationToken).ConfigureAwait(false))
+        if (await AnyOperationExistsAsync(connection, transaction, operationId, cancellationToken).ConfigureAwait(false))
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return new WorkspaceStoreWriteResult(WorkspaceStoreWriteStatus.OperationConflict, revision);

@@ -73,7 +73,7 @@ ORDER BY ordinal;
             // The stored probe is rebuilt with a fixed true flag and a null argument. Only probes
             // that satisfied those conditions are persisted as plan items, so neither value is
             // stored in the row. drawingInstanceId comes from the caller, not from the row.
-            var providerProbe = CadLayoutProbeResult.Create(
+            var storedProbe = CadLayoutProbeResult.Create(
                 reader.GetString(14),
                 drawingInstanceId,
                 sourceFingerprint,
@@ -89,7 +89,7 @@ ORDER BY ordinal;
                 UnitId: unitId,
                 CandidateId: candidateId,
                 LayoutCandidate: candidate,
-                LayoutProbe: providerProbe,
+                LayoutProbe: storedProbe,
                 AdoptionSource: adoptionSource));
         }
 
@@ -287,7 +287,7 @@ VALUES (
         return value is not null;
     }
 
-    private static async Task<bool> ReviewOperationExistsAsync(
+    private static async Task<bool> AnyOperationExistsAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         OperationId operationId,

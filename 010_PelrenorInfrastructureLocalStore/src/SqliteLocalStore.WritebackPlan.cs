@@ -35,15 +35,15 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
 
         // SingleOrDefault throws if the workspace holds more than one operation with this id, so
         // duplicates are rejected as well as a missing one.
-        CompletedCadWritebackOperation? completedPlan = workspace.CadWritebackOperations
+        CompletedCadWritebackOperation? planOperation = workspace.CadWritebackOperations
             .SingleOrDefault(operation => operation.Plan.OperationId == operationId);
         // Only a plan without a receipt is new; its scope must start at the expected revision and
         // its result must equal the workspace revision, which ties the stored revision step to
         // this specific plan.
-        if (completedPlan is null ||
-            completedPlan.Receipt is not null ||
-            completedPlan.Plan.Scope.BaseRevision != expectedRevision ||
-            completedPlan.Plan.ResultRevision != workspace.Revision)
+        if (planOperation is null ||
+            planOperation.Receipt is not null ||
+            planOperation.Plan.Scope.BaseRevision != expectedRevision ||
+            planOperation.Plan.ResultRevision != workspace.Revision)
         {
             throw new ArgumentException(
                 "Workspace does not contain the requested new writeback plan.",
@@ -106,7 +106,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
             workspace.Revision,
             cancellationToken).ConfigureAwait(false);
 
-        CadWritebackPlan plan = completedPlan.Plan;
+        CadWritebackPlan plan = planOperation.Plan;
         await using (SqliteCommand command = connection.CreateCommand())
         {
             command.Transaction = transaction;

@@ -77,14 +77,14 @@ SELECT (SELECT COUNT(*) FROM recognition_events WHERE operation_id=$op)+(SELECT 
 
             // Rejects reuse of the artifact id anywhere, or of the capture id within the same
             // document.
-            var capture = await Scalar(c, transaction,
+            var clashes = await Scalar(c, transaction,
                 """
 SELECT COUNT(*) FROM recognition_capture_artifacts WHERE artifact_id=$a OR (document_id=$d AND capture_id=$c);
 """,
                 token,
                 ("$a", artifact.ArtifactId), ("$d", artifact.DocumentId),
                 ("$c", artifact.Manifest.CaptureId)).ConfigureAwait(false);
-            if (Convert.ToInt64(capture) != 0)
+            if (Convert.ToInt64(clashes) != 0)
             {
                 return new(RecognitionCaptureStoreStatus.IdentityConflict, document.Revision);
             }
@@ -96,14 +96,14 @@ SELECT COUNT(*) FROM recognition_capture_artifacts WHERE artifact_id=$a OR (docu
                 return new(RecognitionCaptureStoreStatus.RevisionConflict, document.Revision);
             }
 
-            var stored = await Scalar(c, transaction,
+            var storedCount = await Scalar(c, transaction,
                 """
 SELECT COUNT(*) FROM recognition_capture_artifacts WHERE document_id=$d;
 """,
                 token, ("$d", artifact.DocumentId)).ConfigureAwait(false);
             // Sixteen captures per document is the ceiling. The count and the insert share the
             // transaction that also holds the other checks.
-            if (Convert.ToInt64(stored) >= CaptureDocumentLimit)
+            if (Convert.ToInt64(storedCount) >= CaptureDocumentLimit)
             {
                 return new(RecognitionCaptureStoreStatus.CapacityExceeded, document.Revision);
             }
