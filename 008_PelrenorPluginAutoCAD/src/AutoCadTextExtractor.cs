@@ -733,7 +733,7 @@ public sealed class AutoCadTextExtractor
         TextStyleSnapshot style = ReadStyleSnapshot(entity);
         OwnerContext owner = ReadOwnerContext(entity, transaction);
 
-        (string rawText, IReadOnlyList<PlaceholderToken> tokens) =
+        (string normalizedText, IReadOnlyList<PlaceholderToken> tokens) =
             CadEntityTextSupport.ExtractForTranslation(entity, text);
 
         return new CadTextEntity(
@@ -747,7 +747,7 @@ public sealed class AutoCadTextExtractor
             BoundingBox: extents,
             Style: style,
             SourceText: text,
-            NormalizedText: rawText,
+            NormalizedText: normalizedText,
             Placeholders: tokens);
     }
 

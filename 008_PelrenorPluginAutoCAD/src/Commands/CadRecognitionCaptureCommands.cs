@@ -1,4 +1,3 @@
-using System.Collections;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
@@ -58,15 +57,15 @@ public sealed class CadRecognitionCaptureCommands
                 result.Canceled = true;
                 return;
             }
-            var sourcePath = CadDrawingIdentity.ComputePathHash(document.Name);
-            var lease = CadDocumentControllerRegistry.Capture(document, sourcePath);
+            var pathHash = CadDrawingIdentity.ComputePathHash(document.Name);
+            var lease = CadDocumentControllerRegistry.Capture(document, pathHash);
             // Model-space entity and layer counts are taken before and after two captures. Any
             // difference means capturing changed the drawing.
             var beforeCounts = ReadCounts(document.Database);
             var extractor = new CadRecognitionCaptureExtractor();
             result.Capture = extractor.Capture(
                 document.Database,
-                sourcePath,
+                pathHash,
                 lease.DrawingInstanceId,
                 lease.ActivationEpoch,
                 input.RegionId,
@@ -74,7 +73,7 @@ public sealed class CadRecognitionCaptureCommands
             // A second capture of the same window must produce the same SourceFingerprint, or the
             // result is not repeatable.
             var repeated = extractor.Capture(
-                document.Database, sourcePath, lease.DrawingInstanceId, lease.ActivationEpoch, input.RegionId, window, CancellationToken.None);
+                document.Database, pathHash, lease.DrawingInstanceId, lease.ActivationEpoch, input.RegionId, window, CancellationToken.None);
             result.Usable = CadRecognitionCaptureValidation.IsUsable(result.Capture);
             result.StableFingerprint = result.Capture.SourceFingerprint == repeated.SourceFingerprint;
             result.SourceCountsUnchanged = beforeCounts == ReadCounts(document.Database);
@@ -253,8 +252,8 @@ public sealed class CadRecognitionCaptureCommands
             database.LayerTableId, OpenMode.ForRead)!;
         // The tables are counted as raw ObjectIds, so erased entries may be counted too. Only
         // equality between the two reads matters.
-        return (((IEnumerable)modelSpace).Cast<ObjectId>().Count(),
-            ((IEnumerable)layers).Cast<ObjectId>().Count());
+        return (modelSpace.Cast<ObjectId>().Count(),
+            layers.Cast<ObjectId>().Count());
     }
 
     private static CaptureSyntheticProbeResult RunSyntheticProbe()

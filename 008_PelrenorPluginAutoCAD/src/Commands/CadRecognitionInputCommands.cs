@@ -109,10 +109,10 @@ public sealed class CadRecognitionInputCommands
                 }
                 else if (request.Action == "source_audit_generation")
                 {
-                    var repair = CadRecognizedSourceMaterializer.Audit(
+                    var audit = CadRecognizedSourceMaterializer.Audit(
                         document.Database, request.SourcePlan!, request.SourceGeneration!,
                         request.Lease, native);
-                    sourceResult = new(null, null, null, null, null, null, false, null, repair, null, 0);
+                    sourceResult = new(null, null, null, null, null, null, false, null, audit, null, 0);
                 }
                 else
                 {
@@ -267,9 +267,9 @@ public sealed class CadRecognitionInputCommands
                     members.Add(member.MemberId);
                 }
             }
-            var options2 = new PromptKeywordOptions(
+            var confirmOptions = new PromptKeywordOptions(
                 $"\n已选择 {members.Count} 个对象，确认它们全部属于这一行文字？ [确认/取消] <取消>：", "确认 取消") { AllowNone = true };
-            var answer = editor.GetKeywords(options2);
+            var answer = editor.GetKeywords(confirmOptions);
             // Anything but an explicit confirm, including Enter on the default, returns null.
             // Member ids are de-duplicated before they are returned.
             return answer.Status == PromptStatus.OK && answer.StringResult == "确认"
@@ -340,13 +340,13 @@ public sealed class CadRecognitionInputCommands
         if (request.Action == "source_adopt_preview")
         {
             var preview = request.SourcePreview ?? throw new InvalidOperationException("预览记录缺失。");
-            var window = CadRecognitionInputWindowManager.Instance;
-            var fresh = window.MeasureSourcePreview(request.SourcePlan!, capture);
+            var manager = CadRecognitionInputWindowManager.Instance;
+            var fresh = manager.MeasureSourcePreview(request.SourcePlan!, capture);
             // Adoption needs a preview that has not expired, no blocking collision, an unchanged
             // geometry hash, and a display that is still live for this window and plan.
             if (DateTimeOffset.UtcNow >= preview.ExpiresAt || fresh.Rows.Any(x => x.Collisions.Any(c => c.Blocking)) ||
                 RecognizedSourcePreviewFingerprint.Geometry(fresh) != preview.GeometrySha256 ||
-                !window.HasSourceDisplay(request.WindowId, request.SourcePlan!.PlanSha256, preview.DisplaySessionId, preview.GeometrySha256))
+                !manager.HasSourceDisplay(request.WindowId, request.SourcePlan!.PlanSha256, preview.DisplaySessionId, preview.GeometrySha256))
                 throw new InvalidOperationException("可见预览已过期、变化或有阻挡，请重新显示完整区域。");
             var options = new PromptKeywordOptions(
                 "\n请核对整区文字内容、字形/字体、位置与全部字划，采用当前完整预览？ [采用/取消] <取消>：",
@@ -356,10 +356,10 @@ public sealed class CadRecognitionInputCommands
             // The display is checked again after the prompt, since it may have been closed while
             // the user was deciding. The measurement is then redone so the result reflects the
             // state at adoption.
-            if (!window.HasSourceDisplay(request.WindowId, preview.PlanSha256,
+            if (!manager.HasSourceDisplay(request.WindowId, preview.PlanSha256,
                 preview.DisplaySessionId, preview.GeometrySha256))
                 throw new InvalidOperationException("确认期间显示已失效，请重新预览。");
-            fresh = window.MeasureSourcePreview(request.SourcePlan!, capture);
+            fresh = manager.MeasureSourcePreview(request.SourcePlan!, capture);
             return new(null, null, null, fresh, preview.DisplaySessionId, preview.DisplayedAt, true, null, null, null, 0, null, null);
         }
         // Any unlisted "source_" action ends here, and the error goes back through the source

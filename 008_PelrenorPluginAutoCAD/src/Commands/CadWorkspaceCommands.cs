@@ -556,7 +556,7 @@ public sealed class CadWorkspaceCommands
             return;
         }
         PendingCadWritebackReceipt? pendingReceipt = null;
-        var coordinator = CadLayoutReviewWindowManager.Instance;
+        var reviewWindowManager = CadLayoutReviewWindowManager.Instance;
         LocalClient? executionClient = null;
         try
         {
@@ -576,11 +576,11 @@ public sealed class CadWorkspaceCommands
                 request.Session.WorkspaceId,
                 plan,
                 Application.Version?.ToString() ?? "unknown");
-            // The receipt is retained with the coordinator before registration is tried. If
+            // The receipt is retained with the review window manager before registration is tried. If
             // registration throws, the completed CAD execution stays on record, and
             // CompleteReceiptRegistration clears it only after the service accepts it.
             pendingReceipt = new PendingCadWritebackReceipt(request.Session.WorkspaceId, plan, receipt, request.Session);
-            coordinator.RetainReceipt(pendingReceipt);
+            reviewWindowManager.RetainReceipt(pendingReceipt);
         }
         catch (Exception exception)
         {
@@ -607,7 +607,7 @@ public sealed class CadWorkspaceCommands
                     pendingReceipt.Plan.Revision,
                     pendingReceipt.Receipt, CancellationToken.None)
                 .GetAwaiter().GetResult();
-            coordinator.CompleteReceiptRegistration(pendingReceipt, recorded.Revision);
+            reviewWindowManager.CompleteReceiptRegistration(pendingReceipt, recorded.Revision);
             report = CadLayoutReviewWritebackReport.FromReceipt(pendingReceipt.Receipt, registrationPending: false, "CAD 执行回执已登记。");
         }
         catch (Exception exception)

@@ -16,7 +16,7 @@ internal static class CadRecognizedSourceMaterializer
     private static readonly JsonSerializerOptions MarkerJson = new(LocalJson.Options) { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };
     public static RecognizedSourceReceiptDto Execute(Autodesk.AutoCAD.ApplicationServices.Document document, CadDocumentOperationLease lease, RecognizedSourcePlanDto plan, RecognizedSourceGenerationDto generation, CadRecognitionCaptureDto capture, Func<bool> hasAdoptedDisplay, CancellationToken token)
     { if (!CadDocumentControllerRegistry.IsCurrent(lease, document, CadDrawingIdentity.ComputePathHash(document.Name)) || lease.DrawingInstanceId != generation.DrawingInstanceId || lease.ActivationEpoch != generation.ActivationEpoch || !hasAdoptedDisplay()) throw new InvalidOperationException("当前采用会话或 CAD 文档已失效。");
-      using var document_lock = document.LockDocument();
+      using var documentLock = document.LockDocument();
         // The authorization re-check runs again just before commit, with the document already
         // locked.
         return ExecuteDatabase(document.Database, plan, generation, capture, token, () => CadDocumentControllerRegistry.IsCurrent(lease, document, CadDrawingIdentity.ComputePathHash(document.Name)) && hasAdoptedDisplay()); }
@@ -96,7 +96,7 @@ internal static class CadRecognizedSourceMaterializer
         if (fact is null && marker?.GenerationId != generation.Id) continue; var line = fact?.LineId ?? marker!.LineId; var row = plan.Rows.SingleOrDefault(x => x.LineId == line); if (row is null) { operationState = "invalid"; continue; }
         // A target whose fingerprint cannot be read still gets a stable placeholder fingerprint,
         // built from its type and handle.
-        var fact2 = planned.SingleOrDefault(x => x.LineId == line); var bound = marker is not null && marker.IsBoundTo(generation, row, fact2!); if (!bound) operationState = "invalid"; string fingerprint; try { fingerprint = TargetFingerprint(entity, t); } catch (Exception ex) when (ex is InvalidDataException or Autodesk.AutoCAD.Runtime.Exception) { fingerprint = CadDrawingIdentity.ComputeTextFingerprint("unreadable-target:" + entity.GetType().Name + ":" + handle); }
+        var lineTarget = planned.SingleOrDefault(x => x.LineId == line); var bound = marker is not null && marker.IsBoundTo(generation, row, lineTarget!); if (!bound) operationState = "invalid"; string fingerprint; try { fingerprint = TargetFingerprint(entity, t); } catch (Exception ex) when (ex is InvalidDataException or Autodesk.AutoCAD.Runtime.Exception) { fingerprint = CadDrawingIdentity.ComputeTextFingerprint("unreadable-target:" + entity.GetType().Name + ":" + handle); }
         observed.Add(handle, new() { LineId = line, Handle = handle, TargetFingerprint = fingerprint, MarkerGenerationSha256 = bound ? marker!.GenerationSha256 : null, MarkerReceiptSha256 = bound ? marker!.ReceiptSha256 : null }); }
       var source = ReadSource(db, plan, original.Window, original.ToolSha256, planned.Select(x => x.Handle).ToArray());
       // Targets are ordered by ordinal handle so the audit output is deterministic.

@@ -21,7 +21,7 @@ internal sealed record CadWorkspaceSession(
     public string WorkspaceId => Binding.WorkspaceId;
 }
 
-/// <summary>CAD formal MVP 的显式 workspace 编排：打开、绑定、关联范围字段以及刷新前台 projection。</summary>
+/// <summary>CAD 的显式 workspace 编排：打开、绑定、关联范围字段以及刷新前台 projection。</summary>
 internal sealed class CadWorkspaceCoordinator
 {
     private const string CreatedFromSelection = "selection";

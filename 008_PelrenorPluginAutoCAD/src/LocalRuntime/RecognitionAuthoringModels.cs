@@ -24,7 +24,7 @@ internal static class RecognitionGeometryPreview
             throw new ArgumentException("预览尺寸超出范围，请选择较短区域。");
         var paths = new List<RecognitionPreviewPath>();
         var count = 0;
-        RecognitionPreviewPoint P(double x, double y)
+        RecognitionPreviewPoint ToPixel(double x, double y)
         {
             // Every emitted point counts against the cap across all members, so a preview fails as
             // a whole and never silently drops geometry.
@@ -40,7 +40,7 @@ internal static class RecognitionGeometryPreview
             var geo = member.Geometry;
             if (geo.Kind is "line" or "polyline" or "polyline2d")
             {
-                var points = Polyline(geo.Vertices, geo.Closed, scale, P);
+                var points = Polyline(geo.Vertices, geo.Closed, scale, ToPixel);
                 paths.Add(new(points, geo.Closed, false, member.MemberId));
             }
             else if (geo.Kind == "hatch")
@@ -49,7 +49,7 @@ internal static class RecognitionGeometryPreview
                 // rejected.
                 foreach (var outline in geo.HatchLoops.Where(x => x.Vertices.Count >= 2))
                     paths.Add(new(Polyline(outline.Vertices, true,
-                        scale, P), true, true, member.MemberId));
+                        scale, ToPixel), true, true, member.MemberId));
             }
             else if (geo.Kind is "circle" or "arc")
             {
@@ -60,18 +60,18 @@ internal static class RecognitionGeometryPreview
                 // is normalised to a counter-clockwise sweep in 0..2pi.
                 if (sweep < 0) sweep += Math.Tau;
                 var points = Arc(geo.Center.X, geo.Center.Y, geo.Radius,
-                    geo.StartAngle, sweep, scale, P);
+                    geo.StartAngle, sweep, scale, ToPixel);
                 paths.Add(new(points, geo.Kind == "circle", false,
                     member.MemberId));
             }
             else if (geo.Kind == "ellipse")
             {
                 var major = geo.MajorAxis;
-                var r1 = Math.Sqrt(major.X * major.X + major.Y * major.Y);
+                var majorRadius = Math.Sqrt(major.X * major.X + major.Y * major.Y);
                 var sweep = geo.EndParameter - geo.StartParameter;
                 // The segment count uses the major radius, so the minor side gets at least the
                 // same density.
-                var segments = Segments(r1 * scale, sweep);
+                var segments = Segments(majorRadius * scale, sweep);
                 var points = new List<RecognitionPreviewPoint>();
                 for (var i = 0; i <= segments; i++)
                 {
@@ -80,7 +80,7 @@ internal static class RecognitionGeometryPreview
                     var y = Math.Sin(p) * geo.RadiusRatio;
                     // The unit-circle point is rotated into the major axis direction, and the
                     // minor component is scaled by RadiusRatio.
-                    points.Add(P(geo.Center.X + major.X * x -
+                    points.Add(ToPixel(geo.Center.X + major.X * x -
                         major.Y * y,
                         geo.Center.Y + major.Y * x +
                         major.X * y));

@@ -7,7 +7,7 @@ using Pelrenor.Plugin.AutoCAD.Writeback;
 
 namespace Pelrenor.Plugin.AutoCAD.TranslationEditing;
 
-/// <summary>DataGridView 的可变行状态，所有属性更新均在 UI 事件线程执行。</summary>
+/// <summary>DataGrid 的可变行状态，所有属性更新均在 UI 事件线程执行。</summary>
 internal sealed class TranslationEditRow : INotifyPropertyChanged
 {
     private string _targetText;

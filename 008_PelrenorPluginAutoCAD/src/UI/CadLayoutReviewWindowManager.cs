@@ -355,11 +355,10 @@ internal sealed class CadLayoutReviewWindowManager
             return exception.Message;
         }
 
-        var pending = new CadLayoutReviewWritebackRequest(
+        _pendingWriteback = new CadLayoutReviewWritebackRequest(
             _session,
             "cad-review-writeback-" + operationId,
             request);
-        _pendingWriteback = pending;
         try
         {
             _commandDispatcher("TW_INTERNAL_LAYOUT_WRITEBACK");

@@ -456,12 +456,12 @@ internal sealed partial class CadRecognitionInputWindow
             }
             else
             {
-                var memberAvailable = _workflowBlocks.ContainsKey("source_members");
-                _displayedWorkflowAction = memberAvailable ? "verify" : "source_members";
-                label = memberAvailable ? "核对当前 CAD" : "核对本行字划";
+                var membersBlocked = _workflowBlocks.ContainsKey("source_members");
+                _displayedWorkflowAction = membersBlocked ? "verify" : "source_members";
+                label = membersBlocked ? "核对当前 CAD" : "核对本行字划";
                 description = progress.MemberConflict
                     ? "本行字划与其他行重复，请到 CAD 调整本行的明确成员集合。"
-                    : memberAvailable
+                    : membersBlocked
                         ? "先核对当前几何，再在 CAD 选择本行全部字划。"
                         : "在 CAD 选择并确认本行的全部字划；行框不会自动赋予归属。";
             }

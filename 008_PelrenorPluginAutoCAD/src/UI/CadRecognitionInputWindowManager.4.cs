@@ -41,7 +41,7 @@ internal sealed partial class CadRecognitionInputWindowManager {
         // True only while the preview is unexpired and its plan, session and geometry hashes are
         // still on display in CAD. It does not mean an adoption exists; that is checked separately
         // through Adoption.
-        bool previewAdopted = previewForState != null && DateTimeOffset.UtcNow < previewForState.ExpiresAt
+        bool previewDisplayed = previewForState != null && DateTimeOffset.UtcNow < previewForState.ExpiresAt
             && HasSourceDisplay(_windowId, previewForState.PlanSha256, previewForState.DisplaySessionId,
                 previewForState.GeometrySha256);
         // A single blocking collision in any row blocks adoption and generation.
@@ -69,12 +69,12 @@ internal sealed partial class CadRecognitionInputWindowManager {
             "source_preview_flow", "source_adopt_preview", "source_generate_flow");
         // Adoption is offered only once, for a displayed, unexpired, unblocked preview that has no
         // adoption yet.
-        if (!previewAdopted || previewForState?.Adoption != null || previewBlocked)
+        if (!previewDisplayed || previewForState?.Adoption != null || previewBlocked)
             Block(previewBlocked ? "预览存在阻挡，请调整位置、样式或字划归属后重新预览。" : "先显示尚未采用的完整预览，并在 CAD 核对。",
                 "source_adopt_preview");
         // Generation needs the opposite adoption state, plus no generation query or receipt still
         // pending.
-        if (!previewAdopted || previewForState?.Adoption == null || previewBlocked
+        if (!previewDisplayed || previewForState?.Adoption == null || previewBlocked
             || _sourceGenerationPending || _pendingSourceReceipt != null)
             Block("先处理待查结果，并显示、核对和采用完整预览。", "source_generate_flow");
         // A pending receipt keeps hand-off blocked even after a completed generation, so the
@@ -119,7 +119,7 @@ internal sealed partial class CadRecognitionInputWindowManager {
         else if (generationMatchesPlan && (_sourceGeneration!.Receipt != null
             || DateTimeOffset.UtcNow >= _sourceGeneration.Generation.ExpiresAt))
             Ready("source_plan", "建立新的原文计划", "原生成操作已结束或授权过期；需要再次生成时显式建立新计划，旧记录保留。");
-        else if (!previewAdopted) Ready("source_preview_flow", "预览已确认原文", "在 CAD 查看完整区域的字体、文字和位置，预览尚不创建永久文字。");
+        else if (!previewDisplayed) Ready("source_preview_flow", "预览已确认原文", "在 CAD 查看完整区域的字体、文字和位置，预览尚不创建永久文字。");
         else if (previewForState!.Adoption == null)
             Ready("source_adopt_preview", "确认采用当前预览", "请先看 CAD 中整区预览；此按钮还会在 CAD 要求明确确认。");
         else Ready("source_generate_flow", "生成可编辑原文", "按当前采用的预览在新图层生成，保留原字划。生成前仍需 CAD 确认。");

@@ -89,10 +89,10 @@ internal sealed partial class CadRecognitionInputWindowManager
         var recognized = await client.GetRecognitionDocumentAsync(documentId, token);
         if (recognized.DrawingIdentity != _lease.DrawingIdentity) throw new InvalidDataException("识别记录不属于当前图纸身份。");
         var capture = await client.DownloadRecognitionCaptureAsync(documentId, run.CaptureArtifactId, token);
-        var correction = await client.GetRecognitionReviewAsync(documentId, run.RegionId, run.MappingId, token);
+        var review = await client.GetRecognitionReviewAsync(documentId, run.RegionId, run.MappingId, token);
         // The review must belong to this exact run and come from worker execution; otherwise
         // loading stops before the window changes.
-        if (correction.RunId != run.RunId || correction.EvidenceOrigin != "worker_execution")
+        if (review.RunId != run.RunId || review.EvidenceOrigin != "worker_execution")
             throw new InvalidDataException("校对记录未绑定 Host 实测运行。");
         var initial = await client.DownloadRecognitionRunArtifactAsync(documentId, run, "image-initial.png", token);
         var selected = await client.DownloadRecognitionRunArtifactAsync(documentId, run, "image.png", token);
@@ -117,15 +117,15 @@ internal sealed partial class CadRecognitionInputWindowManager
             _input.Loaded(capture, run.CaptureArtifactId, catalog.Items.Single(x => x.ArtifactId == run.CaptureArtifactId).Sha256);
         _inputDocumentId = documentId;
         _loadedRun = run;
-        RefreshSourcePlanReview(window, correction);
-        _review = correction; _runDocumentId = documentId; _lastRunOperationId = run.OperationId;
-        window.ShowReview(correction, run, initial, selected, raw);
+        RefreshSourcePlanReview(window, review);
+        _review = review; _runDocumentId = documentId; _lastRunOperationId = run.OperationId;
+        window.ShowReview(review, run, initial, selected, raw);
         Render(window);
         window.SetTasks(_tasks, documentId);
         window.SetRegions(catalog.Items, run.CaptureArtifactId);
         window.SetRuns(runs.Items.Where(x => x.Stage == "local_recognition"), run.RunId);
         await LoadSourceHistoryAsync(client, token, id, window);
         if (!Live(id)) return;
-        window.ShowStatus($"已载入 {correction.Lines.Count} 个完整文字行。选择初始或最终渲染候选，保存修改并逐行确认；还没有生成 CAD 文字。");
+        window.ShowStatus($"已载入 {review.Lines.Count} 个完整文字行。选择初始或最终渲染候选，保存修改并逐行确认；还没有生成 CAD 文字。");
     }
 }

@@ -111,7 +111,7 @@ internal sealed partial class CadRecognitionInputWindowManager
                     // current.
                     var result = await client.ApplyRecognitionTextCorrectionAsync(review.Document.DocumentId, review.Document.Revision, "adopt_text_" + Guid.NewGuid().ToString("N"), new ApplyRecognitionTextCorrectionRequestDto { RunId = correction.RunId, LineId = target.Id, ExpectedReviewRevision = review.ReviewRevision, ChangedAt = DateTimeOffset.UtcNow }, token);
                     if (result.Status == "no_change") unchanged++; else adopted++;
-                    var fresh = await client.GetRecognitionReviewAsync(review.Document.DocumentId, review.Original.RegionId, review.Original.MappingId, token); review = fresh;
+                    review = await client.GetRecognitionReviewAsync(review.Document.DocumentId, review.Original.RegionId, review.Original.MappingId, token);
                     if (!Live(id)) return true;
                     RefreshSourcePlanReview(window, review);
                     _review = review; window.SetReview(review); Render(window);

@@ -159,10 +159,10 @@ internal sealed partial class CadRecognitionInputWindowManager
             Application.ShowModelessWindow(window);
             // Refresh is posted rather than called so it runs after the window has been shown. It
             // is skipped if another Show or Close has already replaced this window.
-            window.Dispatcher.BeginInvoke((Action)(() =>
+            window.Dispatcher.BeginInvoke(() =>
             {
                 if (ReferenceEquals(_window, window)) Request("refresh");
-            }));
+            });
         }
         catch
         {
@@ -464,10 +464,10 @@ internal sealed partial class CadRecognitionInputWindowManager
                 Render(window);
                 // The save is posted rather than run inline so it starts after the completion
                 // handling. It is skipped if the window changed in the meantime.
-                window.Dispatcher.BeginInvoke((Action)(() =>
+                window.Dispatcher.BeginInvoke(() =>
                 {
                     if (Live(request.WindowId)) Request("save");
-                }));
+                });
             }
             else
             {
@@ -479,11 +479,11 @@ internal sealed partial class CadRecognitionInputWindowManager
                     : "已重新核对几何，允许只读定位；识别及生成条件需独立验证。");
             }
         }
-        catch (Exception result)
+        catch (Exception exception)
         {
             _input.InvalidateNativeLocation();
             Render(window);
-            window.ShowStatus(result.Message);
+            window.ShowStatus(exception.Message);
         }
     }
 

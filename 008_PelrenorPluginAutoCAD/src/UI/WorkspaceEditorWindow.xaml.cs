@@ -307,10 +307,10 @@ public partial class WorkspaceEditorWindow : Window
     {
         try
         {
-            var task = _viewModel.GetWritebackSettings();
+            var taskConfig = _viewModel.GetWritebackSettings();
             var current = new WritebackSettingsEditorState(
-                task.WritebackMode, task.ConsolidateLayer, task.TranslationColorMode,
-                task.AdvancedWritebackEnabled, task.WritebackLayers, task.WritebackStyles);
+                taskConfig.WritebackMode, taskConfig.ConsolidateLayer, taskConfig.TranslationColorMode,
+                taskConfig.AdvancedWritebackEnabled, taskConfig.WritebackLayers, taskConfig.WritebackStyles);
             var catalog = Writeback.WritebackSettingsCatalogReader.Read(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
             var dialog = new WritebackSettingsEditorWindow(
                 current, catalog, Core.Writeback.WritebackPlanBuilder.BuildConsolidatedTargetLayer(_viewModel.TargetLanguageCode), isProjectContext: true)
@@ -321,7 +321,7 @@ public partial class WorkspaceEditorWindow : Window
             if (dialog.ShowDialog() != true)
                 return;
 
-            _viewModel.ApplyWritebackSettings(task with
+            _viewModel.ApplyWritebackSettings(taskConfig with
             {
                 WritebackMode = dialog.Result.WritebackMode,
                 ConsolidateLayer = dialog.Result.ConsolidateLayer,

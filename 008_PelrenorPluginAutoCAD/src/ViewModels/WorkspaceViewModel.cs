@@ -1182,18 +1182,18 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable {
             AdvancedWritebackEnabled = config.AdvancedWritebackEnabled;
         } finally { _isSyncingWritebackConfig = false; }
 
-        var sl = _taskConfig?.SourceLanguage ?? _config.SourceLanguage ?? "zh";
+        var sourceLanguage = _taskConfig?.SourceLanguage ?? _config.SourceLanguage ?? "zh";
         // Fallback order: the task config, then the session's language, then the translator
         // config, then "en".
-        var tl = _taskConfig?.TargetLanguage ?? _session.TargetLanguage ?? _config.TargetLanguage ?? "en";
+        var targetLanguage = _taskConfig?.TargetLanguage ?? _session.TargetLanguage ?? _config.TargetLanguage ?? "en";
         var domain = _taskConfig?.Domain ?? "";
         // Unlike the writeback fields, these assignments run their Changed handlers outside the
         // sync flag, so each change saves the task config.
-        SelectedSourceLanguage = SourceLanguages.FirstOrDefault(l => l.Code == sl) ?? SourceLanguages[0];
-        SelectedTargetLanguage = TargetLanguages.FirstOrDefault(l => l.Code == tl) ?? TargetLanguages[0];
+        SelectedSourceLanguage = SourceLanguages.FirstOrDefault(l => l.Code == sourceLanguage) ?? SourceLanguages[0];
+        SelectedTargetLanguage = TargetLanguages.FirstOrDefault(l => l.Code == targetLanguage) ?? TargetLanguages[0];
         SelectedDomainItem = DomainItems.FirstOrDefault(d => d.Key == domain) ?? DomainItems[0];
-        var wm = WritebackModes.NormalizeOrDefault(config.WritebackMode);
-        SelectedWritebackModeItem = WritebackModeItems.FirstOrDefault(w => w.Key == wm) ?? WritebackModeItems[0];
+        var writebackMode = WritebackModes.NormalizeOrDefault(config.WritebackMode);
+        SelectedWritebackModeItem = WritebackModeItems.FirstOrDefault(w => w.Key == writebackMode) ?? WritebackModeItems[0];
         IsConsolidateLayer = config.ConsolidateLayer;
         var colorMode = TranslationColorModes.Normalize(config.TranslationColorMode);
         // First throws unless Normalize returns one of the keys listed in

@@ -61,7 +61,7 @@ internal sealed class SourceTextVisibilityController
             transaction.Commit();
         }
 
-        int hidden = 0, changed = 0, failed = 0;
+        int hidden = 0, alreadyInDesiredState = 0, failed = 0;
         var details = new List<string>();
         foreach (var sourceHandle in scan.SourceHandles)
         {
@@ -80,10 +80,10 @@ internal sealed class SourceTextVisibilityController
                 var existingEntityState = ReadEntityState(source, transaction);
                 var hasLegacyState = drawingState.TryGetValue(sourceHandle, out var legacyWasVisible);
                 // An item that is already hidden and has no record gets no record either, so a
-                // later restore leaves it hidden. It is still counted in changed.
+                // later restore leaves it hidden. It is still counted in alreadyInDesiredState.
                 if (!source.Visible && existingEntityState is null && !hasLegacyState)
                 {
-                    changed++;
+                    alreadyInDesiredState++;
                     transaction.Commit();
                     continue;
                 }
@@ -102,7 +102,7 @@ internal sealed class SourceTextVisibilityController
                 }
                 else
                 {
-                    changed++;
+                    alreadyInDesiredState++;
                 }
 
                 // The drawing-wide entry moves to the entity in the same transaction. drawingState
@@ -130,7 +130,7 @@ internal sealed class SourceTextVisibilityController
         return new SourceTextVisibilityResult(
             scan.SourceHandles.Count,
             hidden,
-            changed,
+            alreadyInDesiredState,
             scan.InPlaceSkipped,
             failed,
             0,
@@ -154,7 +154,7 @@ internal sealed class SourceTextVisibilityController
             transaction.Commit();
         }
 
-        int restored = 0, changed = 0, failed = 0, layersRestored = 0;
+        int restored = 0, alreadyInDesiredState = 0, failed = 0, hiddenByLayer = 0;
         var details = new List<string>();
         foreach (var entry in state)
         {
@@ -199,7 +199,7 @@ internal sealed class SourceTextVisibilityController
                 }
                 else
                 {
-                    changed++;
+                    alreadyInDesiredState++;
                 }
 
                 // Off or frozen layers are only counted here. The layer itself is not changed, so
@@ -209,7 +209,7 @@ internal sealed class SourceTextVisibilityController
                     var layer = (LayerTableRecord)transaction.GetObject(source.LayerId, OpenMode.ForRead);
                     if (layer.IsOff || layer.IsFrozen)
                     {
-                        layersRestored++;
+                        hiddenByLayer++;
                     }
                 }
 
@@ -242,10 +242,10 @@ internal sealed class SourceTextVisibilityController
         return new SourceTextVisibilityResult(
             state.Count,
             restored,
-            changed,
+            alreadyInDesiredState,
             0,
             failed,
-            layersRestored,
+            hiddenByLayer,
             details);
     }
 

@@ -7,7 +7,7 @@ using Pelrenor.Core.Writeback;
 namespace Pelrenor.Plugin.AutoCAD.Writeback;
 
 /// <summary>
-/// Applies post-add text styling to committed TTR entities.
+/// Applies post-add text styling to committed translation entities.
 /// </summary>
 internal static class TranslationStyleController
 {
