@@ -605,9 +605,9 @@ public sealed class BatchReviewHtmlGenerator
                 return number;
             }
 
-            if (property.ValueKind == JsonValueKind.String && int.TryParse(property.GetString(), out var text))
+            if (property.ValueKind == JsonValueKind.String && int.TryParse(property.GetString(), out var parsed))
             {
-                return text;
+                return parsed;
             }
         }
 
