@@ -1,6 +1,7 @@
 // Stand-in for the System.Security.Cryptography.ProtectedData package (Windows DPAPI), which
-// CredentialVault (013) calls and which works on Windows only; 013 references it where the build
-// runs off Windows, and the package itself on Windows. Only the CurrentUser scope is
+// CredentialVault (Pelrenor.Infrastructure.LocalData) calls and which works on Windows only; that
+// project references it where the build runs off Windows, and the package itself on Windows.
+// Only the CurrentUser scope is
 // called. Data is sealed with AES-GCM under a random key of this user, kept in
 // <LocalApplicationData>/Pelrenor/protected-data.key with owner-only access; the optional entropy
 // is bound as associated data, so another key or other entropy fails with CryptographicException,

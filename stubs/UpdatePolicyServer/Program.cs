@@ -1,5 +1,5 @@
 // Stand-in for the remote stable update-policy server that StableUpdatePolicyService
-// (002 Pelrenor.Core.Updates) fetches from; the real server's address is not in the code.
+// (Pelrenor.Core.Updates) fetches from; the real server's address is not in the code.
 // Serves one policy file on 127.0.0.1 for GET on any path; the file is read on every request,
 // so editing it changes the next answer. Point the plug-in at it with
 // PELRENOR_UPDATE_POLICY_URL=http://127.0.0.1:<port>/stable/Pelrenor-AutoCAD.json

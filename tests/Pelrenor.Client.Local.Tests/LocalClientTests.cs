@@ -5,7 +5,7 @@ using Xunit;
 namespace Pelrenor.Client.Local.Tests;
 
 /// <summary>
-/// Each test serves a named pipe with a few lines of host code built on the 012 codec: it answers
+/// Each test serves a named pipe with a few lines of host code built on the contracts' codec: it answers
 /// hello, checks every request with the host validator, then lets the test script the events.
 /// </summary>
 public sealed class LocalClientTests

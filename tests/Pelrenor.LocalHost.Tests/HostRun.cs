@@ -9,7 +9,7 @@ namespace Pelrenor.LocalHost.Tests;
 
 /// <summary>
 /// One development host run in this process (LocalHostProgram.RunAsync with development options)
-/// on a temporary folder and its own endpoint, and 014 clients for it.
+/// on a temporary folder and its own endpoint, and Pelrenor.Client.Local clients for it.
 /// </summary>
 internal sealed class HostRun : IAsyncDisposable
 {

@@ -25,8 +25,8 @@ public sealed class RecognitionInstall : IDisposable
     public RecognitionInstall()
     {
         Root = Directory.CreateTempSubdirectory("pelrenor-recognition-").FullName;
-        Copy(Output("003_PelrenorLocalHost", "net10.0"), Path.Combine(Root, "host"));
-        Copy(Output("008_PelrenorPluginAutoCAD", "net10.0-windows"), Path.Combine(Root, "plugins", "autocad-2026"));
+        Copy(Output("Pelrenor.LocalHost", "net10.0"), Path.Combine(Root, "host"));
+        Copy(Output("Pelrenor.Plugin.AutoCAD", "net10.0-windows"), Path.Combine(Root, "plugins", "autocad-2026"));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;

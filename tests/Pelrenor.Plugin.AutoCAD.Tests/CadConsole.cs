@@ -26,10 +26,10 @@ public sealed class CadConsole : IDisposable
     {
         Root = Directory.CreateTempSubdirectory("pelrenor-cad-").FullName;
         Install = Path.Combine(Root, "local-output", "build", "install");
-        Copy(Output("008_PelrenorPluginAutoCAD", "net10.0-windows"), Path.GetDirectoryName(Plugin)!);
+        Copy(Output("Pelrenor.Plugin.AutoCAD", "net10.0-windows"), Path.GetDirectoryName(Plugin)!);
         Directory.CreateDirectory(Path.Combine(Install, "configs"));
-        File.Copy(Path.Combine(Repo, "008_PelrenorPluginAutoCAD", "configs", "pelrenor.internal.json"), Path.Combine(Install, "configs", "pelrenor.internal.json"));
-        var host = Path.Combine(Output("003_PelrenorLocalHost", "net10.0"), "Pelrenor.LocalHost");
+        File.Copy(Path.Combine(Repo, "Pelrenor.Plugin.AutoCAD", "configs", "pelrenor.internal.json"), Path.Combine(Install, "configs", "pelrenor.internal.json"));
+        var host = Path.Combine(Output("Pelrenor.LocalHost", "net10.0"), "Pelrenor.LocalHost");
         Directory.CreateDirectory(Path.Combine(Install, "host"));
         File.WriteAllText(Path.Combine(Install, "host", "host-manifest.json"), JsonSerializer.Serialize(new
         {
