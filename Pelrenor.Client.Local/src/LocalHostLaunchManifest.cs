@@ -113,7 +113,7 @@ namespace Pelrenor.Client.Local
             // The file is held open without write or delete sharing from hashing until the process
             // has started, so it cannot be replaced between those steps.
             using FileStream heldStream = new FileStream(ExecutablePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            string actualSha256 = ComputeSha256(ExecutablePath);
+            string actualSha256 = ComputeSha256(heldStream);
             if (!string.Equals(actualSha256, Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("Manifest LocalHost SHA256 did not match the executable.");
@@ -130,9 +130,8 @@ namespace Pelrenor.Client.Local
             return Process.Start(startInfo) ?? throw new InvalidOperationException("LocalHost process could not be started.");
         }
 
-        private static string ComputeSha256(string path)
+        private static string ComputeSha256(Stream stream)
         {
-            using (FileStream stream = File.OpenRead(path))
             using (SHA256 sha256 = SHA256.Create())
             {
                 byte[] hash = sha256.ComputeHash(stream);
