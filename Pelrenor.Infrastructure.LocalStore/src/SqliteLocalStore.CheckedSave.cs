@@ -29,8 +29,8 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
 
         using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         SqliteTransaction? transaction = null;
-        // Set only once a persisted revision has been read; from then on, any exception is
-        // reported as an unconfirmed commit with that revision instead of a plain failure.
+        // Set only just before the commit; an exception from the commit itself is reported as an
+        // unconfirmed commit with that revision instead of a plain failure.
         WorkspaceRevision? rollbackRevision = null;
 
         try
@@ -48,7 +48,6 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 return WorkspaceStoreWriteResult.NotFound();
             }
 
-            rollbackRevision = persistedRevision;
             var operationConflict = await IsOperationConflictAsync(
                 connection,
                 transaction,
@@ -122,6 +121,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 nextRevision,
                 cancellationToken).ConfigureAwait(false);
 
+            rollbackRevision = persistedRevision;
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             return WorkspaceStoreWriteResult.Saved(savedWorkspace, operationId);
         }
@@ -132,7 +132,7 @@ public sealed partial class SqliteLocalStore : IWorkspaceStore, IOperationLedger
                 return WorkspaceStoreWriteResult.UnconfirmedCommit(workspace.WorkspaceId, knownRevision, operationId);
             }
 
-            // Reached only when the failure came before the revision read; a transaction whose
+            // Reached only when the failure came before the commit; a transaction whose
             // connection is already null is not rolled back again.
             if (transaction?.Connection is not null)
             {
